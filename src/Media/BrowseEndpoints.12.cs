@@ -1,0 +1,23 @@
+using Marquee.Server.Data;
+using Marquee.Server.Groups;
+
+namespace Marquee.Server.Media;
+
+/// <summary>The library queries the user-facing browse API needs but the admin API doesn't.</summary>
+public static partial class BrowseEndpoints
+{
+	/// <summary>A watchlist, newest addition first, capped at <paramref name="take"/>.</summary>
+	public static async Task<List<Card>> WatchlistPageAsync(this MarqueeDb db, Guid listId, Access maxAge, int take, Guid viewerProfileId, CancellationToken ct)
+	{
+		// Hidden items are dropped by the join before Take, so they never use up the page; sorting
+		// first makes the cap keep the newest additions.
+		var items = await db.WatchlistItems.AsNoTracking()
+				.Where(w => w.ListId == listId)
+				.Join(db.Items.AllowedFor(db, maxAge), w => w.ItemId, i => i.Id, (w, i) => new { w.AddedAtUtc, Item = i })
+				.OrderByDescending(x => x.AddedAtUtc)
+				.Select(x => x.Item)
+				.Take(take)
+				.ToListAsync(ct);
+		return await db.ToCardsAsync(viewerProfileId, items, ct);
+	}
+}

@@ -1,0 +1,3 @@
+namespace Marquee.Server.Playback;
+
+public sealed record Chapter(double Start, double End, string Title);

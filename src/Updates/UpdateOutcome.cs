@@ -1,0 +1,17 @@
+using System.Text.Json;
+using Marquee.Server.Infrastructure;
+using Marquee.Server.Logging;
+
+namespace Marquee.Server.Updates;
+
+/// <summary>
+/// Result of one update run, with its timing, any error and log tail.
+/// </summary>
+public sealed record UpdateOutcome(
+    string? FromVersion,
+    string ToVersion,
+    bool Succeeded,
+    DateTime StartedAtUtc,
+    DateTime FinishedAtUtc,
+    string? Error,
+    List<string> LogTail);
