@@ -129,7 +129,7 @@ public sealed class DeviceAuthHandler(
         // Bei unsicherer Verbindung den Fehlercode mitsenden, damit der Client
         // ihn anzeigen kann.
         if (Context.Items["auth_error"] is string error)
-            await Response.WriteAsJsonAsync(new z<string>(error));
+            await Response.WriteAsJsonAsync(new { error });
     }
 
     protected override Task HandleForbiddenAsync(AuthenticationProperties properties)

@@ -74,7 +74,7 @@ public sealed class MarqueeDb : DbContext
     }
 
     /// <summary>
-    /// Recomputes MinAge for Movie, Series, Season and Episode rows being added or modified. Other
+    /// Recomputes MinAge for Movie, Show, Season and Episode rows being added or modified. Other
     /// item types keep whatever MinAge they were given, and Unchanged rows are not revisited. This
     /// runs before the base save, so the derived value is written in the same statement as the
     /// rating.
@@ -86,7 +86,7 @@ public sealed class MarqueeDb : DbContext
         foreach (var e in ChangeTracker.Entries<MediaItem>())
         {
             if ((e.State is EntityState.Added or EntityState.Modified) &&
-                e.Entity.Type is ItemType.Movie or ItemType.Series or ItemType.Season or ItemType.Episode)
+                e.Entity.Type is ItemType.Movie or ItemType.Show or ItemType.Season or ItemType.Episode)
             {
                 e.Entity.MinAge = ContentRatings.MinAge(e.Entity.ContentRating);
             }
@@ -270,6 +270,7 @@ public sealed class MarqueeDb : DbContext
             e.Property(x => x.FallbackSubtitleLanguage).HasMaxLength(16);
             // Not a column. The value is never stored or loaded from the database.
             e.Ignore(x => x.IsMain);
+            e.Ignore(x => x.HasScreenTime);
         });
         b.Entity<Watchlist>(e =>
         {

@@ -94,6 +94,9 @@ public sealed class Profile
     /// Guid, so a main profile must have Id set to UserId explicitly.
     /// </summary>
     public bool IsMain => Id == UserId;
+
+    /// <summary>True when a daily limit or a bedtime applies to this profile.</summary>
+    public bool HasScreenTime => WeekdayLimitMinutes is not null || WeekendLimitMinutes is not null || BedtimeFrom is not null;
 }
 
 /// <summary>One of a profile's lists.</summary>
@@ -226,9 +229,9 @@ public sealed class MediaRequest
     public string? Backdrop { get; set; }
     public string? Overview { get; set; }
     /// <summary>
-    /// Every new request starts as Requested.
+    /// Every new request starts as Pending.
     /// </summary>
-    public RequestStatus Status { get; set; } = RequestStatus.Requested;
+    public RequestStatus Status { get; set; } = RequestStatus.Pending;
     public string? AdminNote { get; set; }
     public string? Error { get; set; }
     public string? SentTo { get; set; }                  // which instance — recorded on success

@@ -52,7 +52,7 @@ public static class RemoteProfiles
         profile.FallbackAudioLanguage = Lang(remote.AudioFallback, "original");
         profile.PreferredSubtitleLanguage = Lang(remote.Sub, "en");
         profile.FallbackSubtitleLanguage = Lang(remote.SubFallback, "none");
-        profile.SubtitleMode = Enum.TryParse<SubtitleMode>(remote.SubMode, out var mode) ? mode : SubtitleMode.Auto;
+        profile.SubtitleMode = Enum.TryParse<SubtitleMode>(remote.SubMode, out var mode) ? mode : SubtitleMode.ForeignAudioOnly;
 
         // Saves only when the row is new or a value changed.
         if (db.Entry(profile).State != Microsoft.EntityFrameworkCore.EntityState.Unchanged)

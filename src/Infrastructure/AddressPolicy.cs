@@ -118,9 +118,3 @@ public sealed record ListenPlan(
             yield return new IPEndPoint(address, port).ToString();
     }
 }
-
-/// <summary>A non-fatal complaint about an address entry, for the story card and the configuration page.</summary>
-public sealed record ListenWarning(string Reason, string? Value);
-
-/// <summary>Something the server could be reached at, for display.</summary>
-public sealed record LocalAddress(string Adapter, string Address, bool IsIpv6);

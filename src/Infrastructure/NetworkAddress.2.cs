@@ -9,7 +9,7 @@ public sealed record LocalAddress(string Adapter, string Address, bool IsIpv6);
 
 /// <summary>One address that was asked for and could not be used -- what the operator is told
 /// back, printed exactly as the server hears it.</summary>
-public sealed record ListenWarning(string Code, string Address)
+public sealed record ListenWarning(string Code, string? Address)
 {
     /// <summary>
     /// Any code not listed gets the all-interfaces fallback message, which never prints Address.

@@ -112,7 +112,7 @@ public sealed class MailService
                 await client.AuthenticateAsync(settings.Username ?? settings.FromAddress, password, ct);
             }
 
-            await client.SendAsync(new SendRequest(message), ct);
+            await client.SendAsync(message, ct);
             // The success log is written only after a clean disconnect, so a disconnect error
             // throws even after the message was accepted.
             await client.DisconnectAsync(true, ct);

@@ -86,7 +86,7 @@ public sealed class NotificationService(
                 // The stricter of the profile's and the groups' age limits applies, and only the
                 // show is checked, not each episode.
                 var q = new Access(GroupAccess.StricterAge(profile.MaxAge, any.MaxAge), any.Libraries).WithAllLocked();
-                if (!AgeFilter.Allows(q, show)) continue;
+                if (!AgeFilter.Allows(q, show, null)) continue;
 
                 var infos = fresh.Select(e => new EpisodeInfo(e.Id, e.SeasonNumber, e.EpisodeNumber, e.Title))
                     .ToList();

@@ -30,7 +30,7 @@ public static class SettingsEndpoints
             var body = await res.Content.ReadAsStringAsync(cts.Token);
             using var doc = System.Text.Json.JsonDocument.Parse(body);
             // A missing id, or one that is not a Guid, counts as another server.
-            return doc.RootElement.TryGetProperty("id", out var id)
+            return doc.RootElement.TryGetProperty("serverId", out var id)
                 && id.TryGetGuid(out var theirs) && theirs == serverId;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException

@@ -1,6 +1,8 @@
 using Marquee.Server.Media;
 
-namespace Marquee.Server.Settings;
+using Marquee.Server.Settings;
+
+namespace Marquee.Server.Media;
 
 /// <summary>
 /// Server-wide transcoding defaults, used when nothing has been saved. Hdr is overridable per user.
@@ -31,7 +33,7 @@ public sealed class TranscodingSettings : ISettingsSection
     /// bundled build. Naming a folder is for the machine that has its own FFmpeg and wants the server to use that
     /// instead: its codec list decides what is usable, not the bundled one's.
     /// </summary>
-    public string FfmpegFolder { get; set; }
+    public string FfmpegFolder { get; set; } = "";
 
     /// <summary>
     /// Off by default: nicest to the viewer, a constant CPU cost on every audio transcode (the measurement loop decodes
