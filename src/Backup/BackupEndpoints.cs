@@ -165,7 +165,7 @@ public static class BackupEndpoints
                 var backups = scope.ServiceProvider.GetRequiredService<BackupService>();
                 // CancellationToken.None keeps the run alive after the request ends. A missing
                 // Kind becomes the enum's default member.
-                await backups.RunAsync(req.TargetId, req.Kind ?? default(BackupKind), cancellationToken: CancellationToken.None);
+                await backups.RunAsync(req.TargetId, req.Kind ?? default(BackupKind), scheduled: false, CancellationToken.None);
             });
 
             return Results.Accepted();
@@ -226,7 +226,7 @@ public static class BackupEndpoints
 
         // Folder protocols return before the host, port and username rules, which don't apply to
         // them.
-        if (req.Protocol is RemoteProtocol.UncShare or RemoteProtocol.NetworkShare) return ApplyFolder(req, t, s, paths);
+        if (req.Protocol is RemoteProtocol.LocalFolder or RemoteProtocol.NetworkShare) return ApplyFolder(req, t, s, paths);
 
         // LinkedServer is a defined protocol but can't be configured as a target here.
         if (!Enum.IsDefined(req.Protocol) || req.Protocol == RemoteProtocol.LinkedServer) return "invalid_protocol";

@@ -73,7 +73,7 @@ public sealed class BackupService(
             return peer;
         }
 
-        if (target.Protocol is RemoteProtocol.NetworkShare or RemoteProtocol.MountedShare)
+        if (target.Protocol is RemoteProtocol.NetworkShare or RemoteProtocol.LocalFolder)
         {
             var folder = new FolderStorage(target.RemotePath,
                 target.Protocol == RemoteProtocol.NetworkShare ? (c => ConnectShareAsync(target, c)) : null);
@@ -127,32 +127,42 @@ public sealed class BackupService(
         // Zero timeout: a second request fails at once instead of queueing.
         if (!await Gate.WaitAsync(0, ct))
             throw new InvalidOperationException("A backup or restore is already running.");
-        var target = await db.BackupTargets.FirstOrDefaultAsync(t => t.Id == targetId, ct);
-        if (target == null)
+        BackupTarget target;
+        BackupRun run;
+        BackupKind kind;
+        BackupManifest? previous;
+        BackupSettings options;
+        string statePath;
+        // Everything up to the try/finally below can throw too (a missing target, a corrupt state
+        // file, a failed save), so the gate is released here on any such failure.
+        try
         {
-            // The try/finally below has not started yet, so the gate must be released by hand
-            // here.
-            Gate.Release();
-            throw new KeyNotFoundException("Backup target not found.");
+            target = await db.BackupTargets.FirstOrDefaultAsync(t => t.Id == targetId, ct)
+                     ?? throw new KeyNotFoundException("Backup target not found.");
+            options = await settings.GetAsync<BackupSettings>(ct);
+
+            statePath = Path.Combine(paths.BackupState, $"{target.Id:N}.json");
+            previous = File.Exists(statePath)
+                ? JsonSerializer.Deserialize<BackupManifest>(await File.ReadAllTextAsync(statePath, ct), SettingsService.Json)
+                : null;
+
+            // Default: full once the configured number of days is up on the current chain, otherwise
+            // top it up with an incremental. A chain needs a base, so the first run is always full,
+            // as is any run after the state file was lost.
+            kind = requested ?? DecideKind(previous, options);
+            if (kind == BackupKind.Incremental && previous == null) kind = BackupKind.Full;
+
+            // The row is saved before any work, so a failed or cancelled run is still recorded and the
+            // scheduler's once-a-day check sees it.
+            run = new BackupRun { TargetId = target.Id, Kind = kind, Scheduled = scheduled };
+            db.BackupRuns.Add(run);
+            await db.SaveChangesAsync(ct);
         }
-        var options = await settings.GetAsync<BackupSettings>(ct);
-
-        var statePath = Path.Combine(paths.BackupState, $"{target.Id:N}.json");
-        BackupManifest? previous = File.Exists(statePath)
-            ? JsonSerializer.Deserialize<BackupManifest>(await File.ReadAllTextAsync(statePath, ct), SettingsService.Json)
-            : null;
-
-        // Default: full once the configured number of days is up on the current chain, otherwise
-        // top it up with an incremental. A chain needs a base, so the first run is always full,
-        // as is any run after the state file was lost.
-        var kind = requested ?? DecideKind(previous, options);
-        if (kind == BackupKind.Incremental && previous == null) kind = BackupKind.Full;
-
-        // The row is saved before any work, so a failed or cancelled run is still recorded and the
-        // scheduler's once-a-day check sees it.
-        var run = new BackupRun { TargetId = target.Id, Kind = kind, Scheduled = scheduled };
-        db.BackupRuns.Add(run);
-        await db.SaveChangesAsync(ct);
+        catch
+        {
+            Gate.Release();
+            throw;
+        }
 
         var createdAt = DateTime.UtcNow;
         var name = BackupArchive.CreateName(createdAt, kind);

@@ -27,6 +27,6 @@ public enum BackupKind { Full, Incremental }
 
 public enum BackupStatus { Running, Succeeded, Failed }
 
-public enum RemoteProtocol { LocalFolder, NetworkShare, UncShare, MountedShare, Scp, LinkedServer }
+public enum RemoteProtocol { LocalFolder, NetworkShare, Scp, LinkedServer }
 
 public enum ClientPlatform { Other, Windows, MacOS, Linux, Android, AndroidTv, Kodi }

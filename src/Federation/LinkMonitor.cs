@@ -29,7 +29,7 @@ public sealed class LinkMonitor(
                 var checkActive = round++ % 10 == 0;
                 foreach (var link in await db.LinkedServers.ToListAsync(stoppingToken))
                 {
-                    if (link.State == LinkState.WaitingForPartner)
+                    if (link.State == LinkState.WaitingForThem)
                         await federation.CheckRequestAsync(link, stoppingToken);
                     else if (link.State == LinkState.Active && checkActive)
                         await federation.HelloAsync(link, stoppingToken);
