@@ -118,6 +118,7 @@ internal sealed class SshStorage : IRemoteStorage
 {
     private readonly SftpClient _client;
     private readonly string _folder;
+    private bool _keyRefused;
 
     public SshStorage(BackupTarget target, RemoteCredentials credentials, Action<string> pinHostKey)
     {
@@ -134,7 +135,7 @@ internal sealed class SshStorage : IRemoteStorage
             methods.Add(new PasswordAuthenticationMethod(target.Username, credentials.Password));
 
         var port = target.Port > 0 ? target.Port : RemoteStorageFactory.DefaultPort(RemoteProtocol.Scp);
-        _client = new SftpClient(new ConnectionInfo(target.Host, port, target.Username, methods.ToArray()));
+        _client = new SftpClient(new Renci.SshNet.ConnectionInfo(target.Host, port, target.Username, methods.ToArray()));
         _folder = string.IsNullOrWhiteSpace(target.RemotePath) ? "." : target.RemotePath.TrimEnd('/');
         if (_folder.Length == 0) _folder = "/";
 
@@ -149,7 +150,7 @@ internal sealed class SshStorage : IRemoteStorage
                 e.CanTrust = true;
             }
             else
-                e.CanTrust = string.Equals(pinned, seen, StringComparison.Ordinal);
+                _keyRefused = !(e.CanTrust = string.Equals(pinned, seen, StringComparison.Ordinal));
         };
     }
 
@@ -159,7 +160,7 @@ internal sealed class SshStorage : IRemoteStorage
         {
             await _client.ConnectAsync(ct);
         }
-        catch (SshConnectionException ex) when (ex.DisconnectReason == DisconnectReason.HostKeyNotVerifiable)
+        catch (SshConnectionException ex) when (_keyRefused)
         {
             throw new IOException("The SSH server's host key no longer matches the pinned one. If the server was reinstalled, reset the host key of this target.", ex);
         }

@@ -390,6 +390,9 @@ public sealed class LinkedServer
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
     public List<Guid> SharedLibraryIds { get; set; } = new();
     public bool RemoteAcceptsBackups { get; set; }
+    /// <summary>The token the other server handed us for our calls to it, protected. While our own
+    /// request waits for them, it holds the token we handed them, which the status check presents.</summary>
+    public string? ProtectedToken { get; set; }
 }
 
 /// <summary>The feed behind a podcast show item.</summary>
