@@ -267,7 +267,7 @@ public sealed class BackupService(
     /// <c>state/restore-pending</c>. Nothing on the install folder changes until the server
     /// restarts. Throws if a backup or restore is already running.
     /// </summary>
-    public async Task StageRestoreAsync(Guid targetId, string archive, string password, CancellationToken ct)
+    public async Task StageRestoreAsync(Guid targetId, string archive, string? password, CancellationToken ct)
     {
         if (!await Gate.WaitAsync(0, ct))
             throw new InvalidOperationException("A backup or restore is already running.");

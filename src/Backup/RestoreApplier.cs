@@ -61,8 +61,9 @@ public static class RestoreApplier
         return plan.Archive;
     }
 
-    /// <summary>Entries of the data directory that are left in place and not moved to the pre-restore copy.</summary>
-    private static readonly string[] KeepInPlace = ["restore-pending", "logs", "updates", "backup-staging"];
+    /// <summary>Entries of the data directory that are left in place and not moved to the pre-restore copy; with them
+    /// stay the folders no backup holds (partners' backups, recordings), which a restore could not bring back.</summary>
+    private static readonly string[] KeepInPlace = ["restore-pending", "logs", "updates", "backup-staging", "linked-backups", "recordings"];
 
     private static void Move(string from, string to)
     {

@@ -563,7 +563,7 @@ public static class FederationEndpoints
 
     /// <summary>A remote browse call: every failure simply drops that server from the answer.</summary>
     private static async Task<JsonElement?> FetchJsonAsync(
-        FederationService federation, LinkedServer link, string path, RemoteProfile profile,
+        FederationService federation, LinkedServer link, string path, RemoteProfile? profile,
         TimeSpan timeout, CancellationToken ct)
     {
         try
