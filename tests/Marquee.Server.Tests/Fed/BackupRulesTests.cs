@@ -81,6 +81,8 @@ public sealed class BackupRulesTests
         Assert.Equal((BackupStatus.Succeeded, BackupKind.Full), (full.Status, full.Kind));
 
         // The incremental carries the change and the deletion; both archives are encrypted.
+        // Archive names tell time to the second, and a chain is ordered by them.
+        await Task.Delay(1100);
         File.Delete(Path.Combine(data, "subtitles", "gone.srt"));
         await File.WriteAllTextAsync(Path.Combine(data, "subtitles", "keep.srt"), "changed");
         var incr = await backups.RunAsync(target.Id, BackupKind.Incremental, scheduled: false, default);
