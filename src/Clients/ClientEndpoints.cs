@@ -236,7 +236,7 @@ public static class ClientEndpoints
                 var packages = await releases.GetPackagesAsync(true, ct);
                 return Results.Ok(new
                 {
-                    production = ClientReleaseService.PickLatest(packages, UpdateChannel.Production),
+                    production = ClientReleaseService.PickLatest(packages, UpdateChannel.Stable),
                     test = ClientReleaseService.PickLatest(packages, UpdateChannel.Test),
                     error = (string?)null
                 });

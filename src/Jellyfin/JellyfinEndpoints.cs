@@ -288,13 +288,14 @@ public static class JellyfinEndpoints
 
         api.MapGet("/Users/Me", GetUser);
 
-        api.MapGet("/Users/{userId:guid}", (Guid userId, ClaimsPrincipal principal, MarqueeDb db,
+        api.MapGet("/Users/{userId:guid}", async (Guid userId, ClaimsPrincipal principal, MarqueeDb db,
             SettingsService settings, CancellationToken ct) =>
         {
             // A non-admin asking for someone else's id gets the same 404 as an unknown id.
             if (userId != principal.UserId() && !principal.IsInRole("Admin"))
-                return Task.FromResult(Results.NotFound());
-            return GetUser(principal, db, settings, ct);
+                return Results.NotFound();
+            var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId, ct);
+            return user is null ? Results.NotFound() : JellyfinDtos.Ok(User(user, await ServerIdAsync(settings, ct)));
         });
 
         // Listing users is an admin tool; returning it to everyone would hand out the roster, so
@@ -426,8 +427,7 @@ public static class JellyfinEndpoints
         // A library whose items are all filtered out still appears, if access allows it, with a
         // count of 0 from GetValueOrDefault.
         var visible = libraries
-            .Where(l => access.AllowsLibrary(l.Id)
-                && l.Kind is not (LibraryKind.Home or LibraryKind.People)) // app surfaces, not shelves
+            .Where(l => access.AllowsLibrary(l.Id))
             .Select(l => JellyfinDtos.View(l, serverId, counts.GetValueOrDefault(l.Id)))
             .ToList();
         return JellyfinDtos.Ok(JellyfinDtos.Page(visible, visible.Count, 0));

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Marquee.Server.Auth;
 using Marquee.Server.Infrastructure;
-using Marquee.Server.Logging;
 using Marquee.Server.Settings;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Marquee.Server.Infrastructure;
-using Marquee.Server.Logging;
 
 namespace Marquee.Server.Updates;
 

@@ -182,7 +182,7 @@ public sealed class UpdateService(
         {
             // The snapshot matches the running version, so only the data is staged and restored on
             // restart. No installer is needed.
-            if (snapshot.FromVersion == AppVersion.Current)
+            if (snapshot.FromVersion == AppVersion.Current.Split('+')[0])
             {
                 UpdateSnapshots.StageRollback(paths, snapshot.Id);
                 logger.LogWarning("Putting back the database from snapshot {Snapshot}", snapshot.Id);
@@ -205,7 +205,9 @@ public sealed class UpdateService(
                     $"Release {snapshot.FromVersion} is no longer on GitHub.");
 
             progress.Begin(AppVersion.Current.Split('+')[0], release.Version);
-            var installer = await DownloadInstallerAsync(release, ct);
+            string installer;
+            try { installer = await DownloadInstallerAsync(release, ct); }
+            catch (Exception ex) { progress.Fail(ex.Message); throw; }
 
             // The rollback is staged only after the installer has been downloaded and verified. A
             // failed download leaves nothing staged.
