@@ -4,7 +4,6 @@ using Marquee.Server.Auth;
 using Marquee.Server.Data;
 using Marquee.Server.Groups;
 using Marquee.Server.Media;
-using Marquee.Server.Saga;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 

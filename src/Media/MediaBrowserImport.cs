@@ -107,11 +107,11 @@ public sealed class MediaBrowserClient(HttpClient http, string kind, string serv
                 Tmdb: tmdb,
                 Imdb: imdb,
                 Tvdb: tvdb,
-                ViewCount: Int(user, "PlayCount") ?? 0,
-                Viewed: user.ValueKind == JsonValueKind.Object && user.TryGetProperty("Played", out var p) && p.ValueKind == JsonValueKind.True,
-                ViewOffsetSeconds: (Long(user, "PlaybackPositionTicks") ?? 0) / 1e7,
+                PlayCount: Int(user, "PlayCount") ?? 0,
+                Played: user.ValueKind == JsonValueKind.Object && user.TryGetProperty("Played", out var p) && p.ValueKind == JsonValueKind.True,
+                PositionSeconds: (Long(user, "PlaybackPositionTicks") ?? 0) / 1e7,
                 DurationSeconds: (Long(i, "RunTimeTicks") ?? 0) / 1e7,
-                LastViewedAt: viewedAt)
+                LastPlayedUtc: viewedAt)
             {
                 // A series that was not found leaves show at default, so Name is null and the
                 // episode's own SeriesName is used instead.

@@ -9,7 +9,7 @@ namespace Marquee.Server.Media;
 /// <summary>
 /// Import failure that carries an error code beside the message.
 /// </summary>
-public sealed class PlexException : Exception
+public sealed class PlexException(string code, string? message = null) : Exception(message ?? code)
 {
-    public string Code { get; }
+    public string Code { get; } = code;
 }

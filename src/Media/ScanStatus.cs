@@ -1,9 +1,9 @@
 namespace Marquee.Server.Media;
 
 /// <summary>
-/// Members take values 0 to 4 in declaration order, so reordering changes any stored numeric phase.
+/// Members take values 0 to 5 in declaration order, so reordering changes any stored numeric phase.
 /// </summary>
-public enum ScanPhase { Idle, Scanning, Enriching, Completed, Failed }
+public enum ScanPhase { Idle, Queued, Files, Pictures, Metadata, Subtitles }
 
 /// <summary>Result of the last completed scan.</summary>
 public sealed record ScanSummary(

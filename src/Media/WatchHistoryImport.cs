@@ -3,20 +3,6 @@ namespace Marquee.Server.Media;
 using Microsoft.EntityFrameworkCore;
 using Marquee.Server.Data;
 
-/// A single import line, provider-neutral.
-public sealed record WatchRecord(
-    string? Title, int? Year, int? Tmdb, string? Imdb,
-    double PositionSeconds, double DurationSeconds,
-    bool Played, int PlayCount, DateTime? LastPlayedUtc,
-    int? Season = null, int? Episode = null,
-    int? ShowTmdb = null, int? ShowTvdb = null, string? ShowImdb = null, string? ShowTitle = null)
-{
-    public bool IsEpisode => Season.HasValue && Episode.HasValue;
-}
-
-public sealed record HistoryImportResult(
-    int Matched, int Unmatched, int Skipped, int Truncated, List<string> Unmatchables);
-
 /// Maps watch history onto the library and writes it into playback progress. Match
 /// is by TMDB id, then IMDB id, then normalised title+year, because sources
 /// disagree on which is present.
