@@ -176,7 +176,7 @@ public static class CollectionEndpoints
     private static async Task<IResult> Create(CollectionRequest req, MarqueeDb db, CancellationToken ct)
     {
         var lib = await db.Libraries.AsNoTracking().FirstOrDefaultAsync(l => l.Id == req.LibraryId, ct);
-        if (lib is null || lib.Kind is not (LibraryKind.Movies or LibraryKind.Series or LibraryKind.MusicVideos))
+        if (lib is null || lib.Kind is not (LibraryKind.Movies or LibraryKind.Shows or LibraryKind.MusicVideos))
             return Results.BadRequest(new { error = "Collections are for movie, series and music video libraries." });
         if (req.Kind == CollectionKind.Saga)
             return Results.BadRequest(new { error = "Film series are made by themselves." });

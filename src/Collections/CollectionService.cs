@@ -63,8 +63,8 @@ public sealed class CollectionService(
     /// collection; one cleared of its movies loses its own. Returns how many were made.
     /// </summary>
     public async Task<int> SyncSagasAsync(
-        Guid? libraryId,
-        CancellationToken ct,
+        Guid? libraryId = null,
+        CancellationToken ct = default,
         int maxLookups = 2000
     )
     {

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Marquee.Server.Data;
 using Marquee.Server.Groups;
 using Marquee.Server.Settings;

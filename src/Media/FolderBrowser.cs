@@ -160,5 +160,5 @@ public static class FolderBrowser
     }
 
     public sealed record Entry(string Name, string Path, string Kind, string? Detail = null);
-    public sealed record Listing(string? Path, string? Parent, List<Entry> Folders, string? Error, bool Truncated = false);
+    public sealed record Listing(string? Path, string? Parent, List<Entry> Folders, string? Error = null, bool Truncated = false);
 }

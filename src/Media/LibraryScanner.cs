@@ -5,6 +5,7 @@ using Marquee.Server.Collections;
 using Marquee.Server.Data;
 using Marquee.Server.Listen;
 using Marquee.Server.Music;
+using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
 
 namespace Marquee.Server.Media;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Marquee.Server.Data;
+using Marquee.Server.Photos;
 using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
 
@@ -34,11 +35,11 @@ public sealed class LocalMediaService
     /// </summary>
     public async Task ProcessAsync(Library library, Action<int, int> report, CancellationToken ct)
     {
-        if (library.Kind is LibraryKind.HomeVideos or LibraryKind.PersonalMusic)
+        if (library.Kind is LibraryKind.Movies or LibraryKind.Shows)
         {
             await PicturesAsync(library, report, ct);
         }
-        else if (library.Kind is LibraryKind.MusicVideos or LibraryKind.Extras or LibraryKind.OtherVideos)
+        else if (library.Kind is LibraryKind.MusicVideos or LibraryKind.Photos or LibraryKind.OtherVideos)
         {
             await PicturesAsync(library, report, ct);
 
@@ -63,7 +64,7 @@ public sealed class LocalMediaService
         // won't read needs no frame), and the duration, which picks the point to grab.
         var work = await _db.Items.AsNoTracking()
             .Where(i => i.LibraryId == library.Id && i.Poster == null && (i.Type == ItemType.Photo
-                || i.Type == ItemType.Episode
+                || i.Type == ItemType.Video
                 || i.Type == ItemType.MusicVideo || i.Type == ItemType.Extra))
             .Join(_db.Files.AsNoTracking(), i => i.Id, f => f.ItemId, (i, f) => new
             {
@@ -233,7 +234,7 @@ public sealed class LocalMediaService
     internal static async Task UpdateAlbumsAsync(MarqueeDb db, Guid libraryId, CancellationToken ct)
     {
         var albums = await db.Items
-            .Where(i => i.LibraryId == libraryId && i.Type == ItemType.Series)
+            .Where(i => i.LibraryId == libraryId && i.Type == ItemType.Album)
             .ToListAsync(ct);
 
         // A sub-album's folder path is longer than its parent's, so it is updated first. Sub-album
@@ -241,7 +242,7 @@ public sealed class LocalMediaService
         foreach (var album in albums.OrderByDescending(a => a.FolderPath?.Length ?? 0))
         {
             var photos = await db.Items.AsNoTracking()
-                .Where(i => i.ParentId == album.Id && i.Type != ItemType.Series)
+                .Where(i => i.ParentId == album.Id && i.Type != ItemType.Album)
                 .Select(i => new { i.Poster, i.TakenAtUtc, i.AddedAtUtc, i.Place, i.Type })
                 .ToListAsync(ct);
 

@@ -512,7 +512,7 @@ public static class MediaAdminEndpoints
         {
             var measurable = LoudnessAnalyzer.Measurable(db);
             var total = await measurable.CountAsync(ct);
-            var measured = await measurable.CountAsync(f => f.LoudnessAtUtc != null, ct);
+            var measured = await measurable.CountAsync(f => f.Loudness != null, ct);
             return Results.Ok(new { total, measured, state = analyzer.Current });
         });
 

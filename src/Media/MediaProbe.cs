@@ -109,7 +109,7 @@ public sealed class MediaProbe(FfmpegTools tools)
                             Title: title,
                             Channels: Int(s, "channels") ?? 2,
                             ChannelLayout: Str(s, "channel_layout"),
-                            IsDefault: Flag("default"),
+                            Default: Flag("default"),
                             Bitrate: Lng(s, "bit_rate"),
                             Profile: Str(s, "profile")));
                         break;
@@ -126,10 +126,10 @@ public sealed class MediaProbe(FfmpegTools tools)
                             Codec: codec,
                             Language: LanguageCodes.Normalize(lang) ?? lang,
                             Title: title,
-                            IsForced: forced,
-                            IsDefault: Flag("default"),
-                            IsHearingImpaired: hi,
-                            Path: null,
+                            Forced: forced,
+                            Default: Flag("default"),
+                            HearingImpaired: hi,
+                            ExternalPath: null,
                             Source: "embedded"));
                         break;
                 }

@@ -149,7 +149,7 @@ public sealed class MetadataService(MarqueeDb db, SettingsService settings, IHtt
         }
     }
 
-    public async Task<bool> RefreshItemAsync(Guid id, int? forceMatch, CancellationToken ct)
+    public async Task<bool> RefreshItemAsync(Guid id, int? forceMatch = null, CancellationToken ct = default)
     {
         // Unlike the background job, an interactive refresh reports a missing key by throwing
         // instead of returning quietly.

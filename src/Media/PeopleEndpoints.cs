@@ -36,7 +36,7 @@ public static class PeopleEndpoints
 
         // For the filmography (the "request more" surface), keep everything
         // not already on the server.
-        var onServer = inLib.Where(i => i.TmdbId != null).Select(i => (i.Type == MediaType.Movie ? "movie" : "tv", i.TmdbId!.Value)).ToHashSet();
+        var onServer = inLib.Where(i => i.TmdbId != null).Select(i => (i.Type == ItemType.Movie ? "movie" : "tv", i.TmdbId!.Value)).ToHashSet();
         // Credits are matched to library items by (media type, id), with the type spelled "movie"
         // or "tv" as in the credits. The cap of 150 applies after library titles are removed,
         // keeping the first 150 in credit order.
@@ -49,7 +49,7 @@ public static class PeopleEndpoints
         // recent one when a title has several. The query matches on id alone, and the media type
         // is checked later in memory.
         var requests = await db.Requests.AsNoTracking()
-            .Where(r => wanted.Contains(r.TmdbId) && r.Status != RequestStatus.Fulfilled)
+            .Where(r => wanted.Contains(r.TmdbId) && r.Status != RequestStatus.Available)
             .OrderByDescending(r => r.CreatedAtUtc)
             .Select(r => new { r.MediaType, r.TmdbId, r.Status }).ToListAsync(ct);
         var characters = person.Credits.ToDictionary(c => (c.MediaType, c.TmdbId), c => c.Character);
@@ -63,7 +63,7 @@ public static class PeopleEndpoints
             {
                 card = t.First,
                 character = t.Second.TmdbId == null ? null
-                    : characters.GetValueOrDefault((t.Second.Type == MediaType.Movie ? "movie" : "tv", t.Second.TmdbId.Value)),
+                    : characters.GetValueOrDefault((t.Second.Type == ItemType.Movie ? "movie" : "tv", t.Second.TmdbId.Value)),
             }),
             filmography = filmography.Select(c => new
             {

@@ -60,7 +60,7 @@ public static class PhotoEndpoints
     {
         var access = AccessClaims.Access(principal);
         var album = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, access)
-            .FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Collection, ct);
+            .FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Album, ct);
         if (album == null)
         {
             return Results.NotFound();
@@ -112,7 +112,7 @@ public static class PhotoEndpoints
 
         // Loaded as full items because ToCardsAsync takes MediaItem, not a projection.
         var albums = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, access)
-            .Where(i => i.ParentId == id && i.Type == ItemType.Collection).ToListAsync(ct);
+            .Where(i => i.ParentId == id && i.Type == ItemType.Album).ToListAsync(ct);
         List<MediaItem> children = FolderViewSettings.Order(albums, view.Sort, a => a.TakenAtUtc, a => a.AddedAtUtc, a => a.SortTitle.Length > 0 ? a.SortTitle : a.Title);
 
         var parent = album.ParentId is Guid pid

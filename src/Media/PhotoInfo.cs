@@ -1,5 +1,9 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Marquee.Server.Photos;
+using MetadataExtractor;
+using MetadataExtractor.Formats.Exif;
+using MetadataExtractor.Formats.Jpeg;
 
 namespace Marquee.Server.Media;
 
@@ -19,6 +23,45 @@ public static partial class PhotoInfo
     /// opened.
     /// </summary>
     public static bool IsPhoto(string path) => Extensions.Contains(Path.GetExtension(path));
+
+    /// <summary>EXIF tag 0x9011, the zone offset of DateTimeOriginal ("+02:00").</summary>
+    private const int OffsetTimeOriginal = 0x9011;
+
+    /// <summary>
+    /// Reads when, where and with what a photo was taken, and its pixel size, from its EXIF. Null when the
+    /// file carries no readable metadata.
+    /// </summary>
+    public static PhotoMetadata? Read(string path)
+    {
+        IReadOnlyList<MetadataExtractor.Directory> dirs;
+        try { dirs = ImageMetadataReader.ReadMetadata(path); }
+        catch (Exception e) when (e is ImageProcessingException or IOException or UnauthorizedAccessException) { return null; }
+
+        var ifd0 = dirs.OfType<ExifIfd0Directory>().FirstOrDefault();
+        var sub = dirs.OfType<ExifSubIfdDirectory>().FirstOrDefault();
+        DateTime? taken = null;
+        if (sub is not null && (sub.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var local)
+                                || sub.TryGetDateTime(ExifDirectoryBase.TagDateTimeDigitized, out local)))
+            taken = ToUtc(local, sub.GetString(OffsetTimeOriginal));
+        else if (ifd0 is not null && ifd0.TryGetDateTime(ExifDirectoryBase.TagDateTime, out var changed))
+            taken = ToUtc(changed, null);
+
+        var gps = dirs.OfType<GpsDirectory>().FirstOrDefault()?.GetGeoLocation();
+        // The null (0, 0) island is what a phone writes without a fix.
+        if (gps is { } g && (g.IsZero || Math.Abs(g.Latitude) > 90 || Math.Abs(g.Longitude) > 180)) gps = null;
+
+        var camera = CameraName(ifd0?.GetString(ExifDirectoryBase.TagMake), ifd0?.GetString(ExifDirectoryBase.TagModel));
+
+        int? width = null, height = null;
+        var jpeg = dirs.OfType<JpegDirectory>().FirstOrDefault();
+        if (jpeg is not null && jpeg.TryGetInt32(JpegDirectory.TagImageWidth, out var jw) && jpeg.TryGetInt32(JpegDirectory.TagImageHeight, out var jh))
+            (width, height) = (jw, jh);
+        else if (sub is not null && sub.TryGetInt32(ExifDirectoryBase.TagExifImageWidth, out var ew) && sub.TryGetInt32(ExifDirectoryBase.TagExifImageHeight, out var eh))
+            (width, height) = (ew, eh);
+
+        if (taken is null && gps is null && camera is null && width is null) return null;
+        return new PhotoMetadata(taken, gps?.Latitude, gps?.Longitude, camera, width, height);
+    }
 
     // A camera EXIF date is local wall-clock time with no zone: the matching EXIF OffsetTime
     // turns it into UTC, and without one the server's own zone is assumed. Values before 1900

@@ -36,7 +36,7 @@ public sealed class RecommendationSettings : ISettingsSection
     {
         return kind switch
         {
-            LibraryKind.Movie or LibraryKind.Show => Enum.GetValues<RecommendationType>(),
+            LibraryKind.Movies or LibraryKind.Shows => Enum.GetValues<RecommendationType>(),
             LibraryKind.MusicVideos =>
             [
                 RecommendationType.RecentlyAdded,

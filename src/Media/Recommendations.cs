@@ -237,6 +237,32 @@ public static partial class Recommendations
         _ => null,
     };
 
+    /// <summary>
+    /// The row for the season <see cref="Season"/> names: titles in its genres or with one of its keywords in
+    /// the title or overview, best rated first. Null outside a season.
+    /// </summary>
+    private static async Task<RecommendationResult?> SeasonalAsync(
+        IQueryable<MediaItem> titles, int take, DateOnly today, CancellationToken ct)
+    {
+        if (Season(today) is not { } season) return null;
+        var genres = season.Genres;
+        // Keywords are matched in memory: a title list holds a few thousand rows at most, and
+        // ToLower/Contains over an array does not translate to SQL.
+        var candidates = await titles
+            .Select(i => new { i.Id, i.Title, i.Overview, i.Genres, Rating = i.ImdbRating ?? i.TmdbRating })
+            .ToListAsync(ct);
+        var ids = candidates
+            .Where(c => c.Genres.Any(g => genres.Contains(g, StringComparer.OrdinalIgnoreCase))
+                || season.Keywords.Any(k => c.Title.Contains(k, StringComparison.OrdinalIgnoreCase)
+                    || (c.Overview?.Contains(k, StringComparison.OrdinalIgnoreCase) ?? false)))
+            .OrderByDescending(c => c.Rating ?? 0)
+            .Take(take).Select(c => c.Id).ToList();
+        if (ids.Count == 0) return null;
+        var items = await titles.Where(i => ids.Contains(i.Id)).ToListAsync(ct);
+        return new RecommendationResult(RecommendationType.Seasonal, season.Id,
+            items.OrderBy(i => ids.IndexOf(i.Id)).ToList());
+    }
+
     // Most recent completed/in-progress titles for this profile, joined onto
     // this library's items. Primitive columns only — projecting MediaItem
     // mints empty collections, which EF then tries to track and crashes on.
