@@ -46,6 +46,22 @@ public static partial class FilenameParser
         return null;
     }
 
+    /// <summary>
+    /// Title, year and ids of a movie file: "Heat (1995) [tmdbid-949].mkv" gives ("Heat", 1995, 949, null).
+    /// A generic file name ("movie.mkv", "VTS_01_1.vob") or one with no title left takes the folder's name
+    /// instead; ids are looked for in the file name, then the folder name.
+    /// </summary>
+    public static MovieName ParseMovie(string filePath)
+    {
+        var stem = Path.GetFileNameWithoutExtension(filePath);
+        var folder = Path.GetFileName(Path.GetDirectoryName(filePath) ?? "");
+        var parsed = ParseTitleYear(stem);
+        if ((GenericFileName().IsMatch(stem.Trim()) || parsed.Title.Length == 0) && folder.Length > 0)
+            parsed = ParseTitleYear(folder);
+        return new MovieName(parsed.Title, parsed.Year,
+            FindTmdbId(stem) ?? FindTmdbId(folder), FindImdbId(stem) ?? FindImdbId(folder));
+    }
+
     // "Show Name (2019)" -> ("Show Name", 2019); "Show.Name.2019.1080p.WEB" -> ("Show Name", 2019); "Show Name" -> ("Show Name", null)
     public static (string Title, int? Year) ParseShowFolder(string folderName)
     {
