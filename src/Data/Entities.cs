@@ -156,6 +156,7 @@ public sealed class MediaItem
     public DateTime? RatingsUpdatedAtUtc { get; set; }
     public DateTime? FanartCheckedAtUtc { get; set; }
     public DateTime? ExtrasCheckedAtUtc { get; set; }
+    public string? TrailerKey { get; set; }
     public DateTime? SagaCheckedAtUtc { get; set; }
     public string? FolderPath { get; set; }
     public string? Artist { get; set; }

@@ -27,6 +27,42 @@ public sealed class ExtrasService(MarqueeDb db, MetadataService metadata, Settin
 		.Select(v => v.Key!).FirstOrDefault();
 
 	/// <summary>
+	/// Fetches the trailer and TMDb's recommendations of a matched movie or show once they are older than
+	/// <see cref="Refresh"/>, and stores them on the item (both the row and the copy passed in). Without a key or a
+	/// reachable TMDb the item keeps what it had.
+	/// </summary>
+	public async Task EnsureAsync(MediaItem item, CancellationToken ct)
+	{
+		if (item.TmdbId is not int tmdbId || item.Type is not (ItemType.Movie or ItemType.Show)
+			|| item.ExtrasCheckedAtUtc > DateTime.UtcNow - Refresh) return;
+		var tmdb = await metadata.CreateTmdbAsync(ct);
+		if (tmdb is null) return;
+		var options = await settings.GetAsync<MetadataSettings>(ct);
+		var language = options.Language.Split('-')[0];
+
+		TmdbClient.Extras? extras;
+		try
+		{
+			extras = await tmdb.GetAsync<TmdbClient.Extras>($"{(item.Type == ItemType.Movie ? "movie" : "tv")}/{tmdbId}", ct,
+				("language", MetadataService.TmdbLanguage(options.Language)), ("append_to_response", "videos,recommendations"),
+				("include_video_language", $"{language},en,null"));
+		}
+		catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException or MetadataKeyException
+									  || e is TaskCanceledException && !ct.IsCancellationRequested)
+		{
+			logger.LogWarning("Extras of {Title} could not be fetched: {Error}", item.Title, e.Message);
+			return;
+		}
+
+		var row = await db.Items.FirstOrDefaultAsync(i => i.Id == item.Id, ct);
+		if (row is null) return;
+		row.TrailerKey = item.TrailerKey = PickTrailer(extras?.Videos?.Results, language);
+		row.RelatedTmdbIds = item.RelatedTmdbIds = extras?.Recommendations?.Results.Select(r => r.Id).ToList() ?? [];
+		row.ExtrasCheckedAtUtc = item.ExtrasCheckedAtUtc = DateTime.UtcNow;
+		await db.SaveChangesAsync(ct);
+	}
+
+	/// <summary>
 	/// Similar titles the viewer may see, best matches first: TMDb's own recommendations, then other titles of the
 	/// same type that share genres — because a recommendation for something that isn't on the server is no use here.
 	/// </summary>

@@ -362,7 +362,7 @@ public static class MediaAdminEndpoints
             // Posters and logos are counted for movies and shows only, matching the totals above.
             var poster = await db.Items.AsNoTracking().CountAsync(i => (i.Type == ItemType.Movie || i.Type == ItemType.Show) && i.Poster != null, ct);
             var logo = await db.Items.AsNoTracking().CountAsync(i => (i.Type == ItemType.Movie || i.Type == ItemType.Show) && i.Logo != null, ct);
-            var (errorAt, error, failingAt, failing) = health.Snapshot();
+            var (apiOkAt, error, imagesOkAt, failing) = health.Snapshot();
             int CountOf(MetadataState state) => counts.FirstOrDefault(c => c.state == state)?.count ?? 0;
             return Results.Ok(new
             {
@@ -375,10 +375,13 @@ public static class MediaAdminEndpoints
                 posters = poster,
                 fanartKeyConfigured = await s.HasSecretAsync("metadata.fanartKey", ct),
                 logos = logo,
-                errorAtUtc = errorAt,
+                errorAtUtc = error?.AtUtc,
                 error,
-                failingAtUtc = failingAt,
-                failing
+                failingAtUtc = failing?.AtUtc,
+                failing,
+                // The last successes stay, so the banner can say when TMDB last worked.
+                apiOkAtUtc = apiOkAt,
+                imagesOkAtUtc = imagesOkAt
             });
         });
 
