@@ -174,7 +174,7 @@ public sealed partial class LibraryScanner
 				await using var stream = File.OpenRead(file.Path);
 				file.OsHash = OpenSubtitlesHash.Compute(stream);
 			}
-			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { file.OsHash = null; }
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { file.OsHash = null; }
 		}
 
 		// Home videos carry their own date, place and camera, as photos do.
