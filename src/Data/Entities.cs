@@ -97,6 +97,8 @@ public sealed class Library
     public int? MinAge { get; set; }
     public string? PinHash { get; set; }
     public bool ShowInContinue { get; set; } = true;
+    /// <summary>A protected library: the server never deletes files from its folders.</summary>
+    public bool ReadOnly { get; set; }
     public int SortOrder { get; set; }
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
     public DateTime? LastScanAtUtc { get; set; }

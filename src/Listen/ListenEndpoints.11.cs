@@ -14,7 +14,7 @@ public static partial class ListenEndpoints
     /// <summary>Save the position and log the listen. Heartbeats within 15 minutes of the
     /// last one extend that session instead of opening a new one, so the history reads as
     /// the listens they were rather than a pile of short plays made of pause/resume.</summary>
-    static async Task UpdateProgress(MarqueeDb db, ClaimsPrincipal principal, HttpContext http, ProgressRequest req, MediaItem item, CancellationToken ct)
+    internal static async Task SaveProgressAsync(MarqueeDb db, ClaimsPrincipal principal, MediaItem item, ProgressRequest req, HttpContext http, CancellationToken ct)
     {
         var profileId = principal.ProfileId()!.Value;
         var duration = await DurationAsync(db, item, ct);
@@ -56,6 +56,9 @@ public static partial class ListenEndpoints
                 var showTitle = item.ShowId is { } sid
                     ? await db.Items.AsNoTracking().Where(i => i.Id == sid).Select(i => i.Title).FirstOrDefaultAsync(ct)
                     : null;
+                // A book's file lies on its parts; a relayed episode has none and plays as it is.
+                var file = await db.Files.AsNoTracking().FirstOrDefaultAsync(f => f.ItemId == item.Id
+                    || db.Items.Any(p => p.Id == f.ItemId && p.ParentId == item.Id), ct);
                 var remote = http.Connection.RemoteIpAddress;
                 // IPv4 clients reaching a dual-stack socket are normalised so the stored address
                 // and the local check see plain IPv4.
@@ -72,7 +75,7 @@ public static partial class ListenEndpoints
                     StartedAtUtc = now.AddSeconds(-listened),
                     // Direct-play or transcode is the audio formats’ actual caveat, and unlike
                     // a playback's seek mode it's knowable before anyone presses play.
-                    Method = TranscodeDecision.NativeAudio.Contains((item.Path[(item.Path.LastIndexOf('.') + 1)..]).ToLowerInvariant())
+                    Method = file is null || Music.MusicEndpoints.PlaysDirectly(file)
                         ? PlaybackMethod.DirectPlay : PlaybackMethod.Transcode,
                     Device = progress.Device ?? "Browser",
                     IpAddress = remote?.ToString(), Remote = remote is not null && !NetworkAddress.IsLocal(remote),

@@ -120,26 +120,24 @@ public static partial class ListenEndpoints
             // Show filters — mirroring the server, so short bonus clips don't bury the
             // weekly show.
             if (feed?.MinMinutes is > 0)
-                episodes = episodes.Where(e => e.Duration == null || e.Duration >= feed.MinMinutes * 60);
+                episodes = episodes.Where(e => e.RuntimeMinutes == null || e.RuntimeMinutes >= feed.MinMinutes);
             // Only DefaultSort 1 means oldest first; every other value, and a missing feed row,
             // sorts newest first.
             episodes = (feed?.DefaultSort ?? 0) == 1
                 ? // Oldest first — with skip/take, deep backlogs stay client-paged.
-                    episodes.OrderBy(e => e.EpisodeNumber ?? 0).ThenBy(e => e.CreatedAtUtc)
+                    episodes.OrderBy(e => e.EpisodeNumber ?? 0).ThenBy(e => e.AddedAtUtc)
                 : // A wrongly-dated feed item (publisher clock error) must not jump the
                   // queue, so numbered episodes order by their number first and the
                   // rest by date.
                     episodes.OrderByDescending(e => e.EpisodeNumber ?? 0)
-                        .ThenByDescending(e => e.PublishedAtUtc ?? e.CreatedAtUtc);
+                        .ThenByDescending(e => e.TakenAtUtc ?? e.AddedAtUtc);
             // Narrowing by progress must count and page the narrowed set, so the
             // join runs inside the query — a post-filter would break paging.
             episodes = filter switch
             {
                 "unplayed" => episodes.Where(e => !db.Progress.Any(p =>
                     p.ProfileId == profileId && p.ItemId == e.Id && p.Watched)),
-                "downloaded" => episodes.Where(e =>
-                    db.Files.Any(f => f.ItemId == e.Id && f.IsAvailable)
-                    || (e.SourceUrl != null && db.PodcastDownloads.Any(d => d.ItemId == e.Id))),
+                "downloaded" => episodes.Where(e => db.Files.Any(f => f.ItemId == e.Id)),
                 _ => episodes,
             };
             // The total is counted after the filters, so it matches what paging walks through.
@@ -257,7 +255,8 @@ public static partial class ListenEndpoints
         // Subscribe, folder import, feed search, per-show settings, force
         // refresh, and dropping a downloaded file. Admin-only: these change the
         // library itself rather than a listener's shelf.
-        var admin = group.MapGroup("").RequireAuthorization("admin");
+        var admin = group.MapGroup("").RequireAuthorization("admin")
+            .AddEndpointFilter(SecurityGuard.AdminFromAwayFilter);
 
         // Itunes Search is free and keyless; podcast apps have used it forever.
         admin.MapGet("/podcasts/search", async (string q,
@@ -373,26 +372,22 @@ public static partial class ListenEndpoints
 
         admin.MapDelete("/episodes/{id:guid}/download", async (Guid id, MarqueeDb db, CancellationToken ct) =>
         {
-            var ep = await db.MediaItems.FirstOrDefaultAsync(
+            var ep = await db.Items.FirstOrDefaultAsync(
                 i => i.Id == id && i.Type == ItemType.PodcastEpisode, ct);
-            // A 404 is returned unless the episode has both a feed URL and a stored path to
-            // remove.
-            if (ep?.SourceUrl is null || ep.LocalArtworkPath is null) return Results.NotFound();
-            // Only the downloaded copy — the local file (ParentId) and its sidecars
-            // live in the show's own library and stay put.
-            LocalArtwork.DeleteIfWithin(ep.LocalArtworkPath, Path.Combine(Media.ArtworkImporter.CacheRoot, "Sources"));
-            ep.LocalArtworkPath = null;
-            await db.SaveChangesAsync(ct);
-            return Results.NoContent();
+            // A 404 is returned unless the episode has a feed URL; RemoveFile answers 404 when
+            // there is no downloaded file to remove.
+            if (ep?.SourceUrl is null) return Results.NotFound();
+            // Only the downloaded copy goes; the episode row stays and streams from its feed again.
+            return await RemoveFile(id, db, ct);
         });
 
         admin.MapDelete("/podcasts/{id:guid}", async (Guid id, bool? deleteFile, MarqueeDb db,
             LocalArtwork artwork, CancellationToken ct) =>
         {
-            var podcast = await db.MediaItems.FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Podcast, ct);
+            var podcast = await db.Items.FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Podcast, ct);
             if (podcast is null) return Results.NotFound();
 
-            var episodes = await db.MediaItems.Where(i => i.ParentId == id).ToListAsync(ct);
+            var episodes = await db.Items.Where(i => i.ParentId == id).ToListAsync(ct);
             var episodeIds = episodes.Select(e => e.Id).ToList();
 
             // Episodes are cache rows (and downloaded audio); never touch their local
@@ -406,16 +401,15 @@ public static partial class ListenEndpoints
             if (deleteFile == true && await db.Libraries.AsNoTracking()
                 .AnyAsync(l => l.Id == podcast.LibraryId && !l.ReadOnly, ct))
             {
-                var files = await db.Files.Where(f => f.ItemId == id).ToListAsync(ct);
+                var files = await db.Files.Where(f => episodeIds.Contains(f.ItemId)).ToListAsync(ct);
                 var folders = new List<string>();
                 foreach (var file in files)
                 {
                     if (System.IO.File.Exists(file.Path)) System.IO.File.Delete(file.Path);
-                    var dir = Path.GetDirectoryName(file.Path);
+                    // A download lies in <show folder>/episodes/, so the show folder is two levels up.
+                    var dir = Path.GetDirectoryName(Path.GetDirectoryName(file.Path));
                     if (!string.IsNullOrEmpty(dir)) folders.Add(dir);
                 }
-                foreach (var file in await db.ExtraFiles.Where(x => x.ItemId == id).ToListAsync(ct))
-                    if (System.IO.File.Exists(file.Path)) System.IO.File.Delete(file.Path);
 
                 // Only our layout's leftovers: feed.json, image files, and the
                 // episodes/ folder when nothing is left in it.
@@ -429,7 +423,7 @@ public static partial class ListenEndpoints
                     try
                     {
                         hasMedia = Directory.EnumerateFiles(episodesFolder)
-                            .Any(p => Marquee.Server.Scanning.Library.Classify(p) is ItemKind.Audio or ItemKind.Video);
+                            .Any(p => MediaExtensions.Audio.Contains(Path.GetExtension(p)) || MediaExtensions.Video.Contains(Path.GetExtension(p)));
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                     if (hasMedia) continue;
@@ -452,49 +446,34 @@ public static partial class ListenEndpoints
                 }
             }
 
-            // Every child row goes explicitly; MediaItems' parent cascade would do
-            // it, but not deterministically (db.Favorites has no delete rule at all,
-            // so SQLite would refuse the parent delete if a listener favourited a
-            // podcast).
+            // Every child row goes explicitly; the items' parent cascade would do
+            // it, but not deterministically.
             if (episodeIds.Count > 0)
             {
                 // Children are deleted before the MediaItems rows that own them, and episode rows
                 // before the show, so no delete hits a row that is still referenced.
-                await db.ExternalIds.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.Credits.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
                 await db.Progress.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.Favorites.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.Playlists.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
                 await db.Plays.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.PodcastDownloads.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
                 // File rows go only after the disk files above were deleted, since those deletes
                 // read their paths from these rows.
                 await db.Files.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.ExtraFiles.Where(x => episodeIds.Contains(x.ItemId)).ExecuteDeleteAsync(ct);
-                await db.MediaItems.Where(x => episodeIds.Contains(x.Id)).ExecuteDeleteAsync(ct);
+                await db.Items.Where(x => episodeIds.Contains(x.Id)).ExecuteDeleteAsync(ct);
             }
             await db.PodcastFeeds.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
-            await db.ExternalIds.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
-            await db.Credits.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
             await db.Progress.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
-            await db.Favorites.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
-            await db.Playlists.Where(x => x.ItemId == id).ExecuteDeleteAsync(ct);
 
-            // The poster path is captured before Remove, and Release runs before the row goes, so
-            // the later unused-artwork check sees the show as gone.
-            var podcastPoster = podcast.LocalArtworkPath;
-            artwork.Release(podcastPoster);
-            db.MediaItems.Remove(podcast);
+            // The show's own thumbnail goes with the row.
+            db.Items.Remove(podcast);
             await db.SaveChangesAsync(ct);
-            // The cleanup runs on its own task with CancellationToken.None, so it outlives this
-            // request's token. Its failures are swallowed because nothing is left to report them
-            // to.
-            _ = Task.Run(async () =>
-            {
-                try { await artwork.UnusedAsync(podcastPoster, CancellationToken.None); }
-                catch (Exception ex) when (ex is not OperationCanceledException) { }
-            });
+            artwork.Delete(podcast.Id);
             return Results.NoContent();
         });
+    }
+
+    /// <summary>Deletes a file, leaving it be when it is gone or locked.</summary>
+    private static void TryDelete(string path)
+    {
+        try { if (File.Exists(path)) File.Delete(path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 }

@@ -6,9 +6,6 @@ namespace Marquee.Server.Listen;
 
 public static partial class ListenEndpoints
 {
-    public sealed partial record PartDto(Guid Id, string Title, double Duration,
-        double Offset, bool Direct);
-
     /// <summary>
     /// Author, Poster and LatestAtUtc can be null, so clients must render a podcast without them.
     /// </summary>
@@ -27,6 +24,6 @@ public static partial class ListenEndpoints
     public sealed record FinishedRequest(bool Finished);
     public sealed record SubscribeRequest(string Url);
     public sealed record OpmlRequest(string Opml);
-    public sealed partial record PodcastSettingsRequest(
+    public sealed record PodcastSettingsRequest(
         bool AutoDownload, int KeepEpisodes);
 }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Microsoft.AspNetCore.Http.Features;
-using Marquee.Server.Api;
 using Marquee.Server.Auth;
 using Marquee.Server.Data;
 using Marquee.Server.Groups;
@@ -13,7 +12,7 @@ public static partial class ListenEndpoints
     /// <summary>
     /// Any library kind other than Audiobooks falls through to the podcast overview.
     /// </summary>
-    static async Task<IResult> LibraryHomeAsync(MarqueeDb db, System.Security.Claims.ClaimsPrincipal principal, Guid libraryId, CancellationToken ct)
+    static async Task<IResult> Overview(Guid libraryId, System.Security.Claims.ClaimsPrincipal principal, MarqueeDb db, PodcastService podcasts, CancellationToken ct)
     {
         Library? library = await LibraryAsync(db, principal, libraryId, ct);
         if (library is null)
@@ -26,7 +25,7 @@ public static partial class ListenEndpoints
         var access = AccessClaims.Access(principal);
         if (library.Kind == LibraryKind.Audiobooks)
         {
-            var items = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == MediaType.Audiobook);
+            var items = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == ItemType.Audiobook);
             // A book counts as in progress only when started, not marked watched, and still
             // visible to this viewer through the join; the 18 most recently updated come first.
             var inProgress = await db.Progress.AsNoTracking().Where(p => p.ProfileId == profileId && !p.Watched && p.PositionSeconds > 0)
@@ -50,17 +49,17 @@ public static partial class ListenEndpoints
         }
         else
         {
-            var channels = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == MediaType.PodcastChannel);
-            var episodes = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == MediaType.PodcastEpisode);
+            var channels = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == ItemType.Podcast);
+            var episodes = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == ItemType.PodcastEpisode);
             var inProgress = await db.Progress.AsNoTracking().Where(p => p.ProfileId == profileId && !p.Watched && p.PositionSeconds > 0)
                 .Join(episodes, p => p.ItemId, e => e.Id, (p, e) => new { e, p.UpdatedAtUtc })
                 .OrderByDescending(x => x.UpdatedAtUtc).Take(12).Select(x => x.e).ToListAsync(ct);
             var recent = await episodes.OrderByDescending(e => e.TakenAtUtc).Take(20).ToListAsync(ct);
             // Podcasts are loaded first because both episode lists are built against them.
-            var podcasts = await PodcastsAsync(db, profileId, channels.OrderBy(s => s.SortTitle), ct);
+            var shows = await PodcastsAsync(db, profileId, channels.OrderBy(s => s.SortTitle), ct);
             var inProgressEps = await EpisodesAsync(db, profileId, podcasts, inProgress, ct);
             var recentEps = await EpisodesAsync(db, profileId, podcasts, recent, ct);
-            return Results.Ok(new { Kind = "Podcasts", Podcasts = podcasts, InProgress = inProgressEps, Recent = recentEps });
+            return Results.Ok(new { Kind = "Podcasts", Podcasts = shows, InProgress = inProgressEps, Recent = recentEps });
         }
     }
 }

@@ -1,6 +1,5 @@
 using Marquee.Server.Data;
 using Marquee.Server.Auth;
-using Marquee.Server.Enrichment;
 using Marquee.Server.Groups;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
@@ -22,11 +21,11 @@ public static partial class ListenEndpoints
         var access = AccessClaims.Access(principal);
         // The podcast must be visible to this caller, so a hidden podcast gets the same 404 as a
         // missing one.
-        var item = await Visible(db, access).FirstOrDefaultAsync(i => i.Id == id && i.Type == MediaType.Podcast, ct);
+        var item = await Visible(db, access).FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Podcast, ct);
         if (item is null)
             return Results.NotFound();
         var profileId = AuthHelpers.ProfileId(principal)!.Value;
-        var query = Visible(db, access).Where(e => e.ParentId == id && e.Type == MediaType.PodcastEpisode);
+        var query = Visible(db, access).Where(e => e.ParentId == id && e.Type == ItemType.PodcastEpisode);
         // Any other filter value, including null, returns all episodes.
         if (filter == "unplayed")
             query = query.Where(e => !db.Progress.Any(p => p.ProfileId == profileId && p.ItemId == e.Id && p.Watched));
@@ -66,16 +65,18 @@ public static partial class ListenEndpoints
         // With 900 ids per query, 2,000 books take three file queries.
         foreach (var chunk in ids.Chunk(900))
         {
-            var rows = await db.Files.AsNoTracking().Where(f => chunk.Contains(f.ItemId) && f.DurationSeconds > 0)
-                .Select(f => new { f.ItemId, f.DurationSeconds }).ToListAsync(ct);
-            // A book with several files keeps the last row's duration; durations are not summed.
+            // A book's files lie on its parts, so their durations are summed per book.
+            var rows = await db.Items.AsNoTracking()
+                .Where(p => p.ParentId != null && chunk.Contains(p.ParentId.Value) && p.Type == ItemType.BookPart)
+                .Join(db.Files.AsNoTracking().Where(f => f.DurationSeconds > 0), p => p.Id, f => f.ItemId,
+                    (p, f) => new { ItemId = p.ParentId!.Value, f.DurationSeconds }).ToListAsync(ct);
             foreach (var r in rows)
-                durations[r.ItemId] = r.DurationSeconds;
+                durations[r.ItemId] = durations.GetValueOrDefault(r.ItemId) + r.DurationSeconds!.Value;
         }
         return books.Select(b =>
         {
             var p = progress.GetValueOrDefault(b.Id);
-            return new BookDto(b.Id, b.Title, b.Artist, b.Studio, b.Year, b.Poster, b.Genres,
+            return new BookDto(b.Id, b.Title, b.Artist ?? "", b.Studio ?? "", b.Year, b.Poster, b.Genres,
                 durations.GetValueOrDefault(b.Id, (b.RuntimeMinutes ?? 0) * 60),
                 p is { Watched: false } ? p.PositionSeconds : 0, p?.Watched ?? false, b.AddedAtUtc);
         }).ToList();

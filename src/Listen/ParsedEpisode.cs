@@ -1,6 +1,6 @@
 namespace Marquee.Server.Listen;
 
 /// <summary>One item of an RSS feed, parsed down to what a podcast episode is made of.</summary>
-public sealed record ParsedEpisode(string Guid, string Title, string Description, DateTime? PublishedUtc,
-    string AudioUrl, string AudioType, long? Length, double? DurationSeconds, string Image, int? Season, int? Episode,
+public sealed record ParsedEpisode(string Guid, string Title, string? Notes, DateTime? Published,
+    string Enclosure, string? EnclosureType, long? EnclosureBytes, double? DurationSeconds, string? Artwork, int? Season, int? Number,
     bool Explicit);

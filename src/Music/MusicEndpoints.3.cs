@@ -9,17 +9,16 @@ namespace Marquee.Server.Music;
 
 public static partial class MusicEndpoints
 {
-    public static IEndpointRouteBuilder MapMusicEndpoints(
-        this IEndpointRouteBuilder app, IConfiguration config)
+    /// <summary>The music library home: recent and recently played albums, counts and genres.</summary>
+    public static async Task<IResult> Overview(Guid libraryId, MarqueeDb db, ClaimsPrincipal principal, CancellationToken ct)
     {
-        app.MapGet("/api/music/{libraryId:guid}", async (Guid libraryId, MarqueeDb db, ClaimsPrincipal principal, CancellationToken ct) =>
         {
             var library = await LibraryAsync(db, principal, libraryId, ct);
             if (library is null) return Results.NotFound();
             var access = principal.Access();
             // Requires a profile id claim, since Value throws when it is null.
             Guid profileId = principal.ProfileId()!.Value;
-            var items = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == MediaItemType.Album);
+            var items = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == ItemType.MusicAlbum);
 
             // Newest albums first, by the time their latest track arrived.
             var recent = await items
@@ -28,7 +27,7 @@ public static partial class MusicEndpoints
 
             // Albums this profile played most recently, via their tracks.
             var history = await db.Plays.AsNoTracking()
-                .Where(p => p.ProfileId == profileId && p.LibraryId == libraryId && p.ItemType == MediaItemType.Track)
+                .Where(p => p.ProfileId == profileId && p.LibraryId == libraryId && p.ItemType == ItemType.Track)
                 .Join(db.Items.AsNoTracking(), p => p.ItemId, t => t.Id, (p, t) => new { t.ParentId, p.LastSeenUtc })
                 .Where(x => x.ParentId != null)
                 .GroupBy(x => x.ParentId)
@@ -45,8 +44,8 @@ public static partial class MusicEndpoints
 
             var total = await items.CountAsync(ct);
             // Counts also go through Visible, so hidden artists and tracks are not counted.
-            var artistCount = await Visible(db, access).CountAsync(i => i.LibraryId == libraryId && i.Type == MediaItemType.Artist, ct);
-            var trackCount = await Visible(db, access).CountAsync(i => i.LibraryId == libraryId && i.Type == MediaItemType.Track, ct);
+            var artistCount = await Visible(db, access).CountAsync(i => i.LibraryId == libraryId && i.Type == ItemType.Artist, ct);
+            var trackCount = await Visible(db, access).CountAsync(i => i.LibraryId == libraryId && i.Type == ItemType.Track, ct);
             var recentAlbums = recent.Select(Album);
             var playedAlbums = albumsPlayed.Select(Album);
             var genres = await items.Select(a => a.Genres).ToListAsync(ct);
@@ -59,8 +58,6 @@ public static partial class MusicEndpoints
                 Genres = genres.SelectMany(g => g).GroupBy(g => g, StringComparer.OrdinalIgnoreCase)
                     .OrderByDescending(g => g.Count()).Take(24).Select(g => g.Key),
             });
-        });
-
-        return app;
+        }
     }
 }

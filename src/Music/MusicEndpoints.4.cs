@@ -16,7 +16,7 @@ public static partial class MusicEndpoints
         if (library == null)
             return Results.NotFound();
         Access access = AccessClaims.Access(principal);
-        IOrderedQueryable<MediaItem> query = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == MediaType.Artist).OrderBy(i => i.SortTitle);
+        IOrderedQueryable<MediaItem> query = Visible(db, access).Where(i => i.LibraryId == libraryId && i.Type == ItemType.Artist).OrderBy(i => i.SortTitle);
         // Counted before paging, so total covers every visible artist in the library.
         int total = await query.CountAsync(ct);
         // Negative skip becomes 0; take defaults to 120 and is clamped to 1–300, so take=0 returns
@@ -27,7 +27,7 @@ public static partial class MusicEndpoints
             a.Title,
             a.Poster,
             a.Backdrop,
-            Albums = db.Items.Count(x => x.ParentId == a.Id && x.Type == MediaType.Album)
+            Albums = db.Items.Count(x => x.ParentId == a.Id && x.Type == ItemType.MusicAlbum)
         }).ToListAsync(ct);
         return Results.Ok(new
         {

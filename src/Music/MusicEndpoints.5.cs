@@ -13,11 +13,11 @@ public static partial class MusicEndpoints
     public static async Task<IResult> Artist(Guid id, ClaimsPrincipal principal, MarqueeDb db, CancellationToken ct)
     {
         var access = Groups.AccessClaims.Access(principal);
-        var artist = await Visible(db, access).FirstOrDefaultAsync(i => i.Id == id && i.Type == (int)ItemType.MusicArtist, ct);
+        var artist = await Visible(db, access).FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Artist, ct);
         if (artist is null) return Results.NotFound();
 
         var albums = await Visible(db, access)
-            .Where(a => a.ParentId == id && a.Type == (int)ItemType.MusicAlbum)
+            .Where(a => a.ParentId == id && a.Type == ItemType.MusicAlbum)
             .OrderByDescending(a => a.Year)
             .ThenBy(a => a.SortTitle)
             .ToListAsync(ct);
@@ -25,7 +25,7 @@ public static partial class MusicEndpoints
         // Plays are counted per track under this artist, top ten by count; only ids that pass
         // Visible below survive, so fewer than ten may come back.
         var popularIds = await db.Plays.AsNoTracking()
-            .Where(p => p.ShowId == id && p.ItemType == (int)ItemType.Audio)
+            .Where(p => p.ShowId == id && p.ItemType == ItemType.Track)
             .GroupBy(p => p.ItemId)
             .Select(g => new { ItemId = g.Key, Count = g.Count() })
             .OrderByDescending(x => x.Count)
@@ -41,7 +41,7 @@ public static partial class MusicEndpoints
         if (topTracks.Count < 5)
         {
             var fallback = await TracksAsync(db, Visible(db, access)
-                .Where(t => t.ShowId == id && t.Type == (int)ItemType.Audio && !popular.Contains(t.Id))
+                .Where(t => t.ShowId == id && t.Type == ItemType.Track && !popular.Contains(t.Id))
                 .OrderByDescending(t => t.Year)
                 .ThenBy(t => t.SeasonNumber)
                 .ThenBy(t => t.EpisodeNumber)
@@ -60,7 +60,7 @@ public static partial class MusicEndpoints
             libraryId,
             albums = albumDtos,
             topTracks,
-            trackCount = await Visible(db, access).CountAsync(t => t.ShowId == id && t.Type == (int)ItemType.Audio, ct)
+            trackCount = await Visible(db, access).CountAsync(t => t.ShowId == id && t.Type == ItemType.Track, ct)
         });
     }
 }

@@ -13,7 +13,7 @@ public static partial class MusicEndpoints
         var lib = await LibraryAsync(db, principal, libraryId, ct);
         if (lib == null) return Results.NotFound();
         var q = Visible(db, AccessClaims.Access(principal))
-            .Where(t => t.LibraryId == libraryId && t.Type == MediaType.Track);
+            .Where(t => t.LibraryId == libraryId && t.Type == ItemType.Track);
         if (artistId != null) q = q.Where(t => t.ShowId == artistId);
         // Genre is checked on the track's parent item, not on the track.
         if (!string.IsNullOrWhiteSpace(genre)) q = q.Where(t =>

@@ -31,7 +31,7 @@ public static partial class MusicEndpoints
 
     // Artists from existing Artist rows whose name matches.
     var artists = await Visible(db, access)
-      .Where(i => i.Type == MediaType.Artist && EF.Functions.Like(i.Title, pattern, "\\"))
+      .Where(i => i.Type == ItemType.Artist && EF.Functions.Like(i.Title, pattern, "\\"))
       .OrderBy(i => i.SortTitle)
       .Take(12)
       .Select(a => new ArtistDto(
@@ -39,19 +39,19 @@ public static partial class MusicEndpoints
         a.Title,
         a.Poster,
         a.Backdrop,
-        db.Items.Count(x => x.ParentId == (Guid?)a.Id && x.Type == MediaType.Album)))
+        db.Items.Count(x => x.ParentId == (Guid?)a.Id && x.Type == ItemType.MusicAlbum)))
       .ToListAsync(ct);
 
     // Albums whose title matches.
     var albums = await Visible(db, access)
-      .Where(i => i.Type == MediaType.Album && EF.Functions.Like(i.Title, pattern, "\\"))
+      .Where(i => i.Type == ItemType.MusicAlbum && EF.Functions.Like(i.Title, pattern, "\\"))
       .OrderBy(i => i.SortTitle)
       .Take(24)
       .ToListAsync(ct);
 
     // Tracks whose title matches.
     var tracks = await TracksAsync(db, Visible(db, access)
-      .Where(i => i.Type == MediaType.Track && EF.Functions.Like(i.Title, pattern, "\\"))
+      .Where(i => i.Type == ItemType.Track && EF.Functions.Like(i.Title, pattern, "\\"))
       .OrderBy(i => i.SortTitle)
       .Take(30), ct);
 

@@ -9,7 +9,7 @@ namespace Marquee.Server.Music
         /// <summary>
         /// Builds one TrackDto per track that has a file, keeping the order of the given query.
         /// </summary>
-        private static async Task<List<TrackDto>> LoadTracksAsync(MarqueeDb db,
+        private static async Task<List<TrackDto>> TracksAsync(MarqueeDb db,
             IQueryable<MediaItem> tracks, CancellationToken ct)
         {
             // Album and file are read as subqueries in this single query, so a track with neither
