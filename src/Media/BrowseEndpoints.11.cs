@@ -4,8 +4,8 @@ namespace Marquee.Server.Media;
 
 public static partial class BrowseEndpoints
 {
-    private static async Task<List<Card>> ToCards(List<Marquee.Server.Data.MediaItem> items,
-        Guid userId, Marquee.Server.Data.MarqueeDb db, bool withQuality, CancellationToken ct = default)
+    public static async Task<List<Card>> ToCardsAsync(this Marquee.Server.Data.MarqueeDb db, Guid userId,
+        List<Marquee.Server.Data.MediaItem> items, CancellationToken ct, bool showProgress = true)
     {
         // An empty page returns before any query runs.
         if (items.Count == 0) return new();
@@ -100,7 +100,7 @@ public static partial class BrowseEndpoints
         }
 
         // Picture quality from the items' own files
-        var videoIds = !withQuality
+        var videoIds = !showProgress
             ? new List<Guid>()
             : items.Where(i => i.Type == Marquee.Server.Data.ItemType.Movie || i.Type == Marquee.Server.Data.ItemType.Episode).Select(i => i.Id).ToList();
         var quality = new List<(Guid ItemId, int? Width, int? Height, string? HDR)>();
@@ -113,7 +113,7 @@ public static partial class BrowseEndpoints
         }
 
         // Show quality from the files of its episodes.
-        if (withQuality && showIds.Count > 0)
+        if (showProgress && showIds.Count > 0)
         {
             // Any item whose ShowId matches contributes its files, not only episodes.
             var episodeShowFiles = await db.Files.AsNoTracking()
@@ -135,36 +135,35 @@ public static partial class BrowseEndpoints
         // Shows and seasons missing from the counts get 0, and other types get null. For quality,
         // an item with several files takes the first row found, with its own files ahead of
         // episode files. An item with no files gets null size and range.
-        return items.Select(e => new Card(
-            Id: e.Id,
-            Library: e.Library.ToString().ToLowerInvariant(),
-            Type: e.Type.ToString().ToLowerInvariant(),
-            Title: e.Title,
-            Year: e.Year,
-            Poster: e.Poster,
-            Parent: e.ParentId,
-            Scope: MemberAccessService.ScopeOf(e),
-            Metadata: new Dictionary<string, object?>
+        return items.Select(e =>
+        {
+            var p = progress.GetValueOrDefault(e.Id);
+            var q = quality.FirstOrDefault(q => q.ItemId == e.Id);
+            var own = albumGroups.GetValueOrDefault(e.Id);
+            return new Card(e.Id, e.Type, e.Title, e.Year, e.Poster, e.Backdrop, e.Still, e.ImdbRating ?? e.TmdbRating,
+                p is { DurationSeconds: > 0 } ? Math.Min(1, p.PositionSeconds / p.DurationSeconds) : 0, p?.Watched ?? false,
+                e.Type == Marquee.Server.Data.ItemType.Show || e.Type == Marquee.Server.Data.ItemType.Season
+                    ? unwatched.GetValueOrDefault(e.Id) : null,
+                e.ShowId != null && shows.TryGetValue(e.ShowId.Value, out var s) ? s.Title : null,
+                e.SeasonNumber, e.EpisodeNumber, e.ShowId, e.AddedAtUtc, e.Overview, e.RuntimeMinutes, e.ContentRating, e.Genres)
             {
-                ["showId"] = e.ShowId,
-                ["albumId"] = e.AlbumId,
-                ["number"] = e.EpisodeNumber,
-                ["season"] = e.SeasonNumber,
-                ["durationMs"] = e.DurationMs,
-                ["failed"] = e.Failed,
-                ["takenAt"] = e.TakenAtUtc,
-            },
-            Progress: progress.TryGetValue(e.Id, out var p) ? new CardState(p.Position / 1000, p.Duration / 1000, p.Watched) : null,
-            ShowTitle: e.ShowId != null && shows.TryGetValue(e.ShowId.Value, out var s) ? s.Title : null,
-            ShowPoster: e.ShowId != null && shows.TryGetValue(e.ShowId.Value, out var sh) ? sh.Poster : null,
-            Unwatched: e.Type == Marquee.Server.Data.ItemType.Show || e.Type == Marquee.Server.Data.ItemType.Season
-                ? unwatched.GetValueOrDefault(e.Id) : null,
-            AlbumItems: e.Type == Marquee.Server.Data.ItemType.Album && albumGroups.TryGetValue(e.Id, out var al)
-                ? al : null,
-            MediaHeight: quality.FirstOrDefault(q => q.ItemId == e.Id).Height,
-            MediaWidth: quality.FirstOrDefault(q => q.ItemId == e.Id).Width,
-            HDR: quality.FirstOrDefault(q => q.ItemId == e.Id).HDR,
-            NestedPosters: nested.GetValueOrDefault(e.Id)
-        )).ToList();
+                Logo = e.Logo,
+                Artist = e.Artist,
+                Place = e.Place,
+                // An album spans the dates of its own photos and videos.
+                TakenAtUtc = own is null ? e.TakenAtUtc : own.Min(x => x.TakenAtUtc),
+                TakenUntil = own?.Max(x => x.TakenAtUtc) is { } until ? DateOnly.FromDateTime(until) : null,
+                Count = own?.Count(x => x.Type != Marquee.Server.Data.ItemType.Album),
+                Albums = own?.Count(x => x.Type == Marquee.Server.Data.ItemType.Album),
+                // The album's own posters first, oldest first, then those of its nested albums.
+                Covers = own is null && !nested.ContainsKey(e.Id) ? null
+                    : (own ?? []).Where(x => x.Type != Marquee.Server.Data.ItemType.Album && x.Poster != null)
+                        .OrderBy(x => x.TakenAtUtc == null).ThenBy(x => x.TakenAtUtc).Select(x => x.Poster!)
+                        .Concat(nested.GetValueOrDefault(e.Id)?.Where(x => x.Poster != null).Select(x => x.Poster!) ?? [])
+                        .Take(4).ToList(),
+                Resolution = q.Height is null ? null : MediaTags.Resolution(q.Width, q.Height),
+                DynamicRange = q.HDR,
+            };
+        }).ToList();
     }
 }

@@ -1,5 +1,6 @@
 using Marquee.Server.Data;
 using Marquee.Server.Groups;
+using Microsoft.EntityFrameworkCore;
 
 namespace Marquee.Server.Media;
 
@@ -7,7 +8,7 @@ namespace Marquee.Server.Media;
 public static partial class BrowseEndpoints
 {
 	/// <summary>A watchlist, newest addition first, capped at <paramref name="take"/>.</summary>
-	public static async Task<List<Card>> WatchlistPageAsync(this MarqueeDb db, Guid listId, Access maxAge, int take, Guid viewerProfileId, CancellationToken ct)
+	public static async Task<List<Card>> WatchlistCardsAsync(this MarqueeDb db, Guid listId, Guid viewerProfileId, Access maxAge, int take, CancellationToken ct)
 	{
 		// Hidden items are dropped by the join before Take, so they never use up the page; sorting
 		// first makes the cap keep the newest additions.

@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Marquee.Server.Auth;
 using Marquee.Server.Data;
-using Marquee.Server.Media.Enrich;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,6 @@
 using Marquee.Server.Data;
+using Marquee.Server.Groups;
+using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
 
 namespace Marquee.Server.Media;
@@ -7,8 +9,8 @@ public static partial class BrowseEndpoints
 {
     /// <summary>The Continue row: items in progress, the next episode of shows
     /// being followed, and newly arrived episodes of shows watched before.</summary>
-    private static async Task<List<Card>> ContinueCardsAsync(Guid userId, List<Guid> libraries, MarqueeDb db,
-        BrowseOptions options, AgeLevel maxAge, CancellationToken ct)
+    internal static async Task<List<Card>> ContinueWatchingAsync(MarqueeDb db, Guid userId, Access maxAge,
+        List<Guid> libraries, HomeScreenSettings options, CancellationToken ct)
     {
         // Zero or less removes the limit; 14 keeps progress from the last 14 days.
         var since = options.ContinueDays <= 0 ? DateTime.MinValue
@@ -107,7 +109,7 @@ public static partial class BrowseEndpoints
         var cards = await ToCardsAsync(db, userId, labels.Select(l => l.E).ToList(), ct, false);
         // A card's own label wins over the up-next label.
         return cards
-            .Select(c => { if (labelOf.TryGetValue(c.Id, out var css) && c.Label is null) c.Label = css; c.Progress = null; c.Tint = null; return c; })
+            .Select(c => labelOf.TryGetValue(c.Id, out var css) && c.UpNext is null ? c with { UpNext = css } : c)
             .ToList();
     }
 }

@@ -80,7 +80,7 @@ public static partial class BrowseEndpoints
                     total = count?.Total ?? 0
                 };
             });
-            nextUp = await NextUpForShowAsync(db, userId, item, ct);
+            nextUp = await ResolveContinueItemAsync(db, userId, item, ct);
         }
         else if (item.Type == ItemType.Season)
         {
@@ -126,24 +126,23 @@ public static partial class BrowseEndpoints
             {
                 id = f.Id,
                 path = f.Path,
-                sizeBytes = f.SizeBytes,
+                sizeBytes = f.Size,
                 durationSeconds = f.DurationSeconds,
                 container = f.Container,
                 width = f.Width,
                 height = f.Height,
-                mimeType = f.MimeType,
-                audioTracks = f.AudioTracks.Select(a => new
+                audioTracks = (JsonSerializer.Deserialize<List<AudioStream>>(f.AudioJson ?? "[]", LibraryScanner.Json) ?? []).Select(a => new
                 {
                     index = a.Index,
                     language = a.Language,
                     channels = a.Channels,
                     codec = a.Codec
                 }),
-                subtitles = f.Subtitles.Select(s => new
+                subtitles = (JsonSerializer.Deserialize<List<SubtitleStream>>(f.SubtitlesJson ?? "[]", LibraryScanner.Json) ?? []).Select(s => new
                 {
                     language = s.Language,
-                    forced = s.IsForced,
-                    format = s.Format
+                    forced = s.Forced,
+                    format = s.Codec
                 })
             });
         }

@@ -37,7 +37,7 @@ namespace Marquee.Server.Media
                 kind = l.Kind,
                 titleCount = counts.GetValueOrDefault(l.Id),
                 hasGenres = l.Kind != LibraryKind.Music,
-                hidden = layout?.HiddenLibraryIds?.Contains(l.Id)
+                hidden = layout?.HiddenLibraries?.Contains(l.Id)
             }));
         }
 

@@ -31,18 +31,18 @@ public static partial class BrowseEndpoints
     // library's last section (or at the end), so a new row shows for everyone without
     // overriding existing order.
     internal static List<HomeSection> MergeSections(
-        string json, IEnumerable<(Library Library, RecommendationRow Row)> rows, IEnumerable<Collection> collections)
+        string? json, IEnumerable<(Library Library, RecommendationRow Row)> rows, IEnumerable<Collection> collections)
     {
         // A stored "null" gives an empty list, so every available section is then added in default
         // order.
-        var sections = JsonSerializer.Deserialize<List<HomeSection>>(json, LibraryScanner.Json) ?? [];
+        var sections = JsonSerializer.Deserialize<List<HomeSection>>(json ?? "null", LibraryScanner.Json) ?? [];
         var available = new List<(string id, Guid? library)>
         {
             ("continue", null),
             ("watchlist", null),
         };
         available.AddRange(rows.Select(r => (Recommendations.SectionId(r.Library.Id, r.Row.Type), (Guid?)r.Library.Id)));
-        available.AddRange(collections.Select(c => ($"c.{c.Id}", (Guid?)c.LibraryId)));
+        available.AddRange(collections.Select(c => ($"collection:{c.Id}", (Guid?)c.LibraryId)));
 
         // Keeps the saved order and each section's saved flag. Sections whose row or collection is
         // no longer available are dropped.
@@ -51,11 +51,10 @@ public static partial class BrowseEndpoints
         // available is added only once.
         foreach (var (id, library) in available.Where(a => !result.Any(s => s.Id == a.id)))
         {
-            // Finds the last kept section whose id starts with this library's row or collection
-            // prefix. A new section goes right after it, so it stays with its library. Sections
-            // with no library (continue, watchlist), or whose library has nothing kept, go at the
-            // end.
-            var index = library is null ? -1 : result.FindLastIndex(s => s.Id.StartsWith($"g.{library}.") || s.Id.StartsWith($"c.{library}"));
+            // Finds the last kept section that is one of this library's rows or collections. A new
+            // section goes right after it, so it stays with its library. Sections with no library
+            // (continue, watchlist), or whose library has nothing kept, go at the end.
+            var index = library is null ? -1 : result.FindLastIndex(s => available.Any(a => a.id == s.Id && a.library == library));
             if (index >= 0) result.Insert(index + 1, new HomeSection(id, true));
             else result.Add(new HomeSection(id, true));
         }

@@ -23,7 +23,7 @@ public static partial class BrowseEndpoints
         api.MapGet("/home", Home);
         api.MapGet("/home/layout", GetLayout);
         api.MapPut("/home/layout", SaveLayout);
-        api.MapGet("/libraries/{id:guid}/items", LibraryItems);
+        api.MapGet("/libraries/{id:guid}/items", Library);
         api.MapPost("/libraries/{id:guid}/unlock", Unlock).RequireRateLimiting("auth");
         api.MapPost("/libraries/{id:guid}/lock", Lock);
         api.MapGet("/libraries/{id:guid}/letters", LibraryLetters);
@@ -38,9 +38,9 @@ public static partial class BrowseEndpoints
             // and sorted in memory.
             return Results.Ok(lists.SelectMany(g => g).Distinct().Order().ToList());
         });
-        api.MapGet("/libraries/{id:guid}/shuffle", Shuffle);
+        api.MapGet("/libraries/{id:guid}/shuffle", ShuffleLibraryAsync);
         api.MapGet("/libraries/{id:guid}/artists", Artists);
-        api.MapGet("/items/{id:guid}", Detail);
+        api.MapGet("/items/{id:guid}", DetailAsync);
         api.MapGet("/items/{id:guid}/extras", Extras);
         api.MapPost("/items/{id:guid}/watched", SetWatched);
         api.MapPost("/items/{id:guid}/hide-continue", HideFromContinue);
