@@ -8,7 +8,7 @@ namespace Marquee.Server.Media;
 
 public static partial class BrowseEndpoints
 {
-    public sealed partial record WatchedRequest;
+    public sealed partial record WatchedRequest(bool Watched);
 
     /// <summary>
     /// Sections and the ids of libraries to hide travel together as one layout.
