@@ -166,4 +166,45 @@ public sealed class BrowseRulesTests : IDisposable
         cards = await BrowseEndpoints.ContinueWatchingAsync(db, profile, new Access(16, null), [shows.Id], new HomeScreenSettings(), default);
         Assert.Equal("newEpisode", Assert.Single(cards).UpNext);
     }
+
+    [Fact]
+    public async Task HidingAnEpisodeHidesItsShowAndMarkingAShowCoversItsEpisodes()
+    {
+        var profile = Guid.NewGuid();
+        var viewer = Viewer(profile);
+        var shows = AddLibrary(LibraryKind.Shows);
+        var show = AddItem(shows, ItemType.Show, "Show");
+        var e1 = AddItem(shows, ItemType.Episode, "E1", i => { i.ShowId = show.Id; i.SeasonNumber = 1; i.EpisodeNumber = 1; });
+        var e2 = AddItem(shows, ItemType.Episode, "E2", i => { i.ShowId = show.Id; i.SeasonNumber = 1; i.EpisodeNumber = 2; });
+        await db.SaveChangesAsync();
+        Task<List<Card>> ContinueAsync() => BrowseEndpoints.ContinueWatchingAsync(db, profile, Access.Everything, [shows.Id], new HomeScreenSettings(), default);
+
+        await BrowseEndpoints.SetWatched(e1.Id, new BrowseEndpoints.WatchedRequest(true), viewer, db, default);
+        Assert.Equal(e2.Id, Assert.Single(await ContinueAsync()).Id);
+
+        // The next-episode card has no progress row of its own; hiding it hides the show.
+        await BrowseEndpoints.HideFromContinue(e2.Id, viewer, db, default);
+        db.ChangeTracker.Clear();
+        Assert.Empty(await ContinueAsync());
+
+        await BrowseEndpoints.SetWatched(show.Id, new BrowseEndpoints.WatchedRequest(true), viewer, db, default);
+        var rows = await db.Progress.AsNoTracking().Where(p => p.ProfileId == profile).ToListAsync();
+        Assert.Equal(2, rows.Count);
+        Assert.All(rows, p => Assert.True(p.Watched && p.PlayCount == 1 && !p.HiddenFromContinue));
+    }
+
+    [Fact]
+    public async Task SearchPutsTitlesStartingWithTheTermFirstAndKeepsToTheViewersAccess()
+    {
+        var movies = AddLibrary(LibraryKind.Movies);
+        AddItem(movies, ItemType.Movie, "The Matrix");
+        AddItem(movies, ItemType.Movie, "Matrix Reloaded");
+        AddItem(movies, ItemType.Movie, "Matrix for grown-ups", i => i.ContentRating = "18");
+        AddItem(movies, ItemType.Episode, "Matrix episode");
+        await db.SaveChangesAsync();
+
+        var result = await BrowseEndpoints.Search(" matrix ", Viewer(Guid.NewGuid(), 16), db, default);
+        var cards = Assert.IsType<List<Card>>(((IValueHttpResult)result).Value);
+        Assert.Equal(["Matrix Reloaded", "The Matrix"], cards.Select(c => c.Title));
+    }
 }
