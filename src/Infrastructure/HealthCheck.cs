@@ -98,7 +98,7 @@ public sealed class HealthCheck(
             return items;
         }
 
-        (EncoderOptions? options, _) = await ffmpeg.ResolveAsync(transcoding, transcoding: false);
+        (EncoderOptions? options, _) = await ffmpeg.ResolveAsync(transcoding, hdr: false);
         if (forced is { } mode)
         {
             // A session limit or busy device is Warn, since the encoder exists but is occupied;
@@ -309,7 +309,7 @@ public sealed class HealthCheck(
             // A null body or another instance id is Bad rather than unreachable, because something
             // answered the URL but it was not this process.
             Ping? ping = await client.GetFromJsonAsync<Ping>(url, ct);
-            return ping?.Instance == InstanceId
+            return ping?.Id == InstanceId
                 ? [new HealthItem("public_url", "network", HealthStatus.Ok, "public_url_ok",
                     new() { ["url"] = general.PublicUrl })]
                 : [new HealthItem("public_url", "network", HealthStatus.Bad, "public_url_other",
@@ -325,7 +325,7 @@ public sealed class HealthCheck(
         }
     }
 
-    private sealed record Ping(string Instance);
+    private sealed record Ping(string Id);
 
     /// <summary>
     /// Null means the key works. A missing key is Bad only when required and Off otherwise. An

@@ -79,7 +79,7 @@ public static class NewsletterEndpoints
             if (string.IsNullOrWhiteSpace(me.Email))
                 return Results.BadRequest(new { error = "no_own_email" });
 
-            var result = await newsletter.SendAsync(test: false, only: me, ct);
+            var result = await newsletter.SendAsync(scheduled: false, onlyTo: me, ct);
 
             return result.Failed > 0
                 ? Results.Ok(new { ok = false, to = me.Email, error = result.Error })
@@ -88,7 +88,7 @@ public static class NewsletterEndpoints
 
         admin.MapPost("/newsletter/send", async (NewsletterService newsletter, CancellationToken ct) =>
         {
-            var result = await newsletter.SendAsync(test: false, only: null, ct);
+            var result = await newsletter.SendAsync(scheduled: false, onlyTo: null, ct);
             return Results.Ok(new { result.Recipients, result.Failed, result.Skipped, result.Error });
         });
     }

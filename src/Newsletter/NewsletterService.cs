@@ -64,7 +64,7 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
         {
             // Only movies that have a file to play.
             var added = await db.Items.AsNoTracking()
-                .Where(i => i.Type == MediaItemType.Movie && i.AddedAtUtc >= from && i.AddedAtUtc < to
+                .Where(i => i.Type == ItemType.Movie && i.AddedAtUtc >= from && i.AddedAtUtc < to
                     && db.Files.Any(f => f.ItemId == i.Id))
                 .OrderByDescending(i => i.AddedAtUtc).Take(take)
                 .ToListAsync(ct);
@@ -80,7 +80,7 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
             // Episodes only; each show is listed once with the episodes that
             // arrived in the period.
             var episodes = await db.Items.AsNoTracking()
-                .Where(i => i.Type == MediaItemType.Episode && i.ShowId != null
+                .Where(i => i.Type == ItemType.Episode && i.ShowId != null
                     && i.AddedAtUtc >= from && i.AddedAtUtc < to)
                 .Select(i => new { ShowId = i.ShowId!.Value, i.SeasonNumber, i.EpisodeNumber, i.AddedAtUtc })
                 .ToListAsync(ct);
@@ -190,16 +190,16 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
                     RenderText(mine, general, user.UiLanguage, unsubscribe))
                 {
                     Images = images.Where(kv => posters.Contains(kv.Key)).Select(kv => kv.Value).ToList(),
+                    // The one-click header is only meaningful next to a List-Unsubscribe link, so both
+                    // are sent or neither is.
+                    Headers = unsubscribe is not null
+                        ? new Dictionary<string, string>
+                        {
+                            ["List-Unsubscribe"] = "<" + unsubscribe + ">",
+                            ["List-Unsubscribe-Post"] = "List-Unsubscribe=One-Click",
+                        }
+                        : new Dictionary<string, string>(),
                 };
-                // The one-click header is only meaningful next to a List-Unsubscribe link, so both
-                // are sent or neither is.
-                message.Headers = unsubscribe is not null
-                    ? new Dictionary<string, string>
-                    {
-                        ["List-Unsubscribe"] = "<" + unsubscribe + ">",
-                        ["List-Unsubscribe-Post"] = "List-Unsubscribe=One-Click",
-                    }
-                    : new Dictionary<string, string>();
                 await mail.SendAsync(message, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)

@@ -220,7 +220,7 @@ public static class WatchlistEndpoints
                 .FirstOrDefaultAsync(i => i.Id == id, ct) is not { } item) return Results.NotFound();
         // Episodes and seasons are stored as their show, so one show never sits on a list twice.
         // Movies and series keep their own id. An item with no ShowId falls back to its own id.
-        var itemId = item.Type is ItemType.Movie or ItemType.Series ? item.Id : item.ShowId ?? item.Id;
+        var itemId = item.Type is ItemType.Movie or ItemType.Show ? item.Id : item.ShowId ?? item.Id;
         // Adding a duplicate inserts nothing and still returns 204.
         if (!await db.WatchlistItems.AnyAsync(w => w.ListId == list.Id && w.ItemId == itemId, ct))
         {

@@ -139,7 +139,7 @@ public static class RequestEndpoints
             await Guard(async () =>
             {
                 // With no identity name, the decision is recorded as by "admin".
-                var r = await requests.ApproveAsync(id, principal.Identity?.Name ?? "admin", req.Note, ct, wait: true);
+                var r = await requests.ApproveAsync(id, principal.Identity?.Name ?? "admin", req.Note, ct, notify: true);
                 return Results.Ok(View(r, null, false));
             }));
 
@@ -177,7 +177,7 @@ public static class RequestEndpoints
             settings.MaxOpenPerUser = Math.Clamp(settings.MaxOpenPerUser, 0, 1000);
             /* An empty list is kept: no shelves at all, rather than the defaults. */
             settings.Discover = settings.Discover is null ? null : DiscoverCategory.Sanitize(settings.Discover);
-            foreach (var conn in new[] { settings.Radarr, settings.Sonarr })
+            foreach (var conn in new[] { settings.Radarr ??= new(), settings.Sonarr ??= new() })
             {
                 /* "radarr.example.com:7878" goes in from memory far more often than with a
                    scheme, so we add one rather than saving an address nothing can reach. */
@@ -203,7 +203,7 @@ public static class RequestEndpoints
             // Any service word other than "radarr" is tested as Sonarr.
             var radarr = req.Service == "radarr";
             var current = await s.GetAsync<RequestSettings>(ct);
-            var conn = radarr ? current.Radarr : current.Sonarr;
+            var conn = (radarr ? current.Radarr : current.Sonarr) ?? new();
             // Blank fields fall back to the saved address and key, so a saved setup can be tested
             // without typing the key again.
             var url = string.IsNullOrWhiteSpace(req.Url) ? conn.Url : req.Url;

@@ -159,7 +159,7 @@ public sealed class RequestService(
         // Matching goes by type as well as id, because the same TMDB number can be a movie and a
         // series.
         var onServer = await db.Items.AsNoTracking()
-            .Where(i => i.TmdbId != null && ((i.Type == ItemType.Movie && movieIds.Contains(i.TmdbId!.Value)) || (i.Type == ItemType.Series && showIds.Contains(i.TmdbId!.Value))))
+            .Where(i => i.TmdbId != null && ((i.Type == ItemType.Movie && movieIds.Contains(i.TmdbId!.Value)) || (i.Type == ItemType.Show && showIds.Contains(i.TmdbId!.Value))))
             .Select(i => new { i.Id, i.Type, Tmdb = i.TmdbId!.Value })
             .ToListAsync(ct);
         // On the server here means on the server as this profile sees it: a
@@ -178,7 +178,7 @@ public sealed class RequestService(
 
         return [.. hits.Select(h =>
         {
-            var type = h.MediaType == "movie" ? ItemType.Movie : ItemType.Series;
+            var type = h.MediaType == "movie" ? ItemType.Movie : ItemType.Show;
             var item = onServer.FirstOrDefault(o => o.Type == type && o.Tmdb == h.Id);
             // When a title was asked for more than once, for example declined and asked again, the
             // newest request decides the status shown.
@@ -214,8 +214,8 @@ public sealed class RequestService(
 
         var settingsSnapshot = await settings.GetAsync<RequestSettings>(ct);
         var (connection, name) = r.MediaType == "movie"
-            ? (settingsSnapshot.Radarr, "radarr")
-            : (settingsSnapshot.Sonarr, "sonarr");
+            ? (settingsSnapshot.Radarr ?? new(), "radarr")
+            : (settingsSnapshot.Sonarr ?? new(), "sonarr");
         var key = await settings.GetSecretAsync(r.MediaType == "movie" ? "requests.radarrKey" : "requests.sonarrKey", ct);
         if (connection.IsSet && !string.IsNullOrWhiteSpace(key))
         {

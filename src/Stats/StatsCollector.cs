@@ -151,14 +151,14 @@ public sealed class StatsCollector(IServiceScopeFactory scopes,
         }
     }
 
-    private static ServerSample Average(List<LivePoint> p, int bucket, DateTime at) => new()
+    internal static ServerSample Average(List<LivePoint> p, int bucket, DateTime at) => new()
     {
         Bucket = bucket, AtUtc = at,
         CpuPercent = Math.Round(p.Average(x => x.Cpu), 1),
         RamPercent = Math.Round(p.Average(x => x.Ram), 1),
         ProcessRamMb = Math.Round(p.Average(x => x.ProcessRamMb)),
-        GpuPercent = p.Any(x => x.Gpu is not null) ? Math.Round(p.Average(x => x.Gpu.GetValueOrDefault()), 1) : null,
-        EncoderPercent = p.Any(x => x.Encoder is not null) ? Math.Round(p.Average(x => x.Encoder.GetValueOrDefault()), 1) : null,
+        GpuPercent = p.Any(x => x.Gpu is not null) ? Math.Round(p.Average(x => x.Gpu)!.Value, 1) : null,
+        EncoderPercent = p.Any(x => x.Encoder is not null) ? Math.Round(p.Average(x => x.Encoder)!.Value, 1) : null,
         NetOutMbps = Math.Round(p.Average(x => x.NetOut), 2),
         NetInMbps = Math.Round(p.Average(x => x.NetIn), 2),
         StreamMbps = Math.Round(p.Average(x => x.Stream), 2),

@@ -73,10 +73,10 @@ public static class Wrapped
         var items = new Dictionary<Guid, WrappedItem>();
         foreach (var batch in batches)
         {
-            var rows = await db.MediaItems.AsNoTracking().Where(m => batch.Contains(m.Id))
-                .Select(m => new { m.Id, m.PosterRef, m.Genres })
+            var rows = await db.Items.AsNoTracking().Where(m => batch.Contains(m.Id))
+                .Select(m => new { m.Id, m.Poster, m.Genres })
                 .ToListAsync(ct);
-            foreach (var r in rows) items[r.Id] = new WrappedItem(r.PosterRef, r.Genres);
+            foreach (var r in rows) items[r.Id] = new WrappedItem(r.Id, r.Poster, r.Genres);
         }
 
         // Every profile's total over the same range and the same counted floor, across all item

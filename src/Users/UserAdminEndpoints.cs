@@ -88,8 +88,9 @@ public static class UserAdminEndpoints
                 return Results.BadRequest(new { error = "cannot_delete_self" });
             var user = await db.Users.FirstOrDefaultAsync(u => u.Id == id);
             if (user == null) return Results.NotFound();
-            // This count covers all admins, disabled ones included.
-            if (user.Role == UserRole.Admin && await db.Users.CountAsync(u => u.Role == UserRole.Admin) <= 1)
+            // As with PATCH, only active admins count: removing the last one would lock everyone out.
+            if (user.Role == UserRole.Admin && !user.Disabled
+                && await db.Users.CountAsync(u => u.Role == UserRole.Admin && !u.Disabled) <= 1)
                 return Results.BadRequest(new { error = "last_admin" });
 
             // Progress, watchlists and row layouts reference the member's profiles,
