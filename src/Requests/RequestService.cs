@@ -194,6 +194,102 @@ public sealed class RequestService(
         })];
     }
 
+    /// <summary>
+    /// Asks for a title. A title someone already asked for gets this profile added to its
+    /// wanters; a title already on the server, or a full quota, is refused. A new request is
+    /// filled from TMDB, then approved at once when the settings say so or an admin asks, and
+    /// otherwise the admins are told.
+    /// </summary>
+    public async Task<MediaRequest> CreateAsync(Who who, string mediaType, int tmdbId, CancellationToken ct)
+    {
+        // Stored the way TMDB and DescribeAsync name it: "movie" or "tv".
+        mediaType = mediaType switch { "movie" => "movie", "tv" or "series" => "tv", _ => throw new RequestError("bad_media_type") };
+        var options = await settings.GetAsync<RequestSettings>(ct);
+
+        // Joining a request that is still open costs no quota; asking twice changes nothing.
+        var existing = await db.Requests
+            .Where(r => r.MediaType == mediaType && r.TmdbId == tmdbId && Open.Contains(r.Status))
+            .OrderByDescending(r => r.CreatedAtUtc).FirstOrDefaultAsync(ct);
+        if (existing is not null)
+        {
+            if (existing.ProfileId != who.ProfileId && !existing.AlsoWantedBy.Contains(who.ProfileId))
+            {
+                existing.AlsoWantedBy = [.. existing.AlsoWantedBy, who.ProfileId];
+                await db.SaveChangesAsync(ct);
+            }
+            return existing;
+        }
+
+        var type = mediaType == "movie" ? ItemType.Movie : ItemType.Show;
+        if (await db.Items.AnyAsync(i => i.Type == type && i.TmdbId == tmdbId, ct))
+            throw new RequestError("already_available");
+
+        // A cap of 0 means no cap; admins are not held to it.
+        if (!who.IsAdmin && options.MaxOpenPerUser > 0
+            && await db.Requests.CountAsync(r => r.UserId == who.UserId && Open.Contains(r.Status), ct) >= options.MaxOpenPerUser)
+            throw new RequestError("quota_reached");
+
+        var tmdb = await metadata.CreateTmdbAsync(ct) ?? throw new RequestError("tmdb_required");
+        var language = await LanguageAsync(ct);
+        MediaRequest request;
+        if (mediaType == "movie")
+        {
+            var m = await tmdb.GetAsync<TmdbClient.Movie>($"movie/{tmdbId}", ct, ("language", language))
+                    ?? throw new RequestError("not_found");
+            request = new MediaRequest
+            {
+                UserId = who.UserId, ProfileId = who.ProfileId, MediaType = mediaType, TmdbId = tmdbId,
+                Title = Cut(m.Title ?? "", 300), Year = Year(m.ReleaseDate), Poster = m.PosterPath,
+                Backdrop = m.BackdropPath, Overview = CutOrNull(m.Overview, 2000), OriginalLanguage = m.OriginalLanguage,
+            };
+        }
+        else
+        {
+            var t = await tmdb.GetAsync<TmdbClient.ShowIds>($"tv/{tmdbId}", ct,
+                        ("language", language), ("append_to_response", "external_ids"))
+                    ?? throw new RequestError("not_found");
+            request = new MediaRequest
+            {
+                UserId = who.UserId, ProfileId = who.ProfileId, MediaType = mediaType, TmdbId = tmdbId,
+                TvdbId = t.ExternalIds?.TvdbId, Title = Cut(t.Name ?? "", 300), Year = Year(t.FirstAirDate),
+                Poster = t.PosterPath, Backdrop = t.BackdropPath, Overview = CutOrNull(t.Overview, 2000),
+                OriginalLanguage = t.OriginalLanguage,
+            };
+        }
+        db.Requests.Add(request);
+        await db.SaveChangesAsync(ct);
+
+        if (options.AutoApprove || who.IsAdmin)
+            return await ApproveAsync(request.Id, await UsernameAsync(who.UserId, ct), "", ct);
+        await TellAdminsAsync(request, ct);
+        return request;
+    }
+
+    /// <summary>
+    /// Marks open requests whose title has arrived on the server as available, and tells
+    /// everyone who asked. Runs after each library scan and when the admin list opens.
+    /// </summary>
+    public async Task CheckAvailableAsync(CancellationToken ct)
+    {
+        var open = await db.Requests.Where(r => Open.Contains(r.Status)).ToListAsync(ct);
+        if (open.Count == 0) return;
+        var ids = open.Select(r => r.TmdbId).Distinct().ToList();
+        var found = await db.Items.AsNoTracking()
+            .Where(i => i.TmdbId != null && ids.Contains(i.TmdbId!.Value) && (i.Type == ItemType.Movie || i.Type == ItemType.Show))
+            .Select(i => new { i.Id, i.Type, Tmdb = i.TmdbId!.Value })
+            .ToListAsync(ct);
+        foreach (var r in open)
+        {
+            var type = r.MediaType == "movie" ? ItemType.Movie : ItemType.Show;
+            if (found.FirstOrDefault(i => i.Type == type && i.Tmdb == r.TmdbId) is not { } item) continue;
+            r.ItemId = item.Id;
+            r.Status = RequestStatus.Available;
+            r.AvailableAtUtc = DateTime.UtcNow;
+            await db.SaveChangesAsync(ct);
+            await NotifyRequestersAsync(r, "request_available", ct);
+        }
+    }
+
     public async Task<MediaRequest> ApproveAsync(Guid id, string by, string note, CancellationToken ct, bool notify = true)
     {
         var r = await db.Requests.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new RequestError("not_found");
