@@ -363,10 +363,13 @@ public static class StatsEndpoints
         admin.MapPut("/logs/settings", (LogSettingsRequest req, LogBook book, ServerConfig config, AppPaths paths) =>
         {
             // Applied to the running log book and written to the config file, so it also holds
-            // after a restart.
+            // after a restart. The file is read fresh, so network settings saved there for the
+            // next restart are kept.
             book.Detailed = req.Detailed;
             config.DetailedLog = req.Detailed;
-            config.Save(paths);
+            var saved = ServerConfig.Load(paths);
+            saved.DetailedLog = req.Detailed;
+            saved.Save(paths);
             return Results.Ok(new { detailed = book.Detailed });
         });
 
