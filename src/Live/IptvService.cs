@@ -103,7 +103,7 @@ public sealed class IptvService : BackgroundService
 			var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
 			var source = await db.IptvSources.FirstOrDefaultAsync(s => s.Id == sourceId, ct);
 			// An unknown id is reported in the result, not thrown.
-			if (source is null) return new(0, 0, "Source not found.");
+			if (source is null) return new(0, 0, "not_found");
 
 			try
 			{
@@ -116,14 +116,18 @@ public sealed class IptvService : BackgroundService
 				if (!string.IsNullOrWhiteSpace(source.XmltvUrl))
 					programmes = await LoadGuideAsync(db, source, await db.Channels.Where(c => c.SourceId == source.Id).ToListAsync(ct), ct);
 
-				if (!string.IsNullOrWhiteSpace(source.PlaylistUrl))
+				if (!string.IsNullOrWhiteSpace(source.M3uUrl))
 				{
-					var entries = await LoadPlaylistAsync(source.PlaylistUrl, source.UserAgent, ct);
+					var entries = await LoadPlaylistAsync(source.M3uUrl, source.UserAgent, ct);
 					await SyncChannelsAsync(db, source, entries, ct);
 				}
 
-				// Set only after both the guide and the playlist steps succeeded.
-				source.LastSuccessAtUtc = DateTime.UtcNow;
+				// Set only after both the guide and the playlist steps succeeded. LastRefreshAtUtc is
+				// what the due check reads, and the counts are what the admin list shows.
+				source.LastRefreshAtUtc = source.LastSuccessAtUtc = DateTime.UtcNow;
+				source.LastError = null;
+				source.ChannelCount = await db.Channels.CountAsync(c => c.SourceId == source.Id, ct);
+				source.ProgrammeCount = programmes;
 				await db.SaveChangesAsync(ct);
 
 				// Channels and the XMLTV file disagree about names and ids; the automatic
@@ -131,7 +135,7 @@ public sealed class IptvService : BackgroundService
 				// them. Manual matches survive — only the automatic ones are re-derived.
 				await new EpgMatcher(db).CorrelateAsync(ct);
 
-				return new(await db.Channels.CountAsync(c => c.SourceId == source.Id, ct), programmes, null);
+				return new(source.ChannelCount, programmes, null);
 			}
 			catch (OperationCanceledException) { throw; }
 			catch (Exception ex)
@@ -140,7 +144,7 @@ public sealed class IptvService : BackgroundService
 				// error report, same as the books and music ingests.
 				var firstTime = source.LastRefreshAtUtc is null;
 
-				source.LastRefreshError = ex.Message;
+				source.LastError = ex.Message;
 				source.LastRefreshAtUtc = DateTime.UtcNow;
 				await db.SaveChangesAsync(ct);
 				log.LogWarning(ex, "IPTV refresh failed for {Source}", sourceId);

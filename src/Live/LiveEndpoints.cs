@@ -313,7 +313,7 @@ public static class LiveEndpoints
             sessionId = s.Id,
             viewerId = result.Viewer,
             playbackUrl = $"/api/live/sessions/{s.Id}/{result.Viewer}/index.m3u8",
-            method = s.EncodeVideo ? PlaybackMethod.Transcode : PlaybackMethod.Direct,
+            method = s.EncodeVideo ? PlaybackMethod.Transcode : PlaybackMethod.Remux,
             videoCodec = info?.VideoCodec, videoHeight = info?.Height,
             transcodeReasons = extraOutputs,
             // only when the audio goes out copied does the client apply the gain itself

@@ -215,8 +215,8 @@ public sealed class LiveSessionManager : IHostedService, IDisposable
         _nowPlaying.Update(new NowPlayingEntry(
             viewer.UserId, viewer.Name,
             session.ChannelId, session.ChannelName,
-            session.EncodeVideo ? PlaybackMethod.Transcode : PlaybackMethod.DirectStream,
-            0, 0, "playing", viewer.Device, "live", DateTime.UtcNow));
+            session.EncodeVideo ? PlaybackMethod.Transcode : PlaybackMethod.Remux,
+            0, 0, "playing", viewer.Device, "live", DateTime.UtcNow, Live: true));
     }
 
     public void Leave(LiveSession session, string viewerKey)
@@ -475,7 +475,7 @@ public sealed class LiveSessionManager : IHostedService, IDisposable
             var bitrate = StreamSessionManager.VideoBitrate(null, Math.Min(r.SourceHeight ?? 1080, 1080));
             // The key-frame expression below forces one at t = 0, 4, 8 s and so on, so each 4 s
             // segment can begin on a key frame.
-            args.AddRange(VideoEncoders.EncodeArgs(encoder, bitrate, quality: true));
+            args.AddRange(VideoEncoders.EncodeArgs(encoder, bitrate, live: true));
             // Key frames follow the output clock so every segment can start on one.
             args.AddRange(["-force_key_frames",
                 $"expr:gte(t,n_forced*{SegmentSeconds.ToString(CultureInfo.InvariantCulture)})"]);

@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 using Marquee.Server.Data;
-using Marquee.Server.Library;
 using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
 

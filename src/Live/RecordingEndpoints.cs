@@ -275,7 +275,7 @@ public static class RecordingEndpoints
             };
             db.RecordingRules.Add(rule);
             await db.SaveChangesAsync(ct);
-            recorder.Wake(sweepRules: true);
+            recorder.Wake(rules: true);
             return Results.Ok(RuleJson(rule, principal, planned: 0, recorded: 0));
         });
 
@@ -293,7 +293,7 @@ public static class RecordingEndpoints
             if (!rule.Enabled)
                 await db.Recordings.Where(r => r.RuleId == id && r.State == RecordingState.Scheduled).ExecuteDeleteAsync(ct);
             await db.SaveChangesAsync(ct);
-            recorder.Wake(sweepRules: true);
+            recorder.Wake(rules: true);
             return Results.NoContent();
         });
 

@@ -26,6 +26,9 @@ public sealed class RecordingService(
     /// <summary>Where the partial files go until the programme is finished.</summary>
     private const string WorkFolder = ".recording";
 
+    /// <summary>How long joining the parts of one programme may take; a copy of hours of video is done in minutes.</summary>
+    private static readonly TimeSpan JoinTimeout = TimeSpan.FromHours(1);
+
     private readonly ConcurrentDictionary<Guid, Recorder> _recorders = new();
     private readonly ConcurrentDictionary<Guid, byte> _finishing = new();
     private readonly SemaphoreSlim _wake = new(0);
@@ -334,7 +337,7 @@ public sealed class RecordingService(
         if (claimed is { } got)
         {
             r.Borrowed = got;
-            url = got.Url;
+            url = got.PlaylistPath;
         }
         else if (borrowed)
         {
@@ -486,14 +489,14 @@ public sealed class RecordingService(
             // One folder per channel and day under the recordings folder.
             var folder = PathGuard.Resolve(root, rec.ChannelName ?? rec.ChannelId.ToString()[..8], rec.StartUtc.ToLocalTime().ToString("yyyy-MM-dd"));
             Directory.CreateDirectory(folder);
-            var name = PathGuard.SafeFileName(rec.Title);
+            var name = RecordingNames.Safe(rec.Title);
             var output = PathGuard.Resolve(folder, $"{name}.mkv");
             // Another programme of the same title on the same channel and day must not overwrite this one.
             for (var n = 2; File.Exists(output); n++) output = PathGuard.Resolve(folder, $"{name} ({n}).mkv");
             var code = 0;
             if (parts.Count == 1)
             {
-                (code, _) = await tools.RunAsync(JoinArguments(parts, "", output), ct, allowNonZero: true);
+                code = (await FfmpegTools.RunAsync(tools.FfmpegPath, JoinArguments(parts, "", output), JoinTimeout, ct)).ExitCode;
             }
             else
             {
@@ -502,7 +505,7 @@ public sealed class RecordingService(
                 // path is written as '\'' (close, escaped quote, reopen). For example, O'Neil
                 // becomes 'O'\''Neil'.
                 await File.WriteAllLinesAsync(list, parts.Select(p => "file '" + p.Replace("'", "'\\''") + "'"), ct);
-                try { (code, _) = await tools.RunAsync(JoinArguments(parts, list, output), ct, allowNonZero: true); }
+                try { code = (await FfmpegTools.RunAsync(tools.FfmpegPath, JoinArguments(parts, list, output), JoinTimeout, ct)).ExitCode; }
                 finally { DeleteFile(list); }
             }
             if (code != 0 || !File.Exists(output) || new FileInfo(output).Length == 0)
