@@ -486,8 +486,9 @@ public sealed class RecordingService(
             // Empty parts, such as a reconnect that received nothing, are left out of the join.
             var parts = Parts(Path.Combine(root, WorkFolder), id).Where(f => new FileInfo(f).Length > 0).ToList();
             if (parts.Count == 0) throw new InvalidOperationException("no_data");
-            // One folder per channel and day under the recordings folder.
-            var folder = PathGuard.Resolve(root, rec.ChannelName ?? rec.ChannelId.ToString()[..8], rec.StartUtc.ToLocalTime().ToString("yyyy-MM-dd"));
+            // One folder per channel and day under the recordings folder; a "/" or ":" in a channel
+            // name would otherwise nest folders or fail on Windows.
+            var folder = PathGuard.Resolve(root, RecordingNames.Safe(rec.ChannelName ?? rec.ChannelId.ToString()[..8]), rec.StartUtc.ToLocalTime().ToString("yyyy-MM-dd"));
             Directory.CreateDirectory(folder);
             var name = RecordingNames.Safe(rec.Title);
             var output = PathGuard.Resolve(folder, $"{name}.mkv");
