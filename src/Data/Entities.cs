@@ -176,7 +176,6 @@ public sealed class MediaItem
     public string? CastJson { get; set; }
     public string? OriginalLanguage { get; set; }
     public List<int> RelatedTmdbIds { get; set; } = new();
-    public string? TrailerKey { get; set; }
     public int PlayCount { get; set; }
 }
 
