@@ -105,7 +105,7 @@ public sealed class Watchlist
     public Guid Id { get; set; } = Guid.NewGuid();
     /// <summary>The profile that owns this list.</summary>
     public Guid ProfileId { get; set; }
-    public string Name { get; set; }
+    public string? Name { get; set; }
     public bool IsDefault { get; set; }
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
 
