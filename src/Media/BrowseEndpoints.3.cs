@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Marquee.Server.Auth;
 using Marquee.Server.Data;
-using Marquee.Server.Media.Enrich;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 
@@ -9,7 +8,7 @@ namespace Marquee.Server.Media;
 
 public static partial class BrowseEndpoints
 {
-    public sealed partial record WatchedRequest;
+    public sealed partial record WatchedRequest(bool Watched);
 
     /// <summary>
     /// Sections and the ids of libraries to hide travel together as one layout.
