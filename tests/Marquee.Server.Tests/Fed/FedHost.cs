@@ -22,14 +22,14 @@ public sealed class FedHost : IDisposable
     public LinkInvites Invites { get; } = new(TimeProvider.System);
     public FederationService Federation { get; }
 
-    public FedHost()
+    public FedHost(IHttpClientFactory? http = null)
     {
         Paths = new AppPaths(Path.Combine(Folder, "data"));
         Db = new MarqueeDb(new DbContextOptionsBuilder<MarqueeDb>()
             .UseSqlite($"Data Source={Paths.Database};Pooling=False").Options);
         Db.Database.EnsureCreated();
         Settings = new SettingsService(Db, new EphemeralDataProtectionProvider());
-        Federation = new FederationService(Db, Settings, Invites, Paths, new Offline(), NullLogger<FederationService>.Instance);
+        Federation = new FederationService(Db, Settings, Invites, Paths, http ?? new Offline(), NullLogger<FederationService>.Instance);
     }
 
     public void Dispose()
@@ -38,7 +38,7 @@ public sealed class FedHost : IDisposable
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 
-    private sealed class Offline : IHttpClientFactory
+    public sealed class Offline : IHttpClientFactory
     {
         public HttpClient CreateClient(string name) => new(new Refuse());
     }
