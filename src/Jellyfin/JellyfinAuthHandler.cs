@@ -19,11 +19,11 @@ namespace Marquee.Server.Jellyfin;
 /// param).
 /// </summary>
 public sealed record JellyfinClientInfo(
-    string Client,
-    string Device,
-    string DeviceId,
-    string Version,
-    string Token);
+    string? Client,
+    string? Device,
+    string? DeviceId,
+    string? Version,
+    string? Token);
 
 public sealed partial class JellyfinAuthHandler(
     IOptionsMonitor<AuthenticationSchemeOptions> options,
