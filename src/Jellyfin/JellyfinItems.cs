@@ -22,27 +22,27 @@ public static class JellyfinItems
         => db.Items.AsNoTracking().AllowedFor(db, principal.Access());
 
     /// <summary>Jellyfin lists arrive comma-separated (genres pipe-separated); blanks are skipped.</summary>
-    internal static string[] List(string? value)
+    public static string[] List(string? value)
         => (value ?? "").Split([',', '|'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     /// <summary>
     /// The item types a list of Jellyfin type names stands for. Null when no names are given (no filter); names
     /// that stand for nothing here are skipped, so a list of only such names gives an empty array and no items.
     /// </summary>
-    internal static ItemType[]? Types(string? names)
+    public static ItemType[]? Types(string? names)
     {
         var list = List(names);
         return list.Length == 0 ? null
             : list.SelectMany(n => JellyfinDtos.TypesFor(n) ?? []).Distinct().ToArray();
     }
 
-    internal static Guid? ParseId(string? id) => Guid.TryParse(id, out var g) ? g : null;
+    public static Guid? ParseId(string? id) => Guid.TryParse(id, out var g) ? g : null;
 
     /// <summary>
     /// One page: StartIndex items are skipped (a negative start counts as 0), and Limit items are taken when it is
     /// above 0; no limit or 0 takes the rest.
     /// </summary>
-    internal static IQueryable<T> Page<T>(IQueryable<T> q, int? startIndex, int? limit)
+    public static IQueryable<T> Page<T>(IQueryable<T> q, int? startIndex, int? limit)
     {
         q = q.Skip(Math.Max(0, startIndex ?? 0));
         return limit is > 0 ? q.Take(limit.Value) : q;
@@ -52,7 +52,7 @@ public static class JellyfinItems
     /// The order of the first sort name this server knows (SortName when none), descending when SortOrder starts
     /// with "Descending"; ties always fall back to the sort title.
     /// </summary>
-    internal static IQueryable<MediaItem> Order(IQueryable<MediaItem> q, string? sortBy, string? sortOrder)
+    public static IQueryable<MediaItem> Order(IQueryable<MediaItem> q, string? sortBy, string? sortOrder)
     {
         var desc = List(sortOrder).FirstOrDefault()?.StartsWith("Desc", StringComparison.OrdinalIgnoreCase) == true;
         var key = List(sortBy).Select(s => s.ToLowerInvariant()).FirstOrDefault(s => s is "sortname" or "name"
@@ -259,7 +259,7 @@ public static class JellyfinItems
     /// <summary>
     /// The first episode after season/episode in airing order (specials, season 0, left out) that is not in seen.
     /// </summary>
-    internal static MediaItem? NextEpisode(IEnumerable<MediaItem> episodes, int? season, int? episode, IReadOnlySet<Guid> seen)
+    public static MediaItem? NextEpisode(IEnumerable<MediaItem> episodes, int? season, int? episode, IReadOnlySet<Guid> seen)
         => episodes.Where(e => e.SeasonNumber is > 0)
             .OrderBy(e => e.SeasonNumber).ThenBy(e => e.EpisodeNumber)
             .FirstOrDefault(e => !seen.Contains(e.Id)
