@@ -64,6 +64,17 @@ public sealed class JellyfinRulesTests
     }
 
     [Fact]
+    public void Discovery_answers_only_the_question_with_a_reachable_address()
+    {
+        Assert.True(JellyfinDiscovery.IsQuestion("  Who is JellyfinServer?\n"u8.ToArray()));
+        Assert.False(JellyfinDiscovery.IsQuestion("who is EmbyServer?"u8.ToArray()));
+        var id = Guid.NewGuid();
+        var answer = JsonDocument.Parse(JellyfinDiscovery.Answer(System.Net.IPAddress.Parse("fe80::1"), 8096, id, "Home")).RootElement;
+        Assert.Equal("http://[fe80::1]:8096/jellyfin", answer.GetProperty("Address").GetString());
+        Assert.Equal((id.ToString("N"), "Home"), (answer.GetProperty("Id").GetString(), answer.GetProperty("Name").GetString()));
+    }
+
+    [Fact]
     public void Next_up_is_the_first_unseen_regular_episode_after_the_last_watched()
     {
         MediaItem Ep(int s, int e) => new() { Type = ItemType.Episode, SeasonNumber = s, EpisodeNumber = e };
