@@ -152,8 +152,8 @@ public static class CastEndpoints
 
             var startReq = new PlaybackEndpoints.StartRequest(
                 req.ItemId, req.FileId, req.AudioIndex,
-                // DLNA renderers get no subtitle track.
-                renderer != null ? null : req.SubtitleKey,
+                // DLNA renderers get no subtitle track ("" means none; null would let the server choose).
+                renderer != null ? "" : req.SubtitleKey,
                 Math.Max(0, req.StartSeconds),
                 req.MaxHeight, caps, renderer?.Name ?? "Chromecast",
                 null, req.MaxBitrateKbps);

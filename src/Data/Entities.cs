@@ -209,6 +209,7 @@ public sealed class MediaFile
     public string? TagsJson { get; set; }
     public string? Loudness { get; set; }
     public int? LoudnessAudioIndex { get; set; }
+    public DateTime? LoudnessAtUtc { get; set; }
     public DateTime AddedAtUtc { get; set; } = DateTime.UtcNow;
 }
 

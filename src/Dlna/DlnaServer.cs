@@ -157,9 +157,9 @@ public sealed class DlnaServer
         {
             // Several profiles, so several servers under the one root.
             var all = new List<Node>();
-            foreach (var viewer in viewers)
-                all.Add(new Node($"{P(viewer.Profile.Id)}", "0", viewer.Profile.Name, true,
-                    (await LibrariesAsync(viewer, ct)).Count, null, null, viewer.Profile.Id, "object.container.storageFolder"));
+            foreach (var v in viewers)
+                all.Add(new Node($"{P(v.Profile.Id)}", "0", v.Profile.Name, true,
+                    (await LibrariesAsync(v, ct)).Count, null, null, v.Profile.Id, "object.container.storageFolder"));
             return (all.Skip(start).Take(count).ToList(), all.Count);
         }
         // With a single profile the root is that profile's folder.

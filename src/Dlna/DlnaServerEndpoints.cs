@@ -76,7 +76,7 @@ public static class DlnaServerEndpoints {
             // This server only sends media, so Sink is empty. Source reads
             // "http-get:*:video/mp4:*,…" for each type.
             return action switch {
-                "GetProtocolInfo" => Soap("ConnectionManager", action, ("Source", string.Join(",", (string[])["video/mp4", "video/x-matroska", "video/mpeg", "video/x-msvideo", "video/webm"].Select(m => "http-get:*:" + m + ":*"))), ("Sink", "")),
+                "GetProtocolInfo" => Soap("ConnectionManager", action, ("Source", string.Join(",", ((string[])["video/mp4", "video/x-matroska", "video/mpeg", "video/x-msvideo", "video/webm"]).Select(m => "http-get:*:" + m + ":*"))), ("Sink", "")),
                 "GetCurrentConnectionIDs" => Soap("ConnectionManager", action, ("ConnectionIDs", "0")),
                 "GetCurrentConnectionInfo" => Soap("ConnectionManager", action, ("RcsID", "-1"), ("AVTransportID", "-1"), ("ProtocolInfo", ""), ("PeerConnectionManager", ""), ("PeerConnectionID", "-1"), ("Direction", "Output"), ("Status", "OK")),
                 _ => Fault(401, "Invalid Action"),

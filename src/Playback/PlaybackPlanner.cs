@@ -1,5 +1,3 @@
-using Marquee.Server.Library;
-
 namespace Marquee.Server.Playback;
 
 public sealed record PlaybackRequestOptions(int? MaxHeight, bool AudioIsDefaultTrack, long? MaxBitrate = null, long? SourceBitrate = null);

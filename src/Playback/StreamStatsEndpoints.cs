@@ -40,7 +40,7 @@ public static class StreamStatsEndpoints
                 videoCodec = encoder == null ? "copy" : VideoEncoders.H264(encoder.Kind),
                 height = plan?.TargetHeight,
                 videoBitrate = plan?.EncodeVideo == true ? (long?)StreamSessionManager.VideoBitrate(s.Request!.SourceBitrate, plan) : null,
-                audioCodec = plan?.EncodeAudio == true ? "aac" : "copy",
+                audioCodec = plan?.EncodeAudio == true ? plan.AudioCodec : "copy",
                 audioChannels = plan?.EncodeAudio == true ? s.Request!.AudioChannels : (int?)null,
                 audioBitrate = plan?.EncodeAudio == true ? (int?)StreamSessionManager.AudioBitrate(s.Request!.AudioChannels) : null,
                 levelling = plan?.EncodeAudio == true ? s.Request!.Levelling?.Label : null,

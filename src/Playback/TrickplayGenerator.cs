@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Marquee.Server.Data;
 using Marquee.Server.Infrastructure;
 using Marquee.Server.Media;
+using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
 
 namespace Marquee.Server.Playback;
@@ -68,6 +69,44 @@ public sealed partial class TrickplayGenerator : BackgroundService
     }
 
     private bool Busy => sessions.ActiveTranscodes > 0 || nowPlaying.Current().Count > 0;
+
+    /// <summary>
+    /// One pass: up to five video files without previews get their chapters read and their sheets built;
+    /// returns the wait before the next pass.
+    /// </summary>
+    private async Task<TimeSpan> RunOnceAsync(CancellationToken ct)
+    {
+        await using var scope = scopes.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
+        var settings = await scope.ServiceProvider.GetRequiredService<SettingsService>()
+            .GetAsync<PlaybackBehaviourSettings>(ct);
+        if (!settings.Trickplay) return TimeSpan.FromMinutes(30);
+        if (Busy) return TimeSpan.FromMinutes(2);
+        await CleanUpAsync(db, ct);
+
+        var pending = await db.Files
+            .Where(f => f.TrickplayAtUtc == null && f.ProbedAtUtc != null && f.ProbeError == null)
+            .Where(f => db.Items.Any(i => i.Id == f.ItemId && Videos.Contains(i.Type)))
+            .Take(5)
+            .ToListAsync(ct);
+        if (pending.Count == 0) return TimeSpan.FromHours(1);
+        var interval = Math.Max(1, settings.TrickplayIntervalSeconds);
+        foreach (var file in pending)
+        {
+            if (Busy) break;
+            _current = Path.GetFileNameWithoutExtension(file.Path);
+            if (file.ChaptersReadAtUtc is null)
+            {
+                file.ChaptersJson = await ReadChaptersAsync(file, ct) is { Count: > 0 } c ? JsonSerializer.Serialize(c, Json) : null;
+                file.ChaptersReadAtUtc = DateTime.UtcNow;
+            }
+            var info = await GenerateAsync(file, interval, ct);
+            file.TrickplayJson = info is null ? null : JsonSerializer.Serialize(info, Json);
+            file.TrickplayAtUtc = DateTime.UtcNow;
+            await db.SaveChangesAsync(ct);
+        }
+        return TimeSpan.FromSeconds(2);
+    }
 
     public async Task<List<Chapter>> ReadChaptersAsync(MediaFile f, CancellationToken ct)
     {
