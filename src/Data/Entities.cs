@@ -97,6 +97,8 @@ public sealed class Library
     public int? MinAge { get; set; }
     public string? PinHash { get; set; }
     public bool ShowInContinue { get; set; } = true;
+    /// <summary>A protected library: the server never deletes files from its folders.</summary>
+    public bool ReadOnly { get; set; }
     public int SortOrder { get; set; }
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
     public DateTime? LastScanAtUtc { get; set; }
@@ -156,6 +158,7 @@ public sealed class MediaItem
     public DateTime? RatingsUpdatedAtUtc { get; set; }
     public DateTime? FanartCheckedAtUtc { get; set; }
     public DateTime? ExtrasCheckedAtUtc { get; set; }
+    public string? TrailerKey { get; set; }
     public DateTime? SagaCheckedAtUtc { get; set; }
     public string? FolderPath { get; set; }
     public string? Artist { get; set; }

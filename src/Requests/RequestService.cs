@@ -159,7 +159,7 @@ public sealed class RequestService(
         // Matching goes by type as well as id, because the same TMDB number can be a movie and a
         // series.
         var onServer = await db.Items.AsNoTracking()
-            .Where(i => i.TmdbId != null && ((i.Type == ItemType.Movie && movieIds.Contains(i.TmdbId!.Value)) || (i.Type == ItemType.Series && showIds.Contains(i.TmdbId!.Value))))
+            .Where(i => i.TmdbId != null && ((i.Type == ItemType.Movie && movieIds.Contains(i.TmdbId!.Value)) || (i.Type == ItemType.Show && showIds.Contains(i.TmdbId!.Value))))
             .Select(i => new { i.Id, i.Type, Tmdb = i.TmdbId!.Value })
             .ToListAsync(ct);
         // On the server here means on the server as this profile sees it: a
@@ -178,7 +178,7 @@ public sealed class RequestService(
 
         return [.. hits.Select(h =>
         {
-            var type = h.MediaType == "movie" ? ItemType.Movie : ItemType.Series;
+            var type = h.MediaType == "movie" ? ItemType.Movie : ItemType.Show;
             var item = onServer.FirstOrDefault(o => o.Type == type && o.Tmdb == h.Id);
             // When a title was asked for more than once, for example declined and asked again, the
             // newest request decides the status shown.
@@ -192,6 +192,102 @@ public sealed class RequestService(
                 Year(h.ReleaseDate ?? h.FirstAirDate), h.PosterPath, h.BackdropPath, h.Overview,
                 item is null || !allowed.Contains(item.Id) ? null : item.Id, item is not null, request?.Id, request?.Status);
         })];
+    }
+
+    /// <summary>
+    /// Asks for a title. A title someone already asked for gets this profile added to its
+    /// wanters; a title already on the server, or a full quota, is refused. A new request is
+    /// filled from TMDB, then approved at once when the settings say so or an admin asks, and
+    /// otherwise the admins are told.
+    /// </summary>
+    public async Task<MediaRequest> CreateAsync(Who who, string mediaType, int tmdbId, CancellationToken ct)
+    {
+        // Stored the way TMDB and DescribeAsync name it: "movie" or "tv".
+        mediaType = mediaType switch { "movie" => "movie", "tv" or "series" => "tv", _ => throw new RequestError("bad_media_type") };
+        var options = await settings.GetAsync<RequestSettings>(ct);
+
+        // Joining a request that is still open costs no quota; asking twice changes nothing.
+        var existing = await db.Requests
+            .Where(r => r.MediaType == mediaType && r.TmdbId == tmdbId && Open.Contains(r.Status))
+            .OrderByDescending(r => r.CreatedAtUtc).FirstOrDefaultAsync(ct);
+        if (existing is not null)
+        {
+            if (existing.ProfileId != who.ProfileId && !existing.AlsoWantedBy.Contains(who.ProfileId))
+            {
+                existing.AlsoWantedBy = [.. existing.AlsoWantedBy, who.ProfileId];
+                await db.SaveChangesAsync(ct);
+            }
+            return existing;
+        }
+
+        var type = mediaType == "movie" ? ItemType.Movie : ItemType.Show;
+        if (await db.Items.AnyAsync(i => i.Type == type && i.TmdbId == tmdbId, ct))
+            throw new RequestError("already_available");
+
+        // A cap of 0 means no cap; admins are not held to it.
+        if (!who.IsAdmin && options.MaxOpenPerUser > 0
+            && await db.Requests.CountAsync(r => r.UserId == who.UserId && Open.Contains(r.Status), ct) >= options.MaxOpenPerUser)
+            throw new RequestError("quota_reached");
+
+        var tmdb = await metadata.CreateTmdbAsync(ct) ?? throw new RequestError("tmdb_required");
+        var language = await LanguageAsync(ct);
+        MediaRequest request;
+        if (mediaType == "movie")
+        {
+            var m = await tmdb.GetAsync<TmdbClient.Movie>($"movie/{tmdbId}", ct, ("language", language))
+                    ?? throw new RequestError("not_found");
+            request = new MediaRequest
+            {
+                UserId = who.UserId, ProfileId = who.ProfileId, MediaType = mediaType, TmdbId = tmdbId,
+                Title = Cut(m.Title ?? "", 300), Year = Year(m.ReleaseDate), Poster = m.PosterPath,
+                Backdrop = m.BackdropPath, Overview = CutOrNull(m.Overview, 2000), OriginalLanguage = m.OriginalLanguage,
+            };
+        }
+        else
+        {
+            var t = await tmdb.GetAsync<TmdbClient.ShowIds>($"tv/{tmdbId}", ct,
+                        ("language", language), ("append_to_response", "external_ids"))
+                    ?? throw new RequestError("not_found");
+            request = new MediaRequest
+            {
+                UserId = who.UserId, ProfileId = who.ProfileId, MediaType = mediaType, TmdbId = tmdbId,
+                TvdbId = t.ExternalIds?.TvdbId, Title = Cut(t.Name ?? "", 300), Year = Year(t.FirstAirDate),
+                Poster = t.PosterPath, Backdrop = t.BackdropPath, Overview = CutOrNull(t.Overview, 2000),
+                OriginalLanguage = t.OriginalLanguage,
+            };
+        }
+        db.Requests.Add(request);
+        await db.SaveChangesAsync(ct);
+
+        if (options.AutoApprove || who.IsAdmin)
+            return await ApproveAsync(request.Id, await UsernameAsync(who.UserId, ct), "", ct);
+        await TellAdminsAsync(request, ct);
+        return request;
+    }
+
+    /// <summary>
+    /// Marks open requests whose title has arrived on the server as available, and tells
+    /// everyone who asked. Runs after each library scan and when the admin list opens.
+    /// </summary>
+    public async Task CheckAvailableAsync(CancellationToken ct)
+    {
+        var open = await db.Requests.Where(r => Open.Contains(r.Status)).ToListAsync(ct);
+        if (open.Count == 0) return;
+        var ids = open.Select(r => r.TmdbId).Distinct().ToList();
+        var found = await db.Items.AsNoTracking()
+            .Where(i => i.TmdbId != null && ids.Contains(i.TmdbId!.Value) && (i.Type == ItemType.Movie || i.Type == ItemType.Show))
+            .Select(i => new { i.Id, i.Type, Tmdb = i.TmdbId!.Value })
+            .ToListAsync(ct);
+        foreach (var r in open)
+        {
+            var type = r.MediaType == "movie" ? ItemType.Movie : ItemType.Show;
+            if (found.FirstOrDefault(i => i.Type == type && i.Tmdb == r.TmdbId) is not { } item) continue;
+            r.ItemId = item.Id;
+            r.Status = RequestStatus.Available;
+            r.AvailableAtUtc = DateTime.UtcNow;
+            await db.SaveChangesAsync(ct);
+            await NotifyRequestersAsync(r, "request_available", ct);
+        }
     }
 
     public async Task<MediaRequest> ApproveAsync(Guid id, string by, string note, CancellationToken ct, bool notify = true)
@@ -214,8 +310,8 @@ public sealed class RequestService(
 
         var settingsSnapshot = await settings.GetAsync<RequestSettings>(ct);
         var (connection, name) = r.MediaType == "movie"
-            ? (settingsSnapshot.Radarr, "radarr")
-            : (settingsSnapshot.Sonarr, "sonarr");
+            ? (settingsSnapshot.Radarr ?? new(), "radarr")
+            : (settingsSnapshot.Sonarr ?? new(), "sonarr");
         var key = await settings.GetSecretAsync(r.MediaType == "movie" ? "requests.radarrKey" : "requests.sonarrKey", ct);
         if (connection.IsSet && !string.IsNullOrWhiteSpace(key))
         {
