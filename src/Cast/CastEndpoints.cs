@@ -281,7 +281,8 @@ public static class CastEndpoints
             {
                 return Results.Json(new { code = e.Code, message = e.Message }, statusCode: 502);
             }
-            return Results.Ok(new { currentTime = grant.Started.OffsetSeconds });
+            // A direct-play seek moves the device itself, so the target is where it now stands.
+            return Results.Ok(new { currentTime = req.Action == "seek" && grant.Started.SessionId == null ? req.Position : grant.Started.OffsetSeconds });
         });
 
         api.MapGet("/cast/{id:guid}/status", async (Guid id,
