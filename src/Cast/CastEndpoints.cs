@@ -152,8 +152,8 @@ public static class CastEndpoints
 
             var startReq = new PlaybackEndpoints.StartRequest(
                 req.ItemId, req.FileId, req.AudioIndex,
-                // DLNA renderers get no subtitle track.
-                renderer != null ? null : req.SubtitleKey,
+                // DLNA renderers get no subtitle track ("" means none; null would let the server choose).
+                renderer != null ? "" : req.SubtitleKey,
                 Math.Max(0, req.StartSeconds),
                 req.MaxHeight, caps, renderer?.Name ?? "Chromecast",
                 null, req.MaxBitrateKbps);
@@ -281,7 +281,8 @@ public static class CastEndpoints
             {
                 return Results.Json(new { code = e.Code, message = e.Message }, statusCode: 502);
             }
-            return Results.Ok(new { currentTime = grant.Started.OffsetSeconds });
+            // A direct-play seek moves the device itself, so the target is where it now stands.
+            return Results.Ok(new { currentTime = req.Action == "seek" && grant.Started.SessionId == null ? req.Position : grant.Started.OffsetSeconds });
         });
 
         api.MapGet("/cast/{id:guid}/status", async (Guid id,
