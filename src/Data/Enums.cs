@@ -1,7 +1,7 @@
 namespace Marquee.Server.Data;
 
 /// <summary>What an item is. Movie, Show, Season and Episode come first: start-up code filters on their numbers.</summary>
-public enum ItemType { Movie, Show, Season, Episode, Extra, Track, Album, MusicAlbum, Artist, MusicVideo, Video, Photo, Audiobook, BookPart, Podcast, PodcastEpisode, Home }
+public enum ItemType { Movie, Show, Season, Episode, Extra, Track, Album, MusicAlbum, Artist, MusicVideo, Video, Photo, Audiobook, BookPart, Podcast, PodcastEpisode }
 
 public enum LibraryKind { Movies, Shows, Music, MusicVideos, Photos, Audiobooks, Podcasts, OtherVideos }
 

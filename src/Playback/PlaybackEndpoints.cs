@@ -59,7 +59,7 @@ public static class PlaybackEndpoints
         var item = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, principal.Access())
             .FirstOrDefaultAsync(i => i.Id == id, ct);
         if (item is null
-            || item.Type is not (ItemType.Movie or ItemType.Episode or ItemType.Extra or ItemType.Home))
+            || item.Type is not (ItemType.Movie or ItemType.Episode or ItemType.Extra or ItemType.Video))
             return Results.NotFound();
 
         // An episode takes its show's title, and the show's original language

@@ -14,7 +14,7 @@ namespace Marquee.Server.Data.Migrations;
 
 /// <inheritdoc />
 [DbContext(typeof(MarqueeDb))]
-[Migration("20261214061144_Library")]
+[Migration("20261214062721_Library")]
 public partial class Library : Migration
 {
     /// <inheritdoc />
@@ -144,6 +144,7 @@ public partial class Library : Migration
                 TagsJson = table.Column<string>(type: "TEXT", nullable: true),
                 Loudness = table.Column<string>(type: "TEXT", nullable: true),
                 LoudnessAudioIndex = table.Column<int>(type: "INTEGER", nullable: true),
+                LoudnessAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 AddedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
             },
             constraints: table =>
@@ -293,6 +294,7 @@ public partial class Library : Migration
                 RatingsUpdatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 FanartCheckedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 ExtrasCheckedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                TrailerKey = table.Column<string>(type: "TEXT", nullable: true),
                 SagaCheckedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 FolderPath = table.Column<string>(type: "TEXT", nullable: true),
                 Artist = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
@@ -330,6 +332,7 @@ public partial class Library : Migration
                 MinAge = table.Column<int>(type: "INTEGER", nullable: true),
                 PinHash = table.Column<string>(type: "TEXT", nullable: true),
                 ShowInContinue = table.Column<bool>(type: "INTEGER", nullable: false),
+                ReadOnly = table.Column<bool>(type: "INTEGER", nullable: false),
                 SortOrder = table.Column<int>(type: "INTEGER", nullable: false),
                 CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 LastScanAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -804,7 +807,7 @@ public partial class Library : Migration
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
                 ProfileId = table.Column<Guid>(type: "TEXT", nullable: false),
-                Name = table.Column<string>(type: "TEXT", maxLength: 60, nullable: false),
+                Name = table.Column<string>(type: "TEXT", maxLength: 60, nullable: true),
                 IsDefault = table.Column<bool>(type: "INTEGER", nullable: false),
                 CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 ShareToken = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true)
@@ -1559,6 +1562,9 @@ public partial class Library : Migration
                 b.Property<string>("PinHash")
                     .HasColumnType("TEXT");
 
+                b.Property<bool>("ReadOnly")
+                    .HasColumnType("INTEGER");
+
                 b.Property<bool>("ShowInContinue")
                     .HasColumnType("INTEGER");
 
@@ -1815,6 +1821,9 @@ public partial class Library : Migration
                 b.Property<string>("Loudness")
                     .HasColumnType("TEXT");
 
+                b.Property<DateTime?>("LoudnessAtUtc")
+                    .HasColumnType("TEXT");
+
                 b.Property<int?>("LoudnessAudioIndex")
                     .HasColumnType("INTEGER");
 
@@ -2057,6 +2066,9 @@ public partial class Library : Migration
 
                 b.Property<double?>("TmdbRating")
                     .HasColumnType("REAL");
+
+                b.Property<string>("TrailerKey")
+                    .HasColumnType("TEXT");
 
                 b.Property<int?>("TvdbId")
                     .HasColumnType("INTEGER");
@@ -3069,7 +3081,6 @@ public partial class Library : Migration
                     .HasColumnType("INTEGER");
 
                 b.Property<string>("Name")
-                    .IsRequired()
                     .HasMaxLength(60)
                     .HasColumnType("TEXT");
 

@@ -445,6 +445,9 @@ namespace Marquee.Server.Data.Migrations
                     b.Property<string>("PinHash")
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("ReadOnly")
+                        .HasColumnType("INTEGER");
+
                     b.Property<bool>("ShowInContinue")
                         .HasColumnType("INTEGER");
 
@@ -701,6 +704,9 @@ namespace Marquee.Server.Data.Migrations
                     b.Property<string>("Loudness")
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTime?>("LoudnessAtUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<int?>("LoudnessAudioIndex")
                         .HasColumnType("INTEGER");
 
@@ -943,6 +949,9 @@ namespace Marquee.Server.Data.Migrations
 
                     b.Property<double?>("TmdbRating")
                         .HasColumnType("REAL");
+
+                    b.Property<string>("TrailerKey")
+                        .HasColumnType("TEXT");
 
                     b.Property<int?>("TvdbId")
                         .HasColumnType("INTEGER");
@@ -1955,7 +1964,6 @@ namespace Marquee.Server.Data.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT");
 
