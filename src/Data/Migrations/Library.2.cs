@@ -14,7 +14,7 @@ namespace Marquee.Server.Data.Migrations;
 
 /// <inheritdoc />
 [DbContext(typeof(MarqueeDb))]
-[Migration("20261214062721_Library")]
+[Migration("20261214063148_Library")]
 public partial class Library : Migration
 {
     /// <inheritdoc />
@@ -361,7 +361,8 @@ public partial class Library : Migration
                 LastError = table.Column<string>(type: "TEXT", nullable: true),
                 CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 SharedLibraryIds = table.Column<string>(type: "TEXT", nullable: false),
-                RemoteAcceptsBackups = table.Column<bool>(type: "INTEGER", nullable: false)
+                RemoteAcceptsBackups = table.Column<bool>(type: "INTEGER", nullable: false),
+                ProtectedToken = table.Column<string>(type: "TEXT", nullable: true)
             },
             constraints: table =>
             {
@@ -1600,6 +1601,9 @@ public partial class Library : Migration
                 b.Property<string>("Name")
                     .IsRequired()
                     .HasMaxLength(100)
+                    .HasColumnType("TEXT");
+
+                b.Property<string>("ProtectedToken")
                     .HasColumnType("TEXT");
 
                 b.Property<bool>("RemoteAcceptsBackups")

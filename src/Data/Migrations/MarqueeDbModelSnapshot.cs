@@ -485,6 +485,9 @@ namespace Marquee.Server.Data.Migrations
                         .HasMaxLength(100)
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("ProtectedToken")
+                        .HasColumnType("TEXT");
+
                     b.Property<bool>("RemoteAcceptsBackups")
                         .HasColumnType("INTEGER");
 
