@@ -91,13 +91,16 @@ public static class Stubs
     private static readonly object Gate = new();
     public static string Root { get; } = FindRoot();
 
+    /// <summary>Where the SMTP stand-in keeps the mails it receives (.eml files).</summary>
+    public static string MailFolder { get; } = Path.Combine(Path.GetTempPath(), "marquee-stub-mail");
+
     public static void EnsureRunning()
     {
         lock (Gate)
         {
             if (Open(9101)) return;
             var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "run.py")}\" --quiet")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["STUB_MAIL_DIR"] = MailFolder } })!;
             p.OutputDataReceived += (_, _) => { };
             p.BeginOutputReadLine();
             AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { p.Kill(true); } catch (InvalidOperationException) { } };
