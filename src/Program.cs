@@ -332,6 +332,7 @@ public class Program
 
         builder.Services.AddSingleton<IptvService>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<IptvService>());
+        builder.Services.AddSingleton<IngestErrorRecorder>();
         builder.Services.AddSingleton<RecorderRegistry>();
         builder.Services.AddSingleton<LiveSessionManager>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<LiveSessionManager>());

@@ -486,14 +486,13 @@ public sealed class RecordingService(
             // Empty parts, such as a reconnect that received nothing, are left out of the join.
             var parts = Parts(Path.Combine(root, WorkFolder), id).Where(f => new FileInfo(f).Length > 0).ToList();
             if (parts.Count == 0) throw new InvalidOperationException("no_data");
-            // One folder per channel and day under the recordings folder; a "/" or ":" in a channel
-            // name would otherwise nest folders or fail on Windows.
-            var folder = PathGuard.Resolve(root, RecordingNames.Safe(rec.ChannelName ?? rec.ChannelId.ToString()[..8]), rec.StartUtc.ToLocalTime().ToString("yyyy-MM-dd"));
+            // The "Recordings" library is of Kind Shows, whose scan reads the first folder as the show and
+            // needs a season and episode number: "Title/Season YYYY/Title - SYYYYEnn (date).mkv", the
+            // number being the next free one.
+            var output = RecordingNames.FilePath(root, rec.Title, rec.StartUtc.ToLocalTime());
+            var folder = Path.GetDirectoryName(output)!;
             Directory.CreateDirectory(folder);
-            var name = RecordingNames.Safe(rec.Title);
-            var output = PathGuard.Resolve(folder, $"{name}.mkv");
-            // Another programme of the same title on the same channel and day must not overwrite this one.
-            for (var n = 2; File.Exists(output); n++) output = PathGuard.Resolve(folder, $"{name} ({n}).mkv");
+            var name = Path.GetFileNameWithoutExtension(output);
             var code = 0;
             if (parts.Count == 1)
             {

@@ -245,7 +245,8 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
         var id = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
         Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsJsonAsync("/api/live/recordings/now", new { channelId = app.VideoChannel })).StatusCode);
 
-        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).State) == RecordingState.Recording), 25));
+        var ok = await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).State) == RecordingState.Recording), 25);
+        Assert.True(ok, Db(db => db.Recordings.Single(r => r.Id == id).State + " " + db.Recordings.Single(r => r.Id == id).Error));
         await Task.Delay(3000);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync($"/api/live/recordings/{id}/stop", null)).StatusCode);
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).State) != RecordingState.Recording), 25));
@@ -258,6 +259,11 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
         var lib = Db(db => db.Libraries.AsNoTracking().Single(l => l.Name == "Recordings"));
         Assert.Contains(lib.Folders, f => rec.FilePath!.StartsWith(f));
         // The scanner files the recording, and the recorder links the item on a later tick.
+        Assert.Matches(@"Test Card/Season \d{4}/Test Card - S\d{4}E01 \(", rec.FilePath!.Replace('\\', '/'));
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Files.Any(f => f.Path == rec.FilePath))), 20));
+        app.Services.GetRequiredService<RecordingService>().Wake();
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).ItemId) is not null), 10));
+        var item = Db(db => db.Items.AsNoTracking().Single(i => i.Id == db.Recordings.Single(r => r.Id == id).ItemId));
+        Assert.Equal("Hour 0", item.Title);
     }
 }
