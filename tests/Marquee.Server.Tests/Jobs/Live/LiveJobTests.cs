@@ -182,6 +182,28 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
     }
 
     [Fact]
+    public async Task A_browser_without_the_feeds_codec_gets_a_transcoded_session_and_audio_only_feeds_play()
+    {
+        var admin = await app.ReadyAsync();
+        var caps = new { videoCodecs = new[] { "vp9" }, audioCodecs = new[] { "opus" }, containers = new[] { "mp4" } };
+        var res = await admin.PostAsJsonAsync($"/api/live/channels/{app.VideoChannel}/watch", new { capabilities = caps });
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        var w = await res.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Transcode", w.GetProperty("method").ToString());
+        var playlist = await admin.GetAsync(w.GetProperty("playbackUrl").GetString());
+        Assert.Equal(HttpStatusCode.OK, playlist.StatusCode);
+        Assert.Contains(".m4s", await playlist.Content.ReadAsStringAsync());
+        await admin.DeleteAsync($"/api/live/sessions/{w.GetProperty("sessionId").GetGuid()}/{w.GetProperty("viewerId").GetString()}");
+
+        // The stand-in's channels are WAV audio: no video to copy or transcode, the audio is encoded.
+        var audio = Db(db => db.Channels.AsNoTracking().First(c => c.SourceId == app.StandInSource && c.Enabled)).Id;
+        var a = await (await admin.PostAsJsonAsync($"/api/live/channels/{audio}/watch", new { capabilities = Caps })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(JsonValueKind.Null, a.GetProperty("videoCodec").ValueKind);
+        Assert.True(app.Services.GetRequiredService<LiveSessionManager>().Get(a.GetProperty("sessionId").GetGuid())?.EncodeAudio ?? true);
+        await admin.DeleteAsync($"/api/live/sessions/{a.GetProperty("sessionId").GetGuid()}/{a.GetProperty("viewerId").GetString()}");
+    }
+
+    [Fact]
     public async Task Recording_settings_are_read_and_saved()
     {
         var admin = await app.ReadyAsync();
