@@ -103,6 +103,21 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
     }
 
     [Fact]
+    public async Task The_refresh_loop_pulls_only_sources_whose_refresh_hours_are_up()
+    {
+        await app.ReadyAsync();
+        var stale = DateTime.UtcNow.AddHours(-25);
+        var recent = DateTime.UtcNow.AddHours(-1);
+        Db(db => db.IptvSources.Where(s => s.Id == app.StandInSource).ExecuteUpdate(u => u.SetProperty(s => s.LastRefreshAtUtc, stale)));
+        Db(db => db.IptvSources.Where(s => s.Id == app.VideoSource).ExecuteUpdate(u => u.SetProperty(s => s.LastRefreshAtUtc, recent)));
+        app.Services.GetRequiredService<IptvService>().Wake();
+        // The loop starts 20 s after the program does.
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(
+            Db(db => db.IptvSources.AsNoTracking().Single(s => s.Id == app.StandInSource).LastRefreshAtUtc) > DateTime.UtcNow.AddMinutes(-1)), 30));
+        Assert.Equal(recent, Db(db => db.IptvSources.AsNoTracking().Single(s => s.Id == app.VideoSource).LastRefreshAtUtc)!.Value, TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
     public async Task Admin_channel_list_edit_and_bulk_edit()
     {
         var admin = await app.ReadyAsync();
