@@ -296,11 +296,34 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
         var lib = Db(db => db.Libraries.AsNoTracking().Single(l => l.Name == "Recordings"));
         Assert.Contains(lib.Folders, f => rec.FilePath!.StartsWith(f));
         // The scanner files the recording, and the recorder links the item on a later tick.
-        Assert.Matches(@"Test Card/Season \d{4}/Test Card - S\d{4}E01 \(", rec.FilePath!.Replace('\\', '/'));
+        Assert.Matches(@"Test Card/Season \d{4}/Test Card - S\d{4}E\d{2} \(", rec.FilePath!.Replace('\\', '/'));
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Files.Any(f => f.Path == rec.FilePath))), 20));
         app.Services.GetRequiredService<RecordingService>().Wake();
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).ItemId) is not null), 10));
         var item = Db(db => db.Items.AsNoTracking().Single(i => i.Id == db.Recordings.Single(r => r.Id == id).ItemId));
         Assert.Equal("Hour 0", item.Title);
+    }
+
+    [Fact]
+    public async Task A_recording_shares_the_live_session_of_a_watched_channel_and_keeps_it_up()
+    {
+        var admin = await app.ReadyAsync();
+        var live = app.Services.GetRequiredService<LiveSessionManager>();
+        var w = await (await admin.PostAsJsonAsync($"/api/live/channels/{app.VideoChannel}/watch", new { capabilities = Caps })).Content.ReadFromJsonAsync<JsonElement>();
+        var session = live.Get(w.GetProperty("sessionId").GetGuid())!;
+        await admin.GetAsync(w.GetProperty("playbackUrl").GetString());
+
+        var id = (await (await admin.PostAsJsonAsync("/api/live/recordings/now", new { channelId = app.VideoChannel, minutes = 5 }))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(session.Viewers.Keys.Any(k => k.StartsWith("rec-"))), 25));
+        await admin.DeleteAsync($"/api/live/sessions/{session.Id}/{w.GetProperty("viewerId").GetString()}");
+        Assert.NotNull(live.Get(session.Id));   // the recording still holds it
+        await Task.Delay(3000);
+        await admin.PostAsync($"/api/live/recordings/{id}/stop", null);
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).State) != RecordingState.Recording), 25));
+        var rec = Db(db => db.Recordings.AsNoTracking().Single(r => r.Id == id));
+        Assert.True(rec.State == RecordingState.Completed, rec.Error);
+        Assert.True(rec.SizeBytes > 10_000);
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(live.Get(session.Id) is null), 5));
     }
 }
