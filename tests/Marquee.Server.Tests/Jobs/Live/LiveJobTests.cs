@@ -180,6 +180,8 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(a.GetProperty("sessionId").GetGuid(), b.GetProperty("sessionId").GetGuid());
         Assert.Single(live.Sessions, s => s.ChannelId == app.VideoChannel);
+        var now = app.Services.GetRequiredService<Marquee.Server.Playback.NowPlaying>().Current();
+        Assert.Contains(now, e => e.ItemId == app.VideoChannel && e.Live);
 
         var playlist = await admin.GetAsync(a.GetProperty("playbackUrl").GetString());
         Assert.Equal(HttpStatusCode.OK, playlist.StatusCode);
@@ -302,6 +304,12 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).ItemId) is not null), 10));
         var item = Db(db => db.Items.AsNoTracking().Single(i => i.Id == db.Recordings.Single(r => r.Id == id).ItemId));
         Assert.Equal("Hour 0", item.Title);
+
+        // Deleting a finished recording removes its file and folders and rescans the library.
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/live/recordings/{id}")).StatusCode);
+        Assert.False(File.Exists(rec.FilePath));
+        Assert.False(Db(db => db.Recordings.Any(r => r.Id == id)));
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(!Db(db => db.Files.Any(f => f.Path == rec.FilePath))), 10));
     }
 
     [Fact]
