@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Marquee.Server.Media;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Marquee.Server.Tests.Jobs.Listen;
+
+/// <summary>Tiny tagged audio made with ffmpeg, libraries made and scanned through the admin API.</summary>
+public static class ListenJobHelpers
+{
+    /// <summary>Writes a short sine tone to <paramref name="path"/> with the given tags (ffmpeg -metadata).</summary>
+    public static void Audio(string path, double seconds, params (string Key, string Value)[] tags)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", $"sine=d={seconds}" })
+            psi.ArgumentList.Add(a);
+        foreach (var (k, v) in tags) { psi.ArgumentList.Add("-metadata"); psi.ArgumentList.Add($"{k}={v}"); }
+        if (path.EndsWith(".wma")) { psi.ArgumentList.Add("-c:a"); psi.ArgumentList.Add("wmav2"); }
+        psi.ArgumentList.Add(path);
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0) throw new InvalidOperationException(err);
+    }
+
+    /// <summary>Creates a library through the admin API (which queues its first scan) and waits for that scan.</summary>
+    public static async Task<Guid> LibraryAsync(AppFactory app, HttpClient admin, string name, int kind, string folder)
+    {
+        var res = await admin.PostAsJsonAsync("/api/admin/libraries",
+            new { name, kind, folders = new[] { folder }, fetchMetadata = false, fetchSubtitles = false });
+        res.EnsureSuccessStatusCode();
+        var id = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        await ScannedAsync(app, id);
+        return id;
+    }
+
+    /// <summary>Waits until the library's scan is over (idle with a finished summary).</summary>
+    public static async Task ScannedAsync(AppFactory app, Guid id, DateTime? after = null)
+    {
+        var scanner = app.Services.GetRequiredService<LibraryScanner>();
+        for (var i = 0; i < 300; i++)
+        {
+            var s = scanner.GetStatus(id);
+            if (s.Phase == ScanPhase.Idle && s.Last is { } last && last.FinishedAtUtc >= (after ?? DateTime.MinValue)) return;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException($"scan of {id}: {scanner.GetStatus(id)}");
+    }
+
+    /// <summary>Waits for a condition the server reaches in the background.</summary>
+    public static async Task UntilAsync(Func<bool> done, string what)
+    {
+        for (var i = 0; i < 100; i++) { if (done()) return; await Task.Delay(100); }
+        throw new TimeoutException(what);
+    }
+}
