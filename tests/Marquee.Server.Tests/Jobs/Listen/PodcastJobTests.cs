@@ -225,7 +225,7 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
     }
 
     [Fact]
-    public async Task Force_refresh_brings_back_what_the_feed_holds()
+    public async Task Force_refresh_brings_back_what_the_feed_holds_and_auto_downloads_it()
     {
         var library = await lib.NewLibraryAsync("Refresh");
         var show = await lib.SubscribeAsync(library, "polder-praat");
@@ -238,6 +238,14 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
         body = await (await Admin.PostAsync($"/api/listen/podcasts/{show}/refresh", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(1, body.GetProperty("added").GetInt32());
         Assert.Equal("Dijken", lib.Episode("pp-1", show).Title);
+
+        // With auto-download on, a new episode found by a refresh is fetched into the show folder.
+        await Admin.PutAsJsonAsync($"/api/listen/podcasts/{show}/settings", new { autoDownload = true, keepEpisodes = 0 });
+        lib.Db(db => db.Items.Where(i => i.ParentId == show).ExecuteDelete());
+        await Admin.PostAsync($"/api/listen/podcasts/{show}/refresh", null);
+        var ep = lib.Episode("pp-1", show).Id;
+        await UntilAsync(() => lib.FileOf(ep) is not null, "auto-download of pp-1");
+        Assert.True(File.Exists(lib.FileOf(ep)!.Path));
         Assert.Equal("notFound", (await (await Admin.PostAsync($"/api/listen/podcasts/{Guid.NewGuid()}/refresh", null))
             .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
@@ -277,5 +285,25 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
         Assert.False(lib.Db(db => db.PodcastFeeds.Any(f => f.ItemId == show) || db.Files.Any(f => f.ItemId == ep)
             || db.Progress.Any(p => p.ItemId == ep)));
         Assert.Equal(HttpStatusCode.NotFound, (await Admin.DeleteAsync($"/api/listen/podcasts/{show}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_listener_in_a_group_hears_its_libraries_but_cannot_manage_podcasts()
+    {
+        var hidden = await lib.NewLibraryAsync("Hidden");
+        var user = new User { Username = "listener", NormalizedUsername = Marquee.Server.Auth.AuthHelpers.Normalize("listener"), Role = UserRole.User };
+        user.PasswordHash = new Microsoft.AspNetCore.Identity.PasswordHasher<User>().HashPassword(user, AppFactory.Password);
+        var group = new UserGroup { Name = "Listeners", Libraries = [lib.LibraryId] };
+        user.GroupIds = [group.Id];
+        lib.Db(db => { db.Groups.Add(group); db.Users.Add(user); return db.SaveChanges(); });
+        var client = lib.App.Client();
+        (await client.PostAsJsonAsync("/api/auth/login", new { username = "listener", password = AppFactory.Password })).EnsureSuccessStatusCode();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/api/listen/{lib.LibraryId}/podcasts")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/listen/{hidden}/podcasts")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/listen/podcasts/search?q=science")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync($"/api/listen/{lib.LibraryId}/podcasts", new { url = PodcastLibrary.Feeds + "polder-praat.xml" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync($"/api/listen/podcasts/{lib.ShowId}")).StatusCode);
+        Assert.True(lib.Db(db => db.Items.Any(i => i.Id == lib.ShowId)));
     }
 }
