@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -36,15 +35,9 @@ public sealed class AudiobookLibrary : IAsyncLifetime
         var meta = path + ".txt";
         File.WriteAllText(meta, ";FFMETADATA1\nalbum=Short Tales\nartist=Ann Author\ndate=2005\n" +
             "[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=2000\ntitle=Alpha\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=2000\nEND=4000\ntitle=Beta\n");
-        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", "sine=d=4", "-i", meta,
-                     "-map", "0:a", "-map_metadata", "1", "-map_chapters", "1", "-c:a", "aac", "-f", "mp4", path })
-            psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
+        Ffmpeg("-f", "lavfi", "-i", "sine=d=4", "-i", meta, "-map", "0:a", "-map_metadata", "1", "-map_chapters", "1",
+            "-c:a", "aac", "-f", "mp4", path);
         File.Delete(meta);
-        if (p.ExitCode != 0) throw new InvalidOperationException(err);
     }
 
     public T Db<T>(Func<MarqueeDb, T> read)

@@ -13,12 +13,17 @@ public static class ListenJobHelpers
     public static void Audio(string path, double seconds, params (string Key, string Value)[] tags)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var args = new List<string> { "-f", "lavfi", "-i", $"sine=d={seconds}" };
+        foreach (var (k, v) in tags) args.AddRange(["-metadata", $"{k}={v}"]);
+        if (path.EndsWith(".wma")) args.AddRange(["-c:a", "wmav2"]);
+        Ffmpeg([.. args, path]);
+    }
+
+    /// <summary>Runs ffmpeg with the given arguments (quiet, overwriting).</summary>
+    public static void Ffmpeg(params string[] args)
+    {
         var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", $"sine=d={seconds}" })
-            psi.ArgumentList.Add(a);
-        foreach (var (k, v) in tags) { psi.ArgumentList.Add("-metadata"); psi.ArgumentList.Add($"{k}={v}"); }
-        if (path.EndsWith(".wma")) { psi.ArgumentList.Add("-c:a"); psi.ArgumentList.Add("wmav2"); }
-        psi.ArgumentList.Add(path);
+        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(args)) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEnd();
         p.WaitForExit();

@@ -28,6 +28,14 @@ public sealed class MusicLibrary : IAsyncLifetime
             ("artist", "Alpha"), ("album_artist", "Alpha"), ("album", "Second Wind"), ("title", "Gust"), ("track", "1"), ("genre", "Jazz"), ("date", "2022"));
         Audio(Path.Combine(Folder, "Beta", "Blue Notes", "01.mp3"), 1,
             ("artist", "Beta"), ("album_artist", "Beta"), ("album", "Blue Notes"), ("title", "Indigo"), ("track", "1"), ("genre", "Jazz"), ("date", "2021"));
+        // A cover image beside one album's songs; art embedded in the other album's song.
+        Ffmpeg("-f", "lavfi", "-i", "color=red:s=64x64", "-frames:v", "1", Path.Combine(Folder, "Alpha", "First Light", "cover.jpg"));
+        var song = Path.Combine(Folder, "Beta", "Blue Notes", "01.mp3");
+        var art = Path.Combine(App.DataFolder, "art.jpg");
+        Ffmpeg("-f", "lavfi", "-i", "color=blue:s=64x64", "-frames:v", "1", art);
+        Ffmpeg("-i", song, "-i", art, "-map", "0:a", "-map", "1:v", "-c:a", "copy",
+            "-c:v", "mjpeg", "-disposition:v", "attached_pic", "-id3v2_version", "3", song + ".tmp.mp3");
+        File.Move(song + ".tmp.mp3", song, true);
         LibraryId = await LibraryAsync(App, Admin, "Music", (int)LibraryKind.Music, Folder);
     }
 
@@ -73,6 +81,17 @@ public sealed class MusicJobTests(MusicLibrary lib) : IClassFixture<MusicLibrary
         Assert.Contains("Rock", first.Genres);
         Assert.Equal(2, lib.Db(db => db.Items.Count(i => i.Type == ItemType.Artist && i.LibraryId == lib.LibraryId)));
         Assert.Equal(4, lib.Db(db => db.Items.Count(i => i.Type == ItemType.Track && i.LibraryId == lib.LibraryId)));
+
+        // Covers: from the image beside the songs, from the art embedded in a song; tracks and artists take them up.
+        var artwork = lib.App.Services.GetRequiredService<Marquee.Server.Media.LocalArtwork>();
+        var blue = Item(ItemType.MusicAlbum, "Blue Notes");
+        Assert.NotNull(first.Poster);
+        Assert.NotNull(blue.Poster);
+        Assert.True(File.Exists(artwork.ThumbPath(first.Id)));
+        Assert.True(File.Exists(artwork.ThumbPath(blue.Id)));
+        Assert.Equal(first.Poster, noon.Poster);
+        Assert.NotNull(Item(ItemType.Artist, "Beta").Poster);
+        Assert.Null(Item(ItemType.MusicAlbum, "Second Wind").Poster);
     }
 
     [Fact]
