@@ -181,6 +181,12 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
         Assert.Equal(HttpStatusCode.PartialContent, slice.StatusCode);
         Assert.Equal("bytes 8-11/32044", slice.Content.Headers.ContentRange?.ToString());
         Assert.Equal("WAVE"u8.ToArray(), await slice.Content.ReadAsByteArrayAsync());
+
+        // A source that is gone answers 502.
+        var library = await lib.NewLibraryAsync("Dead");
+        var dead = lib.Episode("pp-1", await lib.SubscribeAsync(library, "polder-praat")).Id;
+        lib.Db(db => db.Items.Where(i => i.Id == dead).ExecuteUpdate(u => u.SetProperty(i => i.SourceUrl, "http://127.0.0.1:9115/audio/gone.wav")));
+        Assert.Equal(HttpStatusCode.BadGateway, (await Admin.GetAsync($"/api/listen/stream/{dead}")).StatusCode);
     }
 
     [Fact]
