@@ -12,7 +12,7 @@ namespace Marquee.Server.Tests.Jobs.Browse;
 
 /// <summary>The browse jobs under /api, called as the web client calls them.</summary>
 [Collection("app")]
-public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
+public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
 {
     static async Task<JsonElement> Json(HttpResponseMessage res)
     {
@@ -25,7 +25,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Library_list_counts_titles_and_marks_hidden()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var lib = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "List Movies");
@@ -48,9 +48,9 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Home_shows_continue_watchlist_collection_recent_rows_and_hero()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var me = await app.AdminIdAsync();
-        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/admin/settings/home", new { showHero = true })).StatusCode);
+        Assert.True((await client.PutAsJsonAsync("/api/admin/settings/home", new { showHero = true })).IsSuccessStatusCode);
         var (lib, started, listed, coll) = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "Home Movies");
@@ -82,7 +82,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Home_layout_is_saved_per_profile_and_merged_with_new_sections()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var before = await Json(await client.GetAsync("/api/home/layout"));
         var ids = before.GetProperty("sections").EnumerateArray().Select(s => s.GetProperty("id").GetString()!).ToList();
         Assert.Contains("continue", ids);
@@ -108,7 +108,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Library_page_filters_sorts_pages_and_counts_letters()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var me = await app.AdminIdAsync();
         var lib = await app.DbAsync(db =>
         {
@@ -125,23 +125,23 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(4, page.GetProperty("total").GetInt32());
         Assert.Equal(["Alpha", "Echo"], Titles(page.GetProperty("items")));
 
-        var drama = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items?genre=Drama&sort=year&dir=desc&take=10"));
+        var drama = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items?genre=Drama&sort=year&skip=0&take=10"));
         Assert.Equal(["42 Days", "Echo", "Alpha"], Titles(drama.GetProperty("items")));
 
-        var unwatched = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items?filter=unwatched&take=10"));
+        var unwatched = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items?filter=unwatched&skip=0&take=10"));
         Assert.Equal(3, unwatched.GetProperty("total").GetInt32());
 
         var letters = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/letters"));
         var counts = letters.EnumerateArray().ToDictionary(l => l.GetProperty("letter").GetString()!, l => l.GetProperty("count").GetInt32());
         Assert.Equal(new Dictionary<string, int> { ["#"] = 1, ["A"] = 1, ["E"] = 2 }, counts);
         Assert.Empty((await Json(await client.GetAsync($"/api/libraries/{lib.Id}/letters?sort=year"))).EnumerateArray());
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/libraries/{Guid.NewGuid()}/items")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/libraries/{Guid.NewGuid()}/items?skip=0&take=50")).StatusCode);
     }
 
     [Fact]
     public async Task Library_pin_locks_until_unlocked_and_lock_closes_again()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var lib = await app.DbAsync(async db =>
         {
             var l = db.Library(LibraryKind.Movies, "Locked");
@@ -153,7 +153,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
         });
         try
         {
-            var locked = await client.GetAsync($"/api/libraries/{lib.Id}/items");
+            var locked = await client.GetAsync($"/api/libraries/{lib.Id}/items?skip=0&take=50");
             Assert.Equal(HttpStatusCode.Forbidden, locked.StatusCode);
             Assert.Contains("library_locked", await locked.Content.ReadAsStringAsync());
 
@@ -163,11 +163,11 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
             var right = await client.PostAsJsonAsync($"/api/libraries/{lib.Id}/unlock", new { pin = "1234" });
             Assert.True((await Json(right)).GetProperty("minutes").GetInt32() > 0);
 
-            var open = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items"));
+            var open = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/items?skip=0&take=50"));
             Assert.Equal(["Secret"], Titles(open.GetProperty("items")));
 
             Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync($"/api/libraries/{lib.Id}/lock", null)).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"/api/libraries/{lib.Id}/items")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"/api/libraries/{lib.Id}/items?skip=0&take=50")).StatusCode);
         }
         finally
         {
@@ -184,7 +184,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Library_recommended_rows_hold_its_titles()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var lib = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "Recommended");
@@ -205,7 +205,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Facets_genres_shuffle_and_artists_describe_a_library()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var (shows, music, videos) = await app.DbAsync(db =>
         {
             var shows = db.Library(LibraryKind.Shows, "Facet Shows");
@@ -253,7 +253,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Item_detail_extras_and_more_like_this()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var (movie, similar) = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "Detail");
@@ -283,7 +283,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Mark_watched_marks_a_show_and_hide_takes_it_off_continue()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var me = await app.AdminIdAsync();
         var (show, e1, e2) = await app.DbAsync(db =>
         {
@@ -319,7 +319,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Search_finds_titles_starting_with_the_term_first()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "Search");
@@ -336,7 +336,7 @@ public sealed class BrowseJobTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task Images_serve_local_artwork_and_cache_posters_from_the_image_host()
     {
-        var client = await app.AdminAsync();
+        var client = await app.AdminOnceAsync();
         var local = app.Services.GetRequiredService<LocalArtwork>();
         Directory.CreateDirectory(local.Folder);
         await File.WriteAllBytesAsync(Path.Combine(local.Folder, "mq-test.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);

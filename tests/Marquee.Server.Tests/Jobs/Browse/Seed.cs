@@ -38,9 +38,9 @@ internal static class Seed
         return item;
     }
 
-    public static MediaFile File(this MarqueeDb db, MediaItem item, string path = "/none.mkv", Action<MediaFile>? set = null)
+    public static MediaFile File(this MarqueeDb db, MediaItem item, string? path = null, Action<MediaFile>? set = null)
     {
-        var file = new MediaFile { ItemId = item.Id, LibraryId = item.LibraryId, Path = path, Container = "mkv" };
+        var file = new MediaFile { ItemId = item.Id, LibraryId = item.LibraryId, Path = path ?? "/none/" + Guid.NewGuid() + ".mkv", Container = "mkv" };
         set?.Invoke(file);
         db.Files.Add(file);
         return file;
@@ -63,4 +63,13 @@ internal static class Seed
         if (p.ExitCode != 0) throw new InvalidOperationException(p.StandardError.ReadToEnd());
         return path;
     }
+}
+
+/// <summary>One app per test class (xunit wants a fixture with a single public constructor).</summary>
+public sealed class BrowseApp : AppFactory
+{
+    private Task<HttpClient>? admin;
+
+    /// <summary>One signed-in admin client for the whole class (sign-ins are rate limited).</summary>
+    public Task<HttpClient> AdminOnceAsync() => admin ??= AdminAsync();
 }
