@@ -46,6 +46,19 @@ internal static class Seed
         return file;
     }
 
+    /// <summary>Fills a file row from ffprobe the way the scanner does.</summary>
+    public static async Task<MediaFile> ProbedFileAsync(this AppFactory app, MarqueeDb db, MediaItem item, string path)
+    {
+        var probe = await app.Services.GetRequiredService<Media.MediaProbe>().ProbeAsync(path, default);
+        return db.File(item, path, f =>
+        {
+            f.Size = new FileInfo(path).Length; f.Container = probe.Container; f.DurationSeconds = probe.Duration;
+            f.VideoCodec = probe.VideoCodec; f.Width = probe.Width; f.Height = probe.Height; f.DynamicRange = probe.DynamicRange;
+            f.AudioJson = System.Text.Json.JsonSerializer.Serialize(probe.Audio, Media.LibraryScanner.Json);
+            f.SubtitlesJson = System.Text.Json.JsonSerializer.Serialize(probe.Subtitles, Media.LibraryScanner.Json);
+        });
+    }
+
     /// <summary>A two-second test clip (H.264 + AAC, with an SRT subtitle track when asked) in a temp folder.</summary>
     public static string Clip(string name, bool subtitles = false)
     {
