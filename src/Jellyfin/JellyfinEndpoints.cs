@@ -162,7 +162,7 @@ public static class JellyfinEndpoints
     /// </summary>
     internal static object User(Data.User user, Guid serverId) => new
     {
-        user.Username,
+        Name = user.Username,
         ServerId = JellyfinDtos.Id(serverId),
         Id = JellyfinDtos.Id(user.Id),
         HasPassword = true,

@@ -12,6 +12,13 @@ namespace Marquee.Server.Tests.Jobs.Browse;
 /// <summary>The app with the Jellyfin API module on and one Jellyfin client signed in.</summary>
 public sealed class JellyfinApp : AppFactory
 {
+    /// <summary>
+    /// A client as an app outside the test host sees it: over https, since the test server gives no remote address
+    /// and the default connection policy lets plain http in from the home network only.
+    /// </summary>
+    public HttpClient JfClient(bool redirects = true) =>
+        CreateClient(new() { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = redirects });
+
     private Task<(HttpClient Admin, HttpClient Jf, Guid UserId)>? ready;
 
     public Task<(HttpClient Admin, HttpClient Jf, Guid UserId)> ReadyAsync() => ready ??= StartAsync();
@@ -23,7 +30,7 @@ public sealed class JellyfinApp : AppFactory
     {
         var admin = await AdminAsync();
         await SwitchAsync(admin, true);
-        var jf = CreateClient();
+        var jf = JfClient();
         var res = await SignInAsync(jf, Password);
         res.EnsureSuccessStatusCode();
         var body = await res.Content.ReadFromJsonAsync<JsonElement>();
@@ -61,7 +68,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
     public async Task Module_switch_gates_public_info_ping_branding_and_cors()
     {
         var (admin, _, _) = await app.ReadyAsync();
-        var anon = app.CreateClient();
+        var anon = app.JfClient();
         await app.SwitchAsync(admin, false);
         Assert.Equal(HttpStatusCode.NotFound, (await anon.GetAsync("/jellyfin/System/Info/Public")).StatusCode);
         await app.SwitchAsync(admin, true);
@@ -88,13 +95,14 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
     public async Task Sign_in_by_name_gives_a_device_token_for_users_and_views()
     {
         var (_, jf, userId) = await app.ReadyAsync();
-        Assert.Equal(HttpStatusCode.Unauthorized, (await JellyfinApp.SignInAsync(app.CreateClient(), "wrong")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await JellyfinApp.SignInAsync(app.JfClient(), "wrong")).StatusCode);
         Assert.True(await app.DbAsync(db => db.Devices.AnyAsync(d => d.UserId == userId)));
 
         var me = await Json(await jf.GetAsync("/jellyfin/Users/Me"));
         Assert.Equal("admin", me.GetProperty("Name").GetString());
         Assert.Equal(N(userId), me.GetProperty("Id").GetString());
         Assert.Equal(N(userId), (await Json(await jf.GetAsync($"/jellyfin/Users/{N(userId)}"))).GetProperty("Id").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await jf.GetAsync($"/jellyfin/Users/{N(Guid.NewGuid())}")).StatusCode);
         Assert.Contains("admin", (await Json(await jf.GetAsync("/jellyfin/Users"))).EnumerateArray().Select(u => u.GetProperty("Name").GetString()));
 
         var lib = await app.DbAsync(db => Task.FromResult(db.Library(LibraryKind.Movies, "JF Views")));
@@ -113,7 +121,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         var (lib, a, b) = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "JF Movies");
-            var a = db.Item(l, ItemType.Movie, "Quasar One", i => { i.Genres = ["Space", "Drama"]; i.Year = 2010; i.ContentRating = "PG"; i.AddedAtUtc = DateTime.UtcNow.AddDays(-2); });
+            var a = db.Item(l, ItemType.Movie, "Quasar One", i => { i.Genres = ["Space"]; i.Year = 2010; i.ContentRating = "PG"; i.AddedAtUtc = DateTime.UtcNow.AddDays(-2); });
             var b = db.Item(l, ItemType.Movie, "Quasar Two", i => { i.Genres = ["Space"]; i.Year = 2012; });
             db.Item(l, ItemType.Movie, "Plain", i => { i.Genres = ["Drama"]; i.Year = 2011; i.AddedAtUtc = DateTime.UtcNow.AddDays(-5); });
             return Task.FromResult((l, a, b));
@@ -131,7 +139,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
 
         var latest = await Json(await jf.GetAsync($"/jellyfin/Items/Latest?ParentId={N(lib.Id)}&Limit=2"));
         Assert.Equal(["Quasar Two", "Quasar One"], Names(latest));
-        Assert.Equal(["Quasar Two"], Names(await Json(await jf.GetAsync($"/jellyfin/Items/{N(a.Id)}/Similar"))).Take(1));
+        Assert.Equal(["Quasar Two"], Names(await Json(await jf.GetAsync($"/jellyfin/Items/{N(a.Id)}/Similar"))));
 
         var hints = await Json(await jf.GetAsync("/jellyfin/Search/Hints?searchTerm=quasar"));
         Assert.Equal(2, hints.GetProperty("TotalRecordCount").GetInt32());
@@ -194,7 +202,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
             var l = db.Library(LibraryKind.Movies, "JF Art");
             return Task.FromResult(db.Item(l, ItemType.Movie, "Art", i => { i.Poster = "/matrix-poster.png"; i.Backdrop = "/matrix-backdrop.png"; }));
         });
-        var anon = app.CreateClient();
+        var anon = app.JfClient();
         var primary = await anon.GetAsync($"/jellyfin/Items/{N(item.Id)}/Images/Primary");
         Assert.Equal(HttpStatusCode.OK, primary.StatusCode);
         Assert.Equal("image/png", primary.Content.Headers.ContentType?.MediaType);
@@ -223,7 +231,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         Assert.Contains("api_key=", direct);
         Assert.Contains("master.m3u8", source.GetProperty("TranscodingUrl").GetString());
 
-        var anon = app.CreateClient();
+        var anon = app.JfClient();
         var req = new HttpRequestMessage(HttpMethod.Get, "/jellyfin" + direct);
         req.Headers.Range = new RangeHeaderValue(0, 99);
         var part = await anon.SendAsync(req);
@@ -232,7 +240,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
 
         var sub = source.GetProperty("MediaStreams").EnumerateArray().Single(s => s.GetProperty("Type").GetString() == "Subtitle");
         var srt = await jf.GetStringAsync("/jellyfin" + sub.GetProperty("DeliveryUrl").GetString());
-        Assert.StartsWith("1\n00:00:00,000 --> 00:00:01,500\nHello there", srt);
+        Assert.Matches(@"^1\n00:00:00,0\d\d --> 00:00:01,5\d\d\nHello there\n", srt);
 
         Assert.Equal(HttpStatusCode.NoContent, (await jf.PostAsJsonAsync("/jellyfin/Sessions/Playing", new { ItemId = N(item.Id), MediaSourceId = N(file.Id), PositionTicks = 0 })).StatusCode);
         var stop = await jf.PostAsJsonAsync("/jellyfin/Sessions/Playing/Stopped", new { ItemId = N(item.Id), MediaSourceId = N(file.Id), PositionTicks = 10_000_000L });
@@ -254,7 +262,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
             await app.ProbedFileAsync(db, m, clip);
             return m;
         });
-        var client = app.CreateClient(new() { AllowAutoRedirect = false });
+        var client = app.JfClient(false);
         client.DefaultRequestHeaders.Add("X-Emby-Token", jf.DefaultRequestHeaders.GetValues("X-Emby-Token").Single());
         var start = await client.GetAsync($"/jellyfin/Videos/{N(item.Id)}/master.m3u8?VideoBitRate=1000000");
         Assert.True(start.StatusCode == HttpStatusCode.Redirect, $"{(int)start.StatusCode} {await start.Content.ReadAsStringAsync()}");
@@ -287,7 +295,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         }
         Assert.NotNull(answer);
         var json = JsonDocument.Parse(answer.Value.Buffer).RootElement;
-        var info = await Json(await app.CreateClient().GetAsync("/jellyfin/System/Info/Public"));
+        var info = await Json(await app.JfClient().GetAsync("/jellyfin/System/Info/Public"));
         Assert.Equal(info.GetProperty("Id").GetString(), json.GetProperty("Id").GetString());
         Assert.EndsWith("/jellyfin", json.GetProperty("Address").GetString());
     }

@@ -49,13 +49,13 @@ internal static class Seed
     /// <summary>Fills a file row from ffprobe the way the scanner does.</summary>
     public static async Task<MediaFile> ProbedFileAsync(this AppFactory app, MarqueeDb db, MediaItem item, string path)
     {
-        var probe = await app.Services.GetRequiredService<Media.MediaProbe>().ProbeAsync(path, default);
+        var probe = await app.Services.GetRequiredService<Marquee.Server.Media.MediaProbe>().ProbeAsync(path, default);
         return db.File(item, path, f =>
         {
             f.Size = new FileInfo(path).Length; f.Container = probe.Container; f.DurationSeconds = probe.Duration;
             f.VideoCodec = probe.VideoCodec; f.Width = probe.Width; f.Height = probe.Height; f.DynamicRange = probe.DynamicRange;
-            f.AudioJson = System.Text.Json.JsonSerializer.Serialize(probe.Audio, Media.LibraryScanner.Json);
-            f.SubtitlesJson = System.Text.Json.JsonSerializer.Serialize(probe.Subtitles, Media.LibraryScanner.Json);
+            f.AudioJson = System.Text.Json.JsonSerializer.Serialize(probe.Audio, Marquee.Server.Media.LibraryScanner.Json);
+            f.SubtitlesJson = System.Text.Json.JsonSerializer.Serialize(probe.Subtitles, Marquee.Server.Media.LibraryScanner.Json);
         });
     }
 
