@@ -354,4 +354,34 @@ public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/images/poster/not-there.png")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/images/huge/matrix-poster.png")).StatusCode);
     }
+
+    [Fact]
+    public async Task A_kids_profile_sees_only_titles_within_its_age_and_keeps_its_own_progress()
+    {
+        var kid = await app.AdminAsync();
+        var created = await Json(await kid.PostAsJsonAsync("/api/profiles", new { name = "Kid", avatar = 1, isKids = true, maxAge = 12 }));
+        var profileId = created.GetProperty("id").GetGuid();
+        Assert.True((await kid.PostAsJsonAsync($"/api/profiles/{profileId}/switch", new { pin = (string?)null })).IsSuccessStatusCode);
+        var (lib, family, adult) = await app.DbAsync(db =>
+        {
+            var l = db.Library(LibraryKind.Movies, "Ages");
+            var family = db.Item(l, ItemType.Movie, "Agetest Family", i => i.ContentRating = "PG");
+            var adult = db.Item(l, ItemType.Movie, "Agetest Adult", i => i.ContentRating = "R");
+            db.Item(l, ItemType.Movie, "Agetest Unrated");
+            return Task.FromResult((l, family, adult));
+        });
+
+        var page = await Json(await kid.GetAsync($"/api/libraries/{lib.Id}/items?skip=0&take=50"));
+        Assert.Equal(["Agetest Family"], Titles(page.GetProperty("items")));
+        Assert.Equal(["Agetest Family"], Titles(await Json(await kid.GetAsync("/api/search?q=agetest"))));
+        Assert.Equal(HttpStatusCode.NotFound, (await kid.GetAsync($"/api/items/{adult.Id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await kid.PostAsJsonAsync($"/api/items/{adult.Id}/watched", new { watched = true })).StatusCode);
+
+        Assert.Equal(HttpStatusCode.NoContent, (await kid.PostAsJsonAsync($"/api/items/{family.Id}/watched", new { watched = true })).StatusCode);
+        var me = await app.AdminIdAsync();
+        Assert.True(await app.DbAsync(db => db.Progress.AnyAsync(p => p.ProfileId == profileId && p.ItemId == family.Id && p.Watched)));
+        Assert.False(await app.DbAsync(db => db.Progress.AnyAsync(p => p.ProfileId == me && p.ItemId == family.Id)));
+        var admin = await app.AdminOnceAsync();
+        Assert.Equal(3, (await Json(await admin.GetAsync($"/api/libraries/{lib.Id}/items?skip=0&take=50"))).GetProperty("total").GetInt32());
+    }
 }

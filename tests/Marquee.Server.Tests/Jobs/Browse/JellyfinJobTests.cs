@@ -38,13 +38,13 @@ public sealed class JellyfinApp : AppFactory
         return (admin, jf, Guid.Parse(body.GetProperty("User").GetProperty("Id").GetString()!));
     }
 
-    public static Task<HttpResponseMessage> SignInAsync(HttpClient client, string password)
+    public static Task<HttpResponseMessage> SignInAsync(HttpClient client, string password, string deviceId = "dev-1")
     {
         var req = new HttpRequestMessage(HttpMethod.Post, "/jellyfin/Users/AuthenticateByName")
         {
             Content = JsonContent.Create(new { Username = "admin", Pw = password }),
         };
-        req.Headers.TryAddWithoutValidation("Authorization", "MediaBrowser Client=\"Jellyfin Web\", Device=\"Firefox\", DeviceId=\"dev-1\", Version=\"10.10.3\"");
+        req.Headers.TryAddWithoutValidation("Authorization", $"MediaBrowser Client=\"Jellyfin Web\", Device=\"Firefox\", DeviceId=\"{deviceId}\", Version=\"10.10.3\"");
         return client.SendAsync(req);
     }
 }
@@ -112,6 +112,17 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         Assert.Equal("movies", view.GetProperty("CollectionType").GetString());
         Assert.Contains("JF Views", Names(await Json(await jf.GetAsync("/jellyfin/Library/MediaFolders"))));
         Assert.Contains("JF Views", Names(await Json(await jf.GetAsync($"/jellyfin/Users/{N(userId)}/Views"))));
+
+        // A second device signs in, reads with the token in the Authorization header, and signs out.
+        var other = app.JfClient();
+        var token = (await Json(await JellyfinApp.SignInAsync(other, AppFactory.Password, "dev-2"))).GetProperty("AccessToken").GetString();
+        Assert.StartsWith("nfd_", token);
+        other.DefaultRequestHeaders.TryAddWithoutValidation("Authorization",
+            $"MediaBrowser Client=\"Jellyfin Web\", Device=\"Firefox\", DeviceId=\"dev-2\", Version=\"10.10.3\", Token=\"{token}\"");
+        Assert.Equal(HttpStatusCode.OK, (await other.GetAsync("/jellyfin/Users/Me")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await other.PostAsync("/jellyfin/Sessions/Logout", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/jellyfin/Users/Me")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await jf.GetAsync("/jellyfin/Users/Me")).StatusCode);
     }
 
     [Fact]
@@ -154,6 +165,8 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         Assert.Equal([2010, 2011, 2012], filters.GetProperty("Years").EnumerateArray().Select(y => y.GetInt32()));
         Assert.Equal(["PG"], filters.GetProperty("OfficialRatings").EnumerateArray().Select(y => y.GetString()));
         Assert.Equal(HttpStatusCode.NotFound, (await jf.GetAsync($"/jellyfin/Items/{N(Guid.NewGuid())}")).StatusCode);
+        Assert.Equal(0, (await Json(await jf.GetAsync($"/jellyfin/Items/{N(a.Id)}/Intros"))).GetProperty("TotalRecordCount").GetInt32());
+        Assert.Equal(HttpStatusCode.NotFound, (await jf.GetAsync("/jellyfin/Not/A/Route")).StatusCode);
     }
 
     [Fact]
