@@ -254,17 +254,17 @@ public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
     public async Task Item_detail_extras_and_more_like_this()
     {
         var client = await app.AdminOnceAsync();
-        var (movie, similar) = await app.DbAsync(db =>
+        var movie = await app.DbAsync(db =>
         {
             var l = db.Library(LibraryKind.Movies, "Detail");
             var movie = db.Item(l, ItemType.Movie, "Main Film", i => { i.Genres = ["Western"]; i.Year = 1999; i.Overview = "Plot"; i.TrailerKey = "yt1";
                 i.CastJson = """[{"name":"Ann Actor","character":"Hero"}]"""; i.ExtrasCheckedAtUtc = DateTime.UtcNow; });
-            var similar = db.Item(l, ItemType.Movie, "Like It", i => i.Genres = ["Western"]);
+            db.Item(l, ItemType.Movie, "Like It", i => i.Genres = ["Western"]);
             var extra = db.Item(l, ItemType.Extra, "Behind", i => { i.ShowId = movie.Id; i.ExtraKind = Data.ExtraKind.BehindTheScenes; });
             db.File(extra, set: f => f.DurationSeconds = 30);
             var broken = db.Item(l, ItemType.Extra, "Broken", i => i.ShowId = movie.Id);
             db.File(broken, set: f => f.ProbeError = "bad");
-            return Task.FromResult((movie, similar));
+            return Task.FromResult(movie);
         });
 
         var detail = await Json(await client.GetAsync($"/api/items/{movie.Id}"));
@@ -278,6 +278,25 @@ public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
         var list = extras.GetProperty("extras").EnumerateArray().ToList();
         Assert.Equal("Behind", Assert.Single(list).GetProperty("title").GetString());
         Assert.Equal("BehindTheScenes", list[0].GetProperty("category").GetString());
+
+        // With a movie-database key the trailer and recommendations are fetched once and kept on the row.
+        using (var scope = app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<Settings.SettingsService>().SetSecretAsync("metadata.tmdbKey", "test-key");
+        var matrix = await app.DbAsync(db =>
+        {
+            var l = db.Library(LibraryKind.Movies, "Tmdb Extras");
+            var matrix = db.Item(l, ItemType.Movie, "The Matrix", i => { i.TmdbId = 603; i.Genres = ["Tmdbtest"]; });
+            db.Item(l, ItemType.Movie, "Same Genre", i => i.Genres = ["Tmdbtest"]);
+            db.Item(l, ItemType.Movie, "Inception", i => i.TmdbId = 27205);
+            return Task.FromResult(matrix);
+        });
+        var fetched = await Json(await client.GetAsync($"/api/items/{matrix.Id}/extras"));
+        Assert.Equal("m8e-FF8MsqU", fetched.GetProperty("trailerKey").GetString());
+        Assert.Equal(["Inception", "Same Genre"], Titles(fetched.GetProperty("cards")));
+        var row = await app.DbAsync(db => db.Items.SingleAsync(i => i.Id == matrix.Id));
+        Assert.Equal("m8e-FF8MsqU", row.TrailerKey);
+        Assert.Equal([604, 27205], row.RelatedTmdbIds);
+        Assert.NotNull(row.ExtrasCheckedAtUtc);
     }
 
     [Fact]
