@@ -135,6 +135,8 @@ public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
         var counts = letters.EnumerateArray().ToDictionary(l => l.GetProperty("letter").GetString()!, l => l.GetProperty("count").GetInt32());
         Assert.Equal(new Dictionary<string, int> { ["#"] = 1, ["A"] = 1, ["E"] = 2 }, counts);
         Assert.Empty((await Json(await client.GetAsync($"/api/libraries/{lib.Id}/letters?sort=year"))).EnumerateArray());
+        var unseen = await Json(await client.GetAsync($"/api/libraries/{lib.Id}/letters?filter=unwatched"));
+        Assert.Equal(["A", "E"], unseen.EnumerateArray().Select(l => l.GetProperty("letter").GetString()!));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/libraries/{Guid.NewGuid()}/items?skip=0&take=50")).StatusCode);
     }
 

@@ -250,6 +250,10 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         var part = await anon.SendAsync(req);
         Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
         Assert.Equal((await File.ReadAllBytesAsync(clip)).Take(100), await part.Content.ReadAsByteArrayAsync());
+        var head = await anon.SendAsync(new HttpRequestMessage(HttpMethod.Head, "/jellyfin" + direct));
+        Assert.Equal(HttpStatusCode.OK, head.StatusCode);
+        Assert.Equal(new FileInfo(clip).Length, head.Content.Headers.ContentLength);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/jellyfin" + direct[..direct.IndexOf("&api_key=")])).StatusCode);
 
         var sub = source.GetProperty("MediaStreams").EnumerateArray().Single(s => s.GetProperty("Type").GetString() == "Subtitle");
         var srt = await jf.GetStringAsync("/jellyfin" + sub.GetProperty("DeliveryUrl").GetString());
