@@ -38,11 +38,11 @@ public sealed class JellyfinApp : AppFactory
         return (admin, jf, Guid.Parse(body.GetProperty("User").GetProperty("Id").GetString()!));
     }
 
-    public static Task<HttpResponseMessage> SignInAsync(HttpClient client, string password, string deviceId = "dev-1")
+    public static Task<HttpResponseMessage> SignInAsync(HttpClient client, string password, string deviceId = "dev-1", string username = "admin")
     {
         var req = new HttpRequestMessage(HttpMethod.Post, "/jellyfin/Users/AuthenticateByName")
         {
-            Content = JsonContent.Create(new { Username = "admin", Pw = password }),
+            Content = JsonContent.Create(new { Username = username, Pw = password }),
         };
         req.Headers.TryAddWithoutValidation("Authorization", $"MediaBrowser Client=\"Jellyfin Web\", Device=\"Firefox\", DeviceId=\"{deviceId}\", Version=\"10.10.3\"");
         return client.SendAsync(req);
@@ -240,6 +240,7 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         var info = await Json(await jf.PostAsJsonAsync($"/jellyfin/Items/{N(item.Id)}/PlaybackInfo?UserId={N(userId)}", new { EnableDirectPlay = true }));
         var source = info.GetProperty("MediaSources").EnumerateArray().Single();
         Assert.Equal(N(file.Id), source.GetProperty("Id").GetString());
+        Assert.Equal(clip, source.GetProperty("Path").GetString());
         var direct = source.GetProperty("DirectStreamUrl").GetString()!;
         Assert.Contains("api_key=", direct);
         Assert.Contains("master.m3u8", source.GetProperty("TranscodingUrl").GetString());
@@ -315,5 +316,36 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
         var info = await Json(await app.JfClient().GetAsync("/jellyfin/System/Info/Public"));
         Assert.Equal(info.GetProperty("Id").GetString(), json.GetProperty("Id").GetString());
         Assert.EndsWith("/jellyfin", json.GetProperty("Address").GetString());
+    }
+
+    [Fact]
+    public async Task A_group_limited_user_sees_only_its_libraries_and_ages()
+    {
+        var (_, _, adminId) = await app.ReadyAsync();
+        var (closed, kidsFilm) = await app.DbAsync(db =>
+        {
+            var open = db.Library(LibraryKind.Movies, "JF Open");
+            var closed = db.Library(LibraryKind.Movies, "JF Closed");
+            var kidsFilm = db.Item(open, ItemType.Movie, "Limit Kids", i => i.ContentRating = "PG");
+            db.Item(open, ItemType.Movie, "Limit Adult", i => i.ContentRating = "R");
+            db.Item(closed, ItemType.Movie, "Limit Elsewhere", i => i.ContentRating = "G");
+            var group = new UserGroup { Name = "Family", Libraries = [open.Id], MaxAge = 12 };
+            db.Groups.Add(group);
+            var user = new User { Username = "viewer", NormalizedUsername = "VIEWER", Role = UserRole.User, GroupIds = [group.Id] };
+            user.PasswordHash = Marquee.Server.Auth.AuthHelpers.Hasher.HashPassword(user, "viewer pass 1");
+            db.Users.Add(user);
+            db.Profiles.Add(new Profile { Id = user.Id, UserId = user.Id, Name = "viewer" });
+            return Task.FromResult((closed, kidsFilm));
+        });
+        var viewer = app.JfClient();
+        var signIn = await Json(await JellyfinApp.SignInAsync(viewer, "viewer pass 1", "dev-3", "viewer"));
+        viewer.DefaultRequestHeaders.Add("X-Emby-Token", signIn.GetProperty("AccessToken").GetString());
+
+        Assert.Equal(["JF Open"], Names(await Json(await viewer.GetAsync("/jellyfin/UserViews"))));
+        Assert.Equal(["Limit Kids"], Names(await Json(await viewer.GetAsync("/jellyfin/Items?Recursive=true&searchTerm=limit"))));
+        Assert.Equal(0, (await Json(await viewer.GetAsync($"/jellyfin/Items?ParentId={N(closed.Id)}&Recursive=true"))).GetProperty("TotalRecordCount").GetInt32());
+        Assert.Equal(N(kidsFilm.Id), (await Json(await viewer.GetAsync($"/jellyfin/Items/{N(kidsFilm.Id)}"))).GetProperty("Id").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await viewer.GetAsync($"/jellyfin/Users/{N(adminId)}")).StatusCode);
+        Assert.Equal(["viewer"], (await Json(await viewer.GetAsync("/jellyfin/Users"))).EnumerateArray().Select(u => u.GetProperty("Name").GetString()!));
     }
 }
