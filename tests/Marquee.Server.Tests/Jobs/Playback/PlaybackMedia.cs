@@ -64,3 +64,52 @@ public static class PlaybackMedia
 
 /// <summary>AppFactory with one public constructor, as xunit class fixtures need.</summary>
 public sealed class PlaybackApp : AppFactory;
+
+/// <summary>
+/// The program on a real loopback Kestrel listener (a free port, 127.0.0.1 only, from server.json), for jobs where an
+/// outside device fetches URLs the server hands it (the renderer stand-in). Clients talk to that listener.
+/// </summary>
+public sealed class KestrelApp : AppFactory
+{
+    public KestrelApp() : base(Prepare())
+    {
+        Port = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataFolder, "server.json"))).RootElement.GetProperty("port").GetInt32();
+        UseKestrel();
+        StartServer();
+    }
+
+    /// <summary>As AppFactory.Client, pointed at the listener.</summary>
+    public new HttpClient Client()
+    {
+        var client = CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions
+            { HandleCookies = true, BaseAddress = new Uri($"http://127.0.0.1:{Port}") });
+        client.DefaultRequestHeaders.Add(Marquee.Server.Infrastructure.ApiRequestGuard.HeaderName, "1");
+        return client;
+    }
+
+    /// <summary>As AppFactory.AdminAsync, through the listener.</summary>
+    public new async Task<HttpClient> AdminAsync()
+    {
+        var client = Client();
+        var status = await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<JsonElement>(client, "/api/setup/status");
+        var res = status.GetProperty("needsSetup").GetBoolean()
+            ? await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(client, "/api/setup", new { username = "admin", password = Password, email = "admin@example.test" })
+            : await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(client, "/api/auth/login", new { username = "admin", password = Password });
+        res.EnsureSuccessStatusCode();
+        return client;
+    }
+
+    public int Port { get; }
+
+    private static string Prepare()
+    {
+        var dir = Directory.CreateTempSubdirectory("marquee-app-").FullName;
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        File.WriteAllText(Path.Combine(dir, "server.json"),
+            JsonSerializer.Serialize(new { port, listenAddresses = new[] { "127.0.0.1" }, enableIpv6 = false }));
+        return dir;
+    }
+}
