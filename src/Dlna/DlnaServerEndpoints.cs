@@ -132,7 +132,7 @@ public static class DlnaServerEndpoints {
             // Only profiles of local accounts (no LinkedServerId) that are not disabled are
             // listed, sorted by account, then profile name. The PIN is exposed only as a flag.
             var profiles = await db.Profiles.AsNoTracking().Join(db.Users.AsNoTracking().Where(u => u.LinkedServerId == null), p => p.UserId, u => u.Id, (p, u) => new { p.Id, p.Name, p.Avatar, p.IsKids, p.MaxAge, hasPin = p.PinHash != null, account = u.Username, u.Disabled }).Where(x => !x.Disabled).OrderBy(x => x.account).ThenBy(x => x.Name).ToListAsync(ct);
-            return Results.Ok(new { cfg.Enabled, cfg.Name, cfg.Profiles, profiles, running = true });
+            return Results.Ok(new { cfg.Enabled, cfg.Name, selected = cfg.Profiles, profiles, running = true });
         });
         admin.MapPut("/settings/dlna-server", async (SettingsRequest req, SettingsService settings, CancellationToken ct) => {
             var name = req.Name.Trim();

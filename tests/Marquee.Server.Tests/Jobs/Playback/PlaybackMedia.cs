@@ -33,12 +33,12 @@ public static class PlaybackMedia
     public static SubtitleStream SrtTrack => new(-1, "subrip", "en", null, false, false, false, Srt, "local");
 
     /// <summary>Adds a movie with the clip as its file, as a scan would have stored it; returns (item, file).</summary>
-    public static async Task<(Guid Item, Guid File)> AddMovieAsync(AppFactory app, string title = "Clip")
+    public static async Task<(Guid Item, Guid File)> AddMovieAsync(AppFactory app, string title = "Clip", string? poster = null)
     {
         using var scope = app.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
         var lib = db.Libraries.FirstOrDefault() ?? db.Libraries.Add(new Library { Name = "Films", Kind = LibraryKind.Movies, Folders = [Folder.Value] }).Entity;
-        var item = new MediaItem { LibraryId = lib.Id, Type = ItemType.Movie, Title = title, SortTitle = title.ToLowerInvariant() };
+        var item = new MediaItem { LibraryId = lib.Id, Type = ItemType.Movie, Title = title, SortTitle = title.ToLowerInvariant(), Poster = poster };
         // Paths are unique per file row: each movie gets its own copy of the clip.
         var path = Path.Combine(Folder.Value, item.Id.ToString("N") + ".mp4");
         File.Copy(Clip, path);
@@ -100,6 +100,16 @@ public sealed class KestrelApp : AppFactory
     }
 
     public int Port { get; }
+
+    /// <summary>SsdpAdvertiser is left out: switching the DLNA server on here must not multicast.</summary>
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        Microsoft.AspNetCore.TestHost.WebHostBuilderExtensions.ConfigureTestServices(builder, s =>
+        {
+            foreach (var d in s.Where(d => d.ImplementationType == typeof(Marquee.Server.Dlna.SsdpAdvertiser)).ToList()) s.Remove(d);
+        });
+    }
 
     private static string Prepare()
     {
