@@ -175,6 +175,24 @@ public sealed class PlaybackJobTests(PlaybackApp app) : IClassFixture<PlaybackAp
         }
         var status = await admin.GetFromJsonAsync<JsonElement>("/api/admin/transcoding/levelling");
         Assert.True(status.GetProperty("measured").GetInt32() >= 1);
+
+        // A transcode of the measured track levels its audio with the measured figures, and ffmpeg takes the filter.
+        var (item, _) = await PlaybackMedia.AddMovieAsync(app);
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
+            var measured = await db.Files.SingleAsync(x => x.Id == file);
+            await db.Files.Where(x => x.ItemId == item).ExecuteUpdateAsync(u => u
+                .SetProperty(x => x.Loudness, measured.Loudness).SetProperty(x => x.LoudnessAudioIndex, 1).SetProperty(x => x.LoudnessAtUtc, DateTime.UtcNow));
+        }
+        var t = await (await admin.PostAsJsonAsync("/api/playback/start", Start(item, PlaybackMedia.Caps(video: ["hevc"])))).Content.ReadFromJsonAsync<JsonElement>();
+        var id = t.GetProperty("sessionId").GetGuid();
+        Assert.Contains("#EXTM3U", await admin.GetStringAsync(t.GetProperty("url").GetString()));
+        var stream = (await admin.GetFromJsonAsync<JsonElement>($"/api/playback/stats?session={id}")).GetProperty("stream");
+        Assert.NotEqual("failed", stream.GetProperty("state").GetString());
+        Assert.Equal("aac", stream.GetProperty("audioCodec").GetString());
+        Assert.NotEqual(JsonValueKind.Null, stream.GetProperty("levelling").ValueKind);
+        await admin.DeleteAsync($"/api/playback/sessions/{id}");
     }
 
     /// <summary>Reads a settings section, changes one value and saves it back.</summary>
