@@ -195,6 +195,48 @@ public sealed class PlaybackJobTests(PlaybackApp app) : IClassFixture<PlaybackAp
         await admin.DeleteAsync($"/api/playback/sessions/{id}");
     }
 
+    [Fact]
+    public async Task Another_user_cannot_reach_a_stream_session_and_a_missing_file_answers_409()
+    {
+        var admin = await app.AdminAsync();
+        var (item, file) = await PlaybackMedia.AddMovieAsync(app);
+        var other = await UserAsync("viewer");
+        var t = await (await admin.PostAsJsonAsync("/api/playback/start", Start(item, PlaybackMedia.Caps(containers: ["webm"])))).Content.ReadFromJsonAsync<JsonElement>();
+        var id = t.GetProperty("sessionId").GetGuid();
+        Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/api/playback/sessions/{id}/index.m3u8")).StatusCode);
+        Assert.Equal(JsonValueKind.Null, (await other.GetFromJsonAsync<JsonElement>($"/api/playback/stats?session={id}")).GetProperty("stream").ValueKind);
+        Assert.Equal(JsonValueKind.Null, (await other.GetFromJsonAsync<JsonElement>($"/api/playback/stats?session={id}")).GetProperty("host").ValueKind);
+        Assert.Equal(HttpStatusCode.NoContent, (await other.DeleteAsync($"/api/playback/sessions/{id}")).StatusCode);
+        Assert.NotNull(app.Services.GetRequiredService<StreamSessionManager>().Get(id));
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/admin/playback/problems")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/playback/sessions/{id}")).StatusCode);
+        Assert.Null(app.Services.GetRequiredService<StreamSessionManager>().Get(id));
+
+        using (var scope = app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<MarqueeDb>().Files.Where(f => f.Id == file)
+                .ExecuteUpdateAsync(u => u.SetProperty(f => f.Path, "/nonexistent/clip.mp4"));
+        var gone = await admin.PostAsJsonAsync("/api/playback/start", Start(item, PlaybackMedia.Caps()));
+        Assert.Equal(HttpStatusCode.Conflict, gone.StatusCode);
+        Assert.Contains("file_unavailable", await gone.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>A signed-in client of a new ordinary user.</summary>
+    private async Task<HttpClient> UserAsync(string name)
+    {
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
+            var user = new User { Username = name, NormalizedUsername = Marquee.Server.Auth.AuthHelpers.Normalize(name), Role = UserRole.User };
+            user.PasswordHash = Marquee.Server.Auth.AuthHelpers.Hasher.HashPassword(user, AppFactory.Password);
+            db.Users.Add(user);
+            db.Profiles.Add(Marquee.Server.Auth.AuthHelpers.NewMainProfile(user));
+            await db.SaveChangesAsync();
+        }
+        var client = app.Client();
+        (await client.PostAsJsonAsync("/api/auth/login", new { username = name, password = AppFactory.Password })).EnsureSuccessStatusCode();
+        return client;
+    }
+
     /// <summary>Reads a settings section, changes one value and saves it back.</summary>
     internal static async Task PutSettingAsync(HttpClient admin, string url, string name, object value)
     {
