@@ -86,7 +86,17 @@ public sealed class CastJobTests(KestrelApp app) : IClassFixture<KestrelApp>
         var fetched = (await RendererAsync(s => s.GetProperty("state").GetString() == "PLAYING")).GetProperty("fetch");
         Assert.Equal("application/vnd.apple.mpegurl", fetched.GetProperty("content_type").GetString());
         Assert.Equal(200, fetched.GetProperty("next").GetProperty("status").GetInt32());
-        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/cast/{hls.GetProperty("id").GetGuid()}")).StatusCode);
+        // A seek in a transcode replaces the stream session at the target and reloads the renderer.
+        var hid = hls.GetProperty("id").GetGuid();
+        var sessions = app.Services.GetRequiredService<StreamSessionManager>();
+        var before = Assert.Single(sessions.Sessions).Id;
+        var seek = await admin.PostAsJsonAsync($"/api/cast/{hid}/control", new { action = "seek", position = 1.0 });
+        Assert.True(seek.IsSuccessStatusCode, await seek.Content.ReadAsStringAsync());
+        Assert.Equal(1, (await seek.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("currentTime").GetDouble());
+        Assert.NotEqual(before, Assert.Single(sessions.Sessions).Id);
+        // The renderer counts from the new stream's start, which is 1 s into the file.
+        Assert.InRange((await admin.GetFromJsonAsync<JsonElement>($"/api/cast/{hid}/status")).GetProperty("currentTime").GetDouble(), 1, 3);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/cast/{hid}")).StatusCode);
         Assert.Equal(0, app.Services.GetRequiredService<StreamSessionManager>().Sessions.Count);
     }
 
