@@ -152,6 +152,12 @@ public sealed class PlaybackJobTests(PlaybackApp app) : IClassFixture<PlaybackAp
         var (_, file) = await PlaybackMedia.AddMovieAsync(app);
         // A 3 s clip needs the shortest interval to get a tile at all.
         await PutSettingAsync(admin, "/api/admin/playback/behaviour", "trickplayIntervalSeconds", 2);
+        // Files other tests added are set aside (after the interval change, which resets every file), so each pass takes this one.
+        using (var scope = app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<MarqueeDb>().Files.Where(f => f.Id != file).ExecuteUpdateAsync(u => u
+                .SetProperty(f => f.TrickplayAtUtc, DateTime.UtcNow).SetProperty(f => f.LoudnessAtUtc, DateTime.UtcNow));
+        Assert.Empty(app.Services.GetRequiredService<NowPlaying>().Current());
+        Assert.Equal(0, app.Services.GetRequiredService<StreamSessionManager>().ActiveTranscodes);
         await RunOnceAsync(app.Services.GetRequiredService<TrickplayGenerator>());
         var timeline = await admin.GetFromJsonAsync<JsonElement>($"/api/files/{file}/timeline");
         var chapters = timeline.GetProperty("chapters");
