@@ -16,6 +16,7 @@ public static class PlaybackMedia
     private static string Make()
     {
         var dir = Directory.CreateTempSubdirectory("marquee-play-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
         File.WriteAllText(Path.Combine(dir, "chapters.txt"),
             ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=1500\ntitle=Opening\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=1500\nEND=3000\ntitle=Ending\n");
         File.WriteAllText(Path.Combine(dir, "clip.srt"), "1\n00:00:01,000 --> 00:00:02,000\nHello there\n");
