@@ -78,6 +78,13 @@ public sealed class PlaybackJobTests(PlaybackApp app) : IClassFixture<PlaybackAp
         Assert.Equal(id, stream.GetProperty("id").GetGuid());
         Assert.Equal("Transcode", stream.GetProperty("method").GetString());
         Assert.NotEqual("copy", stream.GetProperty("videoCodec").GetString());
+        // Admins also get the host figures, from the collector's newest sample (taken every 2 s).
+        for (var i = 0; i < 30 && stats.GetProperty("host").ValueKind == JsonValueKind.Null; i++)
+        {
+            await Task.Delay(100);
+            stats = await admin.GetFromJsonAsync<JsonElement>($"/api/playback/stats?session={id}");
+        }
+        Assert.True(stats.GetProperty("host").TryGetProperty("cpu", out _));
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/playback/sessions/{id}")).StatusCode);
         Assert.Null(sessions.Get(id));
