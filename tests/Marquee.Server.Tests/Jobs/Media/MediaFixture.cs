@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Marquee.Server.Data;
 using Marquee.Server.Media;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -15,7 +17,7 @@ namespace Marquee.Server.Tests.Jobs.Media;
 /// </summary>
 public sealed class MediaFixture : IAsyncLifetime
 {
-    public AppFactory App { get; } = new();
+    public AppFactory App { get; } = new SizedBodyAppFactory();
     public string Root { get; } = Directory.CreateTempSubdirectory("marquee-media-").FullName;
     public HttpClient Admin { get; private set; } = null!;
     public Guid Movies, Shows, Photos, Home;
@@ -93,12 +95,13 @@ public sealed class MediaFixture : IAsyncLifetime
         Put("movies", "Nothing Like It (1987)", "Nothing Like It (1987).mkv");
         Put("home", "Birthday 2020", "Cake.mkv");
 
-        // Two 70-second episodes: the same 20 s of noise opens both (the intro), different noise follows.
+        // Two 70-second episodes: the same 20 s tune opens both (the intro), a different steady tone follows.
         var season = Path.Combine(Root, "shows", "Breaking Bad (2008)", "Season 01");
         Directory.CreateDirectory(season);
+        const string tune = "aevalsrc='0.5*sin(2*PI*t*262*pow(1.0595\\,mod(floor(t*3)*5\\,12)))':d=20";
         for (var e = 1; e <= 2; e++)
-            await FfmpegAsync("-f lavfi -i color=c=black:s=64x36:d=70 -f lavfi -i anoisesrc=d=20:seed=7:a=0.5 " +
-                $"-f lavfi -i anoisesrc=d=50:seed={100 + e}:a=0.5 -filter_complex \"[1:a][2:a]concat=n=2:v=0:a=1[a]\" " +
+            await FfmpegAsync($"-f lavfi -i color=c=black:s=64x36:d=70 -f lavfi -i \"{tune}\" -f lavfi -i sine=f={(e == 1 ? 440 : 622)}:d=50 " +
+                "-filter_complex \"[1:a][2:a]concat=n=2:v=0:a=1[a]\" " +
                 $"-map 0:v -map \"[a]\" -c:v libx264 -preset ultrafast -c:a aac -shortest \"{Path.Combine(season, $"Breaking.Bad.S01E0{e}.mkv")}\"");
 
         var album = Path.Combine(Root, "photos", "Holiday");
@@ -147,5 +150,38 @@ public static class Exif
         app1.Add((byte)(len >> 8)); app1.Add((byte)len);
         app1.AddRange("Exif\0\0"u8.ToArray()); app1.AddRange(t);
         return [.. jpeg[..2], .. app1, .. jpeg[2..]];
+    }
+}
+
+/// <summary>One AppFactory per class (AppFactory itself has two constructors, which xunit fixtures can't have).</summary>
+public sealed class AppHost : IDisposable
+{
+    public AppFactory App { get; } = new SizedBodyAppFactory();
+    public void Dispose() => App.Dispose();
+}
+
+/// <summary>
+/// The OpenSubtitles stand-in reads request bodies by Content-Length only, while JsonContent is sent chunked;
+/// this sends outgoing bodies with their length (the real service takes either).
+/// </summary>
+public sealed class SizedBodyAppFactory : AppFactory
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.ConfigureTestServices(s => s.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler(() => new SizedBody())));
+    }
+
+    private sealed class SizedBody : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.Content is { } content)
+            {
+                await content.LoadIntoBufferAsync(ct);
+                content.Headers.ContentLength = (await content.ReadAsByteArrayAsync(ct)).Length;
+            }
+            return await base.SendAsync(request, ct);
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Marquee.Server.Tests.Jobs.Media;
 
 /// <summary>The scan as a hosted service over the ffmpeg-made folder, and what it fills in.</summary>
 [Collection("app")]
-public sealed class ScanJobTests(MediaFixture f) : IClassFixture<MediaFixture>
+public sealed partial class ScanJobTests(MediaFixture f) : IClassFixture<MediaFixture>
 {
     [Fact]
     public async Task ScanMatchesMoviesWithArtworkExtrasSidecarsAndSagas()
@@ -21,15 +21,12 @@ public sealed class ScanJobTests(MediaFixture f) : IClassFixture<MediaFixture>
         var file = Assert.Single(files);
         Assert.True(file.DurationSeconds > 1 && file.Width == 160, file.ProbeError);
         Assert.Contains("\"en\"", file.SubtitlesJson); // the sidecar .en.srt
-        var trailer = await f.DbAsync(db => db.Items.AsNoTracking().SingleAsync(i => i.ParentId == matrix.Id && i.Type == ItemType.Extra));
+        var trailer = await f.DbAsync(db => db.Items.AsNoTracking().SingleAsync(i => i.ShowId == matrix.Id && i.Type == ItemType.Extra));
         Assert.Equal(ExtraKind.Trailer, trailer.ExtraKind);
 
         var saga = await f.DbAsync(db => db.Collections.AsNoTracking().SingleAsync(c => c.Kind == CollectionKind.Saga));
         Assert.Equal(2344, saga.TmdbCollectionId);
         Assert.Equal(2, await f.DbAsync(db => db.CollectionItems.CountAsync(ci => ci.CollectionId == saga.Id)));
-
-        var unmatched = await f.Admin.GetFromJsonAsync<JsonElement>($"/api/admin/libraries/{f.Movies}/unmatched");
-        Assert.Equal("Nothing Like It", Assert.Single(unmatched.EnumerateArray()).GetProperty("title").GetString());
     }
 
     [Fact]
