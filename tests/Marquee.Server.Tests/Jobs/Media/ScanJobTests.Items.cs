@@ -62,13 +62,15 @@ public sealed partial class ScanJobTests
         var res = await f.Admin.PostAsJsonAsync($"/api/files/{file.Id}/subtitles/download", new { fileId = 7002, language = "nl", hearingImpaired = true, release = "The.Matrix.1999.DVDRip" });
         Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
         var key = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("key").GetString()!;
-        var stored = await f.DbAsync(db => db.Files.AsNoTracking().FirstAsync(x => x.Id == file.Id));
-        Assert.Contains(key, stored.SubtitlesJson);
-        Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(file.Path)!), p => p.EndsWith(".srt") && File.ReadAllText(p).Contains("De Matrix heeft je"));
+        var stored = LibraryScanner.Deserialize((await f.DbAsync(db => db.Files.AsNoTracking().FirstAsync(x => x.Id == file.Id))).SubtitlesJson);
+        var added = Assert.Single(stored, x => x.Key == key);
+        Assert.Equal(("nl", "opensubtitles", true), (added.Language, added.Source, added.HearingImpaired));
+        Assert.Contains("De Matrix heeft je", File.ReadAllText(added.ExternalPath!));
 
         Assert.Equal(HttpStatusCode.NoContent, (await f.Admin.DeleteAsync($"/api/files/{file.Id}/subtitles/{key}")).StatusCode);
-        stored = await f.DbAsync(db => db.Files.AsNoTracking().FirstAsync(x => x.Id == file.Id));
-        Assert.DoesNotContain(key, stored.SubtitlesJson ?? "");
+        stored = LibraryScanner.Deserialize((await f.DbAsync(db => db.Files.AsNoTracking().FirstAsync(x => x.Id == file.Id))).SubtitlesJson);
+        Assert.DoesNotContain(stored, x => x.Key == key);
+        Assert.False(File.Exists(added.ExternalPath));
     }
 
     [Fact]
