@@ -35,7 +35,7 @@ public sealed class MediaFixture : IAsyncLifetime
         });
         put.EnsureSuccessStatusCode();
         Movies = await AddLibraryAsync("Films", LibraryKind.Movies, MoviesFolder, fetch: true);
-        Shows = await AddLibraryAsync("Series", LibraryKind.Shows, Path.Combine(Root, "shows"), fetch: true);
+        Shows = await AddLibraryAsync("Series", LibraryKind.Shows, Path.Combine(Root, "shows"), fetch: true, subtitles: true);
         Photos = await AddLibraryAsync("Pictures", LibraryKind.Photos, Path.Combine(Root, "photos"), fetch: false);
         Home = await AddLibraryAsync("Home videos", LibraryKind.OtherVideos, Path.Combine(Root, "home"), fetch: false);
         foreach (var id in new[] { Movies, Shows, Photos, Home })
@@ -49,9 +49,9 @@ public sealed class MediaFixture : IAsyncLifetime
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    public async Task<Guid> AddLibraryAsync(string name, LibraryKind kind, string folder, bool fetch)
+    public async Task<Guid> AddLibraryAsync(string name, LibraryKind kind, string folder, bool fetch, bool subtitles = false)
     {
-        var res = await Admin.PostAsJsonAsync("/api/admin/libraries", new { name, kind, folders = new[] { folder }, fetchMetadata = fetch, fetchSubtitles = false });
+        var res = await Admin.PostAsJsonAsync("/api/admin/libraries", new { name, kind, folders = new[] { folder }, fetchMetadata = fetch, fetchSubtitles = subtitles });
         res.EnsureSuccessStatusCode();
         return (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
     }

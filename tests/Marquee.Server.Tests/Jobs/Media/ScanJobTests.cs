@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Marquee.Server.Data;
+using Marquee.Server.Media;
 using Microsoft.EntityFrameworkCore;
 
 namespace Marquee.Server.Tests.Jobs.Media;
@@ -17,6 +18,7 @@ public sealed partial class ScanJobTests(MediaFixture f) : IClassFixture<MediaFi
         Assert.Equal((MetadataState.Matched, 603, 1999), (matrix.MetadataState, matrix.TmdbId, matrix.Year));
         Assert.NotNull(matrix.Poster);
         Assert.NotNull(matrix.Logo); // fanart stand-in
+        Assert.NotNull(matrix.ImdbRating); // ratings stand-in
         var files = await f.DbAsync(db => db.Files.AsNoTracking().Where(x => x.ItemId == matrix.Id).ToListAsync());
         var file = Assert.Single(files);
         Assert.True(file.DurationSeconds > 1 && file.Width == 160, file.ProbeError);
@@ -39,6 +41,13 @@ public sealed partial class ScanJobTests(MediaFixture f) : IClassFixture<MediaFi
         Assert.All(episodes, e => Assert.Equal(1, e.SeasonNumber));
         var season = await f.DbAsync(db => db.Items.AsNoTracking().SingleAsync(i => i.Id == episodes[0].ParentId));
         Assert.Equal(ItemType.Season, season.Type);
+
+        // The scan's subtitle pass: the stand-in has English for episode 1 only; both files are stamped as searched.
+        var files = await f.DbAsync(db => db.Files.AsNoTracking().Where(x => x.LibraryId == f.Shows).ToListAsync());
+        Assert.All(files, x => Assert.NotNull(x.SubtitlesSearchedAtUtc));
+        var e1 = files.Single(x => x.ItemId == episodes[0].Id);
+        Assert.Contains(LibraryScanner.Deserialize(e1.SubtitlesJson), s => s.Source == "opensubtitles" && s.Language == "en");
+        Assert.Empty(LibraryScanner.Deserialize(files.Single(x => x.ItemId == episodes[1].Id).SubtitlesJson));
     }
 
     [Fact]
