@@ -97,6 +97,12 @@ public sealed class LibraryAdminJobTests(AppHost host) : IClassFixture<AppHost>,
         for (var i = 0; i < 200 && scanner.GetStatus(id).Last!.FinishedAtUtc == second; i++) await Task.Delay(50);
         Assert.NotEqual(second, scanner.GetStatus(id).Last!.FinishedAtUtc);
         Assert.Equal(0, scanner.GetStatus(id).Last!.Added);
+
+        // Deleting the library takes its items and files along.
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/admin/libraries/{id}")).StatusCode);
+        using var scope = app.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
+        Assert.False(await db.Items.AnyAsync(i => i.LibraryId == id) || await db.Files.AnyAsync(x => x.LibraryId == id));
     }
 
     [Fact]
@@ -170,6 +176,9 @@ public sealed class LibraryAdminJobTests(AppHost host) : IClassFixture<AppHost>,
         await admin.PutAsJsonAsync("/api/admin/settings/metadata", new { settings = new { language = "en" }, tmdbKey = "wrong", omdbKey = "wrong", fanartKey = "wrong" });
         var bad = await (await admin.PostAsync("/api/admin/settings/metadata/test", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(("invalid_key", "invalid_key", "invalid_key"), (bad.GetProperty("tmdb").GetString(), bad.GetProperty("omdb").GetString(), bad.GetProperty("fanart").GetString()));
+        var search = await admin.GetAsync("/api/admin/metadata/search?type=Movie&q=Matrix");
+        Assert.Equal(HttpStatusCode.BadRequest, search.StatusCode);
+        Assert.Contains("tmdb_key", await search.Content.ReadAsStringAsync());
         var status = await admin.GetFromJsonAsync<JsonElement>("/api/admin/metadata/status");
         Assert.Equal(0, status.GetProperty("total").GetInt32());
     }
