@@ -98,6 +98,9 @@ public sealed class LibraryAdminJobTests(AppHost host) : IClassFixture<AppHost>,
         Assert.NotEqual(second, scanner.GetStatus(id).Last!.FinishedAtUtc);
         Assert.Equal(0, scanner.GetStatus(id).Last!.Added);
 
+        var kind = await admin.PutAsJsonAsync($"/api/admin/libraries/{id}", new { name = "Scanned", kind = LibraryKind.Movies, folders = new[] { Path.Combine(_root, "Scanned") }, fetchMetadata = false, fetchSubtitles = false });
+        Assert.Contains("kind_locked", await kind.Content.ReadAsStringAsync());
+
         // Deleting the library takes its items and files along.
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/admin/libraries/{id}")).StatusCode);
         using var scope = app.Services.CreateScope();

@@ -63,8 +63,12 @@ public sealed partial class ScanJobTests(MediaFixture f) : IClassFixture<MediaFi
         Assert.Equal(new DateTime(2021, 7, 4), canal.TakenAtUtc?.Date);
         Assert.Contains("Amsterdam", canal.Place);
 
-        var page = await f.Admin.GetAsync($"/api/albums/{album.Id}");
-        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        var page = await f.Admin.GetFromJsonAsync<JsonElement>($"/api/albums/{album.Id}");
+        Assert.Equal("Holiday", page.GetProperty("album").GetProperty("title").GetString());
+        var pictures = page.GetProperty("pictures").EnumerateArray().ToList();
+        Assert.Equal(2, pictures.Count);
+        Assert.Contains(pictures, p => p.GetProperty("place").GetString()?.Contains("Amsterdam") == true);
+        Assert.Equal(HttpStatusCode.NotFound, (await f.Admin.GetAsync($"/api/albums/{canal.Id}")).StatusCode);
         var view = await f.Admin.GetAsync($"/api/photos/{canal.Id}/view");
         Assert.Equal(HttpStatusCode.OK, view.StatusCode);
         Assert.StartsWith("image/", view.Content.Headers.ContentType?.MediaType);
