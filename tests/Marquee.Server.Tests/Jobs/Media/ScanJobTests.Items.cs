@@ -78,6 +78,12 @@ public sealed partial class ScanJobTests
     {
         var behaviour = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/playback/behaviour");
         Assert.True(behaviour.GetProperty("detectSegments").GetBoolean());
+        var edited = JsonSerializer.Deserialize<Dictionary<string, object>>(behaviour.GetRawText())!;
+        edited["stillWatchingAfterEpisodes"] = 21;
+        Assert.Equal(HttpStatusCode.BadRequest, (await f.Admin.PutAsJsonAsync("/api/admin/playback/behaviour", edited)).StatusCode);
+        edited["stillWatchingAfterEpisodes"] = 5;
+        Assert.Equal(HttpStatusCode.NoContent, (await f.Admin.PutAsJsonAsync("/api/admin/playback/behaviour", edited)).StatusCode);
+        Assert.Equal(5, (await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/playback/behaviour")).GetProperty("stillWatchingAfterEpisodes").GetInt32());
         Assert.Equal(HttpStatusCode.Accepted, (await f.Admin.PostAsync("/api/admin/segments/reanalyse", null)).StatusCode);
 
         // The hosted service waits 30 s before its first pass; run its passes directly.
