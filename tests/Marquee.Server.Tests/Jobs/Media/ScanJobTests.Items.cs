@@ -74,7 +74,7 @@ public sealed partial class ScanJobTests
     }
 
     [Fact]
-    public async Task SegmentDetectorFindsTheSharedIntro()
+    public async Task SegmentDetectorFindsTheSharedIntroAndCredits()
     {
         var behaviour = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/playback/behaviour");
         Assert.True(behaviour.GetProperty("detectSegments").GetBoolean());
@@ -97,6 +97,8 @@ public sealed partial class ScanJobTests
             .Where(s => db.Files.Any(x => x.Id == s.FileId && db.Items.Any(i => i.Id == x.ItemId && i.ShowId == show.Id))).ToListAsync());
         Assert.Equal(2, segments.Count(s => s.Kind == SegmentKind.Intro));
         Assert.All(segments.Where(s => s.Kind == SegmentKind.Intro), s => Assert.True(s.StartSeconds < 2 && s.EndSeconds is > 15 and < 22, $"{s.StartSeconds}-{s.EndSeconds}"));
+        Assert.Equal(2, segments.Count(s => s.Kind == SegmentKind.Credits));
+        Assert.All(segments.Where(s => s.Kind == SegmentKind.Credits), s => Assert.True(s.StartSeconds is > 108 and < 113 && s.EndSeconds > 129, $"{s.StartSeconds}-{s.EndSeconds}"));
     }
 
     [Fact]
