@@ -39,8 +39,10 @@ public sealed partial class ScanJobTests(MediaFixture f) : IClassFixture<MediaFi
         var episodes = await f.DbAsync(db => db.Items.AsNoTracking().Where(i => i.ShowId == show.Id && i.Type == ItemType.Episode).OrderBy(i => i.EpisodeNumber).ToListAsync());
         Assert.Equal([1, 2], episodes.Select(e => e.EpisodeNumber ?? 0));
         Assert.All(episodes, e => Assert.Equal(1, e.SeasonNumber));
+        Assert.Equal(["Pilot", "Cat's in the Bag..."], episodes.Select(e => e.Title)); // episode names from the stand-in
         var season = await f.DbAsync(db => db.Items.AsNoTracking().SingleAsync(i => i.Id == episodes[0].ParentId));
-        Assert.Equal(ItemType.Season, season.Type);
+        Assert.Equal((ItemType.Season, "Season 1"), (season.Type, season.Title));
+        Assert.NotNull(show.Logo); // fanart by TVDB id
 
         // The scan's subtitle pass: the stand-in has English for episode 1 only; both files are stamped as searched.
         var files = await f.DbAsync(db => db.Files.AsNoTracking().Where(x => x.LibraryId == f.Shows).ToListAsync());
