@@ -48,6 +48,10 @@ class Req:
         self.q = {k: v[-1] for k, v in parse_qs(u.query, keep_blank_values=True).items()}
         n = int(h.headers.get('Content-Length') or 0)
         self.body = h.rfile.read(n) if n else b''
+        if 'chunked' in (h.headers.get('Transfer-Encoding') or '').lower():
+            while (size := int(h.rfile.readline().split(b';')[0], 16)):
+                self.body += h.rfile.read(size); h.rfile.readline()
+            while h.rfile.readline().strip(): pass
     def json(self):
         try: return json.loads(self.body or b'null') or {}
         except ValueError: return {}

@@ -17,7 +17,7 @@ namespace Marquee.Server.Tests.Jobs.Media;
 /// </summary>
 public sealed class MediaFixture : IAsyncLifetime
 {
-    public AppFactory App { get; } = new SizedBodyAppFactory();
+    public AppFactory App { get; } = new AppFactory();
     public string Root { get; } = Directory.CreateTempSubdirectory("marquee-media-").FullName;
     public HttpClient Admin { get; private set; } = null!;
     public Guid Movies, Shows, Photos, Home;
@@ -159,32 +159,6 @@ public static class Exif
 /// <summary>One AppFactory per class (AppFactory itself has two constructors, which xunit fixtures can't have).</summary>
 public sealed class AppHost : IDisposable
 {
-    public AppFactory App { get; } = new SizedBodyAppFactory();
+    public AppFactory App { get; } = new AppFactory();
     public void Dispose() => App.Dispose();
-}
-
-/// <summary>
-/// The OpenSubtitles stand-in reads request bodies by Content-Length only, while JsonContent is sent chunked;
-/// this sends outgoing bodies with their length (the real service takes either).
-/// </summary>
-public sealed class SizedBodyAppFactory : AppFactory
-{
-    protected override void ConfigureWebHost(IWebHostBuilder builder)
-    {
-        base.ConfigureWebHost(builder);
-        builder.ConfigureTestServices(s => s.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler(() => new SizedBody())));
-    }
-
-    private sealed class SizedBody : DelegatingHandler
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (request.Content is { } content)
-            {
-                await content.LoadIntoBufferAsync(ct);
-                content.Headers.ContentLength = (await content.ReadAsByteArrayAsync(ct)).Length;
-            }
-            return await base.SendAsync(request, ct);
-        }
-    }
 }
