@@ -20,6 +20,43 @@ internal static class Seed
         return await read(scope.ServiceProvider.GetRequiredService<MarqueeDb>());
     }
 
+    /// <summary>Saves a settings section through the app's SettingsService.</summary>
+    public static async Task SettingsAsync<T>(AppFactory app, Action<T> change) where T : class, Settings.ISettingsSection, new()
+    {
+        using var scope = app.Services.CreateScope();
+        var s = scope.ServiceProvider.GetRequiredService<Settings.SettingsService>();
+        var value = await s.GetAsync<T>();
+        change(value);
+        await s.SaveAsync(value);
+    }
+
+    public static async Task SecretAsync(AppFactory app, string name, string? value)
+    {
+        using var scope = app.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<Settings.SettingsService>().SetSecretAsync(name, value);
+    }
+
+    /// <summary>Mail through the SMTP stand-in.</summary>
+    public static Task MailAsync(AppFactory app) => SettingsAsync<Mail.MailSettings>(app, m =>
+    {
+        m.Enabled = true; m.Host = "127.0.0.1"; m.Port = 9125; m.Security = Mail.MailSecurity.None;
+        m.RequireAuthentication = false; m.FromAddress = "marquee@example.test";
+    });
+
+    /// <summary>Mails the stand-in received for an address since a moment, as text.</summary>
+    public static async Task<List<string>> MailsToAsync(string address, DateTime sinceUtc, int wantAtLeast = 1)
+    {
+        for (var i = 0; ; i++)
+        {
+            var found = Directory.Exists(Stubs.MailFolder)
+                ? Directory.GetFiles(Stubs.MailFolder, "*.eml").Where(f => File.GetLastWriteTimeUtc(f) >= sinceUtc.AddSeconds(-1))
+                    .Select(File.ReadAllText).Where(t => t.Contains(address, StringComparison.OrdinalIgnoreCase)).ToList()
+                : [];
+            if (found.Count >= wantAtLeast || i >= 30) return found;
+            await Task.Delay(100);
+        }
+    }
+
     /// <summary>A movie library with one movie (with a file) and returns the movie.</summary>
     public static async Task<MediaItem> MovieAsync(AppFactory app, string title = "Test Movie", int? tmdbId = null)
     {
