@@ -1,0 +1,183 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Marquee.Server.Data;
+using Marquee.Server.Stats;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Marquee.Server.Tests.Jobs.People;
+
+/// <summary>Admin statistics, slow requests, logs, the sampler, the traffic counting, user history and the year recap.</summary>
+[Collection("app")]
+public sealed class StatsJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+{
+    private static async Task<JsonElement> Json(HttpResponseMessage res)
+    {
+        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
+        return await res.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private async Task<(HttpClient admin, Guid userId, Guid profileId)> AdminAsync()
+    {
+        var admin = await app.AdminAsync();
+        var me = await Json(await admin.GetAsync("/api/auth/me"));
+        return (admin, me.GetProperty("id").GetGuid(), me.GetProperty("profile").GetProperty("id").GetGuid());
+    }
+
+    /// <summary>A counted play of a movie (20 minutes) for the profile.</summary>
+    private async Task<MediaItem> PlayedAsync(Guid userId, Guid profileId, string title, DateTime startedUtc)
+    {
+        var movie = await Seed.MovieAsync(app, title);
+        await Seed.DbAsync(app, db =>
+        {
+            db.Plays.Add(new PlayRecord { UserId = userId, ProfileId = profileId, ItemId = movie.Id, LibraryId = movie.LibraryId,
+                ItemType = ItemType.Movie, Title = title, WatchedSeconds = 1200, PositionSeconds = 1200, DurationSeconds = 6000,
+                StartedAtUtc = startedUtc, LastSeenUtc = startedUtc.AddMinutes(20), Device = "Browser" });
+            return Task.CompletedTask;
+        });
+        return movie;
+    }
+
+    [Fact]
+    public async Task Live_figures_sessions_and_stopping_a_session()
+    {
+        var (admin, userId, _) = await AdminAsync();
+        var movie = await Seed.MovieAsync(app, "Now Showing");
+        var progress = new { itemId = movie.Id, positionSeconds = 120.0, durationSeconds = 6000.0, state = "playing", method = "DirectPlay", device = "Test" };
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsJsonAsync("/api/progress", progress)).StatusCode);
+
+        var live = await Json(await admin.GetAsync("/api/admin/stats/live"));
+        Assert.Contains(live.GetProperty("nowPlaying").EnumerateArray(), e => e.GetProperty("itemId").GetGuid() == movie.Id);
+        var sessions = await Json(await admin.GetAsync("/api/admin/sessions"));
+        var mine = sessions.GetProperty("sessions").EnumerateArray().Single(e => e.GetProperty("itemId").GetGuid() == movie.Id);
+        Assert.Equal(("Movie", "playing"), (mine.GetProperty("kind").GetString(), mine.GetProperty("state").GetString()));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsJsonAsync("/api/admin/sessions/stop", new { userId, itemId = movie.Id, message = "Bedtime" })).StatusCode);
+        var stopped = await admin.PostAsJsonAsync("/api/progress", progress);
+        Assert.Equal(HttpStatusCode.Conflict, stopped.StatusCode);
+        Assert.Contains("Bedtime", await stopped.Content.ReadAsStringAsync());
+        await admin.PostAsJsonAsync("/api/progress", progress with { state = "stopped" });
+    }
+
+    [Fact]
+    public async Task History_sessions_report_and_user_figures()
+    {
+        var (admin, userId, profileId) = await AdminAsync();
+        await PlayedAsync(userId, profileId, "Counted Film", DateTime.UtcNow.AddHours(-3));
+        await Seed.DbAsync(app, db =>
+        {
+            db.Samples.Add(new ServerSample { Bucket = 1, AtUtc = DateTime.UtcNow.AddHours(-1), CpuPercent = 42 });
+            db.Samples.Add(new ServerSample { Bucket = 60, AtUtc = DateTime.UtcNow.AddDays(-2), CpuPercent = 17 });
+            return Task.CompletedTask;
+        });
+
+        var history = await Json(await admin.GetAsync("/api/admin/stats/history?range=6h"));
+        Assert.Contains(history.GetProperty("samples").EnumerateArray(), s => s.GetProperty("cpuPercent").GetDouble() == 42);
+        var week = await Json(await admin.GetAsync("/api/admin/stats/history?range=7d"));
+        Assert.Equal(60, week.GetProperty("bucket").GetInt32());
+        Assert.Contains(week.GetProperty("samples").EnumerateArray(), s => s.GetProperty("cpuPercent").GetDouble() == 17);
+
+        Assert.Contains("Counted Film", await admin.GetStringAsync("/api/admin/stats/sessions"));
+        var csv = await admin.GetAsync("/api/admin/stats/sessions?format=csv");
+        Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+        Assert.Contains("Counted Film", await csv.Content.ReadAsStringAsync());
+        Assert.Contains("Counted Film", await admin.GetStringAsync("/api/admin/stats/report?days=7"));
+        Assert.Contains("admin", await admin.GetStringAsync("/api/admin/stats/users"));
+        Assert.Contains("Counted Film", await admin.GetStringAsync($"/api/admin/stats/users/{userId}"));
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/admin/stats/users/{Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Slow_requests_are_listed_and_cleared()
+    {
+        var (admin, _, _) = await AdminAsync();
+        await admin.DeleteAsync("/api/admin/slow-requests");
+        // A connection test against a loopback server that answers after 700 ms is a slow request.
+        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var answer = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await Task.Delay(700);
+            await stream.WriteAsync("HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        });
+        await Json(await admin.PostAsJsonAsync("/api/admin/settings/requests/test", new { service = "radarr", url = $"http://127.0.0.1:{port}", apiKey = "k" }));
+        await answer;
+        var listed = (await Json(await admin.GetAsync("/api/admin/slow-requests"))).ToString();
+        Assert.True(listed.Contains("/api/admin/settings/requests/test"), listed);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync("/api/admin/slow-requests")).StatusCode);
+        Assert.DoesNotContain("/api/admin/settings/requests/test", await admin.GetStringAsync("/api/admin/slow-requests"));
+    }
+
+    [Fact]
+    public async Task Logs_list_settings_download_and_delete()
+    {
+        var (admin, _, _) = await AdminAsync();
+        app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("PeopleTest").LogWarning("marker-{Id}", 4711);
+        var logs = await admin.GetStringAsync("/api/admin/logs?q=marker-4711");
+        Assert.Contains("marker-4711", logs);
+
+        var set = await Json(await admin.PutAsJsonAsync("/api/admin/logs/settings", new { detailed = true }));
+        Assert.True(set.GetProperty("detailed").GetBoolean());
+        Assert.True((await Json(await admin.GetAsync("/api/admin/logs/settings"))).GetProperty("detailed").GetBoolean());
+        Assert.Contains("\"DetailedLog\": true", await File.ReadAllTextAsync(Path.Combine(app.DataFolder, "server.json")), StringComparison.OrdinalIgnoreCase);
+        await admin.PutAsJsonAsync("/api/admin/logs/settings", new { detailed = false });
+
+        var zip = await admin.GetAsync("/api/admin/logs/download?days=1");
+        Assert.Equal("application/zip", zip.Content.Headers.ContentType?.MediaType);
+        using (var archive = new System.IO.Compression.ZipArchive(await zip.Content.ReadAsStreamAsync()))
+            Assert.NotEmpty(archive.Entries);
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync("/api/admin/logs")).StatusCode);
+        Assert.DoesNotContain("marker-4711", await admin.GetStringAsync("/api/admin/logs?q=marker-4711"));
+    }
+
+    [Fact]
+    public async Task Sampler_and_traffic_counting_feed_the_live_figures()
+    {
+        var (admin, _, _) = await AdminAsync();
+        // About 1.5 MB up; the sampler turns the counted bytes into Mbps every two seconds.
+        var body = new string('x', 1_500_000);
+        var start = DateTime.UtcNow;
+        await Json(await admin.PutAsJsonAsync("/api/admin/logs/settings", new { detailed = false, pad = body }));
+        JsonElement[] points = [];
+        for (var i = 0; i < 60; i++)
+        {
+            await Task.Delay(100);
+            var live = await Json(await admin.GetAsync("/api/admin/stats/live"));
+            points = live.GetProperty("samples").EnumerateArray().Where(p => p.GetProperty("at").GetDateTime() > start).ToArray();
+            if (points.Any(p => p.GetProperty("netIn").GetDouble() > 1)) break;
+        }
+        Assert.NotEmpty(points);
+        Assert.Contains(points, p => p.GetProperty("netIn").GetDouble() > 1);
+        Assert.All(points, p => Assert.True(p.GetProperty("ram").GetDouble() > 0));
+    }
+
+    [Fact]
+    public async Task User_history_and_the_year_recap()
+    {
+        var (admin, userId, profileId) = await AdminAsync();
+        var when = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc) < DateTime.UtcNow.AddDays(-2)
+            ? DateTime.UtcNow.AddDays(-2) : DateTime.UtcNow.AddHours(-2);
+        var movie = await PlayedAsync(userId, profileId, "Year Film", when);
+
+        var history = await Json(await admin.GetAsync("/api/history"));
+        var row = history.GetProperty("items").EnumerateArray().First(i => i.GetProperty("itemId").GetGuid() == movie.Id);
+        Assert.Equal(20, row.GetProperty("minutes").GetDouble());
+        Assert.True(row.GetProperty("available").GetBoolean());
+
+        var years = await Json(await admin.GetAsync("/api/wrapped"));
+        Assert.Contains(when.ToLocalTime().Year, years.GetProperty("years").EnumerateArray().Select(y => y.GetInt32()));
+        var report = await Json(await admin.GetAsync($"/api/wrapped/{when.ToLocalTime().Year}"));
+        Assert.False(report.GetProperty("empty").GetBoolean());
+        Assert.True(report.GetProperty("movies").GetInt32() >= 1);
+        Assert.Contains(report.GetProperty("topMovies").EnumerateArray(), t => t.ToString().Contains("Year Film"));
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/wrapped/{DateTime.Now.Year + 1}")).StatusCode);
+    }
+}
