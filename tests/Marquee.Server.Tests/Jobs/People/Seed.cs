@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using Marquee.Server.Data;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -55,6 +57,20 @@ internal static class Seed
             if (found.Count >= wantAtLeast || i >= 30) return found;
             await Task.Delay(100);
         }
+    }
+
+    /// <summary>A signed-in member (role User) made through an invite; returns the client and the user id.</summary>
+    public static async Task<(HttpClient client, Guid userId)> MemberAsync(AppFactory app, HttpClient admin)
+    {
+        var invite = await admin.PostAsJsonAsync("/api/admin/invites", new { sendMail = false });
+        invite.EnsureSuccessStatusCode();
+        var link = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("link").GetString()!;
+        var token = link.TrimEnd('/').Split('/', '=').Last();
+        var client = app.Client();
+        var name = "member" + Guid.NewGuid().ToString("N")[..8];
+        var res = await client.PostAsJsonAsync($"/api/invites/{token}/accept", new { username = name, password = AppFactory.Password });
+        Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
+        return (client, (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid());
     }
 
     /// <summary>A movie library with one movie (with a file) and returns the movie.</summary>
