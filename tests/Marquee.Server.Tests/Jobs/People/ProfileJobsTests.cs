@@ -57,6 +57,33 @@ public sealed class ProfileJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
     }
 
     [Fact]
+    public async Task Switching_to_a_pin_profile_is_guarded_by_lockout_and_the_auth_limit()
+    {
+        // Its own program: this test spends the "auth" limit of 10 a minute. The class's program
+        // starts first, as NOFLIX_DATA is read at start.
+        _ = app.Services;
+        using var own = new PeopleApp();
+        _ = own.Services;
+        Environment.SetEnvironmentVariable("NOFLIX_DATA", app.DataFolder);
+        var admin = await own.AdminAsync();
+        var kid = await Json(await admin.PostAsJsonAsync("/api/profiles", new { name = "Locked", avatar = 1, isKids = true, maxAge = 6 }));
+        var kidId = kid.GetProperty("id").GetGuid();
+        await Json(await admin.PutAsJsonAsync($"/api/profiles/{kidId}/pin", new { pin = "2468" }));
+
+        for (var i = 0; i < 5; i++)
+            Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync($"/api/profiles/{kidId}/switch", new { pin = "0000" })).StatusCode);
+        var locked = await admin.PostAsJsonAsync($"/api/profiles/{kidId}/switch", new { pin = "2468" });
+        Assert.Equal(HttpStatusCode.TooManyRequests, locked.StatusCode);
+        Assert.Contains("too_many_attempts", await locked.Content.ReadAsStringAsync());
+
+        var statuses = new List<HttpStatusCode>();
+        for (var i = 0; i < 5; i++)
+            statuses.Add((await admin.PostAsJsonAsync($"/api/profiles/{Guid.NewGuid()}/switch", new { pin = "2468" })).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, statuses.Last());
+        Assert.Contains(HttpStatusCode.NotFound, statuses);
+    }
+
+    [Fact]
     public async Task Screen_time_form_extra_bedtime_and_childs_request()
     {
         var admin = await app.AdminAsync();
@@ -88,6 +115,21 @@ public sealed class ProfileJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync("/api/screen-time/extra", new { minutes = 15, pin = "0000" })).StatusCode);
         var granted = await Json(await admin.PostAsJsonAsync("/api/screen-time/extra", new { minutes = 15, pin = "4321" }));
         Assert.Equal(45, granted.GetProperty("extraMinutes").GetInt32());
+
+        // Past the limit plus extras (bedtime is lifted tonight), the child is blocked and playback refused.
+        var movie = await Seed.MovieAsync(app, "Long Film");
+        var me = await Json(await admin.GetAsync("/api/auth/me"));
+        await Seed.DbAsync(app, db =>
+        {
+            db.Plays.Add(new PlayRecord { UserId = me.GetProperty("id").GetGuid(), ProfileId = kidId, ItemId = movie.Id, ItemType = ItemType.Movie,
+                Title = "Long Film", WatchedSeconds = 200 * 60, DurationSeconds = 300 * 60, StartedAtUtc = DateTime.UtcNow.AddMinutes(-1) });
+            return Task.CompletedTask;
+        });
+        var blocked = await Json(await admin.GetAsync("/api/screen-time"));
+        Assert.Equal(("limit", 0), (blocked.GetProperty("blocked").GetString(), blocked.GetProperty("remainingMinutes").GetInt32()));
+        var play = await admin.PostAsJsonAsync("/api/progress", new { itemId = movie.Id, positionSeconds = 60.0, durationSeconds = 18000.0, state = "playing" });
+        Assert.Equal(HttpStatusCode.Forbidden, play.StatusCode);
+        Assert.Contains("screen_time", await play.Content.ReadAsStringAsync());
         await Json(await admin.PostAsJsonAsync($"/api/profiles/{mainId}/switch", new { pin = "4321" }));
         await Json(await admin.PutAsJsonAsync($"/api/profiles/{mainId}/pin", new { pin = "" }));
     }

@@ -101,6 +101,16 @@ public sealed class RequestJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         var row = await RowAsync(approve);
         Assert.Equal(("radarr", 7, "ok"), (row.SentTo, row.ExternalId!.Value, row.AdminNote));
 
+        // A title Radarr does not know fails the handover and stays open.
+        var unknown = await PendingAsync(userId, profileId, 604, "The Matrix Reloaded");
+        Assert.Equal("Failed", (await Json(await admin.PostAsJsonAsync($"/api/admin/requests/{unknown}/approve", new { note = "" }))).GetProperty("status").GetString());
+        var failedRow = await RowAsync(unknown);
+        Assert.False(string.IsNullOrEmpty(failedRow.Error));
+        Assert.Null(failedRow.SentTo);
+        Assert.Contains((await Json(await admin.GetAsync("/api/admin/requests?status=open"))).GetProperty("items").EnumerateArray(),
+            r => r.GetProperty("id").GetGuid() == unknown);
+        await admin.DeleteAsync($"/api/admin/requests/{unknown}");
+
         var declined = await Json(await admin.PostAsJsonAsync($"/api/admin/requests/{decline}/decline", new { note = "no" }));
         Assert.Equal("Declined", declined.GetProperty("status").GetString());
         Assert.Equal(RequestStatus.Declined, (await RowAsync(decline)).Status);
