@@ -149,16 +149,28 @@ public sealed class StatsJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         var body = new string('x', 1_500_000);
         var start = DateTime.UtcNow;
         await Json(await admin.PutAsJsonAsync("/api/admin/logs/settings", new { detailed = false, pad = body }));
+        // About 2 MB of a video file down, counted as media bytes as well.
+        var movie = await Seed.MovieAsync(app, "Streamed");
+        var file = await Seed.DbAsync(app, db => db.Files.SingleAsync(f => f.ItemId == movie.Id));
+        var path = Path.Combine(app.DataFolder, "streamed.mp4");
+        await File.WriteAllBytesAsync(path, new byte[2_000_000]);
+        await Seed.DbAsync(app, async db => { (await db.Files.SingleAsync(f => f.Id == file.Id)).Path = path; });
+        var video = await admin.GetAsync($"/api/files/{file.Id}/stream");
+        Assert.Equal(("video/mp4", 2_000_000), (video.Content.Headers.ContentType?.MediaType, (await video.Content.ReadAsByteArrayAsync()).Length));
+
         JsonElement[] points = [];
         for (var i = 0; i < 60; i++)
         {
             await Task.Delay(100);
             var live = await Json(await admin.GetAsync("/api/admin/stats/live"));
             points = live.GetProperty("samples").EnumerateArray().Where(p => p.GetProperty("at").GetDateTime() > start).ToArray();
-            if (points.Any(p => p.GetProperty("netIn").GetDouble() > 1)) break;
+            if (points.Sum(p => p.GetProperty("stream").GetDouble()) > 4 && points.Sum(p => p.GetProperty("netIn").GetDouble()) > 4) break;
         }
         Assert.NotEmpty(points);
-        Assert.Contains(points, p => p.GetProperty("netIn").GetDouble() > 1);
+        // Mbps over two-second samples: 1.5 MB in is about 6, 2 MB out about 8.
+        Assert.True(points.Sum(p => p.GetProperty("netIn").GetDouble()) > 4, string.Join(" ", points));
+        Assert.True(points.Sum(p => p.GetProperty("netOut").GetDouble()) > 6, string.Join(" ", points));
+        Assert.True(points.Sum(p => p.GetProperty("stream").GetDouble()) > 6, string.Join(" ", points));
         Assert.All(points, p => Assert.True(p.GetProperty("ram").GetDouble() > 0));
     }
 
