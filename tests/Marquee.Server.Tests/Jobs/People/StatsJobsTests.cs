@@ -181,6 +181,17 @@ public sealed class StatsJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         var when = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc) < DateTime.UtcNow.AddDays(-2)
             ? DateTime.UtcNow.AddDays(-2) : DateTime.UtcNow.AddHours(-2);
         var movie = await PlayedAsync(userId, profileId, "Year Film", when);
+        await Seed.DbAsync(app, db =>
+        {
+            var showId = Guid.NewGuid();
+            db.Plays.Add(new PlayRecord { UserId = userId, ProfileId = profileId, ItemId = Guid.NewGuid(), ShowId = showId, ShowTitle = "Year Show",
+                ItemType = ItemType.Episode, Title = "Pilot", SeasonNumber = 1, EpisodeNumber = 1, WatchedSeconds = 2400, DurationSeconds = 2400,
+                Completed = true, StartedAtUtc = when.AddMinutes(10), LastSeenUtc = when.AddMinutes(50) });
+            db.Plays.Add(new PlayRecord { UserId = userId, ProfileId = profileId, ItemId = Guid.NewGuid(), ShowId = Guid.NewGuid(), ShowTitle = "Year Band",
+                ItemType = ItemType.Track, Title = "Year Song", WatchedSeconds = 200, DurationSeconds = 200, Completed = true,
+                StartedAtUtc = when.AddMinutes(60), LastSeenUtc = when.AddMinutes(64) });
+            return Task.CompletedTask;
+        });
 
         var history = await Json(await admin.GetAsync("/api/history"));
         var row = history.GetProperty("items").EnumerateArray().First(i => i.GetProperty("itemId").GetGuid() == movie.Id);
@@ -193,6 +204,9 @@ public sealed class StatsJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         Assert.False(report.GetProperty("empty").GetBoolean());
         Assert.True(report.GetProperty("movies").GetInt32() >= 1);
         Assert.Contains(report.GetProperty("topMovies").EnumerateArray(), t => t.ToString().Contains("Year Film"));
+        Assert.Contains(report.GetProperty("topShows").EnumerateArray(), t => t.ToString().Contains("Year Show"));
+        Assert.Contains(report.GetProperty("topArtists").EnumerateArray(), t => t.ToString().Contains("Year Band"));
+        Assert.True(report.GetProperty("episodes").GetInt32() >= 1 && report.GetProperty("songs").GetInt32() >= 1);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/wrapped/{DateTime.Now.Year + 1}")).StatusCode);
     }
 
