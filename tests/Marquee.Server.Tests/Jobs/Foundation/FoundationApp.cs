@@ -26,6 +26,29 @@ public sealed class FoundationApp : AppFactory
     /// <summary>One signed-in admin client for the whole class (sign-ins are rate limited).</summary>
     public Task<HttpClient> Admin() => admin ??= AdminAsync();
 
+    /// <summary>Points the mail settings at the SMTP stand-in (no TLS, no sign-in).</summary>
+    public static object SinkSettings(bool enabled = true) => new
+    {
+        enabled, host = "127.0.0.1", port = 9125, security = "None", requireAuthentication = false,
+        fromAddress = "marquee@example.test", fromName = "Marquee", timeoutSeconds = 10,
+    };
+
+    /// <summary>The text of the mail the SMTP stand-in received for this address (waits up to 5 s).</summary>
+    public static async Task<string> MailForAsync(string to)
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            if (Directory.Exists(Stubs.MailFolder))
+                foreach (var f in Directory.EnumerateFiles(Stubs.MailFolder))
+                {
+                    var text = await File.ReadAllTextAsync(f);
+                    if (text.Contains("X-Stub-Rcpt-To: " + to, StringComparison.OrdinalIgnoreCase)) return text;
+                }
+            await Task.Delay(100);
+        }
+        throw new Xunit.Sdk.XunitException("no mail for " + to);
+    }
+
     /// <summary>Runs a piece of work against the database in its own scope.</summary>
     public async Task<T> DbAsync<T>(Func<MarqueeDb, Task<T>> work)
     {

@@ -9,9 +9,49 @@ namespace Marquee.Server.Tests.Jobs.Foundation;
 public sealed class SignInTests(FoundationApp app) : IClassFixture<FoundationApp>
 {
     [Fact]
+    public async Task Logout_ends_the_cookie_session()
+    {
+        var admin = await app.AdminAsync();
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/auth/me")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync("/api/auth/logout", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await admin.GetAsync("/api/auth/me")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Admin_calls_from_away_are_refused_when_the_setting_is_off()
+    {
+        var admin = await app.Admin();
+        var security = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/security")).GetProperty("settings");
+        var off = JsonSerializer.Deserialize<Dictionary<string, object>>(security.GetRawText())!;
+        off["adminFromAway"] = false;
+
+        // Turning it off from away would lock out the caller itself.
+        var away = new HttpRequestMessage(HttpMethod.Put, "/api/admin/settings/security") { Content = JsonContent.Create(off) };
+        away.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.7");
+        var self = await admin.SendAsync(away);
+        Assert.Equal(HttpStatusCode.BadRequest, self.StatusCode);
+        Assert.Equal("admin_lockout_self", (await self.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/settings/security", off)).StatusCode);
+        var fromAway = new HttpRequestMessage(HttpMethod.Get, "/api/admin/users");
+        fromAway.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.7");
+        var refused = await admin.SendAsync(fromAway);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Equal("admin_from_away", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/admin/users")).StatusCode);
+
+        off["adminFromAway"] = true;
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/settings/security", off)).StatusCode);
+    }
+}
+
+/// <summary>The lockout on its own data folder: it leaves the admin's name locked for the rest of the class.</summary>
+[Collection("app")]
+public sealed class LockoutTests(FoundationApp own) : IClassFixture<FoundationApp>
+{
+    [Fact]
     public async Task Wrong_passwords_lock_the_name_and_tell_the_admins()
     {
-        using var own = new FoundationApp();
         var admin = await own.AdminAsync();
         var other = own.Client();
         for (var i = 0; i < 5; i++)
@@ -47,41 +87,5 @@ public sealed class SignInTests(FoundationApp app) : IClassFixture<FoundationApp
         Assert.True(inbox.GetProperty("items")[0].GetProperty("read").GetBoolean());
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync("/api/notifications")).StatusCode);
         Assert.Empty((await admin.GetFromJsonAsync<JsonElement>("/api/notifications")).GetProperty("items").EnumerateArray());
-    }
-
-    [Fact]
-    public async Task Logout_ends_the_cookie_session()
-    {
-        var admin = await app.AdminAsync();
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/auth/me")).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync("/api/auth/logout", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await admin.GetAsync("/api/auth/me")).StatusCode);
-    }
-
-    [Fact]
-    public async Task Admin_calls_from_away_are_refused_when_the_setting_is_off()
-    {
-        var admin = await app.Admin();
-        var security = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/security")).GetProperty("settings");
-        var off = JsonSerializer.Deserialize<Dictionary<string, object>>(security.GetRawText())!;
-        off["adminFromAway"] = false;
-
-        // Turning it off from away would lock out the caller itself.
-        var away = new HttpRequestMessage(HttpMethod.Put, "/api/admin/settings/security") { Content = JsonContent.Create(off) };
-        away.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.7");
-        var self = await admin.SendAsync(away);
-        Assert.Equal(HttpStatusCode.BadRequest, self.StatusCode);
-        Assert.Equal("admin_lockout_self", (await self.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
-
-        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/settings/security", off)).StatusCode);
-        var fromAway = new HttpRequestMessage(HttpMethod.Get, "/api/admin/users");
-        fromAway.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.7");
-        var refused = await admin.SendAsync(fromAway);
-        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-        Assert.Equal("admin_from_away", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/admin/users")).StatusCode);
-
-        off["adminFromAway"] = true;
-        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/settings/security", off)).StatusCode);
     }
 }
