@@ -30,7 +30,7 @@ public sealed class FoundationApp : AppFactory
     public static object SinkSettings(bool enabled = true) => new
     {
         enabled, host = "127.0.0.1", port = 9125, security = "None", requireAuthentication = false,
-        fromAddress = "marquee@example.test", fromName = "Marquee", timeoutSeconds = 10,
+        fromAddress = "marquee@example.test", fromName = "Cinema", timeoutSeconds = 10,
     };
 
     /// <summary>The text of the mail the SMTP stand-in received for this address (waits up to 5 s).</summary>
