@@ -65,7 +65,7 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
     }
 
     [Fact]
-    public async Task Snapshots_are_listed_deleted_and_a_same_version_rollback_restores_the_data_at_the_next_start()
+    public async Task Snapshots_are_listed_deleted_and_a_same_version_rollback_restores_the_data()
     {
         var folder = Directory.CreateTempSubdirectory("marquee-app-").FullName;
         using (var first = new FoundationApp { KeepFolder = true })
@@ -86,6 +86,9 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
             Assert.Equal(HttpStatusCode.Accepted, rollback.StatusCode);
             Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
             folder = first.DataFolder;
+            // The restart stops the host after 500 ms and the stopped host applies the rollback; whatever is
+            // still pending is applied by the next start. Wait for the stop so the two don't race here.
+            for (var i = 0; i < 100 && UpdateSnapshots.RollbackPending(paths); i++) await Task.Delay(100);
         }
         using var again = new AppFactory(folder);
         var back = await again.AdminAsync();
