@@ -53,9 +53,9 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
         // Installing runs only on Windows.
         var apply = await admin.PostAsJsonAsync("/api/admin/updates/apply", new { });
         Assert.Equal(OperatingSystem.IsWindows() ? HttpStatusCode.Accepted : HttpStatusCode.BadRequest, apply.StatusCode);
-        var progress = await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress");
-        Assert.Equal(JsonValueKind.Object, progress.ValueKind);
-        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync("/api/admin/updates/progress/dismiss", null)).StatusCode);
+        Assert.False((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("phase").GetString() is "Downloading" or "Installing");
+        // The daily check runs as a hosted service (first check two minutes after start: not waited for here).
+        Assert.Single(app.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<UpdateCheckWorker>());
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/updates/settings",
             new { channel = "Stable", repository = "", checkDaily = true })).StatusCode);
         Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/settings")).GetProperty("hasToken").GetBoolean()); // null keeps
@@ -90,11 +90,20 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
             // still pending is applied by the next start. Wait for the stop so the two don't race here.
             for (var i = 0; i < 100 && UpdateSnapshots.RollbackPending(paths); i++) await Task.Delay(100);
         }
+        // An install handed over to the installer is recorded at the next start: now running the version it installed.
+        var current = AppVersion.Current.Split('+')[0];
+        await File.WriteAllTextAsync(Path.Combine(folder, "updates", "pending.json"),
+            JsonSerializer.Serialize(new { fromVersion = "0.9.0", toVersion = current, startedAtUtc = DateTime.UtcNow.AddMinutes(-1) }));
         using var again = new AppFactory(folder);
         var back = await again.AdminAsync();
         Assert.False((await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
         using var scope = again.Services.CreateScope();
         Assert.False(await scope.ServiceProvider.GetRequiredService<MarqueeDb>().Users.AnyAsync(u => u.Username == "late"));
+        var last = (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last");
+        Assert.Equal(("0.9.0", current, true), (last.GetProperty("fromVersion").GetString(), last.GetProperty("toVersion").GetString(), last.GetProperty("succeeded").GetBoolean()));
+        Assert.False(File.Exists(Path.Combine(folder, "updates", "pending.json")));
+        Assert.Equal(HttpStatusCode.NoContent, (await back.PostAsync("/api/admin/updates/progress/dismiss", null)).StatusCode);
+        Assert.Equal(JsonValueKind.Null, (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last").ValueKind);
     }
 
     [Fact]
