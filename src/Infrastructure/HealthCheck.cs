@@ -13,7 +13,7 @@ namespace Marquee.Server.Infrastructure;
 public sealed class HealthCheck(
     MarqueeDb db, SettingsService settings, FfmpegTools ffmpeg,
     MetadataService metadata, SubtitleService subtitles,
-    IHttpClientFactory http, AppPaths paths, ILogger<HealthCheck> logger)
+    IHttpClientFactory http, AppPaths paths, ILogger<HealthCheck> logger, IServiceScopeFactory scopes)
 {
     /// <summary>
     /// Each process start draws a new value, and the reachability check compares it with the ping
@@ -25,19 +25,25 @@ public sealed class HealthCheck(
     {
         // Every check is started before any is awaited, so they run side by side. Task.WhenAll
         // returns results in argument order, so the worklist follows this listing, not finish
-        // order.
+        // order. Each check runs on its own scope: one DbContext can't serve two at once.
         IEnumerable<HealthItem>[] groups = await Task.WhenAll(
-            Guard("transcoding", TranscodingAsync(ct)),
-            Guard("metadata", KeysAsync(ct)),
-            Guard("mail", MailAsync(ct)),
-            Guard("backup", BackupAsync(ct)),
-            Guard("storage", StorageAsync(ct)),
-            Guard("network", ReachabilityAsync(ct)),
+            Guard("transcoding", Own(h => h.TranscodingAsync(ct))),
+            Guard("metadata", Own(h => h.KeysAsync(ct))),
+            Guard("mail", Own(h => h.MailAsync(ct))),
+            Guard("backup", Own(h => h.BackupAsync(ct))),
+            Guard("storage", Own(h => h.StorageAsync(ct))),
+            Guard("network", Own(h => h.ReachabilityAsync(ct))),
             Guard("network", Task.FromResult(ProxyTrust(
                 ServerConfig.Load(paths), ProxyWatch.Recent()))),
-            Guard("updates", UpdatesAsync(ct)));
+            Guard("updates", Own(h => h.UpdatesAsync(ct))));
 
         return groups.SelectMany(x => x).ToList();
+    }
+
+    private async Task<IEnumerable<HealthItem>> Own(Func<HealthCheck, Task<IEnumerable<HealthItem>>> check)
+    {
+        await using var scope = scopes.CreateAsyncScope();
+        return await check(scope.ServiceProvider.GetRequiredService<HealthCheck>());
     }
 
     /// <summary>One check that throws must not take the whole list with it.</summary>

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Marquee.Server.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Marquee.Server.Tests.Jobs.Foundation;
 
@@ -33,10 +34,10 @@ public sealed class ServerTests(FoundationApp app) : IClassFixture<FoundationApp
         Assert.Equal(7, (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/security")).GetProperty("settings").GetProperty("lockoutAttempts").GetInt32());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/admin/settings/general", new { serverName = "Den", publicUrl = "ftp://x", defaultLanguage = "en", defaultTheme = "noflix" })).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/settings/general", new { serverName = "Den", publicUrl = "https://media.example.test/", defaultLanguage = "nl", defaultTheme = "noflix" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/settings/general", new { serverName = "Den", publicUrl = "http://127.0.0.1:1/", defaultLanguage = "nl", defaultTheme = "noflix" })).StatusCode);
         var info = await app.Client().GetFromJsonAsync<JsonElement>("/api/info");
         Assert.Equal(("Den", "nl"), (info.GetProperty("serverName").GetString(), info.GetProperty("defaultLanguage").GetString()));
-        Assert.Equal("https://media.example.test", (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/general")).GetProperty("publicUrl").GetString());
+        Assert.Equal("http://127.0.0.1:1", (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/general")).GetProperty("publicUrl").GetString());
 
         // Network: saved to server.json for the next start; loopback can't be pinned.
         var net = await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings/network");
@@ -92,11 +93,24 @@ public sealed class ServerTests(FoundationApp app) : IClassFixture<FoundationApp
         Assert.Equal(info.GetProperty("version").GetString(), adminInfo.GetProperty("version").GetString());
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/settings/mail", new { settings = FoundationApp.SinkSettings() })).StatusCode);
+        // The metadata keys are tried against the stand-ins: good ones pass, a wrong one is named.
+        using (var scope = app.Services.CreateScope())
+        {
+            var store = scope.ServiceProvider.GetRequiredService<Marquee.Server.Settings.SettingsService>();
+            await store.SetSecretAsync(Marquee.Server.Settings.MetadataSettings.TmdbSecret, "test-key");
+            await store.SetSecretAsync(Marquee.Server.Settings.MetadataSettings.FanartSecret, "test-key");
+            await store.SetSecretAsync(Marquee.Server.Settings.MetadataSettings.OmdbSecret, "wrong-key");
+        }
+        // The public address is pinged back (kept on loopback here: a closed port).
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/settings/general", new { serverName = "Den", publicUrl = "http://127.0.0.1:1", defaultLanguage = "en", defaultTheme = "noflix" })).StatusCode);
         var health = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/health")).EnumerateArray().ToList();
         Assert.DoesNotContain(health, h => h.GetProperty("code").GetString() == "check_failed");
         Assert.Equal("mail_ok", health.Single(h => h.GetProperty("id").GetString() == "smtp").GetProperty("code").GetString());
+        Assert.Equal(("key_ok", "key_ok", "key_invalid"), (Code("tmdb"), Code("fanart"), Code("omdb")));
+        Assert.Equal("public_url_unreachable", health.Single(h => h.GetProperty("id").GetString() == "public_url").GetProperty("code").GetString());
         Assert.Contains(health, h => h.GetProperty("group").GetString() == "transcoding");
         Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/api/admin/health")).StatusCode);
+        string? Code(string id) => health.Single(h => h.GetProperty("id").GetString() == id).GetProperty("code").GetString();
     }
 
     [Fact]
