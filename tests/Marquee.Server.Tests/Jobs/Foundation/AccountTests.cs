@@ -177,6 +177,38 @@ public sealed class AccountTests(FoundationApp app) : IClassFixture<FoundationAp
         Assert.False(await app.DbAsync(db => db.Users.AnyAsync(u => u.Id == spare)));
     }
 
+    [Fact]
+    public async Task Group_limits_and_disabling_reach_the_members_session()
+    {
+        var admin = await app.Admin();
+        var (seen, hidden) = await app.DbAsync(async db =>
+        {
+            var a = new Library { Name = "Cartoons", Kind = LibraryKind.Movies };
+            var b = new Library { Name = "Late night", Kind = LibraryKind.Movies };
+            db.AddRange(a, b);
+            await db.SaveChangesAsync();
+            return (a.Id, b.Id);
+        });
+        var group = (await (await admin.PostAsJsonAsync("/api/admin/groups",
+            new { name = "Little ones", allLibraries = false, libraries = new[] { seen }, maxProfiles = 1, liveTv = false }))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        var member = await AddUserAsync("limited", [group]);
+
+        var client = app.Client();
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/auth/login", new { username = "limited", password = "member password 1" })).StatusCode);
+        var libraries = (await client.GetFromJsonAsync<JsonElement>("/api/libraries")).EnumerateArray().Select(l => l.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(seen, libraries);
+        Assert.DoesNotContain(hidden, libraries);
+        var me = await client.GetFromJsonAsync<JsonElement>("/api/auth/me");
+        Assert.Equal((1, false), (me.GetProperty("maxProfiles").GetInt32(), me.GetProperty("liveTv").GetBoolean()));
+
+        // Disabling the account ends its open session; the password then gets account_disabled.
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PatchAsJsonAsync($"/api/admin/users/{member}", new { disabled = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/me")).StatusCode);
+        var refused = await app.Client().PostAsJsonAsync("/api/auth/login", new { username = "limited", password = "member password 1" });
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+    }
+
     private Task<Guid> AddUserAsync(string name, List<Guid>? groups = null, bool imported = false) => app.DbAsync(async db =>
     {
         var user = new User
