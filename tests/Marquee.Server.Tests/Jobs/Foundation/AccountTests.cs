@@ -54,7 +54,9 @@ public sealed class AccountTests(FoundationApp app) : IClassFixture<FoundationAp
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(made.GetProperty("mailSent").GetBoolean(), made.ToString());
         var link = made.GetProperty("link").GetString()!;
-        Assert.Contains(link, await FoundationApp.MailForAsync(mailTo));
+        var mail = (await FoundationApp.MailForAsync(mailTo)).Replace("=\r\n", "");
+        Assert.Contains(link, mail);
+        Assert.Contains("/api/clients/download/linux", mail); // the app links from the release list
         var id = made.GetProperty("id").GetGuid();
         Assert.Contains((await admin.GetFromJsonAsync<JsonElement>("/api/admin/invites")).EnumerateArray(), i => i.GetProperty("id").GetGuid() == id);
 

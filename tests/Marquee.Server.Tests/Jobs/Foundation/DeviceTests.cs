@@ -41,6 +41,12 @@ public sealed class DeviceTests(FoundationApp app) : IClassFixture<FoundationApp
         Assert.Equal("Den", await app.DbAsync(db => db.Devices.Where(d => d.Id == deviceId).Select(d => d.Name).SingleAsync()));
         Assert.Equal(HttpStatusCode.BadRequest, (await bearer.PutAsJsonAsync($"/api/devices/{deviceId}", new { name = "\n" })).StatusCode);
 
+        // The token itself is refused over plain http from outside the home network, but the device stays.
+        var fromAway = new HttpRequestMessage(HttpMethod.Get, "/api/auth/me");
+        fromAway.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.9");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await bearer.SendAsync(fromAway)).StatusCode);
+        Assert.True(await app.DbAsync(db => db.Devices.AnyAsync(d => d.Id == deviceId)));
+
         Assert.Equal(HttpStatusCode.NoContent, (await bearer.PostAsync("/api/auth/device/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await bearer.GetAsync("/api/auth/me")).StatusCode);
         Assert.False(await app.DbAsync(db => db.Devices.AnyAsync(d => d.Id == deviceId)));
@@ -81,6 +87,14 @@ public sealed class DeviceTests(FoundationApp app) : IClassFixture<FoundationApp
         var again = await (await tv.PostAsJsonAsync("/api/auth/quick-connect/start", new { device = new { name = "Phone" } })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(HttpStatusCode.NoContent, (await tv.PostAsJsonAsync("/api/auth/quick-connect/cancel", new { secret = again.GetProperty("secret").GetString() })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/quick-connect/{again.GetProperty("code").GetString()}")).StatusCode);
+
+        // Switched off in the client settings, a start is refused.
+        var cs = JsonSerializer.Deserialize<Dictionary<string, object?>>((await admin.GetFromJsonAsync<JsonElement>("/api/admin/clients/settings")).GetRawText())!;
+        cs["quickConnect"] = false;
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/clients/settings", cs)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await tv.PostAsJsonAsync("/api/auth/quick-connect/start", new { device = new { name = "Phone" } })).StatusCode);
+        cs["quickConnect"] = true;
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/clients/settings", cs)).StatusCode);
     }
 
     private static async Task<JsonElement> Poll(HttpClient client, string secret) =>
