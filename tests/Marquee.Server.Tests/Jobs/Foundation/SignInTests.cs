@@ -18,6 +18,30 @@ public sealed class SignInTests(FoundationApp app) : IClassFixture<FoundationApp
     }
 
     [Fact]
+    public async Task A_sign_in_from_a_new_address_away_from_home_is_reported_once()
+    {
+        var admin = await app.Admin();
+        Assert.Equal(HttpStatusCode.OK, (await Login(null)).StatusCode);          // at home: no notice
+        Assert.Equal(HttpStatusCode.OK, (await Login("198.51.100.20")).StatusCode); // new address away
+        Assert.Equal(HttpStatusCode.OK, (await Login("198.51.100.20")).StatusCode); // seen before
+        JsonElement inbox = default;
+        for (var i = 0; i < 50 && (inbox.ValueKind == JsonValueKind.Undefined || inbox.GetProperty("unread").GetInt32() == 0); i++)
+        {
+            if (i > 0) await Task.Delay(100);
+            inbox = await admin.GetFromJsonAsync<JsonElement>("/api/notifications");
+        }
+        var notice = Assert.Single(inbox.GetProperty("items").EnumerateArray(), n => n.GetProperty("kind").GetString() == "security_sign_in");
+        Assert.Equal("198.51.100.20", notice.GetProperty("data").GetProperty("data").GetProperty("ip").GetString());
+    }
+
+    private Task<HttpResponseMessage> Login(string? from)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Post, "/api/auth/login") { Content = JsonContent.Create(new { username = "admin", password = AppFactory.Password }) };
+        if (from is not null) req.Headers.Add(FoundationApp.RemoteHeader, from);
+        return app.Client().SendAsync(req);
+    }
+
+    [Fact]
     public async Task Admin_calls_from_away_are_refused_when_the_setting_is_off()
     {
         var admin = await app.Admin();
