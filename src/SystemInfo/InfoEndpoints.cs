@@ -42,6 +42,6 @@ public static class InfoEndpoints
                 isService = OperatingSystem.IsWindows() && Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService(),
                 lastUpdate = Updates.UpdateService.LastResult
             });
-        }).RequireAuthorization("admin");
+        }).RequireAuthorization("admin").AddEndpointFilter(Auth.SecurityGuard.AdminFromAwayFilter);
     }
 }

@@ -63,6 +63,9 @@ public sealed class SignInTests(FoundationApp app) : IClassFixture<FoundationApp
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Equal("admin_from_away", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/admin/users")).StatusCode);
+        var infoAway = new HttpRequestMessage(HttpMethod.Get, "/api/admin/info"); // mapped outside the admin group
+        infoAway.Headers.Add(FoundationApp.RemoteHeader, "203.0.113.7");
+        Assert.Equal(HttpStatusCode.Forbidden, (await admin.SendAsync(infoAway)).StatusCode);
 
         off["adminFromAway"] = true;
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/admin/settings/security", off)).StatusCode);
