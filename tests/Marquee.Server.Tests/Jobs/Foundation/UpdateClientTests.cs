@@ -65,48 +65,6 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
     }
 
     [Fact]
-    public async Task Snapshots_are_listed_deleted_and_a_same_version_rollback_restores_the_data()
-    {
-        var folder = Directory.CreateTempSubdirectory("marquee-app-").FullName;
-        using (var first = new FoundationApp { KeepFolder = true })
-        {
-            var admin = await first.AdminAsync();
-            var paths = first.Services.GetRequiredService<AppPaths>();
-            var keep = await UpdateSnapshots.CreateAsync(paths, AppVersion.Current.Split('+')[0], "9.9.9", CancellationToken.None);
-            var drop = await UpdateSnapshots.CreateAsync(paths, "0.0.1", "9.9.9", CancellationToken.None);
-            var list = await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots");
-            Assert.Equal(2, list.GetProperty("snapshots").GetArrayLength());
-            Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/admin/updates/snapshots/{drop.Id}")).StatusCode);
-            Assert.Equal(keep.Id, Assert.Single((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("snapshots").EnumerateArray()).GetProperty("id").GetString());
-            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/admin/updates/snapshots/nope/rollback", null)).StatusCode);
-
-            // Data written after the snapshot goes away with the rollback.
-            await first.DbAsync(async db => { db.Users.Add(new User { Username = "late", NormalizedUsername = "LATE" }); return await db.SaveChangesAsync(); });
-            var rollback = await admin.PostAsync($"/api/admin/updates/snapshots/{keep.Id}/rollback", null);
-            Assert.Equal(HttpStatusCode.Accepted, rollback.StatusCode);
-            Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
-            folder = first.DataFolder;
-            // The restart stops the host after 500 ms and the stopped host applies the rollback; whatever is
-            // still pending is applied by the next start. Wait for the stop so the two don't race here.
-            for (var i = 0; i < 100 && UpdateSnapshots.RollbackPending(paths); i++) await Task.Delay(100);
-        }
-        // An install handed over to the installer is recorded at the next start: now running the version it installed.
-        var current = AppVersion.Current.Split('+')[0];
-        await File.WriteAllTextAsync(Path.Combine(folder, "updates", "pending.json"),
-            JsonSerializer.Serialize(new { fromVersion = "0.9.0", toVersion = current, startedAtUtc = DateTime.UtcNow.AddMinutes(-1) }));
-        using var again = new AppFactory(folder);
-        var back = await again.AdminAsync();
-        Assert.False((await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
-        using var scope = again.Services.CreateScope();
-        Assert.False(await scope.ServiceProvider.GetRequiredService<MarqueeDb>().Users.AnyAsync(u => u.Username == "late"));
-        var last = (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last");
-        Assert.Equal(("0.9.0", current, true), (last.GetProperty("fromVersion").GetString(), last.GetProperty("toVersion").GetString(), last.GetProperty("succeeded").GetBoolean()));
-        Assert.False(File.Exists(Path.Combine(folder, "updates", "pending.json")));
-        Assert.Equal(HttpStatusCode.NoContent, (await back.PostAsync("/api/admin/updates/progress/dismiss", null)).StatusCode);
-        Assert.Equal(JsonValueKind.Null, (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last").ValueKind);
-    }
-
-    [Fact]
     public async Task Client_config_releases_update_and_verified_downloads()
     {
         var admin = await app.Admin();
@@ -147,5 +105,53 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
         Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/api/clients/download/linux")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/api/clients/releases")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/clients/download/linux")).StatusCode);
+    }
+}
+
+/// <summary>Snapshots and the data-only rollback on their own data folders (two starts, no shared fixture: NOFLIX_DATA
+/// is process-wide and a fixture's host starts lazily).</summary>
+[Collection("app")]
+public sealed class RollbackTests
+{
+    [Fact]
+    public async Task Snapshots_are_listed_deleted_and_a_same_version_rollback_restores_the_data()
+    {
+        string folder;
+        using (var first = new FoundationApp { KeepFolder = true })
+        {
+            var admin = await first.AdminAsync();
+            var paths = first.Services.GetRequiredService<AppPaths>();
+            var keep = await UpdateSnapshots.CreateAsync(paths, AppVersion.Current.Split('+')[0], "9.9.9", CancellationToken.None);
+            var drop = await UpdateSnapshots.CreateAsync(paths, "0.0.1", "9.9.9", CancellationToken.None);
+            var list = await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots");
+            Assert.Equal(2, list.GetProperty("snapshots").GetArrayLength());
+            Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/admin/updates/snapshots/{drop.Id}")).StatusCode);
+            Assert.Equal(keep.Id, Assert.Single((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("snapshots").EnumerateArray()).GetProperty("id").GetString());
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/admin/updates/snapshots/nope/rollback", null)).StatusCode);
+
+            // Data written after the snapshot goes away with the rollback.
+            await first.DbAsync(async db => { db.Users.Add(new User { Username = "late", NormalizedUsername = "LATE" }); return await db.SaveChangesAsync(); });
+            var rollback = await admin.PostAsync($"/api/admin/updates/snapshots/{keep.Id}/rollback", null);
+            Assert.Equal(HttpStatusCode.Accepted, rollback.StatusCode);
+            Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
+            folder = first.DataFolder;
+            // The restart stops the host after 500 ms and the stopped host applies the rollback; whatever is
+            // still pending is applied by the next start. Wait for the stop so the two don't race here.
+            for (var i = 0; i < 100 && UpdateSnapshots.RollbackPending(paths); i++) await Task.Delay(100);
+        }
+        // An install handed over to the installer is recorded at the next start: now running the version it installed.
+        var current = AppVersion.Current.Split('+')[0];
+        await File.WriteAllTextAsync(Path.Combine(folder, "updates", "pending.json"),
+            JsonSerializer.Serialize(new { fromVersion = "0.9.0", toVersion = current, startedAtUtc = DateTime.UtcNow.AddMinutes(-1) }));
+        using var again = new AppFactory(folder);
+        var back = await again.AdminAsync();
+        Assert.False((await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
+        using var scope = again.Services.CreateScope();
+        Assert.False(await scope.ServiceProvider.GetRequiredService<MarqueeDb>().Users.AnyAsync(u => u.Username == "late"));
+        var last = (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last");
+        Assert.Equal(("0.9.0", current, true), (last.GetProperty("fromVersion").GetString(), last.GetProperty("toVersion").GetString(), last.GetProperty("succeeded").GetBoolean()));
+        Assert.False(File.Exists(Path.Combine(folder, "updates", "pending.json")));
+        Assert.Equal(HttpStatusCode.NoContent, (await back.PostAsync("/api/admin/updates/progress/dismiss", null)).StatusCode);
+        Assert.Equal(JsonValueKind.Null, (await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/progress")).GetProperty("last").ValueKind);
     }
 }
