@@ -52,7 +52,7 @@ public sealed class PairingJobTests : IDisposable
 
         // B's check greets A and learns what A offers now.
         var check = await Json(await adminB.PostAsync($"/api/admin/federation/links/{linkOnB}/check", null));
-        Assert.Equal("Active", check.GetProperty("state").GetString());
+        Assert.Equal(("Active", null), (check.GetProperty("state").GetString(), check.GetProperty("lastError").GetString()));
         Assert.Equal((1, false), await b.DbAsync(async db => { var l = await db.LinkedServers.SingleAsync(); return (l.RemoteLibraryCount, l.RemoteAcceptsBackups); }));
 
         // Settings: closing to codeless requests is kept.

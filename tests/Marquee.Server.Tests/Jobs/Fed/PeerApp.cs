@@ -42,7 +42,7 @@ public sealed class PeerApp : AppFactory
         {
             if (request.RequestUri is not { } uri || !Hosts.TryGetValue(uri.Host, out var host))
                 throw new HttpRequestException("unknown host " + request.RequestUri?.Host);
-            using var invoker = new HttpMessageInvoker(host.Server.CreateHandler(), disposeHandler: true);
+            using var invoker = new HttpMessageInvoker(host.Server.CreateHandler(c => c.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback), disposeHandler: true);
             return await invoker.SendAsync(request, ct);
         }
     }
