@@ -29,6 +29,10 @@ public sealed class PeerApp : AppFactory
         builder.ConfigureTestServices(s => s.AddHttpClient("federation").ConfigurePrimaryHttpMessageHandler(() => new Router()));
     }
 
+    /// <summary>A client as if from another machine at home (loopback), without cookies or headers.</summary>
+    public HttpClient LoopbackClient() =>
+        new(Server.CreateHandler(c => c.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback)) { BaseAddress = Server.BaseAddress };
+
     public async Task<T> DbAsync<T>(Func<MarqueeDb, Task<T>> work)
     {
         using var scope = Services.CreateScope();
