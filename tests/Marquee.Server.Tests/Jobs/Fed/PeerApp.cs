@@ -33,12 +33,6 @@ public sealed class PeerApp : AppFactory
     public HttpClient LoopbackClient() =>
         new(Server.CreateHandler(c => c.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback)) { BaseAddress = Server.BaseAddress };
 
-    public async Task<T> DbAsync<T>(Func<MarqueeDb, Task<T>> work)
-    {
-        using var scope = Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MarqueeDb>());
-    }
-
     /// <summary>Sends http://{name}.test/... to that server; anything else fails like an unknown host.</summary>
     private sealed class Router : HttpMessageHandler
     {
@@ -49,5 +43,15 @@ public sealed class PeerApp : AppFactory
             using var invoker = new HttpMessageInvoker(host.Server.CreateHandler(c => c.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback), disposeHandler: true);
             return await invoker.SendAsync(request, ct);
         }
+    }
+}
+
+public static class AppDb
+{
+    /// <summary>Runs <paramref name="work"/> on the app's database in a scope of its own.</summary>
+    public static async Task<T> DbAsync<T>(this AppFactory app, Func<MarqueeDb, Task<T>> work)
+    {
+        using var scope = app.Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<MarqueeDb>());
     }
 }
