@@ -42,6 +42,12 @@ public sealed class BrowseJobTests : IDisposable
         var item = await adminB.GetAsync($"/api/federation/{onB}/api/items/{movie}");
         Assert.Contains("Cosmic Voyage", await Json(item).ContinueWith(t => t.Result.ToString()));
         Assert.NotEqual(HttpStatusCode.OK, (await adminB.GetAsync($"/api/federation/{onB}/api/items/{hidden}")).StatusCode);
+        // A watcher's own mark goes through, kept on A under a profile of B's service account.
+        var watched = await adminB.PostAsJsonAsync($"/api/federation/{onB}/api/items/{movie}/watched", new { watched = true });
+        Assert.True(watched.IsSuccessStatusCode, $"{(int)watched.StatusCode}");
+        var mark = await a.DbAsync(db => db.Progress.Where(p => p.ItemId == movie)
+            .Select(p => new { p.Watched, Linked = db.Profiles.Where(f => f.Id == p.ProfileId).Select(f => db.Users.First(u => u.Id == f.UserId).LinkedServerId).First() }).SingleAsync());
+        Assert.Equal((true, (Guid?)onA), (mark.Watched, mark.Linked));
         // Outside the allow-list: not forwarded.
         Assert.Equal(HttpStatusCode.NotFound, (await adminB.GetAsync($"/api/federation/{onB}/api/admin/users")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await adminB.GetAsync($"/api/federation/{Guid.NewGuid()}/api/libraries")).StatusCode);
