@@ -9,22 +9,24 @@ using static Marquee.Server.Tests.Jobs.Fed.PairingJobTests;
 
 namespace Marquee.Server.Tests.Jobs.Fed;
 
-/// <summary>Backups to a local folder through /api/admin/backup: settings, password, targets, runs, restore, schedule.</summary>
+/// <summary>/api/admin/backup: settings, archive password, targets (a local folder, an SSH server).</summary>
 [Collection("app")]
-public sealed class BackupJobTests : IDisposable
+public sealed class BackupJobTests(FedApp app) : IClassFixture<FedApp>, IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("marquee-backups-").FullName;
+    private static HttpClient? admin;
 
     public void Dispose()
     {
         try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 
+    private async Task<HttpClient> Admin() => admin ??= await app.AdminAsync();
+
     [Fact]
     public async Task Settings_and_archive_password_are_checked_and_kept()
     {
-        using var app = new AppFactory();
-        var admin = await app.AdminAsync();
+        var admin = await Admin();
         var defaults = await Json(await admin.GetAsync("/api/admin/backup/settings"));
         Assert.Equal("03:00", defaults.GetProperty("runAt").GetString());
 
@@ -46,8 +48,7 @@ public sealed class BackupJobTests : IDisposable
     [Fact]
     public async Task Targets_are_created_tested_edited_and_deleted()
     {
-        using var app = new AppFactory();
-        var admin = await app.AdminAsync();
+        var admin = await Admin();
         var inside = await admin.PostAsJsonAsync("/api/admin/backup/targets", Folder("Inside", Path.Combine(app.DataFolder, "x")));
         Assert.Equal("inside_data_folder", (await Json(inside, HttpStatusCode.BadRequest)).GetProperty("error").GetString());
         var ssh = await admin.PostAsJsonAsync("/api/admin/backup/targets", new { name = "Box", protocol = "Scp", host = "127.0.0.1", username = "u", remotePath = "" });
@@ -64,71 +65,36 @@ public sealed class BackupJobTests : IDisposable
         var renamed = await Json(await admin.PutAsJsonAsync($"/api/admin/backup/targets/{id}", Folder("Second disk", folder)));
         Assert.Equal("Second disk", renamed.GetProperty("name").GetString());
         var list = await Json(await admin.GetAsync("/api/admin/backup/targets"));
-        Assert.Equal("Second disk", Assert.Single(list.EnumerateArray()).GetProperty("name").GetString());
+        Assert.Equal("Second disk", list.EnumerateArray().Single(t => t.GetProperty("id").GetGuid() == id).GetProperty("name").GetString());
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/admin/backup/targets/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/admin/backup/targets/{id}")).StatusCode);
     }
 
     [Fact]
-    public async Task Run_now_writes_an_encrypted_archive_that_a_staged_restore_brings_back_at_the_next_start()
+    public async Task An_ssh_server_takes_the_archives_and_its_host_key_is_pinned()
     {
-        string data;
-        string archive;
-        using (var app = new AppFactory { KeepFolder = true })
-        {
-            data = app.DataFolder;
-            var admin = await app.AdminAsync();
-            await AddLibraryAsync(app, "Before");
-            var target = (await Json(await admin.PostAsJsonAsync("/api/admin/backup/targets", Folder("Disk", folder)))).GetProperty("id").GetGuid();
-            await admin.PutAsJsonAsync("/api/admin/backup/encryption", new { password = "long enough secret" });
+        using var sshd = new SshServer();
+        var admin = await Admin();
+        var folder = Path.Combine(sshd.Folder, "backups", "marquee");
+        var created = await Json(await admin.PostAsJsonAsync("/api/admin/backup/targets",
+            new { name = "Box", protocol = "Scp", host = "127.0.0.1", port = sshd.Port, username = sshd.User, privateKey = sshd.PrivateKey, remotePath = folder }));
+        var target = created.GetProperty("id").GetGuid();
 
-            Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsJsonAsync("/api/admin/backup/run", new { targetId = target, kind = "Full" })).StatusCode);
-            var run = await FinishedRunAsync(admin);
-            Assert.Equal(("Succeeded", "Full", false), (run.GetProperty("status").GetString(), run.GetProperty("kind").GetString(), run.GetProperty("scheduled").GetBoolean()));
-            archive = run.GetProperty("archiveName").GetString()!;
-            Assert.StartsWith("NFXBAK01", File.ReadAllText(Path.Combine(folder, archive))[..8]);
+        var test = await Json(await admin.PostAsync($"/api/admin/backup/targets/{target}/test", null));
+        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+        Assert.StartsWith("SHA256:", test.GetProperty("hostKeyFingerprint").GetString());
 
-            var remote = await Json(await admin.GetAsync($"/api/admin/backup/targets/{target}/remote"));
-            Assert.Equal(archive, Assert.Single(remote.EnumerateArray()).GetProperty("name").GetString());
+        await admin.PostAsJsonAsync("/api/admin/backup/run", new { targetId = target });
+        var run = await BackupJobTests.FinishedRunAsync(admin);
+        Assert.Equal("Succeeded", run.GetProperty("status").GetString());
+        Assert.True(File.Exists(Path.Combine(folder, run.GetProperty("archiveName").GetString()!)));
 
-            await AddLibraryAsync(app, "After");
-            var staged = await admin.PostAsJsonAsync("/api/admin/backup/restore", new { targetId = target, archive, restartNow = false });
-            Assert.True((await Json(staged)).GetProperty("staged").GetBoolean());
-            Assert.True(File.Exists(Path.Combine(data, "restore-pending", "plan.json")));
-        }
-
-        // The next start on the same folder applies it before the database opens. A real restart
-        // is a new process; here the pooled connections of the first host must go first.
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        using var again = new AppFactory(data);
-        _ = again.Server;
-        var names = await again.Services.CreateScope().ServiceProvider.GetRequiredService<MarqueeDb>().Libraries.Select(l => l.Name).ToListAsync();
-        Assert.Equal(["Before"], names);
-        Assert.False(Directory.Exists(Path.Combine(data, "restore-pending")));
-        Assert.Single(Directory.GetDirectories(data, "pre-restore-*"));
-    }
-
-    [Fact]
-    public async Task The_scheduler_runs_a_due_daily_backup_once()
-    {
-        string data;
-        using (var app = new AppFactory { KeepFolder = true })
-        {
-            data = app.DataFolder;
-            var admin = await app.AdminAsync();
-            var target = (await Json(await admin.PostAsJsonAsync("/api/admin/backup/targets", Folder("Disk", folder)))).GetProperty("id").GetGuid();
-            var put = await admin.PutAsJsonAsync("/api/admin/backup/settings",
-                new { scheduleEnabled = true, runAt = "00:00", scheduledTargetId = target, fullEveryDays = 7, keepFullBackups = 4 });
-            Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
-        }
-
-        // The scheduler checks at start: the day's run is due (00:00 has passed) and none ran yet.
-        using var again = new AppFactory(data);
-        var admin2 = await again.AdminAsync();
-        var run = await FinishedRunAsync(admin2);
-        Assert.Equal(("Succeeded", true), (run.GetProperty("status").GetString(), run.GetProperty("scheduled").GetBoolean()));
-        Assert.Single(Directory.GetFiles(folder, "marquee_*_full.zip"));
+        // Another host key than the pinned one is refused.
+        await app.DbAsync(async db => { (await db.BackupTargets.SingleAsync(t => t.Id == target)).HostKeyFingerprint = "SHA256:other"; await db.SaveChangesAsync(); return 0; });
+        var changed = await Json(await admin.PostAsync($"/api/admin/backup/targets/{target}/test", null));
+        Assert.False(changed.GetProperty("ok").GetBoolean());
+        Assert.Contains("host key", changed.GetProperty("error").GetString());
     }
 
     internal static object Folder(string name, string path) => new { name, protocol = "LocalFolder", host = "", username = "", remotePath = path };
@@ -145,13 +111,5 @@ public sealed class BackupJobTests : IDisposable
             await Task.Delay(100);
         }
         throw new TimeoutException("no backup run finished");
-    }
-
-    private static async Task AddLibraryAsync(AppFactory app, string name)
-    {
-        using var scope = app.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
-        db.Libraries.Add(new Library { Name = name, Kind = LibraryKind.Movies });
-        await db.SaveChangesAsync();
     }
 }

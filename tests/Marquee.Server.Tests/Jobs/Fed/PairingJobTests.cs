@@ -8,18 +8,15 @@ namespace Marquee.Server.Tests.Jobs.Fed;
 
 /// <summary>Two servers pair through the admin API: with an invite code, and without one after approval.</summary>
 [Collection("app")]
-public sealed class PairingJobTests : IDisposable
+public sealed class PairingJobTests(TwoServers servers) : IClassFixture<TwoServers>
 {
-    private readonly PeerApp a = new("pair-a");
-    private readonly PeerApp b = new("pair-b");
-
-    public void Dispose() { b.Dispose(); a.Dispose(); }
+    private PeerApp a => servers.A;
+    private PeerApp b => servers.B;
 
     [Fact]
     public async Task Invite_code_links_both_sides_shares_are_edited_and_unlink_tells_the_other()
     {
-        var adminA = await a.AdminAsync();
-        var adminB = await b.AdminAsync();
+        var (adminA, adminB) = (servers.AdminA, servers.AdminB);
         var invite = await Json(await adminA.PostAsync("/api/admin/federation/invites", null));
         var code = invite.GetProperty("code").GetString()!;
         Assert.False(string.IsNullOrEmpty(invite.GetProperty("key").GetString()));
@@ -68,8 +65,7 @@ public sealed class PairingJobTests : IDisposable
     [Fact]
     public async Task A_request_without_code_waits_until_the_other_admin_approves_and_nudges()
     {
-        var adminA = await a.AdminAsync();
-        var adminB = await b.AdminAsync();
+        var (adminA, adminB) = (servers.AdminA, servers.AdminB);
         await adminA.PutAsJsonAsync("/api/admin/federation/settings", new { acceptRequests = false });
         var closed = await adminB.PostAsJsonAsync("/api/admin/federation/links", new { address = a.Url, code = "", acceptBackups = false, ownUrl = b.Url });
         Assert.Equal("requests_closed", (await Json(closed, HttpStatusCode.BadRequest)).GetProperty("error").GetString());
@@ -101,6 +97,10 @@ public sealed class PairingJobTests : IDisposable
         Assert.Equal(LinkState.Active, state);
         Assert.Equal("Active", (await Json(await adminB.PostAsync($"/api/admin/federation/links/{linkOnB}/check", null))).GetProperty("state").GetString());
         Assert.True(await a.DbAsync(async db => (await db.LinkedServers.SingleAsync()).State == LinkState.Active));
+
+        // Unlinking from A's side tells B as well.
+        Assert.Equal(HttpStatusCode.NoContent, (await adminA.DeleteAsync($"/api/admin/federation/links/{rowA.GetProperty("id").GetGuid()}")).StatusCode);
+        Assert.Equal(0, await b.DbAsync(db => db.LinkedServers.CountAsync()));
     }
 
     internal static async Task<JsonElement> Json(HttpResponseMessage res, HttpStatusCode expected = HttpStatusCode.OK)
