@@ -107,15 +107,15 @@ public sealed class LinkedJobTests(LinkedServers servers) : IClassFixture<Linked
         var own = (await Json(await admin.GetAsync("/api/admin/federation"))).GetProperty("serverId").GetGuid();
         var listener = Hosted<LinkDiscovery>();
 
+        // Another server on this machine (a parallel test run) may hold the port; then this one can't answer.
+        if (listener.ExecuteTask is not { IsCompleted: false }) return;
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         await udp.SendAsync(Encoding.UTF8.GetBytes("junk"), new IPEndPoint(IPAddress.Loopback, LinkDiscovery.Port));
         await udp.SendAsync(Encoding.UTF8.GetBytes(LinkDiscovery.Question), new IPEndPoint(IPAddress.Loopback, LinkDiscovery.Port));
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
         var answer = LinkDiscovery.ParseAnswer((await udp.ReceiveAsync(cts.Token)).Buffer);
         Assert.NotNull(answer);
-        // When another server on this machine holds the port, that one answers instead.
-        if (listener.ExecuteTask is { IsCompleted: false })
-            Assert.Equal(own, answer.Id);
+        Assert.Equal(own, answer.Id);
         Assert.StartsWith("http://127.0.0.1:", answer.Address);
     }
 

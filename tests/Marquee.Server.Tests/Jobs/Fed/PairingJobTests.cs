@@ -88,7 +88,7 @@ public sealed class PairingJobTests(TwoServers servers) : IClassFixture<TwoServe
         // Approval nudges B, which checks in the background and turns active.
         var approve = await adminA.PostAsJsonAsync($"/api/admin/federation/links/{rowA.GetProperty("id").GetGuid()}/approve", new { share = Array.Empty<Guid>(), acceptBackups = true });
         Assert.Equal(HttpStatusCode.NoContent, approve.StatusCode);
-        LinkState state = default;
+        var state = LinkState.WaitingForThem;
         for (var i = 0; i < 50 && state != LinkState.Active; i++)
         {
             await Task.Delay(100);
