@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Marquee.Server.Data;
+using Marquee.Server.Settings;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Marquee.Server.Tests.Jobs.Fed;
 
@@ -17,12 +19,20 @@ public sealed class PairingJobTests(TwoServers servers) : IClassFixture<TwoServe
     public async Task Invite_code_links_both_sides_shares_are_edited_and_unlink_tells_the_other()
     {
         var (adminA, adminB) = (servers.AdminA, servers.AdminB);
+        using (var scope = a.Services.CreateScope())
+        {
+            var settings = scope.ServiceProvider.GetRequiredService<SettingsService>();
+            var general = await settings.GetAsync<GeneralSettings>();
+            general.PublicUrl = a.Url;
+            await settings.SaveAsync(general);
+        }
         var invite = await Json(await adminA.PostAsync("/api/admin/federation/invites", null));
         var code = invite.GetProperty("code").GetString()!;
-        Assert.False(string.IsNullOrEmpty(invite.GetProperty("key").GetString()));
+        Assert.Equal(a.Url, invite.GetProperty("ownUrl").GetString());
 
+        // The key alone carries A's address and the code (the helper's LinkAsync sends both separately).
         var res = await adminB.PostAsJsonAsync("/api/admin/federation/links",
-            new { address = a.Url, code, share = Array.Empty<Guid>(), acceptBackups = true, ownUrl = b.Url });
+            new { address = invite.GetProperty("key").GetString(), code = "", share = Array.Empty<Guid>(), acceptBackups = true, ownUrl = b.Url });
         var linked = await Json(res);
         Assert.Equal("Active", linked.GetProperty("state").GetString());
         var linkOnB = linked.GetProperty("id").GetGuid();
