@@ -22,6 +22,16 @@ public sealed class NetworkRulesTests
     }
 
     [Fact]
+    public void Trusted_proxies_take_single_addresses_and_fall_back_to_the_defaults()
+    {
+        var custom = new ServerConfig { TrustedProxies = [" 203.0.113.9 ", "2001:db8::/32", "nonsense"] }.GetTrustedNetworks().ToList();
+        Assert.Equal(["203.0.113.9/32", "2001:db8::/32"], custom.Select(n => n.ToString()));
+        var defaults = new ServerConfig().GetTrustedNetworks().ToList();
+        Assert.Equal(ServerConfig.DefaultTrustedNetworks.Length, defaults.Count);
+        Assert.Contains(defaults, n => n.Contains(IPAddress.Parse("192.168.4.4")));
+    }
+
+    [Fact]
     public void Home_network_uses_custom_ranges_and_unmaps_ipv4()
     {
         try
