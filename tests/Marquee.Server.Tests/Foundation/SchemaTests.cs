@@ -20,7 +20,7 @@ public sealed class SchemaTests
             .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
             .Select(p => p.Name).ToList();
         Assert.Equal(35, sets.Count);
-        Assert.Empty(sets.Where(s => !tables.Contains(s)));
+        Assert.DoesNotContain(sets, s => !tables.Contains(s));
         Assert.Empty(t.Db.Database.GetPendingMigrations());
     }
 
@@ -31,9 +31,7 @@ public sealed class SchemaTests
         var show = new MediaItem { Type = ItemType.Show, Title = "S", SortTitle = "s", ContentRating = "TV-MA" };
         t.Db.Items.Add(show);
         await t.Db.SaveChangesAsync();
-        Assert.Equal(ContentRatingsAge("TV-MA"), show.MinAge);
         Assert.NotNull(show.MinAge);
+        Assert.Equal(Marquee.Server.Media.ContentRatings.MinAge("TV-MA"), show.MinAge);
     }
-
-    private static int? ContentRatingsAge(string rating) => Marquee.Server.Media.ContentRatings.MinAge(rating);
 }

@@ -37,12 +37,12 @@ public sealed class UpdateClientTests(FoundationApp app) : IClassFixture<Foundat
         var status = await admin.GetFromJsonAsync<JsonElement>("/api/admin/updates/status");
         Assert.Equal("1.4.0", status.GetProperty("latest").GetProperty("version").GetString());
 
-        // The bundled CHANGELOG's Unreleased section shows as the running version (the stand-in's release notes carry
-        // no language section, so they add no entry).
+        // The bundled CHANGELOG's Unreleased section shows as the running version, merged with the release's notes.
         var changelog = await admin.GetFromJsonAsync<JsonElement>("/api/changelog");
         var entry = Assert.Single(changelog.GetProperty("entries").EnumerateArray(), e => e.GetProperty("current").GetBoolean());
         Assert.Equal(changelog.GetProperty("version").GetString(), entry.GetProperty("version").GetString());
         Assert.True(entry.GetProperty("languages").TryGetProperty("en", out _));
+        Assert.Contains(changelog.GetProperty("entries").EnumerateArray(), e => e.GetProperty("version").GetString() == "1.4.0");
 
         // A wrong token is reported as a failed check, not an error page.
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("/api/admin/updates/settings",
