@@ -27,7 +27,11 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public AppFactory() : this(Directory.CreateTempSubdirectory("marquee-app-").FullName) { }
 
-    public AppFactory(string dataFolder)
+    /// <summary>The program on a data folder that already exists (a second start on the same data).</summary>
+    public static AppFactory On(string dataFolder, bool keepFolder = false) => new(dataFolder) { KeepFolder = keepFolder };
+
+    /// <summary>Protected, so that the class has the one public constructor a class fixture needs.</summary>
+    protected AppFactory(string dataFolder)
     {
         DataFolder = dataFolder;
         Environment.SetEnvironmentVariable("NOFLIX_DATA", DataFolder);

@@ -42,7 +42,7 @@ public sealed class StartupTests
     public async Task Start_up_backfills_a_database_that_already_holds_data()
     {
         var folder = Directory.CreateTempSubdirectory("marquee-app-").FullName;
-        using (var first = new AppFactory(folder) { KeepFolder = true })
+        using (var first = AppFactory.On(folder, keepFolder: true))
         {
             await first.AdminAsync();
             Exec(first, """
@@ -53,7 +53,7 @@ public sealed class StartupTests
                        ('33333333-3333-3333-3333-333333333333', '11111111-1111-1111-1111-111111111111', 0, 'Film', 'film', '[]', 0, '[]', '2026-01-01 00:00:00', '2026-01-01 00:00:00', 0, 0, 'R');
                 """);
         }
-        using var again = new AppFactory(folder);
+        using var again = AppFactory.On(folder);
         var admin = await again.AdminAsync();
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/auth/me")).StatusCode);
         // The library's age limit is pushed down to the home video, and the rated movie gets its age.

@@ -11,7 +11,7 @@ namespace Marquee.Server.Tests.Jobs.Fed;
 
 /// <summary>/api/admin/backup: settings, archive password, targets (a local folder, an SSH server).</summary>
 [Collection("app")]
-public sealed class BackupJobTests(FedApp app) : IClassFixture<FedApp>, IDisposable
+public sealed class BackupJobTests(AppFactory app) : IClassFixture<AppFactory>, IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("marquee-backups-").FullName;
     private static HttpClient? admin;

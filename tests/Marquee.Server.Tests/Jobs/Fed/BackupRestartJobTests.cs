@@ -50,7 +50,7 @@ public sealed class BackupRestartJobTests : IDisposable
         // The next start on the same folder applies it before the database opens. A real restart
         // is a new process; here the pooled connections of the first host must go first.
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        using var again = new AppFactory(data);
+        using var again = AppFactory.On(data);
         _ = again.Server;
         var names = await again.Services.CreateScope().ServiceProvider.GetRequiredService<MarqueeDb>().Libraries.Select(l => l.Name).ToListAsync();
         Assert.Equal(["Before"], names);
@@ -73,7 +73,7 @@ public sealed class BackupRestartJobTests : IDisposable
         }
 
         // The scheduler checks at start: the day's run is due (00:00 has passed) and none ran yet.
-        using var again = new AppFactory(data);
+        using var again = AppFactory.On(data);
         var admin2 = await again.AdminAsync();
         var run = await FinishedRunAsync(admin2);
         Assert.Equal(("Succeeded", true), (run.GetProperty("status").GetString(), run.GetProperty("scheduled").GetBoolean()));

@@ -55,6 +55,3 @@ public static class AppDb
         return await work(scope.ServiceProvider.GetRequiredService<MarqueeDb>());
     }
 }
-
-/// <summary>AppFactory with one public constructor, as a class fixture needs.</summary>
-public sealed class FedApp : AppFactory;

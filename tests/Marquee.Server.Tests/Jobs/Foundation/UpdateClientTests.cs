@@ -143,7 +143,7 @@ public sealed class RollbackTests
         var current = AppVersion.Current.Split('+')[0];
         await File.WriteAllTextAsync(Path.Combine(folder, "updates", "pending.json"),
             JsonSerializer.Serialize(new { fromVersion = "0.9.0", toVersion = current, startedAtUtc = DateTime.UtcNow.AddMinutes(-1) }));
-        using var again = new AppFactory(folder);
+        using var again = AppFactory.On(folder);
         var back = await again.AdminAsync();
         Assert.False((await back.GetFromJsonAsync<JsonElement>("/api/admin/updates/snapshots")).GetProperty("rollbackPending").GetBoolean());
         using var scope = again.Services.CreateScope();

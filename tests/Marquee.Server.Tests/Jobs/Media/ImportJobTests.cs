@@ -9,9 +9,9 @@ namespace Marquee.Server.Tests.Jobs.Media;
 
 /// <summary>Watch-history imports from the Plex stand-in and the Jellyfin/Emby stand-ins into a profile.</summary>
 [Collection("app")]
-public sealed class ImportJobTests(AppHost host) : IClassFixture<AppHost>
+public sealed class ImportJobTests(AppFactory app) : IClassFixture<AppFactory>
 {
-    private readonly AppFactory app = host.App;
+    private readonly AppFactory app = app;
 
     /// <summary>The titles both stand-ins know: two movies and the first two Breaking Bad episodes.</summary>
     private async Task<(Guid Profile, Guid Matrix, Guid Inception, Guid E1, Guid E2)> ArrangeAsync()

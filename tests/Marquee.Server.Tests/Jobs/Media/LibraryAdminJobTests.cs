@@ -10,9 +10,9 @@ namespace Marquee.Server.Tests.Jobs.Media;
 
 /// <summary>Library administration on /api/admin, run against empty folders and the stand-ins.</summary>
 [Collection("app")]
-public sealed class LibraryAdminJobTests(AppHost host) : IClassFixture<AppHost>, IDisposable
+public sealed class LibraryAdminJobTests(AppFactory app) : IClassFixture<AppFactory>, IDisposable
 {
-    private readonly AppFactory app = host.App;
+    private readonly AppFactory app = app;
     private readonly string _root = Directory.CreateTempSubdirectory("marquee-admin-").FullName;
 
     public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }

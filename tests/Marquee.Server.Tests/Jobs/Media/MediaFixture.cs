@@ -155,10 +155,3 @@ public static class Exif
         return [.. jpeg[..2], .. app1, .. jpeg[2..]];
     }
 }
-
-/// <summary>One AppFactory per class (AppFactory itself has two constructors, which xunit fixtures can't have).</summary>
-public sealed class AppHost : IDisposable
-{
-    public AppFactory App { get; } = new AppFactory();
-    public void Dispose() => App.Dispose();
-}

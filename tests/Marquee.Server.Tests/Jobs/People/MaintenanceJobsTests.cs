@@ -10,7 +10,7 @@ namespace Marquee.Server.Tests.Jobs.People;
 
 /// <summary>Maintenance settings, last runs, run now, and the nightly scheduler.</summary>
 [Collection("app")]
-public sealed class MaintenanceJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+public sealed class MaintenanceJobsTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {

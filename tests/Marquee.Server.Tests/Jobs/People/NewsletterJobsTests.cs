@@ -13,7 +13,7 @@ namespace Marquee.Server.Tests.Jobs.People;
 
 /// <summary>The newsletter: admin settings, preview, test and send, the subscription, the unsubscribe link, the scheduler.</summary>
 [Collection("app")]
-public sealed class NewsletterJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+public sealed class NewsletterJobsTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {

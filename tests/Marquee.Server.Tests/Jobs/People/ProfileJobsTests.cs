@@ -8,7 +8,7 @@ namespace Marquee.Server.Tests.Jobs.People;
 
 /// <summary>Profiles, screen time and watchlists through the running program.</summary>
 [Collection("app")]
-public sealed class ProfileJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+public sealed class ProfileJobsTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {
@@ -62,7 +62,7 @@ public sealed class ProfileJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
         // Its own program: this test spends the "auth" limit of 10 a minute. The class's program
         // starts first, as NOFLIX_DATA is read at start.
         _ = app.Services;
-        using var own = new PeopleApp();
+        using var own = new AppFactory();
         _ = own.Services;
         Environment.SetEnvironmentVariable("NOFLIX_DATA", app.DataFolder);
         var admin = await own.AdminAsync();

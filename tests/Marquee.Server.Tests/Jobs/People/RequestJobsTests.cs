@@ -10,7 +10,7 @@ namespace Marquee.Server.Tests.Jobs.People;
 
 /// <summary>Title requests with the module on, the movie database and Radarr/Sonarr stand-ins.</summary>
 [Collection("app")]
-public sealed class RequestJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+public sealed class RequestJobsTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {

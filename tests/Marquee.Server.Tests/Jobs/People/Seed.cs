@@ -87,9 +87,3 @@ internal static class Seed
         return movie;
     }
 }
-
-/// <summary>The shared AppFactory with the one public constructor xunit class fixtures need.</summary>
-public sealed class PeopleApp : AppFactory
-{
-    public PeopleApp() { }
-}

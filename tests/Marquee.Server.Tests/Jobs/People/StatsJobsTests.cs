@@ -15,7 +15,7 @@ namespace Marquee.Server.Tests.Jobs.People;
 
 /// <summary>Admin statistics, slow requests, logs, the sampler, the traffic counting, user history, the year recap and the health checks.</summary>
 [Collection("app")]
-public sealed class StatsJobsTests(PeopleApp app) : IClassFixture<PeopleApp>
+public sealed class StatsJobsTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {

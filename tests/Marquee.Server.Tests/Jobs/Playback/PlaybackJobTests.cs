@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Marquee.Server.Tests.Jobs.Playback;
 
 [Collection("app")]
-public sealed class PlaybackJobTests(PlaybackApp app) : IClassFixture<PlaybackApp>
+public sealed class PlaybackJobTests(AppFactory app) : IClassFixture<AppFactory>
 {
     private static object Start(Guid item, object caps, string? sub = "") =>
         new { itemId = item, subtitleKey = sub, startSeconds = 0, capabilities = caps, device = "Test" };

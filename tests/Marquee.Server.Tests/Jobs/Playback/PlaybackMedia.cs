@@ -63,9 +63,6 @@ public static class PlaybackMedia
     };
 }
 
-/// <summary>AppFactory with one public constructor, as xunit class fixtures need.</summary>
-public sealed class PlaybackApp : AppFactory;
-
 /// <summary>
 /// The program on a real loopback Kestrel listener (a free port, 127.0.0.1 only, from server.json), for jobs where an
 /// outside device fetches URLs the server hands it (the renderer stand-in). Clients talk to that listener.

@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Marquee.Server.Tests.Jobs.Playback;
 
 [Collection("app")]
-public sealed class WatchPartyJobTests(PlaybackApp app) : IClassFixture<PlaybackApp>
+public sealed class WatchPartyJobTests(AppFactory app) : IClassFixture<AppFactory>
 {
     [Fact]
     public async Task Party_is_created_read_updated_invited_to_and_ended()
