@@ -54,15 +54,7 @@ public sealed class AudiobookJobTests(AudiobookLibrary lib) : IClassFixture<Audi
 {
     private HttpClient Admin => lib.Admin;
 
-    private async Task<JsonElement> Get(string url)
-    {
-        var res = await Admin.GetAsync(url);
-        Assert.True(res.IsSuccessStatusCode, $"{url}: {(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static List<string> Titles(JsonElement list) =>
-        list.EnumerateArray().Select(e => e.GetProperty("title").GetString()!).ToList();
+    private Task<JsonElement> Get(string url) => GetJsonAsync(Admin, url);
 
     private MediaItem Book(string title) =>
         lib.Db(db => db.Items.AsNoTracking().Single(i => i.Type == ItemType.Audiobook && i.Title == title));

@@ -10,6 +10,18 @@ namespace Marquee.Server.Tests.Jobs.Listen;
 public static class ListenJobHelpers
 {
     /// <summary>Writes a short sine tone to <paramref name="path"/> with the given tags (ffmpeg -metadata).</summary>
+    /// <summary>GETs <paramref name="url"/> as JSON, failing the test with the answer when it is not a success.</summary>
+    public static async Task<JsonElement> GetJsonAsync(HttpClient client, string url)
+    {
+        var res = await client.GetAsync(url);
+        Assert.True(res.IsSuccessStatusCode, $"{url}: {(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
+        return await res.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    /// <summary>The <paramref name="name"/> member of each element of a JSON list.</summary>
+    public static List<string> Titles(JsonElement list, string name = "title") =>
+        list.EnumerateArray().Select(e => e.GetProperty(name).GetString()!).ToList();
+
     public static void Audio(string path, double seconds, params (string Key, string Value)[] tags)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

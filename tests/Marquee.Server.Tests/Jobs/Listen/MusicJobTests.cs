@@ -54,15 +54,7 @@ public sealed class MusicJobTests(MusicLibrary lib) : IClassFixture<MusicLibrary
     private HttpClient Admin => lib.Admin;
     private string Q => $"libraryId={lib.LibraryId}";
 
-    private async Task<JsonElement> Get(string url)
-    {
-        var res = await Admin.GetAsync(url);
-        Assert.True(res.IsSuccessStatusCode, $"{url}: {(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static List<string> Titles(JsonElement list, string name = "title") =>
-        list.EnumerateArray().Select(e => e.GetProperty(name).GetString()!).ToList();
+    private Task<JsonElement> Get(string url) => GetJsonAsync(Admin, url);
 
     private MediaItem Item(ItemType type, string title) =>
         lib.Db(db => db.Items.AsNoTracking().Single(i => i.Type == type && i.Title == title));

@@ -60,15 +60,7 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
 {
     private HttpClient Admin => lib.Admin;
 
-    private async Task<JsonElement> Get(string url)
-    {
-        var res = await Admin.GetAsync(url);
-        Assert.True(res.IsSuccessStatusCode, $"{url}: {(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static List<string> Titles(JsonElement list) =>
-        list.EnumerateArray().Select(e => e.GetProperty("title").GetString()!).ToList();
+    private Task<JsonElement> Get(string url) => GetJsonAsync(Admin, url);
 
     private Task<HttpResponseMessage> Subscribe(Guid library, string url) =>
         Admin.PostAsJsonAsync($"/api/listen/{library}/podcasts", new { url });
