@@ -268,6 +268,9 @@ public sealed partial class LibraryScanner(
 		Report(libraryId, ScanPhase.Idle, 0, 0, error,
 			new(DateTime.UtcNow, added, changed, removed, fileCount, error));
 
+		// New or changed files get their intro and credits looked for now, not after the detector's idle hour.
+		if (added > 0 || changed > 0) sp.GetRequiredService<SegmentDetector>().Wake();
+
 		logger.LogInformation("Scanned {Library}: {Added} added, {Changed} changed, {Removed} removed",
 			library.Name, added, changed, removed);
 	}

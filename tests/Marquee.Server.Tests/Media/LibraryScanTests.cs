@@ -32,6 +32,9 @@ public sealed class LibraryScanTests : IDisposable
             .AddSingleton<PlaceLookup>()
             .AddScoped<LocalMediaService>()
             .AddSingleton<LibraryScanner>()
+            .AddSingleton<Marquee.Server.Playback.StreamSessionManager>()
+            .AddSingleton<Marquee.Server.Playback.NowPlaying>()
+            .AddSingleton<SegmentDetector>()
             .BuildServiceProvider();
         using var scope = _services.CreateScope();
         scope.ServiceProvider.GetRequiredService<MarqueeDb>().Database.EnsureCreated();

@@ -95,17 +95,7 @@ public sealed class MediaFixture : IAsyncLifetime
         Put("movies", "Nothing Like It (1987)", "Nothing Like It (1987).mkv");
         Put("home", "Birthday 2020", "Cake.mkv");
 
-        // Two 130-second episodes: the same 20 s tune opens both (the intro) and another closes both (the credits);
-        // a different tune plays between.
-        var season = Path.Combine(Root, "shows", "Breaking Bad (2008)", "Season 01");
-        Directory.CreateDirectory(season);
-        static string Tune(int hz, int perSecond, int step, int seconds) =>
-            $"\"aevalsrc='0.5*sin(2*PI*t*{hz}*pow(1.0595,mod(floor(t*{perSecond})*{step},12)))':d={seconds}\"";
-        for (var e = 1; e <= 2; e++)
-            await FfmpegAsync($"-f lavfi -i color=c=black:s=64x36:d=130 -f lavfi -i {Tune(262, 3, 5, 20)} " +
-                $"-f lavfi -i {(e == 1 ? Tune(330, 2, 7, 90) : Tune(200, 5, 3, 90))} -f lavfi -i {Tune(392, 4, 7, 20)} " +
-                "-filter_complex \"[1:a][2:a][3:a]concat=n=3:v=0:a=1[a]\" " +
-                $"-map 0:v -map \"[a]\" -c:v libx264 -preset ultrafast -c:a aac -shortest \"{Path.Combine(season, $"Breaking.Bad.S01E0{e}.mkv")}\"");
+        await EpisodesAsync(Path.Combine(Root, "shows", "Breaking Bad (2008)", "Season 01"), "Breaking.Bad");
 
         var album = Path.Combine(Root, "photos", "Holiday");
         Directory.CreateDirectory(album);
@@ -113,6 +103,22 @@ public sealed class MediaFixture : IAsyncLifetime
         await FfmpegAsync($"-f lavfi -i testsrc2=s=320x240 -frames:v 1 \"{jpg}\"");
         File.WriteAllBytes(Path.Combine(album, "canal.jpg"), Exif.WithGps(File.ReadAllBytes(jpg), 52.3676, 4.9041, "2021:07:04 12:30:00"));
         File.Copy(jpg, Path.Combine(album, "plain.jpg"));
+    }
+
+    /// <summary>
+    /// Two 130-second episodes: the same 20 s tune opens both (the intro) and another closes both (the credits); a
+    /// different tune plays between.
+    /// </summary>
+    public static async Task EpisodesAsync(string season, string show)
+    {
+        Directory.CreateDirectory(season);
+        static string Tune(int hz, int perSecond, int step, int seconds) =>
+            $"\"aevalsrc='0.5*sin(2*PI*t*{hz}*pow(1.0595,mod(floor(t*{perSecond})*{step},12)))':d={seconds}\"";
+        for (var e = 1; e <= 2; e++)
+            await FfmpegAsync($"-f lavfi -i color=c=black:s=64x36:d=130 -f lavfi -i {Tune(262, 3, 5, 20)} " +
+                $"-f lavfi -i {(e == 1 ? Tune(330, 2, 7, 90) : Tune(200, 5, 3, 90))} -f lavfi -i {Tune(392, 4, 7, 20)} " +
+                "-filter_complex \"[1:a][2:a][3:a]concat=n=3:v=0:a=1[a]\" " +
+                $"-map 0:v -map \"[a]\" -c:v libx264 -preset ultrafast -c:a aac -shortest \"{Path.Combine(season, $"{show}.S01E0{e}.mkv")}\"");
     }
 
     public static async Task FfmpegAsync(string args)
