@@ -113,7 +113,7 @@ public static class DlnaServerEndpoints {
             var text = await File.ReadAllTextAsync(vtt, ct);
             return Results.Text(DlnaServer.VttToSrt(text), "text/srt; charset=utf-8");
         });
-        endpoints.MapGet("/art/{item}", async (string item, DlnaServer server, AppPaths paths, IHttpClientFactory httpFactory, CancellationToken ct) => {
+        endpoints.MapGet("/art/{item}", async (string item, DlnaServer server, AppPaths paths, IHttpClientFactory httpFactory, MetadataHealth health, CancellationToken ct) => {
             MediaItem? media = null;
             // A poster of length 1 or less is refused, so a bare "/" cannot reach the image cache
             // as an empty name.
@@ -121,7 +121,7 @@ public static class DlnaServerEndpoints {
                 media = m;
             if (media == null) return Results.NotFound();
             // "/abc.jpg" is fetched as "abc.jpg" at size w342.
-            var path = await BrowseEndpoints.CachedImageAsync(paths, httpFactory, "w342", media.Poster!.TrimStart('/'), ct);
+            var path = await BrowseEndpoints.CachedImageAsync(paths, httpFactory, health, "w342", media.Poster!.TrimStart('/'), ct);
             // Anything not ending in .png is served as JPEG.
             return path == null ? Results.NotFound() : Results.File(path, path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg");
         });

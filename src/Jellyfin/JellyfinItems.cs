@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Security.Claims;
 using Marquee.Server.Auth;
 using Marquee.Server.Data;
@@ -50,10 +51,12 @@ public static class JellyfinItems
 
     /// <summary>
     /// The order of the first sort name this server knows (SortName when none), descending when SortOrder starts
-    /// with "Descending"; ties always fall back to the sort title.
+    /// with "Descending"; ties always fall back to the sort title. DatePlayed is the profile's last play.
     /// </summary>
-    public static IQueryable<MediaItem> Order(IQueryable<MediaItem> q, string? sortBy, string? sortOrder)
+    public static IQueryable<MediaItem> Order(IQueryable<MediaItem> q, string? sortBy, string? sortOrder, MarqueeDb db, Guid profileId)
     {
+        Expression<Func<MediaItem, DateTime?>> played = i => db.Progress
+            .Where(p => p.ProfileId == profileId && p.ItemId == i.Id).Select(p => (DateTime?)p.UpdatedAtUtc).FirstOrDefault();
         var desc = List(sortOrder).FirstOrDefault()?.StartsWith("Desc", StringComparison.OrdinalIgnoreCase) == true;
         var key = List(sortBy).Select(s => s.ToLowerInvariant()).FirstOrDefault(s => s is "sortname" or "name"
             or "datecreated" or "premieredate" or "productionyear" or "communityrating" or "criticrating"
@@ -68,6 +71,7 @@ public static class JellyfinItems
             "communityrating" => desc ? q.OrderByDescending(i => i.TmdbRating) : q.OrderBy(i => i.TmdbRating),
             "criticrating" => desc ? q.OrderByDescending(i => i.RottenTomatoes) : q.OrderBy(i => i.RottenTomatoes),
             "runtime" => desc ? q.OrderByDescending(i => i.RuntimeMinutes) : q.OrderBy(i => i.RuntimeMinutes),
+            "dateplayed" => desc ? q.OrderByDescending(played) : q.OrderBy(played),
             "random" => q.OrderBy(i => EF.Functions.Random()),
             "indexnumber" or "parentindexnumber" => desc
                 ? q.OrderByDescending(i => i.SeasonNumber).ThenByDescending(i => i.EpisodeNumber)
@@ -165,7 +169,7 @@ public static class JellyfinItems
             q = q.Where(i => db.Progress.Any(p => p.ProfileId == profileId && p.ItemId == i.Id
                 && !p.Watched && p.PositionSeconds > 0));
 
-        return await PagedAsync(Order(q, sortBy, sortOrder), startIndex, limit, db, settings, principal, ct);
+        return await PagedAsync(Order(q, sortBy, sortOrder, db, profileId), startIndex, limit, db, settings, principal, ct);
     }
 
     /// <summary>GET /Items/{id}: one item with its files as media sources; full paths for admins only.</summary>
@@ -208,7 +212,9 @@ public static class JellyfinItems
     public static async Task<IResult> Latest(ClaimsPrincipal principal, MarqueeDb db, SettingsService settings,
         string? parentId, string? includeItemTypes, int? limit, CancellationToken ct)
     {
-        var q = Visible(db, principal).Where(i => i.ParentId == null && i.ShowId == null && i.Type != ItemType.Extra);
+        // Albums stand for a music library's titles, as shows stand for their episodes.
+        var q = Visible(db, principal).Where(i => (i.ParentId == null && i.ShowId == null && i.Type != ItemType.Artist
+            || i.Type == ItemType.MusicAlbum) && i.Type != ItemType.Extra);
         if (ParseId(parentId) is { } parent) q = q.Where(i => i.LibraryId == parent);
         if (Types(includeItemTypes) is { } include)
         {
@@ -409,7 +415,7 @@ public static class JellyfinItems
     /// folder, any other file from the image host's cache. Primary, Thumb, Backdrop and Logo; anything else 404.
     /// </summary>
     public static async Task<IResult> Image(Guid id, string type, MarqueeDb db, AppPaths paths,
-        IHttpClientFactory httpFactory, LocalArtwork local, CancellationToken ct)
+        IHttpClientFactory httpFactory, MetadataHealth health, LocalArtwork local, CancellationToken ct)
     {
         var item = await db.Items.AsNoTracking().FirstOrDefaultAsync(i => i.Id == id, ct);
         if (item is null) return Results.NotFound();
@@ -429,7 +435,7 @@ public static class JellyfinItems
         {
             // The image host's sizes: stills and backdrops have their own, posters and logos w500.
             var size = image == item.Backdrop ? "w1280" : image == item.Still ? "w300" : "w500";
-            try { path = await BrowseEndpoints.CachedImageAsync(paths, httpFactory, size, file, ct); }
+            try { path = await BrowseEndpoints.CachedImageAsync(paths, httpFactory, health, size, file, ct); }
             catch (HttpRequestException) { path = null; }
         }
         if (path is null || !File.Exists(path)) return Results.NotFound();

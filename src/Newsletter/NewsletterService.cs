@@ -15,7 +15,7 @@ namespace Marquee.Server.Newsletter;
 
 /// <summary>Builds and sends the newsletter of newly added movies and episodes.</summary>
 public sealed class NewsletterService(MarqueeDb db, SettingsService settings, MailService mail, AppPaths paths,
-    IHttpClientFactory httpFactory, IDataProtectionProvider protection, ILogger<NewsletterService> log)
+    IHttpClientFactory httpFactory, MetadataHealth health, IDataProtectionProvider protection, ILogger<NewsletterService> log)
 {
     /// <summary>Caps the period a backlog turns into after a long gap.</summary>
     private const int MaxPeriodDays = 31;
@@ -250,7 +250,7 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
                 // A null result leaves no entry, and Render then draws a blank box. Only
                 // HttpRequestException is swallowed, and any other exception ends SendAsync before
                 // a single mail goes out.
-                if (await BrowseEndpoints.CachedImageAsync(paths, httpFactory,
+                if (await BrowseEndpoints.CachedImageAsync(paths, httpFactory, health,
                         "w342", e.Poster.TrimStart('/'), ct) is { } file)
                     result[e.Poster] = new InlineImage($"poster{++n}@marquee", file,
                         file.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg");

@@ -29,7 +29,7 @@ public sealed class NewsletterRulesTests
     {
         using var t = new TestDb();
         var service = new NewsletterService(t.Db, t.Settings(), new MailService(t.Settings(), NullLogger<MailService>.Instance),
-            new AppPaths(Path.Combine(t.Folder, "data")), null!, new EphemeralDataProtectionProvider(),
+            new AppPaths(Path.Combine(t.Folder, "data")), null!, new Marquee.Server.Media.MetadataHealth(), new EphemeralDataProtectionProvider(),
             NullLogger<NewsletterService>.Instance);
         var o = new NewsletterSettings { Frequency = NewsletterFrequency.Weekly };
 
