@@ -111,15 +111,17 @@ public sealed class IptvService : BackgroundService
 				// stable as a provider gets, so it should never be held hostage by the
 				// M3U refresh.
 				var programmes = 0;
-				// The guide is written against the channels stored before this playlist sync, so
-				// channels new in this playlist get programmes only on a later refresh.
+				var stored = await db.Channels.Where(c => c.SourceId == source.Id).ToListAsync(ct);
 				if (!string.IsNullOrWhiteSpace(source.XmltvUrl))
-					programmes = await LoadGuideAsync(db, source, await db.Channels.Where(c => c.SourceId == source.Id).ToListAsync(ct), ct);
+					programmes = await LoadGuideAsync(db, source, stored, ct);
 
 				if (!string.IsNullOrWhiteSpace(source.M3uUrl))
 				{
 					var entries = await LoadPlaylistAsync(source.M3uUrl, source.UserAgent, ct);
-					await SyncChannelsAsync(db, source, entries, ct);
+					var added = (await SyncChannelsAsync(db, source, entries, ct)).Where(c => !stored.Any(s => s.Id == c.Id)).ToList();
+					// Channels new in this playlist get their programmes in the same refresh.
+					if (added.Count > 0 && !string.IsNullOrWhiteSpace(source.XmltvUrl))
+						programmes += await LoadGuideAsync(db, source, added, ct);
 				}
 
 				// Set only after both the guide and the playlist steps succeeded. LastRefreshAtUtc is

@@ -479,10 +479,13 @@ public sealed class RecordingService(
         var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
         var rec = await db.Recordings.FirstOrDefaultAsync(r => r.Id == id, ct);
         if (rec == null) return;
-        // Set first and turned into Failed by the catch on any error.
-        rec.State = RecordingState.Completed;
+        // Set first and turned into Failed by the catch on any error. A recording deleted while it recorded
+        // stays Cancelled: the finally removes its parts, and nothing is joined or scanned.
+        var cancelled = rec.State == RecordingState.Cancelled;
+        if (!cancelled) rec.State = RecordingState.Completed;
         try
         {
+            if (cancelled) return;
             // Empty parts, such as a reconnect that received nothing, are left out of the join.
             var parts = Parts(Path.Combine(root, WorkFolder), id).Where(f => new FileInfo(f).Length > 0).ToList();
             if (parts.Count == 0) throw new InvalidOperationException("no_data");

@@ -52,17 +52,14 @@ public sealed class IptvRefreshTests
 
         Assert.Equal("not_found", (await iptv.RefreshAsync(Guid.NewGuid(), default)).Error);
 
-        // The first pass has no channels for the guide yet.
+        // The first pass writes the guide against the channels its playlist just added; then "News" is linked to
+        // the guide id of "News HD", and the second pass gives it the programmes too.
         var first = await iptv.RefreshAsync(source.Id, default);
-        Assert.Equal((3, 0, (string?)null), (first.Channels, first.Programmes, first.Error));
+        Assert.Equal((3, 2, (string?)null), (first.Channels, first.Programmes, first.Error));
         var ids = await Channels();
-
-        // The second pass writes the guide against the channels; then "News" is linked to the
-        // guide id of "News HD", and the third pass gives it the programmes too.
-        Assert.Equal(2, (await iptv.RefreshAsync(source.Id, default)).Programmes);
-        Assert.Equal("news.uk", (await Channels())["News"].TvgId);
-        var third = await iptv.RefreshAsync(source.Id, default);
-        Assert.Equal(4, third.Programmes);
+        Assert.Equal("news.uk", ids["News"].TvgId);
+        var second = await iptv.RefreshAsync(source.Id, default);
+        Assert.Equal(4, second.Programmes);
 
         t.Db.ChangeTracker.Clear();
         var saved = await t.Db.IptvSources.SingleAsync();

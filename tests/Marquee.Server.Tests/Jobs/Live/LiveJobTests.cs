@@ -313,6 +313,25 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
     }
 
     [Fact]
+    public async Task Deleting_a_running_recording_cancels_it_without_a_file_or_an_item()
+    {
+        var admin = await app.ReadyAsync();
+        var res = await admin.PostAsJsonAsync("/api/live/recordings/now", new { channelId = app.VideoChannel, minutes = 5 });
+        var id = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).State) == RecordingState.Recording), 25));
+        await Task.Delay(3000);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/live/recordings/{id}")).StatusCode);
+
+        // The recorder stops on its next tick and finishes the recording.
+        var recorder = app.Services.GetRequiredService<RecordingService>();
+        bool Holds(string field) => ((System.Collections.IDictionary)typeof(RecordingService)
+            .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(recorder)!).Contains(id);
+        Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(!Holds("_recorders") && !Holds("_finishing")), 25));
+        var rec = Db(db => db.Recordings.AsNoTracking().Single(r => r.Id == id));
+        Assert.Equal((RecordingState.Cancelled, (string?)null, (Guid?)null), (rec.State, rec.FilePath, rec.ItemId));
+    }
+
+    [Fact]
     public async Task A_recording_shares_the_live_session_of_a_watched_channel_and_keeps_it_up()
     {
         var admin = await app.ReadyAsync();
