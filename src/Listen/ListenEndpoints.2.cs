@@ -349,6 +349,12 @@ public static partial class ListenEndpoints
             return Results.Ok(new { added, failed });
         });
 
+        // The export, for moving the library's subscriptions to another app.
+        admin.MapGet("/{libraryId:guid}/opml", async (Guid libraryId, PodcastService podcasts, CancellationToken ct) =>
+            await podcasts.ExportOpmlAsync(libraryId, ct) is { } export
+                ? Results.File(System.Text.Encoding.UTF8.GetBytes(export), "text/x-opml; charset=utf-8", $"podcasts-{libraryId}.opml")
+                : Results.NotFound());
+
         admin.MapPut("/podcasts/{id:guid}/settings", async (Guid id, PodcastSettingsRequest req,
             MarqueeDb db, PodcastService podcasts, CancellationToken ct) =>
         {

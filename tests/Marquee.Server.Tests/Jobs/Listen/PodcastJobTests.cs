@@ -121,6 +121,26 @@ public sealed class PodcastJobTests(PodcastLibrary lib) : IClassFixture<PodcastL
     }
 
     [Fact]
+    public async Task Opml_export_carries_the_feeds_into_another_library()
+    {
+        var from = await lib.NewLibraryAsync("Export");
+        await lib.SubscribeAsync(from, "stub-science");
+        await lib.SubscribeAsync(from, "polder-praat");
+        var export = await Admin.GetAsync($"/api/listen/{from}/opml");
+        Assert.Equal(HttpStatusCode.OK, export.StatusCode);
+        Assert.Equal("text/x-opml", export.Content.Headers.ContentType?.MediaType);
+        Assert.Equal($"podcasts-{from}.opml", export.Content.Headers.ContentDisposition?.FileName);
+
+        var to = await lib.NewLibraryAsync("Import");
+        var res = await Admin.PostAsJsonAsync($"/api/listen/{to}/opml", new { opml = await export.Content.ReadAsStringAsync() });
+        Assert.Equal(2, (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("added").GetInt32());
+        List<string> Feeds(Guid library) => lib.Db(db => db.PodcastFeeds.Where(f => f.LibraryId == library).Select(f => f.FeedUrl).OrderBy(u => u).ToList());
+        Assert.Equal(Feeds(from), Feeds(to));
+        Assert.Equal(2, Feeds(to).Count);
+        Assert.Equal(HttpStatusCode.NotFound, (await Admin.GetAsync($"/api/listen/{Guid.NewGuid()}/opml")).StatusCode);
+    }
+
+    [Fact]
     public async Task Shows_show_page_episode_progress_finished_and_overview()
     {
         var shows = await Get($"/api/listen/{lib.LibraryId}/podcasts");
