@@ -170,6 +170,35 @@ public sealed class JellyfinJobTests(JellyfinApp app) : IClassFixture<JellyfinAp
     }
 
     [Fact]
+    public async Task Latest_row_of_a_music_library_shows_the_album_scanned_after_start()
+    {
+        var (admin, jf, _) = await app.ReadyAsync();
+        var folder = Path.Combine(app.DataFolder, "music-src");
+        Listen.ListenJobHelpers.Audio(Path.Combine(folder, "Nova", "Red Shift", "01.mp3"), 1,
+            ("artist", "Nova"), ("album_artist", "Nova"), ("album", "Red Shift"), ("title", "Doppler"), ("track", "1"));
+        var lib = await Listen.ListenJobHelpers.LibraryAsync(app, admin, "JF Music", (int)LibraryKind.Music, folder);
+
+        Assert.Equal(["Red Shift"], Names(await Json(await jf.GetAsync($"/jellyfin/Items/Latest?ParentId={N(lib)}"))));
+        Assert.Equal(["Red Shift"], Names(await Json(await jf.GetAsync($"/jellyfin/Items/Latest?ParentId={N(lib)}&IncludeItemTypes=Audio"))));
+    }
+
+    [Fact]
+    public async Task Items_sort_by_the_date_the_profile_played_them()
+    {
+        var (_, jf, _) = await app.ReadyAsync();
+        var (lib, a, b) = await app.DbAsync(db =>
+        {
+            var l = db.Library(LibraryKind.Movies, "JF Played");
+            return Task.FromResult((l, db.Item(l, ItemType.Movie, "Apogee"), db.Item(l, ItemType.Movie, "Bow Shock")));
+        });
+        await jf.PostAsync($"/jellyfin/UserPlayedItems/{N(b.Id)}", null);
+        await Task.Delay(20);
+        await jf.PostAsync($"/jellyfin/UserPlayedItems/{N(a.Id)}", null);
+        Assert.Equal(["Apogee", "Bow Shock"], Names(await Json(await jf.GetAsync($"/jellyfin/Items?ParentId={N(lib.Id)}&SortBy=DatePlayed&SortOrder=Descending"))));
+        Assert.Equal(["Bow Shock", "Apogee"], Names(await Json(await jf.GetAsync($"/jellyfin/Items?ParentId={N(lib.Id)}&SortBy=DatePlayed"))));
+    }
+
+    [Fact]
     public async Task Shows_seasons_episodes_next_up_resume_ancestors_and_played_favourite()
     {
         var (_, jf, userId) = await app.ReadyAsync();
