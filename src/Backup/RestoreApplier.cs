@@ -38,9 +38,14 @@ public static class RestoreApplier
         }
 
         // Keep a pre-restore copy of the outgoing data, then swap it out for the restored set.
-        foreach (var old in Directory.EnumerateDirectories(paths.Data, "pre-restore-*")) Directory.Delete(old, true);
+        // An interrupted earlier attempt recorded its pre-restore folder; that one is kept and reused.
+        string preRestoreMarker = Path.Combine(paths.RestorePending, "pre-restore.txt");
+        string? resumed = File.Exists(preRestoreMarker) ? File.ReadAllText(preRestoreMarker) : null;
+        foreach (var old in Directory.EnumerateDirectories(paths.Data, "pre-restore-*"))
+            if (old != resumed) Directory.Delete(old, true);
         // Older pre-restore-* copies were just deleted, so only this one copy remains.
-        string preRestore = Path.Combine(paths.Data, "pre-restore-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
+        string preRestore = resumed ?? Path.Combine(paths.Data, "pre-restore-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
+        if (resumed == null) File.WriteAllText(preRestoreMarker, preRestore);
         Directory.CreateDirectory(preRestore);
         foreach (var entry in Directory.EnumerateFileSystemEntries(paths.Data))
         {

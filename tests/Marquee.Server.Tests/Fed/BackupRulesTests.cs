@@ -101,6 +101,11 @@ public sealed class BackupRulesTests
         var peer = Path.Combine(data, "linked-backups", "x");
         Directory.CreateDirectory(peer);
         await File.WriteAllTextAsync(Path.Combine(peer, "p.zip"), "partner");
+        // An earlier attempt that stopped while moving the data out left the only copy of what it moved.
+        var earlier = Path.Combine(data, "pre-restore-20260101000000");
+        Directory.CreateDirectory(earlier);
+        await File.WriteAllTextAsync(Path.Combine(earlier, "moved.txt"), "only copy");
+        await File.WriteAllTextAsync(Path.Combine(host.Paths.RestorePending, "pre-restore.txt"), earlier);
         host.Db.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
@@ -109,6 +114,7 @@ public sealed class BackupRulesTests
         Assert.False(File.Exists(Path.Combine(data, "subtitles", "gone.srt")));
         Assert.True(File.Exists(Path.Combine(peer, "p.zip")));
         Assert.True(File.Exists(host.Paths.Database));
+        Assert.Equal("only copy", await File.ReadAllTextAsync(Path.Combine(earlier, "moved.txt")));
     }
 
     [Fact]
