@@ -131,9 +131,10 @@ public sealed class LogBook : ILoggerProvider
             foreach (var file in Directory.GetFiles(_folder, "issues-*.jsonl").Order().TakeLast(3))
             foreach (var line in File.ReadLines(file))
             {
-                var e = System.Text.Json.JsonSerializer.Deserialize<LogEntry>(line, Json);
-                // A corrupt line ends the load through the catch below. Entries read before it
-                // stay.
+                LogEntry? e;
+                try { e = System.Text.Json.JsonSerializer.Deserialize<LogEntry>(line, Json); }
+                catch (System.Text.Json.JsonException) { continue; }
+                // A corrupt line is skipped and the load goes on with the next one.
                 if (e != null) _recent.Enqueue(e);
             }
             while (_recent.Count > Keep) _recent.TryDequeue(out _);
