@@ -268,6 +268,10 @@ public sealed class JellyfinDiscovery(
         {
             UdpReceiveResult packet;
             try { packet = await udp.ReceiveAsync(ct); }
+            // A reset reported for an earlier reply leaves the socket usable: keep listening.
+            catch (System.Net.Sockets.SocketException ex) when (
+                ex.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionReset)
+            { continue; }
             // Disposed because discovery was turned off after this loop
             // started: stop.
             catch (Exception ex) when (
