@@ -380,8 +380,8 @@ public static class LiveEndpoints
         var name = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(logoUrl)))[..32];
         // The extension comes from the content type of the original fetch, so lookup matches on
-        // any extension.
-        var cached = Directory.Exists(dir) ? Directory.EnumerateFiles(dir, name + ".*").FirstOrDefault() : null;
+        // any extension other than an in-progress or leftover temp file.
+        var cached = Directory.Exists(dir) ? Directory.EnumerateFiles(dir, name + ".*").FirstOrDefault(f => !f.EndsWith(".tmp", StringComparison.Ordinal)) : null;
         if (cached is null)
         {
             try
