@@ -134,9 +134,10 @@ public static class RecordingEndpoints
                 // Stretch the current airing until its scheduled end.
                 rec = RecordingService.FromProgramme(prog, channel.Name, settingsVal,
                     principal.UserId()!.Value, Who(principal));
-                // A stray row for the same airing from an earlier attempt mustn't survive into the new take.
+                // A stray row for the same airing from an earlier attempt mustn't survive into the new take; a
+                // completed take keeps its row, so its file stays listed.
                 var old = await db.Recordings.FirstOrDefaultAsync(r => r.ChannelId == prog.ChannelId && r.StartUtc == prog.StartUtc, ct);
-                if (old is not null) db.Recordings.Remove(old);
+                if (old is not null && old.State != RecordingState.Completed) db.Recordings.Remove(old);
             }
             else
             {
