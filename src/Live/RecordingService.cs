@@ -475,6 +475,8 @@ public sealed class RecordingService(
             await StopProcessAsync(recorder);
             Unhook(recorder);
         }
+        // The parts stay in the work folder the recorder was started with.
+        var work = recorder?.WorkDir ?? Path.Combine(root, WorkFolder);
         await using var scope = scopes.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
         var rec = await db.Recordings.FirstOrDefaultAsync(r => r.Id == id, ct);
@@ -487,7 +489,7 @@ public sealed class RecordingService(
         {
             if (cancelled) return;
             // Empty parts, such as a reconnect that received nothing, are left out of the join.
-            var parts = Parts(Path.Combine(root, WorkFolder), id).Where(f => new FileInfo(f).Length > 0).ToList();
+            var parts = Parts(work, id).Where(f => new FileInfo(f).Length > 0).ToList();
             if (parts.Count == 0) throw new InvalidOperationException("no_data");
             // The "Recordings" library is of Kind Shows, whose scan reads the first folder as the show and
             // needs a season and episode number: "Title/Season YYYY/Title - SYYYYEnn (date).mkv", the
@@ -535,7 +537,7 @@ public sealed class RecordingService(
         {
             _finishing.TryRemove(id, out _);
             // The parts are not needed once they are joined, or once joining has failed.
-            foreach (var p in Parts(Path.Combine(root, WorkFolder), id)) DeleteFile(p);
+            Delete(Parts(work, id));
             await db.SaveChangesAsync(ct);
         }
     }
