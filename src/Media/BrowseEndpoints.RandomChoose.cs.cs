@@ -80,7 +80,7 @@ public static partial class BrowseEndpoints
             }),
             collections = onHome.Select(c => new { id = c.Id, name = c.Name, libraryId = c.LibraryId }),
             hidden = layout.HiddenLibraries,
-            libraries = libs.Select(l => new { id = l.Id, name = l.Name, kind = l.Kind }),
+            libraries = allowed.Select(l => new { id = l.Id, name = l.Name, kind = l.Kind }),
         });
     }
 

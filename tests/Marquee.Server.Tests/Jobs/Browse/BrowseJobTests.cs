@@ -106,6 +106,29 @@ public sealed class BrowseJobTests(BrowseApp app) : IClassFixture<BrowseApp>
     }
 
     [Fact]
+    public async Task Home_layout_lists_only_the_libraries_the_profile_may_open()
+    {
+        await app.AdminOnceAsync();
+        var (open, closed) = await app.DbAsync(db =>
+        {
+            var open = db.Library(LibraryKind.Movies, "Layout Open");
+            var closed = db.Library(LibraryKind.Movies, "Layout Closed");
+            var group = new UserGroup { Name = "Layout", Libraries = [open.Id] };
+            db.Groups.Add(group);
+            var user = new User { Username = "layout", NormalizedUsername = "LAYOUT", Role = UserRole.User, GroupIds = [group.Id] };
+            user.PasswordHash = Marquee.Server.Auth.AuthHelpers.Hasher.HashPassword(user, AppFactory.Password);
+            db.Users.Add(user);
+            db.Profiles.Add(new Profile { Id = user.Id, UserId = user.Id, Name = "layout" });
+            return Task.FromResult((open, closed));
+        });
+        var member = app.Client();
+        Assert.True((await member.PostAsJsonAsync("/api/auth/login", new { username = "layout", password = AppFactory.Password })).IsSuccessStatusCode);
+        var ids = (await Json(await member.GetAsync("/api/home/layout"))).GetProperty("libraries").EnumerateArray().Select(l => l.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(open.Id, ids);
+        Assert.DoesNotContain(closed.Id, ids);
+    }
+
+    [Fact]
     public async Task Library_page_filters_sorts_pages_and_counts_letters()
     {
         var client = await app.AdminOnceAsync();
