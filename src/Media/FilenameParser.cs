@@ -135,7 +135,7 @@ public static partial class FilenameParser
     }
 
     // --- episode patterns ---
-    [GeneratedRegex(@"[Ss](?<s>\d{1,4})[ ._-]*[Ee](?<e>\d{1,4})(?:[ ._-]*(?:-[ ._-]*)?[Ee]?(?<e2>\d{1,4})(?!\d|p))?")] private static partial Regex SxxEyy();
+    [GeneratedRegex(@"[Ss](?<s>\d{1,4})[ ._-]*[Ee](?<e>\d{1,4})(?:[ ._-]*(?:-[ ._-]*)?[Ee]?(?<e2>\d{1,4})(?!\d|p|(?i:i|bit)))?")] private static partial Regex SxxEyy();
     /// <summary>
     /// The lookbehind keeps a resolution like "1920x1080" from being read as season and episode.
     /// </summary>

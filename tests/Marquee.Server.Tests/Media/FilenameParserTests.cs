@@ -27,5 +27,8 @@ public sealed class FilenameParserTests
         Assert.Null(FilenameParser.ParseEpisode("/tv/Show/Extras/05 - Pilot.mkv", "/tv/Show"));
         // A resolution is not a season and episode.
         Assert.Null(FilenameParser.ParseEpisode("/tv/Show/clip 1920x1080.mkv", "/tv/Show"));
+        // A bit depth or an interlaced resolution after the code is not a second episode.
+        Assert.Null(FilenameParser.ParseEpisode("/tv/Show/Season 1/Show.S01E01.10bit.mkv", "/tv/Show")?.EpisodeEnd);
+        Assert.Null(FilenameParser.ParseEpisode("/tv/Show/Season 1/Show.S01E01.1080i.mkv", "/tv/Show")?.EpisodeEnd);
     }
 }
