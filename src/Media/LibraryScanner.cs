@@ -713,7 +713,8 @@ public sealed partial class LibraryScanner(
 		foreach (var path in candidates)
 		{
 			var name = Path.GetFileNameWithoutExtension(path);
-			if (!name.StartsWith(stem, StringComparison.OrdinalIgnoreCase)) continue;
+			if (!name.StartsWith(stem, StringComparison.OrdinalIgnoreCase) ||
+				(name.Length > stem.Length && name[stem.Length] != '.')) continue;
 
 			var format = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
 			// Files ending in .sub or .sup are never listed as sidecars.

@@ -47,6 +47,14 @@ public sealed class LibraryScanTests : IDisposable
     }
 
     [Fact]
+    public void SidecarsBelongOnlyToTheVideoNamedBeforeTheirTags()
+    {
+        var dir = Path.Combine(_root, "m");
+        var subtitles = new Dictionary<string, List<string>> { [dir] = [Path.Combine(dir, "Heat.en.srt"), Path.Combine(dir, "Heat 2.fr.srt")] };
+        Assert.Single(LibraryScanner.FindSidecars(Path.Combine(dir, "Heat.mkv"), subtitles));
+    }
+
+    [Fact]
     public async Task ScanPlacesFilesProbesThemAndRemovesWhatIsGone()
     {
         var movies = Path.Combine(_root, "movies");
