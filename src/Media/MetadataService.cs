@@ -540,20 +540,29 @@ public sealed class MetadataService(MarqueeDb db, SettingsService settings, IHtt
             // next run.
             if (!TakeOmdbCall()) break; // the daily budget is spent, the next run continues from here
 
-            using var response = await http.GetAsync($"https://www.omdbapi.com/?apikey={Uri.EscapeDataString(key.Trim())}&i={item.ImdbId}", ct);
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            try
             {
-                // The block lasts 12 hours from the refusal.
-                omdbBlockedUntil = DateTime.UtcNow.AddHours(12); // invalid key or the free daily limit; try again after a while
-                logger.LogWarning("OMDb refused the request (invalid key or daily limit reached)");
-                break;
-            }
-            // Any other failure status leaves RatingsUpdatedAtUtc unset, so the title is asked for
-            // again on the next run.
-            if (!response.IsSuccessStatusCode) continue;
-            var json = await response.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>(ct);
+                using var response = await http.GetAsync($"https://www.omdbapi.com/?apikey={Uri.EscapeDataString(key.Trim())}&i={item.ImdbId}", ct);
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                {
+                    // The block lasts 12 hours from the refusal.
+                    omdbBlockedUntil = DateTime.UtcNow.AddHours(12); // invalid key or the free daily limit; try again after a while
+                    logger.LogWarning("OMDb refused the request (invalid key or daily limit reached)");
+                    break;
+                }
+                // Any other failure status leaves RatingsUpdatedAtUtc unset, so the title is asked for
+                // again on the next run.
+                if (!response.IsSuccessStatusCode) continue;
+                var json = await response.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>(ct);
 
-            ApplyOmdb(item, json);
+                ApplyOmdb(item, json);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or TaskCanceledException or InvalidOperationException or KeyNotFoundException && !ct.IsCancellationRequested)
+            {
+                // The title keeps RatingsUpdatedAtUtc unset and is asked for again on the next run.
+                logger.LogWarning("OMDb lookup for {Title} failed: {Error}", item.Title, ex.Message);
+                continue;
+            }
             item.RatingsUpdatedAtUtc = DateTime.UtcNow;
             await db.SaveChangesAsync(ct);
         }
