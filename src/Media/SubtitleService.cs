@@ -127,7 +127,8 @@ public sealed class SubtitleService(
                             _blockedUntil = DateTime.UtcNow.AddHours(1);
                             return;
                         }
-                        catch (Exception e) when (e is HttpRequestException or JsonException or IOException)
+                        catch (Exception e) when (e is HttpRequestException or JsonException or IOException
+                            || e is TaskCanceledException && !ct.IsCancellationRequested)
                         {
                             // Network or parse errors do not stop the pass. The file is still
                             // stamped, so it waits 14 days before another try.
