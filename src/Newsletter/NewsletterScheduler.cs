@@ -22,9 +22,9 @@ public sealed class NewsletterScheduler(
         using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
         do
         {
-            // A failing tick is logged and the loop continues; only cancellation ends it.
+            // A failing tick is logged and the loop continues; only stopping the service ends it.
             try { await TickAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 log.LogError(ex, "Newsletter scheduler tick failed");
             }
