@@ -209,7 +209,11 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
                 log.LogWarning("Newsletter to {User} failed: {Error}", user.Username, ex.Message);
                 // When mail isn't configured every later send would fail the same way, so the loop
                 // stops.
-                if (ex is MailNotConfiguredException) break;
+                if (ex is MailNotConfiguredException)
+                {
+                    failed += users.Count - users.IndexOf(user) - 1;
+                    break;
+                }
             }
         }
 

@@ -67,6 +67,21 @@ public sealed class NewsletterJobsTests(AppFactory app) : IClassFixture<AppFacto
     }
 
     [Fact]
+    public async Task Send_with_mail_off_fails_for_everyone_and_keeps_the_period_open()
+    {
+        var (admin, _, _) = await ArrangeAsync();
+        await Seed.DbAsync(app, db =>
+        {
+            db.Users.Add(new User { Username = "reader", NormalizedUsername = "READER", Email = $"reader-{Guid.NewGuid():N}@example.test" });
+            return Task.CompletedTask;
+        });
+        await Seed.SettingsAsync<Mail.MailSettings>(app, m => m.Host = "");
+        var sent = await Json(await admin.PostAsync("/api/admin/newsletter/send", null));
+        Assert.Equal(0, sent.GetProperty("recipients").GetInt32());
+        Assert.NotNull(await Seed.DbAsync(app, db => db.NewsletterRuns.Select(r => r.Error).SingleAsync()));
+    }
+
+    [Fact]
     public async Task Subscription_and_the_anonymous_unsubscribe_link()
     {
         var (admin, address, userId) = await ArrangeAsync();
