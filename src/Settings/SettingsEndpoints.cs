@@ -263,7 +263,7 @@ public static class SettingsEndpoints
                     .Select(n => n.ToString()),
                 defaultNetworks = Infrastructure.HomeNetwork.DefaultNetworks,
                 detectedNetworks = Infrastructure.HomeNetwork.DetectNetworks(),
-                effectiveUrls = Infrastructure.HomeNetwork.DetectUrls(plan, running.Port),
+                effectiveUrls = urls,
                 urlTests = tested,
                 // The address this server currently advertises for itself.
                 publicUrl = settingsNow.PublicUrl,
