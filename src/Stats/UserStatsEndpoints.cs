@@ -42,6 +42,7 @@ public static class UserStatsEndpoints
             // The clamped value is echoed in the response.
             days = Math.Clamp(days, 1, 3650);
             var from = DateTime.UtcNow.AddDays(-days);
+            var from30 = DateTime.UtcNow.AddDays(-30);
 
             // Only accounts without a linked server are listed.
             var users = await db.Users.AsNoTracking()
@@ -52,7 +53,7 @@ public static class UserStatsEndpoints
             var avatarById = await db.Profiles.AsNoTracking()
                 .Select(p => new { p.Id, p.Avatar })
                 .ToDictionaryAsync(p => p.Id, p => p.Avatar, ct);
-            var watchedById = await Counted(db)
+            var watchedById = await Counted(db).Where(p => p.StartedAtUtc >= from30)
                 .GroupBy(p => p.UserId)
                 .Select(g => new { Key = g.Key, Plays = g.Count(), Seconds = g.Sum(p => p.WatchedSeconds) })
                 .ToDictionaryAsync(x => x.Key, x => new { x.Plays, x.Seconds }, ct);
