@@ -17,13 +17,13 @@ public sealed class BackupScheduler(IServiceScopeFactory scopes, ILogger<BackupS
         // first tick.
         do
         {
-            // Any failure is logged and the next minute tries again; cancellation escapes the
-            // filter and ends the loop.
+            // Any failure is logged and the next minute tries again; only stopping the service
+            // ends the loop.
             try
             {
                 await TickAsync(stoppingToken);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogError(ex, "Backup scheduler tick failed");
             }

@@ -38,7 +38,7 @@ public sealed class CollectionSync : BackgroundService
                     await scope.ServiceProvider.GetRequiredService<CollectionService>()
                               .SyncSagasAsync(null, stoppingToken);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
                 {
                     log.LogWarning(ex, "Collections could not be updated");
                 }

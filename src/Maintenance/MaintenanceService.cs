@@ -46,7 +46,7 @@ public sealed class MaintenanceService(
         do
         {
             try { await TickAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogError(ex, "Maintenance scheduler tick failed");
             }
@@ -122,7 +122,7 @@ public sealed class MaintenanceService(
                     };
                     results.Add(new(task, true, Math.Round(watch.Elapsed.TotalSeconds, 1), detail.Text, detail.Code, detail.Values));
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     logger.LogWarning(ex, "Maintenance task {Task} failed", task);
                     results.Add(new(task, false, Math.Round(watch.Elapsed.TotalSeconds, 1), ex.Message, "failed"));
@@ -186,7 +186,7 @@ public sealed class MaintenanceService(
             {
                 if (await metadata.RefreshItemAsync(id, null, ct)) refreshed++;
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
             {
                 failed++;
                 logger.LogDebug(ex, "Metadata refresh of {Item} failed", id);
