@@ -369,13 +369,13 @@ public class Program
             await db.MigrateAsync();
             await db.ExecuteSqlRawAsync("PRAGMA journal_mode=WAL;");
 
-            var mem = scope.ServiceProvider.GetRequiredService<SettingsService>();
+            var settings = scope.ServiceProvider.GetRequiredService<SettingsService>();
             // Settings live in the database, so the tuning can only be applied after migration.
             // Until then the interceptor works with the defaults of a fresh MemoryTuning.
-            memoryTuning.Apply(await mem.GetAsync<PerformanceSettings>());
+            memoryTuning.Apply(await settings.GetAsync<PerformanceSettings>());
 
-            HomeNetwork.Configure(await mem.GetAsync<HomeNetworkSettings>());
-            var transcodingSettings = await mem.GetAsync<Marquee.Server.Media.TranscodingSettings>();
+            HomeNetwork.Configure(await settings.GetAsync<HomeNetworkSettings>());
+            var transcodingSettings = await settings.GetAsync<Marquee.Server.Media.TranscodingSettings>();
             scope.ServiceProvider.GetRequiredService<FfmpegTools>().Configure(transcodingSettings.FfmpegFolder);
 
             // Backfill audio tags from stored AudioJson.
@@ -392,19 +392,19 @@ public class Program
 
             await marqueeDbForTags.SaveChangesAsync();
 
-            var marqueeDbForTranscode = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
-            var itemsWithTranscodingRating = await marqueeDbForTranscode.Items
+            var ratingsDb = scope.ServiceProvider.GetRequiredService<MarqueeDb>();
+            var itemsMissingMinAge = await ratingsDb.Items
                 .Where(i => i.ContentRating != null && i.MinAge == null)
                 .ToListAsync();
-            foreach (var item in itemsWithTranscodingRating)
+            foreach (var item in itemsMissingMinAge)
             {
-                marqueeDbForTranscode.Entry(item).State = EntityState.Modified;
+                ratingsDb.Entry(item).State = EntityState.Modified;
             }
 
-            await marqueeDbForTranscode.SaveChangesAsync();
-            await Marquee.Server.Groups.LibraryLocks.RefreshAsync(marqueeDbForTranscode);
+            await ratingsDb.SaveChangesAsync();
+            await Marquee.Server.Groups.LibraryLocks.RefreshAsync(ratingsDb);
 
-            var allLibs = await marqueeDbForTranscode.Libraries.AsNoTracking()
+            var allLibs = await ratingsDb.Libraries.AsNoTracking()
                 .Where(l => l.MinAge != null)
                 .ToListAsync();
             foreach (var lib in allLibs)
@@ -412,9 +412,9 @@ public class Program
                 // ExecuteUpdateAsync runs straight in SQL and skips the change tracker. It fills
                 // only a null MinAge, so a value already set on an item is kept. Libraries without
                 // a MinAge were filtered out above.
-                await marqueeDbForTranscode.Items.Where(i =>
+                await ratingsDb.Items.Where(i =>
                         i.LibraryId == lib.Id && i.MinAge == null
-                        && (int)i.Type != 0 && (int)i.Type != 1 && (int)i.Type != 2 && (int)i.Type != 3)
+                        && i.Type != ItemType.Movie && i.Type != ItemType.Show && i.Type != ItemType.Season && i.Type != ItemType.Episode)
                     .ExecuteUpdateAsync(u => u.SetProperty(i => i.MinAge, lib.MinAge));
             }
         }

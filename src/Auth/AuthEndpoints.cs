@@ -350,7 +350,7 @@ public static class AuthEndpoints
             profile = ProfileSummary(p),
             profiles = profiles.Select(ProfileSummary),
             canManageProfiles = CanManageProfiles(p),
-            maxProfiles = Math.Min(access.MaxProfiles, 8),
+            maxProfiles = Math.Min(access.MaxProfiles, GroupAccess.ProfileLimit),
             liveTv = access.LiveTv && GroupAccess.StricterAge(p.MaxAge, access.MaxAge) is null,
         };
     }

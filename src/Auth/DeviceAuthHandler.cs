@@ -119,8 +119,7 @@ public sealed class DeviceAuthHandler(
         if (user.LinkedServerId is null)
             await LoginLog.TouchAsync(db, user, context, LoginLog.AppClient(device.Platform, device.AppVersion, device.Method) + (device.Name.Length > 0 ? " (" + device.Name + ")" : ""));
 
-        var principal = await CreatePrincipalAsync(db, user, profile, device);
-        return (principal, null);
+        return (await CreatePrincipalAsync(db, user, profile, device), null);
     }
 
     protected override async Task HandleChallengeAsync(AuthenticationProperties properties)

@@ -194,8 +194,8 @@ public static class BackupEncryption
     private static byte[] Nonce(byte[] nonceBase, long index)
     {
         var nonce = (byte[])nonceBase.Clone();
-        var folder = BinaryPrimitives.ReadInt64BigEndian(nonce.AsSpan(4)) ^ index;
-        BinaryPrimitives.WriteInt64BigEndian(nonce.AsSpan(4), folder);
+        var counter = BinaryPrimitives.ReadInt64BigEndian(nonce.AsSpan(4)) ^ index;
+        BinaryPrimitives.WriteInt64BigEndian(nonce.AsSpan(4), counter);
         return nonce;
     }
 

@@ -48,7 +48,7 @@ public static class BackupEndpoints
 
         // encryption (the off-site archive password)
         g.MapGet("/encryption", async (SettingsService s, CancellationToken ct) =>
-            Results.Ok(new { IsSet = await s.HasSecretAsync("backup-password", ct), MinLength = 8 }));
+            Results.Ok(new { IsSet = await s.HasSecretAsync("backup-password", ct), MinLength = BackupEncryption.MinPasswordLength }));
 
         g.MapPut("/encryption", async (EncryptionRequest req, BackupService backups, CancellationToken ct) =>
         {
@@ -56,7 +56,7 @@ public static class BackupEndpoints
             // as false.
             if (!string.IsNullOrEmpty(req.Password))
             {
-                if (req.Password.Length is < 8 or > 200)
+                if (req.Password.Length is < BackupEncryption.MinPasswordLength or > 200)
                     return Results.BadRequest(new { error = "backup_password_too_short" });
             }
             // The archive password can't change while a backup runs.

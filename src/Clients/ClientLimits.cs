@@ -27,7 +27,7 @@ public static class ClientLimits
         if (maxMbps is not { } mbps) return limit;
         // The cap is in Mbps and the bitrate in bits per second: 8 Mbps compares against
         // 8,000,000.
-        if (fileBitrate is not { } source || source <= (long)mbps * 1_000_000L) return limit;
+        if (fileBitrate is not { } source || source <= mbps * 1_000_000L) return limit;
 
         // A height by the cap; a source no taller than that drops one step,
         // and one below 480 keeps its own height.

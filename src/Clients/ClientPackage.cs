@@ -182,8 +182,7 @@ public sealed partial class ClientReleaseService(
     {
         var path = await GetFileAsync(package, ct);
         await using var file = File.OpenRead(path);
-        var sum = await SHA256.HashDataAsync(file, ct);
-        return Convert.ToHexStringLower(sum);
+        return Convert.ToHexStringLower(await SHA256.HashDataAsync(file, ct));
     }
 
     // Keep the version just handed out plus the two newest others for rollback; the rest waste disk.

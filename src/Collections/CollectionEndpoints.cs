@@ -265,7 +265,7 @@ public static class CollectionEndpoints
         // Duplicates are dropped and at most 500 ids are taken per call.
         var wanted = ids.Distinct().Take(500).ToList();
         // Only items of this shelf's library and of its top-level type can go on it.
-        var real = await db.Items.Where(i => wanted.Contains(i.Id) && i.LibraryId == c.LibraryId && (int)i.Type == (int)type)
+        var real = await db.Items.Where(i => wanted.Contains(i.Id) && i.LibraryId == c.LibraryId && i.Type == type)
             .Select(i => i.Id).ToListAsync(ct);
         var have = await db.CollectionItems.Where(ci => ci.CollectionId == c.Id)
             .Select(ci => new { ci.ItemId, ci.Order }).ToListAsync(ct);

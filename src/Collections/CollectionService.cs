@@ -85,7 +85,7 @@ public sealed class CollectionService(
             await db
                 .Items.AsNoTracking()
                 .Where(i =>
-                    (int)i.Type == (int)ItemType.Movie
+                    i.Type == ItemType.Movie
                     && i.TmdbCollectionId != null
                     && (libraryId == null || i.LibraryId == libraryId)
                 )

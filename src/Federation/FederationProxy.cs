@@ -135,37 +135,37 @@ public static partial class FederationProxy
                     statusCode: 502);
 
             // The target's status passes through as it was sent.
-            var http2 = http.Response;
-            http2.StatusCode = Convert.ToInt32(res.StatusCode);
+            var response = http.Response;
+            response.StatusCode = Convert.ToInt32(res.StatusCode);
             foreach (var name in CopiedResponseHeaders)
             {
                 // Both collections are checked because HttpClient keeps Content-Range, Expires,
                 // Last-Modified and Content-Disposition with the content headers.
                 if (res.Headers.TryGetValues(name, out var vs)
                     || res.Content.Headers.TryGetValues(name, out vs))
-                    http2.Headers[name] = vs.ToArray();
+                    response.Headers[name] = vs.ToArray();
             }
 
             var type = res.Content.Headers.ContentType?.ToString();
             if (type is not null)
-                http2.ContentType = type;
+                response.ContentType = type;
             // Text bodies are rewritten, which changes their length, so no Content-Length is
             // copied for them.
             if (IsText(type))
             {
                 var body = await res.Content.ReadAsStringAsync(http.RequestAborted);
-                await http2.WriteAsync(Rewrite(body, link.Id, type!.Contains("mpegurl", StringComparison.OrdinalIgnoreCase)), http.RequestAborted);
+                await response.WriteAsync(Rewrite(body, link.Id, type!.Contains("mpegurl", StringComparison.OrdinalIgnoreCase)), http.RequestAborted);
             }
             else
             {
                 // Binary bodies pass unchanged, so the target's length still holds.
                 if (res.Content.Headers.ContentLength is { } length)
-                    http2.ContentLength = length;
+                    response.ContentLength = length;
                 try
                 {
                     // A viewer disconnecting mid-stream ends the copy quietly. Headers are already
                     // sent, so no other status could follow.
-                    await res.Content.CopyToAsync(http2.Body, http.RequestAborted);
+                    await res.Content.CopyToAsync(response.Body, http.RequestAborted);
                 }
                 catch (Exception ex) when (ex is IOException or OperationCanceledException)
                 {

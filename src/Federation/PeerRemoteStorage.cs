@@ -26,9 +26,9 @@ public sealed class PeerRemoteStorage : IRemoteStorage
 
     public async Task ConnectAsync(CancellationToken ct)
     {
-        var link = await _federation.HelloAsync(_link, ct) ??
+        var hello = await _federation.HelloAsync(_link, ct) ??
             throw new IOException(_link.Name + " can't be reached (" + (_link.LastError ?? "unreachable") + ").");
-        if (!link.AcceptsBackups)
+        if (!hello.AcceptsBackups)
             throw new IOException(_link.Name + " doesn't store backups for this server. Its admin can switch that on under Admin → Linked servers.");
     }
 

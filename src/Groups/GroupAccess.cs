@@ -53,8 +53,7 @@ public sealed record GroupAccess(
         if (user.Role == UserRole.Admin || user.GroupIds.Count == 0) return Everything;
 
         var ids = user.GroupIds;
-        var groups = await db.Groups.AsNoTracking().Where(g => ids.Contains(g.Id)).ToListAsync(ct);
-        return Combine(groups);
+        return Combine(await db.Groups.AsNoTracking().Where(g => ids.Contains(g.Id)).ToListAsync(ct));
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ public static class GroupEndpoints
         // A null MaxAge, RemoteMaxMbps or MaxStreams fails neither pattern, so it passes as "no
         // cap". MaxProfiles is not nullable and must be 1–8.
         if (req.MaxAge is < 0 or > 18
-            || req.MaxProfiles < 1 || req.MaxProfiles > 8
+            || req.MaxProfiles < 1 || req.MaxProfiles > GroupAccess.ProfileLimit
             || req.RemoteMaxMbps is < 1 or > 1000
             || req.MaxStreams is < 1 or > 50)
             return "invalid_value";

@@ -31,7 +31,7 @@ public static class NewsletterEndpoints
                 publicUrl = (await settings.GetAsync<GeneralSettings>(ct)).PublicUrl,
                 recipients = await db.Users.CountAsync(u => !u.Disabled && !u.NewsletterOptOut && u.Email != null && u.Email != "", ct),
                 optedOut = await db.Users.CountAsync(u => u.NewsletterOptOut, ct),
-                nextRunUtc = (lastDue ?? (DateTime?)null)?.AddDays(s.Frequency == NewsletterFrequency.Daily ? 1 : 7).ToUniversalTime(),
+                nextRunUtc = lastDue?.AddDays(s.Frequency == NewsletterFrequency.Daily ? 1 : 7).ToUniversalTime(),
                 preview = new { from, to, movies = content.Movies.Count, shows = content.Shows.Count, episodes = content.EpisodeCount },
                 recent = await db.NewsletterRuns.AsNoTracking().OrderByDescending(r => r.SentAtUtc).Take(20).ToListAsync(ct),
             });

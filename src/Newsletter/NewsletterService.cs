@@ -224,7 +224,7 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
             run.Failed = failed;
             // The error is set only when every user failed, and that keeps the period open for the
             // next run. With no users, failed is 0 and no error is set.
-            run.Error = failed > 0 && failed == users.Count ? M3uTruncate(lastError) : null;
+            run.Error = failed > 0 && failed == users.Count ? Truncate(lastError) : null;
             db.NewsletterRuns.Add(run);
             await db.SaveChangesAsync(ct);
             log.LogInformation("Newsletter sent to {Count} people ({Movies} movies, {Episodes} episodes)",
@@ -237,7 +237,7 @@ public sealed class NewsletterService(MarqueeDb db, SettingsService settings, Ma
     /// <summary>
     /// Keeps at most the first 1000 characters.
     /// </summary>
-    private static string? M3uTruncate(string? s) => s is not null && s.Length > 1000 ? s[..1000] : s;
+    private static string? Truncate(string? s) => s is not null && s.Length > 1000 ? s[..1000] : s;
 
     private async Task<Dictionary<string, InlineImage>> ImagesAsync(NewsletterContent content, CancellationToken ct)
     {

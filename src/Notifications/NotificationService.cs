@@ -82,11 +82,11 @@ public sealed class NotificationService(
                 // these episodes are never announced to it later.
                 if (profile is null || user is null || user.Disabled) continue;
 
-                var any = await GroupAccess.ForUserAsync(db, user, ct);
+                var groupAccess = await GroupAccess.ForUserAsync(db, user, ct);
                 // The stricter of the profile's and the groups' age limits applies, and only the
                 // show is checked, not each episode.
-                var q = new Access(GroupAccess.StricterAge(profile.MaxAge, any.MaxAge), any.Libraries).WithAllLocked();
-                if (!AgeFilter.Allows(q, show, null)) continue;
+                var access = new Access(GroupAccess.StricterAge(profile.MaxAge, groupAccess.MaxAge), groupAccess.Libraries).WithAllLocked();
+                if (!AgeFilter.Allows(access, show, null)) continue;
 
                 var infos = fresh.Select(e => new EpisodeInfo(e.Id, e.SeasonNumber, e.EpisodeNumber, e.Title))
                     .ToList();

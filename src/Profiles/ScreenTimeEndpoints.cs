@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Marquee.Server.Profiles;
 
 /// <summary>
-/// SERVER-02: the child-facing screen-time status, and the parent-controlled daily limit +
+/// The child-facing screen-time status, and the parent-controlled daily limit +
 /// bedtime window for managed profiles. Times travel in the **server's** local timezone — a
 /// school/bedtime rule means the server's wall clock.
 /// </summary>

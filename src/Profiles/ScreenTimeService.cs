@@ -76,11 +76,10 @@ public sealed class ScreenTimeService(MarqueeDb db)
         // records. A record counts when it was last seen today; music and
         // photos don't count.
         var midnight = nowLocal.Date.ToUniversalTime();
-        var total = await db.Plays.AsNoTracking()
+        return await db.Plays.AsNoTracking()
             .Where(p => p.ProfileId == profileId && p.LastSeenUtc >= midnight
                         && p.ItemType != ItemType.Track && p.ItemType != ItemType.Photo)
             .SumAsync(p => p.WatchedSeconds, ct);
-        return total;
     }
 
     /// <summary>

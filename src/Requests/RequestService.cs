@@ -440,9 +440,9 @@ public sealed class RequestService(
             });
         await db.SaveChangesAsync(ct);
 
-        var watching = await settings.GetAsync<RequestSettings>(ct);
+        var requestSettings = await settings.GetAsync<RequestSettings>(ct);
         // Mail to admins needs both the request setting and mail in general switched on.
-        if (!watching.MailAdmins || !(await settings.GetAsync<MailSettings>(ct)).Enabled) return;
+        if (!requestSettings.MailAdmins || !(await settings.GetAsync<MailSettings>(ct)).Enabled) return;
 
         var general = await settings.GetAsync<GeneralSettings>(ct);
         var link = string.IsNullOrWhiteSpace(general.PublicUrl) ? null : general.PublicUrl.TrimEnd('/') + "/admin/requests";
@@ -525,10 +525,9 @@ public sealed class RequestService(
         // Without TMDB the language stays unknown and the connection picks its route for null.
         if (tmdb is null) return null;
 
-        var detail = mediaType == "movie"
+        return mediaType == "movie"
             ? (await tmdb.GetAsync<TmdbClient.Movie>($"movie/{tmdbId}", ct))?.OriginalLanguage
             : (await tmdb.GetAsync<TmdbClient.ShowIds>($"tv/{tmdbId}", ct))?.OriginalLanguage;
-        return detail;
     }
 
     private async Task<string> UsernameAsync(Guid userId, CancellationToken ct) =>

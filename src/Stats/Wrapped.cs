@@ -41,8 +41,7 @@ public static class Wrapped
         {
             // Years before 2000 and years still in the future have no report.
             if (year < 2000 || year > DateTime.Now.Year) return Results.NotFound();
-            var report = await BuildAsync(db, AuthHelpers.ProfileId(principal)!.Value, year, ct);
-            return Results.Ok(report);
+            return Results.Ok(await BuildAsync(db, AuthHelpers.ProfileId(principal)!.Value, year, ct));
         });
     }
 
@@ -127,7 +126,7 @@ public static class Wrapped
             .Select(g => new WrappedTop(g.First().ShowId, g.First().ShowTitle, null,
                 LocalPoster(g.First().ShowId), g.Count(), ToHours(g.Sum(p => p.WatchedSeconds))))
             .OrderByDescending(t => t.Plays).ThenByDescending(t => t.Hours).Take(5).ToList();
-        var topAlbums = music.GroupBy(p => p.ItemId)
+        var topSongs = music.GroupBy(p => p.ItemId)
             .Select(g => new WrappedTop(g.Key, g.First().Title, g.First().ShowTitle,
                 LocalPoster(g.Key), g.Count(), ToHours(g.Sum(p => p.WatchedSeconds))))
             .OrderByDescending(t => t.Plays).ThenByDescending(t => t.Hours).Take(5).ToList();
@@ -222,7 +221,7 @@ public static class Wrapped
             genres.OrderByDescending(g => g.Value).Take(5)
                 .Select(g => new WrappedCount(g.Key, ToHours(g.Value))).ToList(),
             topArtists,
-            topAlbums,
+            topSongs,
             byMonth.Select(ToHours).ToArray(),
             total > 0 ? Array.IndexOf(byMonth, byMonth.Max()) + 1 : 0,
             byDay.Select(ToHours).ToArray(),

@@ -122,8 +122,7 @@ public static class UpdateEndpoints
 
         g.MapPost("/check", async (UpdateService updates, HttpContext http) =>
         {
-            var result = await updates.CheckAsync(http.RequestAborted);
-            return Results.Ok(result);
+            return Results.Ok(await updates.CheckAsync(http.RequestAborted));
         });
 
         // AllowDowngrade defaults to false when the body omits it.

@@ -114,7 +114,7 @@ public static class ImportedAccounts
             var baseUrl = (general.PublicUrl ?? $"{http.Request.Scheme}://{http.Request.Host}").TrimEnd('/');
             var users = await db.Users.Where(u => u.ImportedFrom != null && req.UserIds.Contains(u.Id)).ToListAsync(ct);
             var results = new List<object>();
-            var links = new Dictionary<string, (List<MailTemplates.AppLink> Apps, bool IsPackage)>();
+            var links = new Dictionary<string, (List<MailTemplates.AppLink> Apps, bool NeedsSignIn)>();
             // At most 200 users are handled per request; the rest, and ids that are unknown or not
             // imported, get no result entry.
             foreach (var user in users.Take(200))
@@ -148,7 +148,7 @@ public static class ImportedAccounts
                     links[lang] = appLinks = await UserAdminEndpoints.AppLinksAsync(http.RequestServices, baseUrl, lang);
                 try
                 {
-                    await mail.SendAsync(MailTemplates.Activation(user.Email, lang, general.ServerName, http.User.Identity!.Name!, user.Username, user.ImportedFrom, $"{baseUrl}/invite/{token}", invite.ExpiresAtUtc, baseUrl, appLinks.Apps, appLinks.IsPackage));
+                    await mail.SendAsync(MailTemplates.Activation(user.Email, lang, general.ServerName, http.User.Identity!.Name!, user.Username, user.ImportedFrom, $"{baseUrl}/invite/{token}", invite.ExpiresAtUtc, baseUrl, appLinks.Apps, appLinks.NeedsSignIn));
                     invite.LastMailedAtUtc = DateTime.UtcNow;
                     results.Add(new { UserId = user.Id, Ok = true });
                 }

@@ -159,10 +159,10 @@ public static class UserAdminEndpoints
                     // Only "nl" is taken from the request. Any other value falls back to the
                     // server's default language.
                     var lang = req.Language == "nl" ? "nl" : general.DefaultLanguage;
-                    var (appLinks, netErr) = await AppLinksAsync(http.RequestServices, baseUrl, lang);
+                    var (appLinks, appsNeedSignIn) = await AppLinksAsync(http.RequestServices, baseUrl, lang);
                     await mail.SendAsync(MailTemplates.Invite(invite.Email, lang,
                         general.ServerName, http.User.Identity!.Name!, link, invite.ExpiresAtUtc, baseUrl,
-                        appLinks, netErr));
+                        appLinks, appsNeedSignIn));
                     mailSent = true;
                 }
                 catch (Exception ex)
@@ -212,10 +212,10 @@ public static class UserAdminEndpoints
                 try
                 {
                     var lang = req?.Language == "nl" ? "nl" : general.DefaultLanguage;
-                    var (appLinks, netErr) = await AppLinksAsync(http.RequestServices, baseUrl, lang);
+                    var (appLinks, appsNeedSignIn) = await AppLinksAsync(http.RequestServices, baseUrl, lang);
                     await mail.SendAsync(MailTemplates.Invite(invite.Email, lang,
                         general.ServerName, http.User.Identity!.Name!, link, invite.ExpiresAtUtc, baseUrl,
-                        appLinks, netErr));
+                        appLinks, appsNeedSignIn));
                     mailSent = true;
                 }
                 catch (Exception ex)
@@ -247,7 +247,7 @@ public static class UserAdminEndpoints
     /// <summary>The server's currently published client downloads for a mail.
     /// Empty (with the flag set) when admin has public downloads off; empty without the flag
     /// when the release packages could not be fetched.</summary>
-    internal static async Task<(List<AppLink> Links, bool NetworkFailed)> AppLinksAsync(
+    internal static async Task<(List<AppLink> Links, bool NeedsSignIn)> AppLinksAsync(
         IServiceProvider services, string baseUrl, string language)
     {
         var settings = await services.GetRequiredService<SettingsService>().GetAsync<ClientSettings>();
