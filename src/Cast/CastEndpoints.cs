@@ -173,9 +173,8 @@ public static class CastEndpoints
             }
 
             var item = await db.Items.AsNoTracking().FirstAsync(i => i.Id == req.ItemId, ct);
-            var showId = item.ShowId;
             MediaItem? show = null;
-            if (showId is { } sid)
+            if (item.ShowId is { } sid)
                 show = await db.Items.AsNoTracking().FirstOrDefaultAsync(i => i.Id == sid, ct);
             // The grant only keeps a subtitle key when planning produced a subtitle URL; that key
             // gates both subtitleUrl in the reply and the /subtitles.vtt route.
@@ -567,8 +566,8 @@ public static class CastEndpoints
         // like "mp4" has no extension and goes through ContainerFamily instead.
         var ext = Path.GetExtension(name);
         // ext.Length > 1 also sends a name ending in a lone "." down the container-name path.
-        var ext3 = ext.Length > 1 ? ext[1..] : (PlaybackPlanner.ContainerFamily(name) ?? name);
-        return ext3 switch
+        var kind = ext.Length > 1 ? ext[1..] : (PlaybackPlanner.ContainerFamily(name) ?? name);
+        return kind switch
         {
             "mp4" or "m4v" or "mov" => "video/mp4",
             "mkv" => "video/x-matroska",

@@ -123,29 +123,29 @@ public sealed class DlnaServer
         if (objectId == "0") return new Node("0", "-1", "NO-Flix", true, viewers.Count == 1
             ? (await LibrariesAsync(viewers[0], ct)).Count : viewers.Count, null, null, Guid.Empty, "object.container");
         // Ids for a profile that is no longer selected, or whose user is disabled, stop resolving.
-        if (ParseId(objectId) is not var (id, parsedKind, pid)
-            || viewers.FirstOrDefault(v => v.Profile.Id == id) is not { } viewer) return null;
+        if (ParseId(objectId) is not var (profileId, parsedKind, targetId)
+            || viewers.FirstOrDefault(v => v.Profile.Id == profileId) is not { } viewer) return null;
         // Libraries hang directly under "0" when the single profile's folder is folded into the
         // root.
-        var top = viewers.Count == 1 ? "0" : P(viewer.Profile.Id);
+        var top = viewers.Count == 1 ? "0" : ProfileKey(viewer.Profile.Id);
         switch (parsedKind)
         {
             case "p":
-                return new Node(P(viewer.Profile.Id), "0", viewer.Profile.Name, true,
+                return new Node(ProfileKey(viewer.Profile.Id), "0", viewer.Profile.Name, true,
                     (await LibrariesAsync(viewer, ct)).Count, null, null, viewer.Profile.Id, "object.container.storageFolder");
             case "l":
                 var libraries = await LibrariesAsync(viewer, ct);
-                return libraries.FirstOrDefault(l => l.Id == pid) is not { } lib ? null
+                return libraries.FirstOrDefault(l => l.Id == targetId) is not { } lib ? null
                     : new Node(objectId, top, lib.Name, true, await Items(viewer, lib).CountAsync(ct),
                         null, null, viewer.Profile.Id, "object.container.storageFolder");
             default:
                 if (await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, viewer.Access)
-                        .FirstOrDefaultAsync(i => i.Id == pid, ct) is not { } item)
+                        .FirstOrDefaultAsync(i => i.Id == targetId, ct) is not { } item)
                     return null;
                 // Seasons and episodes sit under their show or season container, and everything
                 // else sits under its library.
                 var parent = item.ParentId is { } par && item.Type is ItemType.Season or ItemType.Episode
-                    ? $"{P(viewer.Profile.Id)}/c/{par:N}" : $"{P(viewer.Profile.Id)}/l/{item.LibraryId:N}";
+                    ? $"{ProfileKey(viewer.Profile.Id)}/c/{par:N}" : $"{ProfileKey(viewer.Profile.Id)}/l/{item.LibraryId:N}";
                 return await ToNodeAsync(item, parent, viewer, ct);
         }
     }
@@ -158,16 +158,16 @@ public sealed class DlnaServer
             // Several profiles, so several servers under the one root.
             var all = new List<Node>();
             foreach (var v in viewers)
-                all.Add(new Node($"{P(v.Profile.Id)}", "0", v.Profile.Name, true,
+                all.Add(new Node($"{ProfileKey(v.Profile.Id)}", "0", v.Profile.Name, true,
                     (await LibrariesAsync(v, ct)).Count, null, null, v.Profile.Id, "object.container.storageFolder"));
             return (all.Skip(start).Take(count).ToList(), all.Count);
         }
         // With a single profile the root is that profile's folder.
         (Guid, string, Guid)? parsed = objectId == "0"
             ? (viewers[0].Profile.Id, "p", viewers[0].Profile.Id) : ParseId(objectId);
-        if (parsed is not var (id, parsedKind, pid)
-            || viewers.FirstOrDefault(v => v.Profile.Id == id) is not { } viewer) return (null, 0);
-        var prefix = P(viewer.Profile.Id);
+        if (parsed is not var (profileId, parsedKind, targetId)
+            || viewers.FirstOrDefault(v => v.Profile.Id == profileId) is not { } viewer) return (null, 0);
+        var prefix = ProfileKey(viewer.Profile.Id);
 
         if (parsedKind == "p")  // The profile's folder: its libraries.
         {
@@ -180,7 +180,7 @@ public sealed class DlnaServer
         }
         if (parsedKind == "l")  // A library: its items.
         {
-            var lib = (await LibrariesAsync(viewer, ct)).FirstOrDefault(l => l.Id == pid);
+            var lib = (await LibrariesAsync(viewer, ct)).FirstOrDefault(l => l.Id == targetId);
             if (lib is null) return (null, 0);
             // Title breaks ties in SortTitle, so pages fetched with Skip and Take line up from one
             // request to the next.
@@ -191,7 +191,7 @@ public sealed class DlnaServer
         if (parsedKind == "c")  // A show or season: episodes or seasons.
         {
             if (await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, viewer.Access)
-                    .FirstOrDefaultAsync(i => i.Id == pid, ct) is not { } container) return (null, 0);
+                    .FirstOrDefaultAsync(i => i.Id == targetId, ct) is not { } container) return (null, 0);
             // Seasons are listed even without files, but episodes only when a file exists.
             var query = AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, viewer.Access)
                 .Where(i => i.ParentId == container.Id
@@ -216,7 +216,7 @@ public sealed class DlnaServer
 
     private async Task<Node> ToNodeAsync(MediaItem item, string parent, Viewer viewer, CancellationToken ct)
     {
-        var pid = P(viewer.Profile.Id);
+        var pid = ProfileKey(viewer.Profile.Id);
         if (item.Type is ItemType.Show or ItemType.Season)
         {
             var count = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, viewer.Access)
@@ -267,7 +267,7 @@ public sealed class DlnaServer
         };
     }
 
-    private static string P(Guid profile) => profile.ToString("N");
+    private static string ProfileKey(Guid profile) => profile.ToString("N");
 
     private static string Didl(Node n, List<Viewer> viewers, string baseUrl)
     {

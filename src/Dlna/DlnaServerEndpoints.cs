@@ -110,8 +110,7 @@ public static class DlnaServerEndpoints {
             // is connected.
             await shares.EnsureConnectedAsync(sub.ExternalPath ?? found.Item1.Path, ct);
             var vtt = await converter.GetVttAsync(found.Item1.Id, found.Item1.Path, sub, ct);
-            var text = await File.ReadAllTextAsync(vtt, ct);
-            return Results.Text(DlnaServer.VttToSrt(text), "text/srt; charset=utf-8");
+            return Results.Text(DlnaServer.VttToSrt(await File.ReadAllTextAsync(vtt, ct)), "text/srt; charset=utf-8");
         });
         endpoints.MapGet("/art/{item}", async (string item, DlnaServer server, AppPaths paths, IHttpClientFactory httpFactory, MetadataHealth health, CancellationToken ct) => {
             MediaItem? media = null;

@@ -427,11 +427,11 @@ public static class JellyfinDtos
 
     private static Dictionary<string, string> Providers(MediaItem i)
     {
-        var ips = new Dictionary<string, string>();
-        if (i.TmdbId is { } tmdb) ips["Tmdb"] = tmdb.ToString(CultureInfo.InvariantCulture);
-        if (!string.IsNullOrEmpty(i.ImdbId)) ips["Imdb"] = i.ImdbId;
-        if (i.TvdbId is { } tvdb) ips["Tvdb"] = tvdb.ToString(CultureInfo.InvariantCulture);
-        return ips;
+        var ids = new Dictionary<string, string>();
+        if (i.TmdbId is { } tmdb) ids["Tmdb"] = tmdb.ToString(CultureInfo.InvariantCulture);
+        if (!string.IsNullOrEmpty(i.ImdbId)) ids["Imdb"] = i.ImdbId;
+        if (i.TvdbId is { } tvdb) ids["Tvdb"] = tvdb.ToString(CultureInfo.InvariantCulture);
+        return ids;
     }
 
     public static Dictionary<string, object?> MediaSource(MediaFile f, MediaItem item, bool admin)

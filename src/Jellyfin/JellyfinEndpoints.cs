@@ -479,8 +479,7 @@ public static class JellyfinEndpoints
         {
             // The default is 102400 bytes. Sizes are clamped to 1..10,000,000, so 0 or a negative
             // size sends 1 byte and 50,000,000 sends 10,000,000.
-            var payload = new byte[Math.Clamp(size ?? 102400, 1, 10_000_000)];
-            return Results.Bytes(payload);
+            return Results.Bytes(new byte[Math.Clamp(size ?? 102400, 1, 10_000_000)]);
         });
 
         api.MapGet("/Auth/Providers", () => JellyfinDtos.Ok(Array.Empty<object>()));

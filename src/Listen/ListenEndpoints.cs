@@ -3,7 +3,7 @@ namespace Marquee.Server.Listen;
 public static partial class ListenEndpoints
 {
     /// <summary>
-    /// Look-back window deciding which finished items still count as recent.
+    /// Seconds before the end within which a saved position counts as finished.
     /// </summary>
     private const double FinishedWithin = 30.0;
 }

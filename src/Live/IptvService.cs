@@ -226,7 +226,7 @@ public sealed class IptvService : BackgroundService
 
 		// tvg-id fallback, for the case where the provider republishes with different URLs;
 		// without one each playlist refresh would orphan every favourite.
-		var byTvgId = existing.Where(c => c.TvgId is not null)
+		var byTvgIdAndName = existing.Where(c => c.TvgId is not null)
 			.GroupBy(c => $"{c.TvgId}|{c.Name}")
 			.ToDictionary(g => g.Key, g => g.First());
 
@@ -238,10 +238,10 @@ public sealed class IptvService : BackgroundService
 			var e = entries[i];
 			LiveChannel? row = null;
 			// keep.Add fails for a row an earlier entry already claimed, so each existing row is
-			// matched at most once. Existing rows without a tvg-id are not in byTvgId, so such
+			// matched at most once. Existing rows without a tvg-id are not in byTvgIdAndName, so such
 			// entries match on URL only.
 			if (byUrl.TryGetValue(e.Url, out var hit) && keep.Add(hit.Id)) row = hit;
-			else if (byTvgId.TryGetValue($"{e.TvgId}|{e.Name}", out hit) && keep.Add(hit.Id)) row = hit;
+			else if (byTvgIdAndName.TryGetValue($"{e.TvgId}|{e.Name}", out hit) && keep.Add(hit.Id)) row = hit;
 
 			// A duplicate entry in the playlist itself: give it its own row rather than
 			// overwriting the one already matched.

@@ -146,7 +146,7 @@ public static class LiveEndpoints
         var byChannel = progs.GroupBy(p => p.ChannelId).ToDictionary(g => g.Key, g => g.Take(2).ToList());
 
         // Recording state for every programme in the same window, loaded once
-        var recDates = await RecordingEndpoints.Marks.LoadAsync(db, ids, now, now.AddHours(6), ct);
+        var marks = await RecordingEndpoints.Marks.LoadAsync(db, ids, now, now.AddHours(6), ct);
 
         return Results.Ok(new
         {
@@ -158,7 +158,7 @@ public static class LiveEndpoints
                 // that programme becomes next.
                 var current = queue.FirstOrDefault(p => p.StartUtc <= now);
                 var next = queue.FirstOrDefault(p => p != current);
-                return new { channel = ChannelJson(c), current = current is null ? null : Programme(current, recDates), next = next is null ? null : Programme(next, recDates), recording = recDates.RunningOn(c.Id)?.Id };
+                return new { channel = ChannelJson(c), current = current is null ? null : Programme(current, marks), next = next is null ? null : Programme(next, marks), recording = marks.RunningOn(c.Id)?.Id };
             })
         });
     }
@@ -180,9 +180,9 @@ public static class LiveEndpoints
         // A lookup yields an empty sequence for channels with no programmes in the window.
         var byChannel = progs.ToLookup(p => p.ChannelId);
         // The timetable knows what you've asked for — rows you're recording can say so
-        var recDates = await RecordingEndpoints.Marks.LoadAsync(db, ids, start, end, ct);
+        var marks = await RecordingEndpoints.Marks.LoadAsync(db, ids, start, end, ct);
 
-        return Results.Ok(new { from = start, to = end, channels = list.Select(c => new { channel = ChannelJson(c), programmes = byChannel[c.Id].Select(p => Programme(p, recDates)) }) });
+        return Results.Ok(new { from = start, to = end, channels = list.Select(c => new { channel = ChannelJson(c), programmes = byChannel[c.Id].Select(p => Programme(p, marks)) }) });
     }
 
     private static async Task<IResult> Channel(Guid id, MarqueeDb db, CancellationToken ct)
@@ -195,17 +195,17 @@ public static class LiveEndpoints
         var progs = await db.Programmes.AsNoTracking()
             .Where(p => p.ChannelId == id && p.EndUtc > now && p.StartUtc < now.AddHours(24))
             .OrderBy(p => p.StartUtc).ToListAsync(ct);
-        var recDates = await RecordingEndpoints.Marks.LoadAsync(db, [id], now, now.AddHours(24), ct);
+        var marks = await RecordingEndpoints.Marks.LoadAsync(db, [id], now, now.AddHours(24), ct);
 
         return Results.Ok(new
         {
             channel = ChannelJson(all[index]),
             // the recording running on this channel right now, if any
-            recording = recDates.RunningOn(id)?.Id,
+            recording = marks.RunningOn(id)?.Id,
             // neighbours let the player step through channels with the arrow keys without a guide round-trip
             previous = all.Count > 1 ? ChannelJson(all[(index - 1 + all.Count) % all.Count]) : null,
             next = all.Count > 1 ? ChannelJson(all[(index + 1) % all.Count]) : null,
-            programmes = progs.Select(p => Programme(p, recDates))
+            programmes = progs.Select(p => Programme(p, marks))
         });
     }
 
@@ -277,19 +277,19 @@ public static class LiveEndpoints
         }
         // Levelling on the server needs decoded audio, so it forces an audio encode.
         encodeAudio |= level;
-        var levelMeasurement = !level ? null : AudioLevelling.Filter(m, null, true)?.Filter;
+        var audioFilter = !level ? null : AudioLevelling.Filter(m, null, true)?.Filter;
         // Only a video transcode is refused when transcoding is off. An audio-only encode still
         // goes ahead.
         if (needsTranscode && m.Mode == TranscodeMode.Off)
             return Results.Conflict(new { error = "live_needs_transcode" });
 
-        List<string> extraOutputs = new();
-        EncoderOptions? matroskaEncoder = null;
+        List<string> warnings = new();
+        EncoderOptions? videoEncoder = null;
         if (needsTranscode)
         {
-            var (enc, flag) = await tools.ResolveAsync(m, false);
-            matroskaEncoder = enc;
-            if (flag is not null) extraOutputs.Add(flag);
+            var (enc, warning) = await tools.ResolveAsync(m, false);
+            videoEncoder = enc;
+            if (warning is not null) warnings.Add(warning);
         }
 
         var userId = AuthHelpers.UserId(principal)!.Value;
@@ -303,7 +303,7 @@ public static class LiveEndpoints
         // The VOD transcode count is passed in so live and on-demand encodes count against the
         // same MaxTranscodes.
         var result = await live.JoinAsync(new LiveSessionManager.JoinRequest(channel.Id, channel.Name, source.Id, channel.StreamUrl, source.UserAgent, needsTranscode, encodeAudio, info?.Height,
-            matroskaEncoder, source.MaxStreams, m.MaxTranscodes, vod.ActiveTranscodes, levelMeasurement, audioCodec),
+            videoEncoder, source.MaxStreams, m.MaxTranscodes, vod.ActiveTranscodes, audioFilter, audioCodec),
             new LiveViewer(userId, deviceLabel, string.IsNullOrWhiteSpace(req.Device) ? "Browser" : M3uParser.Truncate(req.Device, 100)), ct);
         if (result.Error is not null) return Results.Conflict(new { error = result.Error });
         var s = result.Session;
@@ -315,7 +315,7 @@ public static class LiveEndpoints
             playbackUrl = $"/api/live/sessions/{s.Id}/{result.Viewer}/index.m3u8",
             method = s.EncodeVideo ? PlaybackMethod.Transcode : PlaybackMethod.Remux,
             videoCodec = info?.VideoCodec, videoHeight = info?.Height,
-            transcodeReasons = extraOutputs,
+            transcodeReasons = warnings,
             // only when the audio goes out copied does the client apply the gain itself
             clientGainDb = s.EncodeAudio ? null : clientGainDb
         });

@@ -160,7 +160,7 @@ public sealed class RecordingService(
             if (r.Borrowed is { } held)
             {
                 var p = r.Process;
-                if (p is { HasExited: false } && !live.KeepAlive(held.Viewer, held.Key))
+                if (p is { HasExited: false } && !live.KeepAlive(held.SessionId, held.Key))
                 {
                     await StopProcessAsync(r);
                     r.RetryAtUtc = DateTime.UtcNow;
@@ -330,16 +330,16 @@ public sealed class RecordingService(
         Unhook(r);
         // Sharing a live session on the channel is tried first. Only when the provider has no
         // stream to spare is the second kind of borrowing tried before giving up.
-        var borrowed = r.MaxStreams <= 0 || live.StreamsFor(r.SourceId) < r.MaxStreams;
+        var hasFreeStream = r.MaxStreams <= 0 || live.StreamsFor(r.SourceId) < r.MaxStreams;
         var claimed = live.Borrow(r.ChannelId, true)
-            ?? (!borrowed ? live.Borrow(r.ChannelId, false) : null);
+            ?? (!hasFreeStream ? live.Borrow(r.ChannelId, false) : null);
         string url;
         if (claimed is { } got)
         {
             r.Borrowed = got;
             url = got.PlaylistPath;
         }
-        else if (borrowed)
+        else if (hasFreeStream)
         {
             // A stream of its own, counted against the provider's limit.
             registry.Add(r.Id, r.SourceId);
@@ -386,7 +386,7 @@ public sealed class RecordingService(
         registry.Remove(r.Id);
         if (r.Borrowed is { } b)
         {
-            live.Release(b.Viewer, b.Key);
+            live.Release(b.SessionId, b.Key);
             // Borrowed is cleared so the session is released only once, even when Unhook runs
             // again.
             r.Borrowed = null;
@@ -685,7 +685,7 @@ public sealed class RecordingService(
         public int MaxStreams { get; init; }
         public required string Url { get; init; }
         /// <summary>The live session this part shares, when it shares one.</summary>
-        public (Guid Viewer, string Key, string Url)? Borrowed { get; set; }
+        public (Guid SessionId, string Key, string PlaylistPath)? Borrowed { get; set; }
         public string? UserAgent { get; init; }
         public required string WorkDir { get; init; }
         /// <summary>When recording stops; can be moved while it is recording.</summary>

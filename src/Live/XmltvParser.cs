@@ -79,7 +79,7 @@ public static class XmltvParser
                     continue;
                 }
 
-                string? title = null, subtitle = null, description = null, rating = null;
+                string? title = null, subtitle = null, description = null, category = null;
                 using (var sub = reader.ReadSubtree())
                 {
                     sub.Read();
@@ -101,8 +101,8 @@ public static class XmltvParser
                             case "title" when title is null: title = value; break;
                             case "sub-title" when subtitle is null: subtitle = value; break;
                             case "desc" when description is null: description = value; break;
-                            // The first category is what gets stored as the rating.
-                            case "category" when rating is null: rating = value; break;
+                            // The first category is the one stored.
+                            case "category" when category is null: category = value; break;
                         }
                     }
                 }
@@ -123,7 +123,7 @@ public static class XmltvParser
                     M3uParser.Truncate(title, 400)!,
                     subtitle is null ? null : M3uParser.Truncate(subtitle, 400),
                     description,
-                    rating is null ? null : M3uParser.Truncate(rating, 100)));
+                    category is null ? null : M3uParser.Truncate(category, 100)));
             }
         }
     }

@@ -24,14 +24,14 @@ public static partial class MusicEndpoints
 
         // Plays are counted per track under this artist, top ten by count; only ids that pass
         // Visible below survive, so fewer than ten may come back.
-        var popularIds = await db.Plays.AsNoTracking()
+        var playCounts = await db.Plays.AsNoTracking()
             .Where(p => p.ShowId == id && p.ItemType == ItemType.Track)
             .GroupBy(p => p.ItemId)
             .Select(g => new { ItemId = g.Key, Count = g.Count() })
             .OrderByDescending(x => x.Count)
             .Take(10)
             .ToListAsync(ct);
-        var popular = popularIds.Select(c => c.ItemId).ToList();
+        var popular = playCounts.Select(c => c.ItemId).ToList();
         var tracks = await TracksAsync(db, Visible(db, access).Where(t => popular.Contains(t.Id)), ct);
         // Puts the loaded tracks back in play-count order, since the id filter gives no set order.
         var topTracks = tracks.OrderBy(t => popular.IndexOf(t.Id)).ToList();

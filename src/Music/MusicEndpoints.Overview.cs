@@ -36,11 +36,11 @@ public static partial class MusicEndpoints
             var ids = history.Select(p => p.Id).ToList();
             // Going through items rather than db.Items keeps albums this access level can't see
             // out of the played list.
-            var albumMap = await items.Where(a => ids.Contains(a.Id)).ToListAsync(ct);
+            var visiblePlayed = await items.Where(a => ids.Contains(a.Id)).ToListAsync(ct);
             // SQL returns the matched albums in no set order, so this restores the play-recency
             // order of ids. Albums filtered out by visibility simply drop out, so fewer than 18
             // may remain.
-            var albumsPlayed = albumMap.OrderBy(a => ids.IndexOf(a.Id)).ToList();
+            var albumsPlayed = visiblePlayed.OrderBy(a => ids.IndexOf(a.Id)).ToList();
 
             var total = await items.CountAsync(ct);
             // Counts also go through Visible, so hidden artists and tracks are not counted.

@@ -22,8 +22,8 @@ public static partial class MusicEndpoints
             .FirstOrDefaultAsync(i => i.Id == id && i.Type == ItemType.Track, ct);
         if (track is null) return Results.NotFound();
 
-        // The album title is the fallback when the track has no artist.
-        string? album = track.ShowId is { } s
+        // The title of the artist the track is filed under is the fallback when the track has no artist.
+        string? artistTitle = track.ShowId is { } s
             ? await db.Items.AsNoTracking().Where(i => i.Id == s).Select(i => i.Title).FirstOrDefaultAsync(ct)
             : null;
         // A missing file or null duration records 0.
@@ -42,7 +42,7 @@ public static partial class MusicEndpoints
         {
             UserId = AuthHelpers.UserId(principal)!.Value, ProfileId = AuthHelpers.ProfileId(principal)!.Value,
             ItemId = track.Id, ShowId = track.ShowId,
-            LibraryId = track.LibraryId, ItemType = ItemType.Track, Title = track.Title, ShowTitle = track.Artist ?? album,
+            LibraryId = track.LibraryId, ItemType = ItemType.Track, Title = track.Title, ShowTitle = track.Artist ?? artistTitle,
             SeasonNumber = track.SeasonNumber, EpisodeNumber = track.EpisodeNumber,
             StartedAtUtc = now.AddSeconds(-seconds), LastSeenUtc = now,
             WatchedSeconds = seconds, PositionSeconds = seconds, DurationSeconds = duration,

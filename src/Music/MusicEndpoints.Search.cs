@@ -39,7 +39,7 @@ public static partial class MusicEndpoints
         a.Title,
         a.Poster,
         a.Backdrop,
-        db.Items.Count(x => x.ParentId == (Guid?)a.Id && x.Type == ItemType.MusicAlbum)))
+        db.Items.Count(x => x.ParentId == a.Id && x.Type == ItemType.MusicAlbum)))
       .ToListAsync(ct);
 
     // Albums whose title matches.

@@ -135,10 +135,9 @@ public static partial class MusicEndpoints
             // The 2000-row cap is applied before TracksAsync adds its ordering, so the database
             // decides which tracks enter the pool. The shuffle then only draws from those rows.
             var pool = await TracksAsync(db, q.Take(2000), ct);
-            var rnd = Random.Shared;
             // OrderBy computes each random key once per element, so the shuffle stays consistent
             // while sorting. The result size defaults to 80 and is clamped to 1–200.
-            return Results.Ok(pool.OrderBy(_ => rnd.Next()).Take(Math.Clamp(take ?? 80, 1, 200)));
+            return Results.Ok(pool.OrderBy(_ => Random.Shared.Next()).Take(Math.Clamp(take ?? 80, 1, 200)));
         }).RequireAuthorization();
     }
 

@@ -54,7 +54,7 @@ public static class PlaybackEndpoints
         Guid id, ClaimsPrincipal principal, MarqueeDb db, SettingsService settings, CancellationToken ct)
     {
         // FirstAsync throws when the signed-in profile has no row.
-        var user = await db.Profiles.AsNoTracking()
+        var profile = await db.Profiles.AsNoTracking()
             .Where(p => p.Id == principal.ProfileId()).FirstAsync(ct);
         var item = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, principal.Access())
             .FirstOrDefaultAsync(i => i.Id == id, ct);
@@ -75,9 +75,9 @@ public static class PlaybackEndpoints
             .OrderByDescending(f => f.Height).ToListAsync(ct);
 
         var progress = await db.Progress.AsNoTracking()
-            .Where(p => p.ProfileId == user.Id && p.ItemId == id).FirstOrDefaultAsync(ct);
+            .Where(p => p.ProfileId == profile.Id && p.ItemId == id).FirstOrDefaultAsync(ct);
 
-        var prefs = TrackPreferences.From(user);
+        var prefs = TrackPreferences.From(profile);
 
         // "none"/"off" mean no subtitles; "original" follows the item's
         // original language.
@@ -86,7 +86,7 @@ public static class PlaybackEndpoints
             : pref == "original"
                 ? LanguageCodes.Normalize(original)
                 : LanguageCodes.Normalize(pref);
-        var settingsUncached = await settings.GetAsync<TranscodingSettings>(ct);
+        var transcoding = await settings.GetAsync<TranscodingSettings>(ct);
         var fileIds = files.Select(f => f.Id).ToList();
         var segments = (await db.Segments.AsNoTracking()
             .Where(x => fileIds.Contains(x.FileId)).ToListAsync(ct))
@@ -97,7 +97,7 @@ public static class PlaybackEndpoints
         // Nulls are dropped and duplicates removed, keeping the first position. It is empty when
         // searching isn't allowed.
         var external = maySearch
-            ? new[] { Pref(user.PreferredSubtitleLanguage), Pref(user.FallbackSubtitleLanguage) }
+            ? new[] { Pref(profile.PreferredSubtitleLanguage), Pref(profile.FallbackSubtitleLanguage) }
                 .Concat((await settings.GetAsync<MetadataSettings>(ct)).SubtitleLanguages
                     .Select(LanguageCodes.Normalize))
                 .OfType<string>().Distinct().ToList()
@@ -114,14 +114,14 @@ public static class PlaybackEndpoints
             item.Artist,
             item.Year,
             resumeSeconds = progress is { PositionSeconds: >= 60 } ? progress.PositionSeconds : 0,
-            mode = settingsUncached.Mode,
-            capped = settingsUncached.Mode != TranscodeMode.Off && settingsUncached.AllowQualityReduction,
-            user.AutoplayNext, user.AutoSkipIntro,
+            mode = transcoding.Mode,
+            capped = transcoding.Mode != TranscodeMode.Off && transcoding.AllowQualityReduction,
+            profile.AutoplayNext, profile.AutoSkipIntro,
             behaviour.StillWatchingAfterEpisodes,
             maySearchSubtitles = maySearch, external,
             // Only worth asking when the first version offers more than one
             // audio language.
-            subtitlePicked = user.AskAudioLanguage
+            subtitlePicked = profile.AskAudioLanguage
                 && files.Count > 0
                 && PlaybackEndpoints.Audio(files[0]).Select(a => a.Language ?? "und")
                     .Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1,
@@ -167,10 +167,10 @@ public static class PlaybackEndpoints
         StreamSessionManager sessions, NetworkShareConnector shares, FfmpegTools tools,
         LiveSessionManager live, HttpContext http, CancellationToken ct)
     {
-        var (prepared, started) = await PrepareAsync(
+        var (error, started) = await PrepareAsync(
             req, principal, db, settings, sessions, shares, tools, live, http, ct);
         // An error result wins. Otherwise the Started payload is returned.
-        return prepared ?? Results.Ok(started);
+        return error ?? Results.Ok(started);
     }
 
     internal static async Task<(IResult? Error, Started? Started)> PrepareAsync(
@@ -179,14 +179,14 @@ public static class PlaybackEndpoints
         LiveSessionManager live, HttpContext http, CancellationToken ct)
     {
         var userId = principal.UserId()!.Value;
-        var user = await db.Profiles.AsNoTracking()
+        var profile = await db.Profiles.AsNoTracking()
             .Where(p => p.Id == principal.ProfileId()).FirstAsync(ct);
         var item = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, principal.Access())
             .FirstOrDefaultAsync(i => i.Id == req.ItemId, ct);
         // The checks run in this order: the age filter, screen time, then the stream cap. All
         // three come before any file lookup or share connection.
         if (item is null) return (Results.NotFound(), null);
-        var status = await new ScreenTimeService(db).StatusAsync(user, ct);
+        var status = await new ScreenTimeService(db).StatusAsync(profile, ct);
         if (status?.Blocked is not null)
             return (ScreenTimeEndpoints.BlockedResult(status), null);
         var limited = await PlaybackEndpoints.StreamLimitAsync(
@@ -224,7 +224,7 @@ public static class PlaybackEndpoints
             : null;
         var original = item.OriginalLanguage ?? show?.OriginalLanguage;
 
-        var prefs = TrackPreferences.From(user);
+        var prefs = TrackPreferences.From(profile);
         var audio = Audio(file);
         var subtitles = Marquee.Server.Media.LibraryScanner.Deserialize(file.SubtitlesJson);
         var ai = req.AudioIndex is { } chosen
@@ -238,7 +238,7 @@ public static class PlaybackEndpoints
         var sub = req.SubtitleKey is null ? TrackSelector.PickSubtitle(subtitles, ai, original, prefs)
             : req.SubtitleKey == "" ? null
             : subtitles.FirstOrDefault(s => s.Key == req.SubtitleKey);
-        var eng = audio.FirstOrDefault(a => a.Default) ?? audio.FirstOrDefault();
+        var defaultAudio = audio.FirstOrDefault(a => a.Default) ?? audio.FirstOrDefault();
 
         // A signed-in device gets the client limits from settings; a remote
         // client also gets its account's speed cap.
@@ -260,15 +260,15 @@ public static class PlaybackEndpoints
             var who = await db.Users.AsNoTracking()
                 .Where(u => u.Id == userId).FirstOrDefaultAsync(ct);
             if (who is not null &&
-                await GroupAccess.RemoteMaxMbpsAsync(db, who, ct) is int account)
+                await GroupAccess.RemoteMaxMbpsAsync(db, who, ct) is int remoteMaxMbps)
             {
-                var min = ClientLimits.FitBitrate(
+                var fittedHeight = ClientLimits.FitBitrate(
                     maxHeight, file.Bitrate, file.Height,
-                    account);
+                    remoteMaxMbps);
                 // The warning is raised only when the account cap actually changed the height
                 // limit.
-                limitedRemote = min != maxHeight;
-                maxHeight = min;
+                limitedRemote = fittedHeight != maxHeight;
+                maxHeight = fittedHeight;
             }
         }
 
@@ -280,7 +280,7 @@ public static class PlaybackEndpoints
                 ai, sub, req.Capabilities, ts,
                 new PlaybackRequestOptions(
                     maxHeight,
-                    ai is null || ai.Index == eng?.Index,
+                    ai is null || ai.Index == defaultAudio?.Index,
                     req.MaxBitrateKbps is > 0 ? (long)req.MaxBitrateKbps * 1000 : null,
                     file.Bitrate));
         }
@@ -307,7 +307,7 @@ public static class PlaybackEndpoints
 
         // Levelling the player applies itself; the loudness figure only holds
         // for the track it was measured on.
-        var ctx = plan.LevelOnClient && ai is not null
+        var clientLevelling = plan.LevelOnClient && ai is not null
             ? AudioLevelling.Filter(ts, file.LoudnessAudioIndex == ai.Index ? file.Loudness : null, false)
             : null;
 
@@ -345,7 +345,7 @@ public static class PlaybackEndpoints
             (sub is not null && sub.IsText) ? $"/api/files/{file.Id}/subtitles/{sub.Key}.vtt?offset={
                 offset.ToString(CultureInfo.InvariantCulture)}" : null,
             plan.BurnSubtitle,
-            plan.Reasons, warnings, file.Container ?? "", ctx?.Filter, ctx?.Label,
+            plan.Reasons, warnings, file.Container ?? "", clientLevelling?.Filter, clientLevelling?.Label,
             plan.SubtitleOnClient ? sub?.Index : null,
             !plan.EncodeVideo ? file.Bitrate : StreamSessionManager.VideoBitrate(file.Bitrate, plan) + (ai is null ? 0 : StreamSessionManager.AudioBitrate(2)),
             plan.EncodeVideo && plan.TargetHeight is { } tgt && file.Height is { } hgt
@@ -508,9 +508,9 @@ public static class PlaybackEndpoints
             .Where(u => u.Id == userId).FirstOrDefaultAsync(ct);
         if (account is null)
             return null;
-        var behaviour = await settings.GetAsync<SecuritySettings>(ct);
+        var security = await settings.GetAsync<SecuritySettings>(ct);
         var max = await GroupAccess.MaxStreamsAsync(
-            db, account, behaviour.MaxStreamsPerAccount, ct);
+            db, account, security.MaxStreamsPerAccount, ct);
         // With no account row or no cap, nothing is limited.
         if (max is not int cap)
             return null;

@@ -111,9 +111,9 @@ public sealed partial class SubtitleConverter(AppPaths paths, FfmpegTools tools)
         }
 
         // Line endings are normalised first so cue blocks split on a bare blank line.
-        var lines = vtt.Replace("\r\n", "\n").Split("\n\n");
+        var blocks = vtt.Replace("\r\n", "\n").Split("\n\n");
         var sb = new StringBuilder();
-        foreach (var cue in lines)
+        foreach (var cue in blocks)
         {
             var match = CueTiming().Match(cue);
             if (!match.Success)
