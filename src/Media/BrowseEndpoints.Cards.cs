@@ -5,7 +5,7 @@ namespace Marquee.Server.Media;
 public static partial class BrowseEndpoints
 {
     public static async Task<List<Card>> ToCardsAsync(this Marquee.Server.Data.MarqueeDb db, Guid userId,
-        List<Marquee.Server.Data.MediaItem> items, CancellationToken ct, bool showProgress = true)
+        List<Marquee.Server.Data.MediaItem> items, CancellationToken ct, bool includeQuality = true)
     {
         // An empty page returns before any query runs.
         if (items.Count == 0) return new();
@@ -68,21 +68,21 @@ public static partial class BrowseEndpoints
             .GroupBy(x => x.Parent)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        // Despite the name, this holds the page's album ids that contain at least one album, not
-        // the nested albums themselves. The next query fetches those nested albums.
-        var subIds = albumChildren.Where(x => x.Type == Marquee.Server.Data.ItemType.Album)
+        // The page's album ids that contain at least one album. The next query fetches those nested
+        // albums.
+        var albumsWithSubAlbums = albumChildren.Where(x => x.Type == Marquee.Server.Data.ItemType.Album)
             .Select(x => x.Parent).Distinct().ToList();
         var nested = new Dictionary<Guid, List<(Marquee.Server.Data.ItemType Type, string? Poster, DateTime? TakenAt)>>();
-        if (subIds.Count > 0)
+        if (albumsWithSubAlbums.Count > 0)
         {
             var children = await db.Items.AsNoTracking()
-                .Where(a => a.Type == Marquee.Server.Data.ItemType.Album && a.ParentId != null && subIds.Contains(a.ParentId!.Value))
+                .Where(a => a.Type == Marquee.Server.Data.ItemType.Album && a.ParentId != null && albumsWithSubAlbums.Contains(a.ParentId!.Value))
                 .Select(a => new { a.Id, Parent = a.ParentId!.Value })
                 .ToListAsync(ct);
-            var ids2 = children.Select(i => i.Id).ToList();
-            var subPlayback = await db.Items.AsNoTracking()
+            var subAlbumIds = children.Select(i => i.Id).ToList();
+            var subAlbumPictures = await db.Items.AsNoTracking()
                 .Where(c => (c.Type == Marquee.Server.Data.ItemType.Photo || c.Type == Marquee.Server.Data.ItemType.Video)
-                         && c.Poster != null && c.ParentId != null && ids2.Contains(c.ParentId!.Value))
+                         && c.Poster != null && c.ParentId != null && subAlbumIds.Contains(c.ParentId!.Value))
                 .Select(c => new { Album = c.ParentId!.Value, c.Type, c.Poster, c.TakenAtUtc })
                 .ToListAsync(ct);
             foreach (var sub in children)
@@ -93,14 +93,14 @@ public static partial class BrowseEndpoints
                 // Each nested album gives up to eight posters, dated ones first from oldest, with
                 // undated ones last. A top album with three nested albums can collect up to 24
                 // entries.
-                list.AddRange(subPlayback.Where(x => x.Album == sub.Id)
+                list.AddRange(subAlbumPictures.Where(x => x.Album == sub.Id)
                     .OrderBy(x => x.TakenAtUtc == null).ThenBy(x => x.TakenAtUtc)
                     .Take(8).Select(x => (x.Type, x.Poster, x.TakenAtUtc)));
             }
         }
 
         // Picture quality from the items' own files
-        var videoIds = !showProgress
+        var videoIds = !includeQuality
             ? new List<Guid>()
             : items.Where(i => i.Type == Marquee.Server.Data.ItemType.Movie || i.Type == Marquee.Server.Data.ItemType.Episode).Select(i => i.Id).ToList();
         var quality = new List<(Guid ItemId, int? Width, int? Height, string? HDR)>();
@@ -113,7 +113,7 @@ public static partial class BrowseEndpoints
         }
 
         // Show quality from the files of its episodes.
-        if (showProgress && showIds.Count > 0)
+        if (includeQuality && showIds.Count > 0)
         {
             // Any item whose ShowId matches contributes its files, not only episodes.
             var episodeShowFiles = await db.Files.AsNoTracking()

@@ -19,23 +19,23 @@ public static partial class BrowseEndpoints
   private static async Task<Card?> ResolveContinueItemAsync(
     MarqueeDb db, Guid userId, MediaItem show, CancellationToken ct)
   {
-    var mediaTypesFilter = db
+    var showEpisodes = db
       .Items.AsNoTracking()
       .Where(e => e.ShowId == show.Id && e.Type == ItemType.Episode);
 
-    var mediaProgress = db
+    var startedProgress = db
       .Progress
       .Where(p => p.ProfileId == userId && p.PositionSeconds >= 60);
 
-    var recentProgress = await mediaTypesFilter
-        .Join(mediaProgress, e => e.Id, p => p.ItemId, (e, p) => new { e, p })
+    var lastStartedEpisode = await showEpisodes
+        .Join(startedProgress, e => e.Id, p => p.ItemId, (e, p) => new { e, p })
         .OrderByDescending(x => x.p.UpdatedAtUtc)
         .Select(x => x.e)
         .FirstOrDefaultAsync(ct);
 
     // Runs only when no episode has progress of 60s or more. Seasons 0 and below are skipped, and
     // an episode stays unwatched unless this profile has a Watched row for it.
-    var row = recentProgress ?? await mediaTypesFilter
+    var row = lastStartedEpisode ?? await showEpisodes
         .Where(e => e.SeasonNumber > 0 && !db.Progress.Any(p => p.ProfileId == userId && p.ItemId == e.Id && p.Watched))
         .OrderBy(e => e.SeasonNumber)
         .ThenBy(e => e.EpisodeNumber)

@@ -9,7 +9,7 @@ public static partial class BrowseEndpoints
 {
     /// <summary>The Continue row: items in progress, the next episode of shows
     /// being followed, and newly arrived episodes of shows watched before.</summary>
-    internal static async Task<List<Card>> ContinueWatchingAsync(MarqueeDb db, Guid userId, Access maxAge,
+    internal static async Task<List<Card>> ContinueWatchingAsync(MarqueeDb db, Guid userId, Access access,
         List<Guid> libraries, HomeScreenSettings options, CancellationToken ct)
     {
         // Zero or less removes the limit; 14 keeps progress from the last 14 days.
@@ -22,7 +22,7 @@ public static partial class BrowseEndpoints
         var recent = await db.Progress.AsNoTracking()
             .Where(p => p.ProfileId == userId && p.UpdatedAtUtc >= since)
             .OrderByDescending(p => p.UpdatedAtUtc).Take(Math.Max(60, options.ContinueItems * 3))
-            .Join(AgeFilter.AllowedFor(db.Items, db, maxAge), p => p.ItemId, i => i.Id, (p, i) => new { p, i })
+            .Join(AgeFilter.AllowedFor(db.Items, db, access), p => p.ItemId, i => i.Id, (p, i) => new { p, i })
             .Where(x => libraries.Contains(x.i.LibraryId)).ToListAsync(ct);
 
         var labels = new List<(MediaItem E, DateTime Time, string? Label)>();
@@ -77,7 +77,7 @@ public static partial class BrowseEndpoints
         // Shows with a recently added episode that were watched before and
         // aren't already represented above.
         var newSince = options.ContinueDays <= 0 ? DateTime.UtcNow.AddDays(-365) : since;
-        var newShows = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, maxAge)
+        var newShows = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, access)
             .Where(s => s.Type == ItemType.Show && libraries.Contains(s.LibraryId)
                 && s.LastEpisodeAddedAtUtc >= newSince && !handled.Contains(s.Id))
             .Where(s => db.Progress.Any(p => p.ProfileId == userId && p.Watched
@@ -109,7 +109,7 @@ public static partial class BrowseEndpoints
         var cards = await ToCardsAsync(db, userId, labels.Select(l => l.E).ToList(), ct, false);
         // A card's own label wins over the up-next label.
         return cards
-            .Select(c => labelOf.TryGetValue(c.Id, out var css) && c.UpNext is null ? c with { UpNext = css } : c)
+            .Select(c => labelOf.TryGetValue(c.Id, out var label) && c.UpNext is null ? c with { UpNext = label } : c)
             .ToList();
     }
 }

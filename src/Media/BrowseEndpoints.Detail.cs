@@ -36,8 +36,7 @@ public static partial class BrowseEndpoints
         // entry.
         bool inWatchlist = watchlists.Any(l => l.IsDefault);
         Guid? followShowId = item.Type == ItemType.Show ? item.Id : item.ShowId;
-        // The Guid? cast lets the column be compared with the nullable followShowId.
-        bool followed = followShowId.HasValue && await db.Follows.AnyAsync(f => f.ProfileId == userId && (Guid?) f.ShowId == followShowId, ct);
+        bool followed = followShowId.HasValue && await db.Follows.AnyAsync(f => f.ProfileId == userId && f.ShowId == followShowId, ct);
         PlaybackProgress? progress = await db.Progress.AsNoTracking().FirstOrDefaultAsync(p => p.ProfileId == userId && p.ItemId == id, ct);
         // The item's own cast wins over the show's.
         string? json = item.CastJson ?? container?.CastJson;
@@ -48,7 +47,7 @@ public static partial class BrowseEndpoints
         {
             // OrderBy on a bool puts false first, so season 0 sorts after the numbered seasons: 0,
             // 1, 2 becomes 1, 2, 0.
-            List<MediaItem> list = await db.Items.AsNoTracking()
+            List<MediaItem> seasonItems = await db.Items.AsNoTracking()
                 .Where(i => i.ParentId == id && i.Type == ItemType.Season)
                 .OrderBy(i => i.SeasonNumber == 0)
                 .ThenBy(i => i.SeasonNumber)
@@ -65,7 +64,7 @@ public static partial class BrowseEndpoints
                     Watched = g.Count(e => db.Progress.Any(p => p.ProfileId == userId && p.ItemId == e.Id && p.Watched))
                 })
                 .ToDictionaryAsync(x => x.Key!.Value, ct);
-            seasons = list.Select(s =>
+            seasons = seasonItems.Select(s =>
             {
                 // A season with no episodes reports 0 of 0.
                 var count = counts.GetValueOrDefault(s.Id);
@@ -85,23 +84,22 @@ public static partial class BrowseEndpoints
         else if (item.Type == ItemType.Season)
         {
             // Every child of the season is returned, in episode order.
-            List<MediaItem> mediaItems = await db.Items.AsNoTracking().Where(i => i.ParentId == id)
+            List<MediaItem> seasonEpisodes = await db.Items.AsNoTracking().Where(i => i.ParentId == id)
                 .OrderBy(i => i.EpisodeNumber)
                 .ToListAsync(ct);
-            seasons = await ToCardsAsync(db, userId, mediaItems, ct, false);
+            seasons = await ToCardsAsync(db, userId, seasonEpisodes, ct, false);
         }
-        Card? parent = null;
+        Card? nextEpisodeCard = null;
         if (item.Type == ItemType.Episode)
         {
             MediaItem? nextEpisode = await NextEpisodeAsync(db, item, ct);
             if (nextEpisode != null)
             {
-                List<Card> cardsAsync = await ToCardsAsync(db, userId, [nextEpisode], ct, false);
-                parent = cardsAsync[0];
+                nextEpisodeCard = (await ToCardsAsync(db, userId, [nextEpisode], ct, false))[0];
             }
         }
         // Only playable types list files. Shows and seasons leave files null.
-        bool flag;
+        bool playable;
         object? files = null;
         switch (item.Type)
         {
@@ -110,19 +108,19 @@ public static partial class BrowseEndpoints
             case ItemType.MusicVideo:
             case ItemType.Video:
             case ItemType.Extra:
-                flag = true;
+                playable = true;
                 break;
             default:
-                flag = false;
+                playable = false;
                 break;
         }
-        if (flag)
+        if (playable)
         {
             // Files come highest resolution first.
-            List<MediaFile> list1 = await db.Files.AsNoTracking().Where(f => f.ItemId == id)
+            List<MediaFile> itemFiles = await db.Files.AsNoTracking().Where(f => f.ItemId == id)
                 .OrderByDescending(f => f.Height)
                 .ToListAsync(ct);
-            files = list1.Select(f => new
+            files = itemFiles.Select(f => new
             {
                 id = f.Id,
                 path = f.Path,
@@ -186,7 +184,7 @@ public static partial class BrowseEndpoints
             watched = progress?.PlayCount ?? 0,
             seasons = seasons,
             nextUp = nextUp,
-            parent = parent,
+            parent = nextEpisodeCard,
             files = files
         });
     }

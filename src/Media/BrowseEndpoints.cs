@@ -54,13 +54,13 @@ public static partial class BrowseEndpoints
         var options = (await settings.GetAsync<HomeScreenSettings>(ct)).Normalized();
         // The profile claim is required. Without it, .Value throws.
         var userId = principal.ProfileId()!.Value;
-        var maxAge = AccessClaims.Access(principal);
+        var access = AccessClaims.Access(principal);
         var layout = await LoadLayoutAsync(db, userId, ct);
         // Hidden libraries are filtered in the query. The access check runs in memory on the
         // loaded list.
         var libs = (await db.Libraries.AsNoTracking().Where(l => !layout.HiddenLibraries.Contains(l.Id))
             .OrderBy(l => l.SortOrder).ThenBy(l => l.Name).ToListAsync(ct))
-            .Where(l => maxAge.AllowsLibrary(l.Id)).ToList();
+            .Where(l => access.AllowsLibrary(l.Id)).ToList();
         var onHome = await OnHomeCollectionsAsync(db, libs, ct);
         var rows = await HomeRowsAsync(db, settings, principal, libs, ct);
 
@@ -76,16 +76,15 @@ public static partial class BrowseEndpoints
             {
                 // Continue-watching only covers visible libraries that opt in through
                 // ShowInContinue.
-                var connections = libs.Where(l => l.ShowInContinue).Select(l => l.Id).ToList();
-                cards = await ContinueWatchingAsync(db, userId, maxAge, connections, options, ct);
+                var continueLibraryIds = libs.Where(l => l.ShowInContinue).Select(l => l.Id).ToList();
+                cards = await ContinueWatchingAsync(db, userId, access, continueLibraryIds, options, ct);
                 if (cards.Count > 0) result.Add(new { id = section.Id, type = "continue", cards });
             }
             else if (section.Id == "watchlist")
             {
                 var watchlist = await WatchlistEndpoints.DefaultListIdAsync(db, userId, ct);
                 // The watchlist row shows at most 30 cards.
-                var list = await WatchlistCardsAsync(db, watchlist, userId, maxAge, 30, ct);
-                cards = list;
+                cards = await WatchlistCardsAsync(db, watchlist, userId, access, 30, ct);
                 if (cards.Count > 0) result.Add(new { id = section.Id, type = "watchlist", cards });
             }
             else if (section.Id.StartsWith("collection:", StringComparison.Ordinal))
@@ -95,7 +94,7 @@ public static partial class BrowseEndpoints
                 var collection = onHome.First(c => ("collection:" + c.Id) == section.Id);
                 // This never throws: onHome only holds collections whose LibraryId is in libs.
                 var lib = libs.First(l => l.Id == collection.LibraryId);
-                var items = await collections.Items(collection, TopType(lib.Kind), maxAge, userId)
+                var items = await collections.Items(collection, TopType(lib.Kind), access, userId)
                     .Take(options.RecentItems).ToListAsync(ct);
                 cards = await ToCardsAsync(db, userId, items, ct);
                 if (cards.Count > 0)
@@ -108,7 +107,7 @@ public static partial class BrowseEndpoints
                 // empty, are dropped without an entry.
                 var lib = libs.FirstOrDefault(l => l.Id == rec.Item1);
                 if (lib == null) continue;
-                var row = await Recommendations.FillAsync(db, lib, rec.Item2, userId, maxAge, options.RecentItems, today, ct);
+                var row = await Recommendations.FillAsync(db, lib, rec.Item2, userId, access, options.RecentItems, today, ct);
                 if (row == null) continue;
                 cards = await ToCardsAsync(db, userId, row.Items, ct);
                 if (cards.Count == 0) continue;

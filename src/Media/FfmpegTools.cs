@@ -127,10 +127,8 @@ public sealed class FfmpegTools
         var toneMap = hdr && settings.GpuToneMapping && kind != VideoEncoderKind.Software
             && await GpuToneMapErrorAsync() is null;
 
-        var encoder = new EncoderOptions(
-            kind, settings.Preset, settings.HardwareDecoding, settings.ToneMap, toneMap);
-
-        return (encoder, warning);
+        return (new EncoderOptions(
+            kind, settings.Preset, settings.HardwareDecoding, settings.ToneMap, toneMap), warning);
     }
 
     // Called when ffmpeg refuses what the probe accepted. A session
@@ -252,8 +250,7 @@ public sealed class FfmpegTools
             throw;
         }
 
-        int code = p.ExitCode;
-        return new RunResult(code, await stdout, await stderr);
+        return new RunResult(p.ExitCode, await stdout, await stderr);
     }
 
     /// <summary>What the ffmpeg build offers, for the settings page:

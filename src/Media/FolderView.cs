@@ -39,8 +39,7 @@ public sealed class FolderViewSettings : ISettingsSection
     public FolderView For(Library library)
     {
         // A library id with no entry gets its kind's default, which also goes through Normalized.
-        var view = (Libraries.GetValueOrDefault(library.Id) ?? FolderView.Default(library.Kind)).Normalized();
-        return view;
+        return (Libraries.GetValueOrDefault(library.Id) ?? FolderView.Default(library.Kind)).Normalized();
     }
 
     // A numeric, case-blind compare (<c>Episode 2</c> before <c>Episode 10</c>) on

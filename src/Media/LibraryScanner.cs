@@ -560,9 +560,9 @@ public sealed partial class LibraryScanner(
 
 		// Keyed by the first episode number only. A second file for the same season and episode,
 		// or a multi-episode file starting at that number, returns the existing episode.
-		if (!index.Episodes.TryGetValue((season.Id, episode.Episode), out var item2))
+		if (!index.Episodes.TryGetValue((season.Id, episode.Episode), out var episodeItem))
 		{
-			item2 = new MediaItem
+			episodeItem = new MediaItem
 			{
 				LibraryId = library.Id,
 				Type = ItemType.Episode,
@@ -574,11 +574,11 @@ public sealed partial class LibraryScanner(
 				EpisodeNumber = episode.Episode,
 				EpisodeNumberEnd = episode.EpisodeEnd
 			};
-			db.Items.Add(item2);
-			index.Episodes[(season.Id, episode.Episode)] = item2;
+			db.Items.Add(episodeItem);
+			index.Episodes[(season.Id, episode.Episode)] = episodeItem;
 		}
 
-		return item2;
+		return episodeItem;
 	}
 
 	/// <summary>

@@ -43,8 +43,7 @@ public sealed class LocalArtwork(AppPaths paths, FfmpegTools tools, ILogger<Loca
         DeleteIfThere(ViewPath(itemId));     // a re-sync may have changed the orientation
 
         // Example: a 6000×4000 photo becomes 720×480.
-        bool ok = Resize(source, ThumbPath(itemId), ThumbSize, quality: 80);
-        return ok || await FfmpegImageAsync(source, ThumbPath(itemId), ThumbSize, null, ct);
+        return Resize(source, ThumbPath(itemId), ThumbSize, quality: 80) || await FfmpegImageAsync(source, ThumbPath(itemId), ThumbSize, null, ct);
     }
 
     /// <summary>
@@ -59,8 +58,7 @@ public sealed class LocalArtwork(AppPaths paths, FfmpegTools tools, ILogger<Loca
         if (File.Exists(path)) return path;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
-        bool ok = Resize(source, path, ViewSize, quality: 85);
-        return (ok || await FfmpegImageAsync(source, path, ViewSize, null, ct)) ? path : null;
+        return (Resize(source, path, ViewSize, quality: 85) || await FfmpegImageAsync(source, path, ViewSize, null, ct)) ? path : null;
     }
 
     /// <summary>A poster-sized frame from the video itself, so the timeline shows footage.</summary>

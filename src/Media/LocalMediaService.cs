@@ -121,13 +121,13 @@ public sealed class LocalMediaService
             var ids = results.Select(r => r.Id).ToList();
             // An item with several file rows comes through once per file. Items are keyed by id,
             // so such an item is simply set again.
-            var dir = await _db.Items.Where(i => ids.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
+            var itemsById = await _db.Items.Where(i => ids.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
             var files = await _db.Files.Where(f => ids.Contains(f.ItemId)).ToListAsync(ct);
 
             foreach (var (id, made, meta) in results)
             {
                 // The item was removed since the query, so there is nothing to set.
-                if (!dir.TryGetValue(id, out var item))
+                if (!itemsById.TryGetValue(id, out var item))
                 {
                     continue;
                 }
@@ -253,19 +253,19 @@ public sealed class LocalMediaService
 
             // Undated members sort last. The cover comes from the earliest dated photo, then any
             // member's frame, then the earliest sub-album cover.
-            var owners = photos.OrderBy(p => p.TakenAtUtc ?? DateTime.MaxValue).ToList();
-            album.Poster = owners.FirstOrDefault(p => p.Type == ItemType.Photo && p.Poster != null)?.Poster
-                ?? owners.FirstOrDefault(p => p.Poster != null)?.Poster
+            var membersByDate = photos.OrderBy(p => p.TakenAtUtc ?? DateTime.MaxValue).ToList();
+            album.Poster = membersByDate.FirstOrDefault(p => p.Type == ItemType.Photo && p.Poster != null)?.Poster
+                ?? membersByDate.FirstOrDefault(p => p.Poster != null)?.Poster
                 ?? subAlbums.OrderBy(m => m.TakenAtUtc ?? DateTime.MaxValue).FirstOrDefault(m => m.Poster != null)?.Poster;
 
-            var dates = owners.Where(p => p.TakenAtUtc is not null).Select(p => p.TakenAtUtc!.Value)
+            var dates = membersByDate.Where(p => p.TakenAtUtc is not null).Select(p => p.TakenAtUtc!.Value)
                 .Concat(subAlbums.Where(m => m.TakenAtUtc is not null).Select(m => m.TakenAtUtc!.Value))
                 .ToList();
 
             // Members give their own day and sub-albums give their latest day. So ReleaseDate is
             // the album's last day while TakenAtUtc is its first moment: photos from 3 and 9 June
             // give 3 June and 9 June.
-            var days = owners.Where(p => p.TakenAtUtc is not null).Select(p => DateOnly.FromDateTime(p.TakenAtUtc!.Value))
+            var days = membersByDate.Where(p => p.TakenAtUtc is not null).Select(p => DateOnly.FromDateTime(p.TakenAtUtc!.Value))
                 .Concat(subAlbums.Where(m => m.ReleaseDate is not null).Select(m => m.ReleaseDate!.Value))
                 .ToList();
 

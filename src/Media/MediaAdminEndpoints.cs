@@ -432,11 +432,11 @@ public static class MediaAdminEndpoints
                 await db.Items.Where(i => (i.Type == ItemType.Movie || i.Type == ItemType.Show)
                         && (before.FanartArtwork != m.FanartArtwork || i.Logo == null))
                     .ExecuteUpdateAsync(u => u.SetProperty(i => i.FanartCheckedAtUtc, (DateTime?)null), ct);
-                var enroll = await db.Libraries.AsNoTracking()
+                var metadataLibraryIds = await db.Libraries.AsNoTracking()
                     .Where(l => (l.Kind == LibraryKind.Movies || l.Kind == LibraryKind.Shows) && l.FetchMetadata)
                     .Select(l => l.Id)
                     .ToListAsync(ct);
-                foreach (var id in enroll)
+                foreach (var id in metadataLibraryIds)
                     scanner.Enqueue(id);
             }
             return Results.NoContent();

@@ -145,8 +145,8 @@ public sealed class MediaProbe(FfmpegTools tools)
         {
             // Both DateTimeStyles flags make a timestamp without an offset count as UTC, and one
             // with an offset is converted. Dates in 1970 or 1971 are dropped.
-            if (Str(tag, "creation_time") is { } ct
-                && DateTime.TryParse(ct, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var when)
+            if (Str(tag, "creation_time") is { } creationTime
+                && DateTime.TryParse(creationTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var when)
                 && when.Year > 1971)
             {
                 madeUtc = when; // matroska uses epoch-ish defaults; 1970 is never a real capture date

@@ -162,7 +162,7 @@ public sealed class PeopleService(
         // ternary can send every non-movie to showIds only because the type filter just above
         // leaves movies and shows alone. A names-only person has no credits, so only the cast-name
         // LIKE can match for them.
-        List<MediaItem> items = await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, access)
+        return await AgeFilter.AllowedFor(db.Items.AsNoTracking(), db, access)
             .Where(i => i.Type == ItemType.Movie || i.Type == ItemType.Show)
             .Where(i =>
                 (i.TmdbId != null && (i.Type == ItemType.Movie
@@ -173,7 +173,6 @@ public sealed class PeopleService(
             // A cap well past a realistic filmography, so a runaway match can't render everything.
             .Take(200)
             .ToListAsync(ct);
-        return items;
     }
 
     /// <summary>TMDB's combined filmography, cast credits only, movies and TV only.

@@ -92,7 +92,7 @@ public static class PhotoEndpoints
             }).ToListAsync(ct);
         // An empty sort title falls back to the title. The second projection drops sortTitle,
         // which only drives the ordering.
-        var those = FolderViewSettings.Order(pictures, view.Sort, i => i.takenAtUtc, i => i.addedAtUtc, i => i.sortTitle.Length > 0 ? i.sortTitle : i.title)
+        var orderedPictures = FolderViewSettings.Order(pictures, view.Sort, i => i.takenAtUtc, i => i.addedAtUtc, i => i.sortTitle.Length > 0 ? i.sortTitle : i.title)
             .Select(i => new
             {
                 i.id,
@@ -123,15 +123,15 @@ public static class PhotoEndpoints
         // The album goes first, so the response reads it as cards[0] and the nested albums as the
         // rest.
         var cards = await BrowseEndpoints.ToCardsAsync(db, AuthHelpers.ProfileId(principal)!.Value, [album, .. children], ct, false);
-        var source = new { id = library.Id, name = library.Name, kind = library.Kind };
+        var libraryInfo = new { id = library.Id, name = library.Name, kind = library.Kind };
         return Results.Ok(new
         {
             album = cards[0],
             albums = cards.Skip(1),
             parent,
-            library = source,
+            library = libraryInfo,
             view = new { layout = view.Layout, sort = view.Sort },
-            pictures = those
+            pictures = orderedPictures
         });
     }
 }

@@ -43,10 +43,9 @@ public static class PlexImportEndpoints
         {
             var settings = await s.GetAsync<PlexImportSettings>(ct);
             await s.SaveAsync(settings, ct);   // utrwal ClientId, gdyby go jeszcze nie miało
-            var serwer = settings.ServerUrl;
             return Results.Ok(new
             {
-                server = serwer,
+                server = settings.ServerUrl,
                 connected = await s.HasSecretAsync("plex.token", ct),
             });
         });
@@ -59,10 +58,10 @@ public static class PlexImportEndpoints
             // Without an address the stored one stays, but the token below is always overwritten.
             if (req.ServerUrl is not null)
             {
-                if (!Uri.TryCreate(req.ServerUrl.Trim(), UriKind.Absolute, out var adres)
-                    || adres.Scheme is not ("http" or "https"))
+                if (!Uri.TryCreate(req.ServerUrl.Trim(), UriKind.Absolute, out var uri)
+                    || uri.Scheme is not ("http" or "https"))
                     return Results.BadRequest(new { error = "plex_invalid_url" });
-                settings.ServerUrl = adres.GetLeftPart(UriPartial.Authority);
+                settings.ServerUrl = uri.GetLeftPart(UriPartial.Authority);
             }
             await s.SaveAsync(settings, ct);
             await s.SetSecretAsync("plex.token", req.Token?.Trim(), ct);
@@ -152,8 +151,7 @@ public static class PlexImportEndpoints
             var known = await db.Profiles.AsNoTracking().Where(p => mapped.Contains(p.Id)).Select(p => p.Id)
                 .ToListAsync(ct);
             // Język nowo zakładanych kont to domyślny język z ustawień.
-            var general = await s.GetAsync<GeneralSettings>(ct);
-            var defaultLanguage = general.DefaultLanguage;
+            var defaultLanguage = (await s.GetAsync<GeneralSettings>(ct)).DefaultLanguage;
             try
             {
                 // Accounts are fetched once per request. If this fails, nothing is imported and

@@ -216,12 +216,12 @@ public sealed partial class SegmentDetector : BackgroundService
             if (intro is null || credits is null)
             {
                 // Compare against the four episodes nearest by number.
-                var seen = primary
+                var partners = primary
                     .Where(o => !ReferenceEquals(o, ep))
                     .OrderBy(o => Math.Abs((o.Episode.EpisodeNumber ?? 0) - (ep.Episode.EpisodeNumber ?? 0)))
                     .Take(4)
                     .ToList();
-                foreach (var other in seen)
+                foreach (var other in partners)
                 {
                     // If this episode's own audio cannot be read, comparing stops and only its
                     // chapters count. A partner that cannot be read is just skipped.

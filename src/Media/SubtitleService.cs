@@ -78,7 +78,7 @@ public sealed class SubtitleService(
                 var files = await db.Files
                     .Where(f => f.LibraryId == libraryId && f.ProbedAtUtc != null && f.ProbeError == null
                         && (f.SubtitlesSearchedAtUtc == null || f.SubtitlesSearchedAtUtc < retryBefore)
-                        && !db.Items.Any(i => i.Id == f.ItemId && (int)i.Type == (int)ItemType.Extra))
+                        && !db.Items.Any(i => i.Id == f.ItemId && i.Type == ItemType.Extra))
                     .OrderBy(f => f.SubtitlesSearchedAtUtc != null)
                     .ThenByDescending(f => f.AddedAtUtc)
                     .Take(300)
@@ -165,7 +165,7 @@ public sealed class SubtitleService(
         var json = await SearchRawAsync(http, apiKey, file, item, show, lang, ct);
         // No pick means either a failed search or no usable hits, and both mean nothing is
         // downloaded.
-        var pick = json is { } found ? PickBest(found, options.SkipMachineTranslated) : (Candidate?)null;
+        var pick = json is { } found ? PickBest(found, options.SkipMachineTranslated) : null;
         if (pick is not { } best) return null;
 
         var bytes = await DownloadAsync(http, apiKey, options, best.FileId, ct);
@@ -458,8 +458,7 @@ public sealed class SubtitleService(
         // picker reports it as unreachable.
         if (!response.IsSuccessStatusCode || !json.TryGetProperty("link", out var link)) return null;
         // The service serves both UTF-8 and Windows-1252 files, and we want UTF-8.
-        var bytes = await http.GetByteArrayAsync(link.GetString(), ct);
-        return ToUtf8(bytes);
+        return ToUtf8(await http.GetByteArrayAsync(link.GetString(), ct));
     }
 
     /// <summary>

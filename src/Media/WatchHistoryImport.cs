@@ -85,7 +85,7 @@ public static class WatchHistoryImport
             .Where(p => p.ProfileId == profileId && ids.Contains(p.ItemId))
             .ToDictionaryAsync(p => p.ItemId, ct);
 
-        var applied = 0; var skipped = 0; var kept = 0;
+        var applied = 0; var inProgress = 0; var kept = 0;
         foreach (var (itemId, r) in matched)
         {
             // A record with no timestamp is treated as played now, so it beats any stored progress
@@ -111,7 +111,7 @@ public static class WatchHistoryImport
                 && Math.Abs(p.PositionSeconds - position) < 1)
             { kept++; continue; }
 
-            if (watched && position == 0) applied++; else skipped++;
+            if (watched && position == 0) applied++; else inProgress++;
             if (dryRun) continue;
 
             if (p is null)
@@ -135,7 +135,7 @@ public static class WatchHistoryImport
         // In a dry run nothing is added to the context, so nothing is saved.
         if (!dryRun) await db.SaveChangesAsync(ct);
 
-        return new HistoryImportResult(applied, skipped, kept,
+        return new HistoryImportResult(applied, inProgress, kept,
             unmatchedTitles.Count, unmatchedTitles.Distinct().Take(100).ToList());
     }
 
