@@ -139,7 +139,7 @@ public sealed class LogBook : ILoggerProvider
             }
             while (_recent.Count > Keep) _recent.TryDequeue(out _);
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     private async Task WriteAsync()
