@@ -234,13 +234,16 @@ public sealed class BackupService(
             run.FinishedAtUtc = DateTime.UtcNow;
             // CancellationToken.None, so the outcome is saved even when the run was cancelled. A
             // cancellation is caught above and recorded as Failed.
-            await db.SaveChangesAsync(CancellationToken.None);
-            TryDelete(zipPath);
-            TryDelete(snapshot);
-            if (encryptedPath != null) TryDelete(encryptedPath);
-            // Released last, after the staging files are gone, so the next run starts with them
-            // cleared.
-            Gate.Release();
+            try { await db.SaveChangesAsync(CancellationToken.None); }
+            finally
+            {
+                TryDelete(zipPath);
+                TryDelete(snapshot);
+                if (encryptedPath != null) TryDelete(encryptedPath);
+                // Released last, after the staging files are gone, so the next run starts with them
+                // cleared.
+                Gate.Release();
+            }
         }
         return run;
     }
