@@ -111,9 +111,8 @@ public static partial class ListenEndpoints
     public static async Task<IResult> RefreshFeed(
         Guid id, MarqueeDb db, PodcastService podcasts, CancellationToken ct)
     {
-        var item = await db.Items.FirstOrDefaultAsync(
-            i => i.Id == id && ListenEpisode.Supports(i.Type), ct);
-        if (item is null) return Results.NotFound();
+        var item = await db.Items.FirstOrDefaultAsync(i => i.Id == id, ct);
+        if (item is null || !ListenEpisode.Supports(item.Type)) return Results.NotFound();
         var feed = await db.PodcastFeeds.FirstOrDefaultAsync(f => f.ItemId == id, ct);
         // A missing feed row and a null FeedUrl both give 400.
         if (feed?.FeedUrl is not { } url)

@@ -67,7 +67,7 @@ public static partial class ListenEndpoints
                 return new BookDto(
                     i.Id, i.LibraryId,
                     i.SeriesName ?? "",
-                    i.TopicsJson is null ? "" : (string)System.Text.Json.JsonDocument.Parse(i.TopicsJson!).RootElement.EnumerateArray().First().GetString(),
+                    i.TopicsJson is null ? "" : System.Text.Json.JsonDocument.Parse(i.TopicsJson!).RootElement.EnumerateArray().Select(e => e.GetString()).FirstOrDefault() ?? "",
                     i.VolumeNumber, i.PublisherName ?? "", NormalizeName(i.Author ?? ""), i.Year ?? 0,
                     i.Title,
                     BooksAudio.GetTotalDuration(parts),
@@ -90,10 +90,11 @@ public static partial class ListenEndpoints
         });
 
         app.MapDelete("/api/books/{id:guid}", async (
-            Guid id, MarqueeDb db, CancellationToken ct) =>
+            Guid id, ClaimsPrincipal principal, MarqueeDb db, CancellationToken ct) =>
         {
             var item = await db.MediaItems.FirstOrDefaultAsync(x => x.Id == id && x.Type == MediaItem.Kinds.Book, ct);
             if (item is null) return Results.NotFound();
+            if (!await LibraryAccess.HasAccessAsync(principal, db, item.LibraryId, ct)) return Results.Forbid();
             var progress = await db.PlaybackProgress.Where(p => p.ItemId == item.Id).ToListAsync(ct);
             if (progress.Count > 0) db.PlaybackProgress.RemoveRange(progress);
             db.MediaFiles.RemoveRange(await db.MediaFiles.Where(f => f.ItemId == item.Id).ToListAsync(ct));
@@ -101,7 +102,7 @@ public static partial class ListenEndpoints
             db.MediaItems.Remove(item);
             await db.SaveChangesAsync(ct);
             return Results.NoContent();
-        });
+        }).RequireAuthorization();
 
         app.MapPost("/api/books/{id:guid}/progress", async (
             Guid id, ProgressRequest req, ClaimsPrincipal principal, MarqueeDb db, HttpContext http,
@@ -124,8 +125,8 @@ public static partial class ListenEndpoints
                 if (activeUser is not null)
                 {
                     activeUser.LastSeenAt = DateTime.UtcNow;
-                    await db.SaveChangesAsync(ct);
                 }
+                await db.SaveChangesAsync(ct);
             }
             else
             {
@@ -154,7 +155,11 @@ public static partial class ListenEndpoints
                 || !Media.CoverClient.IsImageUrl(p)) return Results.Forbid();
             var client = http.CreateClient("covers");
             HttpResponseMessage? resp;
-            try { resp = await client.GetAsync(uri, ct); }
+            try
+            {
+                if ((await System.Net.Dns.GetHostAddressesAsync(uri.Host, ct)).Any(Infrastructure.NetworkAddress.IsLocal)) return Results.Forbid();
+                resp = await client.GetAsync(uri, ct);
+            }
             catch { return Results.NotFound(); }
             if (!resp.IsSuccessStatusCode) return Results.NotFound();
             var bytes = await resp.Content.ReadAsByteArrayAsync(ct);
@@ -165,10 +170,11 @@ public static partial class ListenEndpoints
 
         // ── Podcasts ─────────────────────────────────────────────
         app.MapPost("/api/libraries/{id:guid}/podcasts", async (
-            Guid id, SubscribeRequest req, MarqueeDb db,
+            Guid id, SubscribeRequest req, ClaimsPrincipal principal, MarqueeDb db,
             PodcastService podcasts, CancellationToken ct) =>
         {
             if (string.IsNullOrWhiteSpace(req.Url)) return Results.BadRequest();
+            if (!await LibraryAccess.HasAccessAsync(principal, db, id, ct)) return Results.Forbid();
             var lib = await db.Libraries.FindAsync([id], ct);
             if (lib is null) return Results.NotFound();
             if (lib.Type != Library.Kinds.Podcast) return Results.BadRequest();
@@ -209,8 +215,10 @@ public static partial class ListenEndpoints
         }).RequireAuthorization();
 
         app.MapPost("/api/libraries/{id:guid}/podcasts/opml/import", async (
-            Guid id, OpmlRequest req, MarqueeDb db, PodcastService podcasts, CancellationToken ct) =>
+            Guid id, OpmlRequest req, ClaimsPrincipal principal, MarqueeDb db, PodcastService podcasts, CancellationToken ct) =>
         {
+            if (!await LibraryAccess.HasAccessAsync(principal, db, id, ct)) return Results.Forbid();
+            if ((await db.Libraries.FindAsync([id], ct))?.Type != Library.Kinds.Podcast) return Results.BadRequest();
             var result = await podcasts.ImportOpmlAsync(id, req.Content, ct);
             return Results.Ok(new OpmlImportResult(result.SkippedCount, result.Subscribed.Count + result.SkippedCount));
         }).RequireAuthorization();
@@ -270,12 +278,13 @@ public static partial class ListenEndpoints
         }).RequireAuthorization();
 
         app.MapPatch("/api/libraries/{id:guid}/podcasts/{podcastId:guid}", async (
-            Guid podcastId, PodcastSettingsRequest req,
+            Guid id, Guid podcastId, PodcastSettingsRequest req, ClaimsPrincipal principal,
             MarqueeDb db, PodcastService podcasts,
             CancellationToken ct) =>
         {
-            var podcast = await db.Podcasts.FirstOrDefaultAsync(x => x.Id == podcastId, ct);
+            var podcast = await db.Podcasts.FirstOrDefaultAsync(x => x.Id == podcastId && x.LibraryId == id, ct);
             if (podcast is null) return Results.NotFound();
+            if (!await LibraryAccess.HasAccessAsync(principal, db, id, ct)) return Results.Forbid();
             podcast.AutoDownload = req.AutoDownload;
             podcast.KeepEpisodes = req.KeepEpisodes;
             await db.SaveChangesAsync(ct);
