@@ -303,7 +303,8 @@ public sealed class LiveJobTests(LiveApp app) : IClassFixture<LiveApp>
         app.Services.GetRequiredService<RecordingService>().Wake();
         Assert.True(await LiveApp.UntilAsync(() => Task.FromResult(Db(db => db.Recordings.Single(r => r.Id == id).ItemId) is not null), 10));
         var item = Db(db => db.Items.AsNoTracking().Single(i => i.Id == db.Recordings.Single(r => r.Id == id).ItemId));
-        Assert.Equal("Hour 0", item.Title);
+        // The guide's hours count from the fixture's start, so the airing is read off the recording.
+        Assert.Equal(rec.SubTitle, item.Title);
 
         // Deleting a finished recording removes its file and folders and rescans the library.
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/live/recordings/{id}")).StatusCode);
