@@ -126,12 +126,8 @@ public static partial class ListenEndpoints
                 {
                     activeUser.LastSeenAt = DateTime.UtcNow;
                 }
-                await db.SaveChangesAsync(ct);
             }
-            else
-            {
-                await db.SaveChangesAsync(ct);
-            }
+            await db.SaveChangesAsync(ct);
             return Results.Ok();
         });
 
